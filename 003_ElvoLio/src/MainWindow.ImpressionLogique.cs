@@ -1,6 +1,5 @@
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Machines;
-using ElvoLio.Controleur.PasserCommande;
 using ElvoLio.Controleur.Variables;
 using ElvoLio.Settings;
 using ElvoLio.UI.Controles.Elements;

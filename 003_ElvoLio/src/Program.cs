@@ -1,10 +1,7 @@
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Controleur.JsonEditor;
 using ElvoLio.Controleur.Machines;
-using ElvoLio.Controleur.Projet;
 using ElvoLio.Controleur.Variables;
 using ElvoLio.Settings;
-using ElvoLio.UI.Controles.Elements.Parametres;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,10 +1,5 @@
 using InTheHand.Net.Bluetooth.AttributeIds;
-using ElvoLio.Controleur.Classe_Flux_Imprimante;
-using ElvoLio.Controleur.Communication;
-using ElvoLio.Controleur.Donnee_Modifie;
-using ElvoLio.Controleur.Donnee_Modifie.ImprimanteSpeciaux;
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Controleur.Telechargement;
 using ElvoLio.Controleur.Variables;
 using ElvoLio.Settings;
 using ElvoLio.UI.Pages;

@@ -1,17 +1,8 @@
 using Microsoft.Win32;
 using ElvoLio.Controleur;
-using ElvoLio.Controleur.Composants;
-using ElvoLio.Controleur.DLL_Machine;
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Controleur.Logique;
-using ElvoLio.DeltaX1;
 using ElvoLio.Settings;
-using ElvoLio.UI.Composants;
-using ElvoLio.UI.MesComposants;
 using ElvoLio.UI.Pages;
-using ElvoLio.UI.Pages.Autre;
-using ElvoLio.UI.Pages.Param;
-using ElvoLio.Utils;
 using System;
 using System.ComponentModel;
 using System.IO;

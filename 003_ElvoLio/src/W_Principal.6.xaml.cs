@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Variables;
-using ElvoLio.Service.Licence;
 using ElvoLio.Settings;
 using ElvoLio.UI.Controles.Elements;
 using ElvoLio.UI.Controles.Main;

@@ -1,20 +1,10 @@
 using Microsoft.Win32;
-using ElvoLio.Controleur.Configuration;
-using ElvoLio.Controleur.Imprimante.Etiquette;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Machines;
-using ElvoLio.Controleur.Modeles;
-using ElvoLio.Controleur.Noyau;
-using ElvoLio.Controleur.Peripheriques.Scanner;
-using ElvoLio.Modeles.Fichier;
-using ElvoLio.Models;
-using ElvoLio.Models.Donnee;
 using ElvoLio.Settings;
 using ElvoLio.UI.Gestion;
 using ElvoLio.UI.Controles.Elements;
 using ElvoLio.UI.Controles.Main;
-using ElvoLio.UI.Controles.Modification;
-using ElvoLio.UI.Controles.Parametre.General;
 using ElvoLio.UI.Pages;
 using System;
 using System.Collections.Generic;
@@ -51,8 +41,6 @@ using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 // --- IMPORTS RENOMMÉS ---
-using ExplorateurGauche = ElvoLio.UI.Controles.ExplorateurDonnees.Explorateur_Gauche.Explorateur_Gauche;
-using TableurDroite = ElvoLio.UI.Controles.ExplorateurDonnees.Explorateur_Droit.Explorateur_Droite;
 
 namespace ElvoLio
 {

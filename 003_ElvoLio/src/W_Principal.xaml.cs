@@ -1,4 +1,3 @@
-using ElvoLio.Properties;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Clipper2Lib;
-using ElvoLio.Vues.Usercontrols;
 
 namespace ElvoLio.Controleur.GenerateursCNC
 {

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using Clipper2Lib;
 using ElvoLio.Controleur.Variables;
-using ElvoLio.Vues.Usercontrols;
 
 namespace ElvoLio.Controleur.GenerateursCNC
 {

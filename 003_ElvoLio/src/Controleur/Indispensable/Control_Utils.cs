@@ -1,5 +1,3 @@
-using ElvoLio.Controleur.Guide.Model;
-using ElvoLio.Controleur.Guide.Param;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Machines.Drivers;
 using ElvoLio.Settings;

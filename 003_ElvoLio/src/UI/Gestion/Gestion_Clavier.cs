@@ -4,7 +4,6 @@ using ElvoLio.Settings;
 using ElvoLio.UI.Controles;
 using ElvoLio.UI.Controles.Elements;
 using ElvoLio.UI.Controles.Main;
-using ElvoLio.UI.Controles.Tir_Nappe_Gestion;
 using System;
 using System.Collections.Generic;
 using System.Linq;

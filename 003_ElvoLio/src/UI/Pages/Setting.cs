@@ -1,8 +1,6 @@
 using ElvoLio.Controleur;
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Modeles;
 using ElvoLio.Settings;
-using ElvoLio.Utils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Controleur.Traitements;
 using ElvoLio.Controleur.Variables;
 using static ElvoLio.Controleur.Variables.AssociationManager;
 using ElvoLio.UI.Controles.Elements;

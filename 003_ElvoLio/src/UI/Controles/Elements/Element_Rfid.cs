@@ -1,8 +1,6 @@
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Variables;
 using ElvoLio.UI.Controles.Elements;
-using ElvoLio.UI.Page.Design;
-using ElvoLio.UI.Windows;
 using System;
 using System.Globalization;
 using System.IO;

@@ -7,13 +7,11 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Settings;
-using ElvoLio.Controleur.Reseau;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using WindowsInput.Native;
 using WindowsInput;
-using ElvoLio.Controleur.Dessins;
 using ElvoLio.UI.Controles.Elements;
 
 

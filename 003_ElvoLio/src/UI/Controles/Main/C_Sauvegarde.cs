@@ -17,7 +17,6 @@ using Clipper2Lib;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Machines;
 using ElvoLio.Settings;
-using ElvoLio.UI.Controles.Drawing;
 using ElvoLio.UI.Controles.Elements;
 using ElvoLio.UI.Gestion;
 using ElvoLio.UI.Pages;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using ElvoLio.Controleur.Indispensable;
-using ElvoLio.Controleur.Dessins;
 using ElvoLio.Controleur.Machines;
 using System.Windows;
 using System.Windows.Controls;
