@@ -161,7 +161,7 @@ namespace ElvoLio
             // 3. CHARGEMENT DE L'INTERFACE ET ENVOI A LA MACHINE
             // =========================================================================================
             string titreChargement = _lang.GetFromPage("Message_Info_Main", "22");
-            W_MessageBox.AfficherMessageBox(titreChargement, _lang.GetFromPage("Message_Info_Main", "23"), "chargement", this, maintenance: true);
+            W_MessageBox.AfficherMessageBox(titreChargement, _lang.GetFromPage("Message_Info_Main", "23"), "chargement", this, resterActif: true);
             // The loading window needs a moment on the UI thread to paint before the long work
             // starts.
             await Task.Delay(100); // Laisse le temps à la fenêtre de peindre

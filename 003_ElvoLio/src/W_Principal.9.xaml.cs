@@ -659,7 +659,7 @@ namespace ElvoLio
                 {
                     string message = _lang.GetFormattedFromPage("Copies", "mdp_utilisateur", new object[] { utilisateurSelectionne.Nom });
 
-                    var chbox = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, parent: this);
+                    var chbox = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, "", this);
                     chbox.ShowDialog();
 
                     if (chbox.ReturnValue == null || chbox.ReturnValue == "non") return;

@@ -200,17 +200,17 @@ public partial class W_Principal : Window, INotifyPropertyChanged
         // Redo and undo are the same call because BasculerMiroir negates the scale each time, and
         // a second negation cancels the first.
         Controle_Z_Y.Instance.ExecuteAction(
-            redo: () =>
+            redoAction: () =>
             {
                 BasculerMiroir(gridFocus, horizontal);
                 ActualiserBoutonsMiroir();
             },
-            undo: () =>
+            undoAction: () =>
             {
                 BasculerMiroir(gridFocus, horizontal);
                 ActualiserBoutonsMiroir();
             },
-            source: "AppliquerMiroirElements"
+            nomAppelant: "AppliquerMiroirElements"
         );
     }
 
@@ -491,9 +491,9 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                     finalCourbure = -newCourbureAbsolue;
 
                 Controle_Z_Y.Instance.ExecuteAction(
-                    redo: () => { typo.Courbure = finalCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
-                    undo: () => { typo.Courbure = oldCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
-                    source: "tb_DiametreCourbure_TextChanged"
+                    redoAction: () => { typo.Courbure = finalCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
+                    undoAction: () => { typo.Courbure = oldCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
+                    nomAppelant: "tb_DiametreCourbure_TextChanged"
                 );
             }
         }
@@ -514,9 +514,9 @@ public partial class W_Principal : Window, INotifyPropertyChanged
             {
                 double newCourbure = -oldCourbure;
                 Controle_Z_Y.Instance.ExecuteAction(
-                    redo: () => { typo.Courbure = newCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
-                    undo: () => { typo.Courbure = oldCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
-                    source: "bt_InverserCourbure_Click"
+                    redoAction: () => { typo.Courbure = newCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
+                    undoAction: () => { typo.Courbure = oldCourbure; Element_Texte.MettreAJourGeometrie(tb, path); ActualiserAffichageTailleGrid(); },
+                    nomAppelant: "bt_InverserCourbure_Click"
                 );
             }
         }
@@ -662,7 +662,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                 assoc.CodeFormat = FormatTechnique;
                 if (!bloquerModif) assoc.Dimension = "Auto";
                 // Régénère image + texte en une seule passe (voir Element_Code.ModifierCode).
-                Element_Code.ModifierCode(gridFocus, assoc, reinitialiserTaille: !bloquerModif);
+                Element_Code.ModifierCode(gridFocus, assoc, recalculerProportions: !bloquerModif);
 
                 ActualiserAffichageTailleGrid();
             }

@@ -44,6 +44,10 @@ public partial class W_MessageBox : Window
         _lang.LanguageChanged += Traduction;
         Traduction();
 
+        // Même règle que AfficherMessageBox : la fenêtre appelante devient propriétaire si elle est visible.
+        if (page != null && page.IsVisible) Owner = page;
+        else WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
         getEtatMessage(type, resterActif, choixAfaire, message, messageCritique);
     }
 

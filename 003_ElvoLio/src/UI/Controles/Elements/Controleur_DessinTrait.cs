@@ -26,7 +26,7 @@ namespace ElvoLio.UI.Controles.Elements
         /// Read once when the singleton is built, so it is null if the main window did not exist
         /// yet.
         /// </summary>
-        private UI.W_Principal? main = System.Windows.Application.Current.MainWindow as UI.W_Principal;
+        private W_Principal? main = System.Windows.Application.Current.MainWindow as W_Principal;
 
         private Controleur_DessinTrait() { }
 

@@ -123,7 +123,7 @@ namespace ElvoLio.UI.Controles.Elements
                     double oldScaleY = oldTransform?.ScaleY ?? 1;
 
                     Controle_Z_Y.Instance.ExecuteAction(
-                        redo: () => {
+                        redoAction: () => {
                             imageControl.Source = newSource;
                             imageControl.Tag = destPath;
                             imageControl.Width = newNativeWidth;
@@ -134,7 +134,7 @@ namespace ElvoLio.UI.Controles.Elements
                             gridFocus.Width = double.NaN;
                             gridFocus.Height = double.NaN;
                         },
-                        undo: () => {
+                        undoAction: () => {
                             imageControl.Source = oldSource;
                             imageControl.Tag = oldTag;
                             imageControl.Width = oldExplicitWidth;
@@ -143,7 +143,7 @@ namespace ElvoLio.UI.Controles.Elements
                             gridFocus.Width = double.NaN;
                             gridFocus.Height = double.NaN;
                         },
-                        description: "ModifierSourceImage"
+                        nomAppelant: "ModifierSourceImage"
                     );
                 }
                 catch (Exception ex) { logs.getReadLog("Erreur Source", "Impossible de changer l'image : " + ex.Message); }
@@ -391,7 +391,7 @@ namespace ElvoLio.UI.Controles.Elements
             }
 
             Controle_Z_Y.Instance.ExecuteAction(
-                redo: () => {
+                redoAction: () => {
                     // The scale is cleared so that newW and newH are the final displayed size.
                     // Undo puts the original transform object back.
                     imageControl.LayoutTransform = Transform.Identity;
@@ -400,14 +400,14 @@ namespace ElvoLio.UI.Controles.Elements
                     gridFocus.Width = double.NaN;
                     gridFocus.Height = double.NaN;
                 },
-                undo: () => {
+                undoAction: () => {
                     imageControl.Width = oldWidth;
                     imageControl.Height = oldHeight;
                     imageControl.LayoutTransform = oldTransform;
                     gridFocus.Width = double.NaN;
                     gridFocus.Height = double.NaN;
                 },
-                description: "ModifierTaille"
+                nomAppelant: "ModifierTaille"
             );
         }
 

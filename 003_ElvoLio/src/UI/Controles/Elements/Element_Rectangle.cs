@@ -214,8 +214,8 @@ namespace ElvoLio.UI.Controles.Elements
                 }
             }
 
-            ElvoLio.UI.Controles.Elements.Controle_Z_Y.Instance.ExecuteAction(
-                execute: () =>
+            Controle_Z_Y.Instance.ExecuteAction(
+                redoAction: () =>
                 {
                     rect.Width = newX;
                     rect.Height = newY;
@@ -224,14 +224,14 @@ namespace ElvoLio.UI.Controles.Elements
                     grid.Width = double.NaN;
                     grid.Height = double.NaN;
                 },
-                undo: () =>
+                undoAction: () =>
                 {
                     rect.Width = oldX;
                     rect.Height = oldY;
                     grid.Width = double.NaN;
                     grid.Height = double.NaN;
                 },
-                description: "ModifierTaille"
+                nomAppelant: "ModifierTaille"
             );
         }
 
@@ -244,10 +244,10 @@ namespace ElvoLio.UI.Controles.Elements
             double oldBordure = e.StrokeThickness;
             double newBordure = targetBordurePx.Value;
 
-            ElvoLio.UI.Controles.Elements.Controle_Z_Y.Instance.ExecuteAction(
-                execute: () => { e.StrokeThickness = newBordure; grid.Width = double.NaN; grid.Height = double.NaN; },
-                undo: () => { e.StrokeThickness = oldBordure; grid.Width = double.NaN; grid.Height = double.NaN; },
-                description: "ModifierBordure"
+            Controle_Z_Y.Instance.ExecuteAction(
+                redoAction: () => { e.StrokeThickness = newBordure; grid.Width = double.NaN; grid.Height = double.NaN; },
+                undoAction: () => { e.StrokeThickness = oldBordure; grid.Width = double.NaN; grid.Height = double.NaN; },
+                nomAppelant: "ModifierBordure"
             );
         }
 
@@ -256,20 +256,20 @@ namespace ElvoLio.UI.Controles.Elements
         {
             // The null check sits inside the actions, so an undo step is recorded even for a null
             // target.
-            ElvoLio.UI.Controles.Elements.Controle_Z_Y.Instance.ExecuteAction(
-                execute: () => { if (e != null) e.Stroke = newColor; },
-                undo: () => { if (e != null) e.Stroke = oldColor; },
-                description: "getCouleurLaBordure"
+            Controle_Z_Y.Instance.ExecuteAction(
+                redoAction: () => { if (e != null) e.Stroke = newColor; },
+                undoAction: () => { if (e != null) e.Stroke = oldColor; },
+                nomAppelant: "getCouleurLaBordure"
             );
         }
 
         //**************************** Couleur du fond ********************************
         public void getCouleurFond(Rectangle? e, Brush oldColor, Brush newColor)
         {
-            ElvoLio.UI.Controles.Elements.Controle_Z_Y.Instance.ExecuteAction(
-                execute: () => { if (e != null) e.Fill = newColor; },
-                undo: () => { if (e != null) e.Fill = oldColor; },
-                description: "getCouleurFond"
+            Controle_Z_Y.Instance.ExecuteAction(
+                redoAction: () => { if (e != null) e.Fill = newColor; },
+                undoAction: () => { if (e != null) e.Fill = oldColor; },
+                nomAppelant: "getCouleurFond"
             );
         }
     }

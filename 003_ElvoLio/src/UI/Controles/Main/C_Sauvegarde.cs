@@ -216,7 +216,7 @@ namespace ElvoLio.UI.Controles.Main
                 {
                     W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Message_Info_Main", "11") ?? "", 
                                                     _lang.GetFromPage("Message_Info_Main", "7") ?? "", 
-                                                    "info", icone: null, false, false, "", 20);
+                                                    "info", null, false, false, "", 20);
                 }
             }
             catch (Exception ex)
@@ -224,7 +224,7 @@ namespace ElvoLio.UI.Controles.Main
                 Logs.getReadLog("Erreur de sauvegarde", "Une erreur est survenue lors de la sauvegarde : " + ex.Message);
                 W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Message_Info_Main", "11") ?? "", 
                                                 _lang.GetFromPage("Message_Erreur_Main", "38") ?? "",
-                                                "erreur", icone: null, false, false, "", 20);
+                                                "erreur", null, false, false, "", 20);
             }
             finally
             {
@@ -245,7 +245,7 @@ namespace ElvoLio.UI.Controles.Main
         {
             W_MessageBox W_MessageBox = new W_MessageBox(_lang.GetFromPage("Message_Info_Main", "11") ?? "", 
                                                          _lang.GetFromPage("Message_Info_Main", "12") ?? "", 
-                                                         "info", true, true);
+                                                         "info", true, true, "");
             
             W_MessageBox.Closed += (sender, e) =>
             {
@@ -284,7 +284,7 @@ namespace ElvoLio.UI.Controles.Main
             // keeps the 0.7 format.
             if (versionAncienne)
             {
-                W_MessageBox question = new W_MessageBox("Format de sauvegarde", "Ce fichier utilise l'ancienne version (0.7). Souhaitez-vous le sauvegarder dans l'ancienne version ou le convertir à la nouvelle version ?", "question", true, true, owner: mainWindow);
+                W_MessageBox question = new W_MessageBox("Format de sauvegarde", "Ce fichier utilise l'ancienne version (0.7). Souhaitez-vous le sauvegarder dans l'ancienne version ou le convertir à la nouvelle version ?", "question", true, true, "", mainWindow);
                 question.ShowDialog(); 
                 if (question.ReturnValue == "non") 
                 {

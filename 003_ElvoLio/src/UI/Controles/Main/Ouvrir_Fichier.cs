@@ -2015,7 +2015,7 @@ namespace ElvoLio.UI.Controles.Main
 
             ElvoLio.Settings.AppConfig.Current.Ouvert.FichierRecent = string.Join(RecentMenuItemSeparator, recentFiles);
 
-            var mainWindow = Application.Current.MainWindow as ElvoLio.UI.W_Principal;
+            var mainWindow = Application.Current.MainWindow as ElvoLio.W_Principal;
             if (mainWindow != null && mainWindow.mi_Fichier_Recent != null)
             {
                 mainWindow.mi_Fichier_Recent.Items.Clear();
@@ -2043,7 +2043,7 @@ namespace ElvoLio.UI.Controles.Main
                 ElvoLio.Settings.AppConfig.Current.Ouvert.FichierRecent = string.Join(RecentMenuItemSeparator, recentFiles);
                 ElvoLio.Settings.AppConfig.Save();
 
-                var mainWindow = Application.Current.MainWindow as ElvoLio.UI.W_Principal;
+                var mainWindow = Application.Current.MainWindow as ElvoLio.W_Principal;
                 if (mainWindow != null && mainWindow.mi_Fichier_Recent != null)
                 {
                     mainWindow.mi_Fichier_Recent.Items.Clear();
