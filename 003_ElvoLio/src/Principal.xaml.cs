@@ -344,6 +344,10 @@ namespace ElvoLio
             mi_Machine.Click += mi_Machine_Click;
             mi_Parametre.Click += mi_Parametre_Click;
             mi_menu_Aide.Click += menu_Aide_Click;
+            // « Imprimer » partage le gestionnaire du bouton d'impression ; « Quitter » ferme la fenêtre,
+            // dont le Closing demande d'enregistrer les documents modifiés.
+            mi_Imprimer.Click += bt_SendPC_Click;
+            mi_Quitter.Click += (s, e) => Close();
 
             // Barre d'outils
             bt_addTextPC.Click += bt_addTextPC_Click;
