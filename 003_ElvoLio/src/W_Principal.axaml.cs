@@ -239,9 +239,6 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                 double th = double.IsNaN(grid.Height) ? grid.ActualHeight : grid.Height;
                 tb_Taille_W.Text = Utils.convertirPxAuFormatUtilisateur(tw).ToString("0.##", CultureInfo.InvariantCulture);
                 tb_Taille_H.Text = Utils.convertirPxAuFormatUtilisateur(th).ToString("0.##", CultureInfo.InvariantCulture);
-                // Events are attached again here for the multi-selection branch. They are attached
-                // once more at the end of the method.
-                ReactiverEvenementsModif();
             }
             else
             {
