@@ -22,6 +22,51 @@ using System.Windows.Media;
         public System.Windows.FontWeight FontWeight { get; set; }
     };
 
+    /// <summary>
+    /// Carte d'une machine du catalogue dans l'étape "Équipement" de W_Masque_Etiquette.
+    /// TagId devient le Tag du bouton et revient comme nom de machine au clic.
+    /// </summary>
+    public class CarteMachineVirtuelle
+    {
+        public string TagId { get; set; } = "";
+        public string Titre { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string Fabricant { get; set; } = "";
+        public string Icone { get; set; } = "";
+        public Brush BackgroundBrush { get; set; }
+        public Brush IconBrush { get; set; }
+    }
+
+    /// <summary>
+    /// Modèle de masque d'étiquette enregistré par TemplateManager dans masques.lconfig : les noms
+    /// des propriétés sont le format du fichier. Les valeurs sont le texte saisi dans l'assistant,
+    /// dans l'unité de l'utilisateur.
+    /// </summary>
+    public class LabelTemplate
+    {
+        public string Name { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string Icon { get; set; } = "";
+        /// <summary>"Rectangle", "Rond" ou "Continue".</summary>
+        public string Forme { get; set; } = "";
+        /// <summary>"Arrondi" ou "Rectangulaire".</summary>
+        public string Angle { get; set; } = "";
+        public string Width { get; set; } = "";
+        public string Height { get; set; } = "";
+        /// <summary>"0" ou "90".</summary>
+        public string Rotation { get; set; } = "";
+        public string MargeTop { get; set; } = "";
+        public string MargeLeft { get; set; } = "";
+        public string MargeRight { get; set; } = "";
+        public string MultiCount { get; set; } = "";
+        public string MultiGap { get; set; } = "";
+        /// <summary>
+        /// Vrai par défaut, pour que les fichiers enregistrés avant cette option se lisent comme
+        /// des étiquettes identiques.
+        /// </summary>
+        public bool MultiIdentique { get; set; } = true;
+    }
+
     public static class TemplateManager
     {
         private const string DefaultFileName = "masques.lconfig";
@@ -164,7 +209,7 @@ using System.Windows.Media;
                 // 3. Échec du déchiffrement : tenter l'ancien format lié à la machine
                 try
                 {
-                    string machineId = new ElvoLio.Utils.GenerationCodeUnique().ObtenirSecureHardwareID();
+                    string machineId = new GenerationCodeUnique().ObtenirSecureHardwareID();
                     string jsonLegacy = ProtectionLicenceAES.LireLicenceUltraSecurisee(machineId, filePath);
                     
                     if (!string.IsNullOrEmpty(jsonLegacy))
@@ -189,7 +234,7 @@ using System.Windows.Media;
                 string oldAesPath = Path.Combine(ProtectionLicenceAES.AssurerCreationDossierCoreSystem(), "lbl_templates.db");
                 if (File.Exists(oldAesPath))
                 {
-                    string machineId = new ElvoLio.Utils.GenerationCodeUnique().ObtenirSecureHardwareID();
+                    string machineId = new GenerationCodeUnique().ObtenirSecureHardwareID();
                     string jsonLd = ProtectionLicenceAES.LireLicenceUltraSecurisee(machineId, oldAesPath);
                     if (!string.IsNullOrEmpty(jsonLd))
                     {
