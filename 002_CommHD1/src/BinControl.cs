@@ -37,8 +37,8 @@ namespace CommHD1
                         // Ten zero bytes sit between the delay and the fixed block.
                         for (int i = 1; i <= 10; i++)
                             Data += "\0";
-                        // This is the same fixed block as command 0x05. Data totals 2 + 10 + 10 =
-                        // 22 bytes, so the length field is 16 00.
+                        // This is the same fixed block as command 0x05. Data totals 2 + 10 + 11 =
+                        // 23 bytes, so the length field is 17 00.
                         Data += "\u000B" + "\0" + "ZALRETOR" + "\0";
                         LongueurData = Convert.ToString((char)Data.Length) + "\0";
                     }
