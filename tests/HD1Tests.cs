@@ -122,7 +122,7 @@ public class HD1Tests : IDisposable
     [Fact]
     public void Redemarrage_RefuseLaConnexionPuisRevient()
     {
-        _simulateur.DureeRedemarrageMs = 300;
+        _simulateur.DureeRedemarrageMs = 1000;
         _simulateur.EnImpression = true;
         Assert.Equal(1, Connecter());
         Assert.Equal(1, _hd1.RebootHD1(ref _client, _id));
