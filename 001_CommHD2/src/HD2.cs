@@ -23,6 +23,7 @@ namespace CommHD2
         private bool _estConnecte;
         private string _adresseIP;
         private int _port;
+        private int _portHttp;
         private StringBuilder _tamponReception;
         private readonly object _verrou;
         private int _delaiReponse;
@@ -32,6 +33,7 @@ namespace CommHD2
         {
             _estConnecte = false;
             _port = 9944;  // Port par défaut
+            _portHttp = 9966;  // Port HTTP des images par défaut
             _tamponReception = new StringBuilder();
             _verrou = new object();
             _delaiReponse = 3000; // 3 secondes par défaut
@@ -67,6 +69,15 @@ namespace CommHD2
         {
             get { return _port; }
             set { _port = value; }
+        }
+
+        /// <summary>
+        /// Port HTTP du dépôt des images (EnvoiImageBMP, SupprImageBMP).
+        /// </summary>
+        public int PortHttp
+        {
+            get { return _portHttp; }
+            set { _portHttp = value; }
         }
 
         /// <summary>
@@ -261,7 +272,7 @@ namespace CommHD2
                 HttpClient ClientHTTP = new HttpClient();
                 // The file path goes in the query string URL-encoded, with %2F standing for '/'.
                 // NomImage itself is inserted without encoding.
-                string Url = "http://" + AdresseIP + ":9966/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
+                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Post, Url);
                 RequeteHTTP.Content = new ByteArrayContent(Image_BMP);
@@ -290,7 +301,7 @@ namespace CommHD2
             try
             {
                 HttpClient ClientHTTP = new HttpClient();
-                string Url = "http://" + AdresseIP + ":9966/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
+                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Delete, Url);
                 // Fire and forget, as with the upload: a true result does not confirm the

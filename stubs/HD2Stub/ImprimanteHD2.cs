@@ -1,0 +1,606 @@
+// Stand-in de l'imprimante jet d'encre HD2 (remplace l'appareil réel, absent ici) : serveur TCP des
+// commandes JSON (une ligne terminée par CRLF, une réponse par requête) et serveur HTTP du dépôt des
+// images (/resource/file?path=...), tous deux sur 127.0.0.1. Chaque réponse est calculée à partir de
+// la requête et de l'état tenu ici (images, sources, objets, messages, moteur, têtes, horloge).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace HD2Stub
+{
+    /// <summary>
+    /// Imprimante HD2 simulée, démarrée par le programme HD2Stub ou directement par les tests.
+    /// </summary>
+    public class ImprimanteHD2 : IDisposable
+    {
+        /// <summary>Chemin ou type de requête inconnu.</summary>
+        public const int CodeRequeteInconnue = 1;
+        /// <summary>Paramètre absent, mal formé ou hors limites.</summary>
+        public const int CodeParametreInvalide = 2;
+        /// <summary>Id (ou nom) de source, d'objet, de message, de travail ou de tête inconnu.</summary>
+        public const int CodeIdInconnu = 3;
+        /// <summary>Fichier image d'une source absent du dépôt.</summary>
+        public const int CodeImageManquante = 4;
+        /// <summary>Plus d'encre dans une tête.</summary>
+        public const int CodeEncreVide = 5;
+        /// <summary>Image qui n'est pas un BMP complet.</summary>
+        public const int CodeImageInvalide = 6;
+
+        private const string PrefixeImages = "/data/image/";
+
+        private class Source { public int Id; public string Nom; public string Chemin; public int Page; }
+        private class Objet { public int Id; public string Nom; public JObject Style; public List<int> Sources; }
+        private class Message { public int Id; public string Nom; public long Creation; public long Modification; public List<int> Objets; }
+        private class Tete { public int Id; public string Statut; public string TypeEncre; public int Capacite; public int Volume; public double Temp; }
+
+        private readonly object _verrou = new object();
+        private TcpListener _ecouteTcp;
+        private TcpListener _ecouteHttp;
+        private CancellationTokenSource _arret;
+        private Timer _minuterie;
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
+
+        // Etat de l'imprimante
+        private TimeSpan _decalageHorloge = TimeSpan.Zero;
+        private readonly Dictionary<string, byte[]> _images = new Dictionary<string, byte[]>();
+        private readonly Dictionary<int, Source> _sources = new Dictionary<int, Source>();
+        private readonly Dictionary<int, Objet> _objets = new Dictionary<int, Objet>();
+        private readonly Dictionary<int, Message> _messages = new Dictionary<int, Message>();
+        private int _dernierIdSource, _dernierIdObjet, _dernierIdMessage, _dernierIdTravail;
+        private string _etat = "stopped";
+        private string _messageCourant = "";
+        private int _idTravail;
+        private int _sortie;
+        private int _encreUtilisee;
+        private readonly Dictionary<string, Queue<byte[]>> _imagesDynamiques = new Dictionary<string, Queue<byte[]>>();
+        private readonly List<Tete> _tetes = new List<Tete>();
+        private int _rafraichissementsIHM;
+
+        public ImprimanteHD2()
+        {
+            NomAppareil = "HD2-SIMULEE";
+            NumeroSerie = "HD2000123";
+            Version = "1.0.0";
+            DelaiImpression = 100;
+            AttenteImage = 2000;
+            ConsommationParImpression = 1;
+            _tetes.Add(new Tete { Id = 0, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 35.5 });
+            _tetes.Add(new Tete { Id = 1, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 36.0 });
+        }
+
+        public string NomAppareil { get; set; }
+        public string NumeroSerie { get; set; }
+        public string Version { get; set; }
+
+        /// <summary>Délai (ms) d'impression d'une image dynamique en file ; lu au démarrage.</summary>
+        public int DelaiImpression { get; set; }
+
+        /// <summary>Attente maximale (ms) d'un envoi d'image en cours quand un travail démarre.</summary>
+        public int AttenteImage { get; set; }
+
+        /// <summary>Encre consommée par chaque impression, dans chaque tête.</summary>
+        public int ConsommationParImpression { get; set; }
+
+        public int PortTcp { get; private set; }
+        public int PortHttp { get; private set; }
+
+        /// <summary>Nombre de put /project/ui_refresh reçus.</summary>
+        public int RafraichissementsIHM { get { lock (_verrou) return _rafraichissementsIHM; } }
+
+        /// <summary>Indique si le dépôt contient le fichier (ex. "/data/image/logo.bmp").</summary>
+        public bool ContientImage(string chemin)
+        {
+            lock (_verrou) return _images.ContainsKey(chemin);
+        }
+
+        /// <summary>Nombre d'images dynamiques en file pour une source.</summary>
+        public int ImagesEnAttente(string nomSource)
+        {
+            lock (_verrou) return _imagesDynamiques.TryGetValue(nomSource, out var file) ? file.Count : 0;
+        }
+
+        #region Démarrage et arrêt
+
+        /// <summary>
+        /// Ouvre les deux écoutes sur 127.0.0.1 ; un port 0 en prend un libre (voir PortTcp, PortHttp).
+        /// </summary>
+        public void Demarrer(int portTcp = 0, int portHttp = 0)
+        {
+            _arret = new CancellationTokenSource();
+            _ecouteTcp = new TcpListener(IPAddress.Loopback, portTcp);
+            _ecouteTcp.Start();
+            PortTcp = ((IPEndPoint)_ecouteTcp.LocalEndpoint).Port;
+            _ecouteHttp = new TcpListener(IPAddress.Loopback, portHttp);
+            _ecouteHttp.Start();
+            PortHttp = ((IPEndPoint)_ecouteHttp.LocalEndpoint).Port;
+            _minuterie = new Timer(ImprimerSuivante, null, DelaiImpression, DelaiImpression);
+            Task.Run(() => Accepter(_ecouteTcp, ServirJson));
+            Task.Run(() => Accepter(_ecouteHttp, ServirHttp));
+        }
+
+        public void Arreter()
+        {
+            if (_arret == null) return;
+            _arret.Cancel();
+            _minuterie.Dispose();
+            _ecouteTcp.Stop();
+            _ecouteHttp.Stop();
+            lock (_clients)
+            {
+                foreach (TcpClient client in _clients) client.Close();
+                _clients.Clear();
+            }
+            _arret = null;
+        }
+
+        public void Dispose()
+        {
+            Arreter();
+        }
+
+        private async Task Accepter(TcpListener ecoute, Func<TcpClient, Task> servir)
+        {
+            CancellationToken jeton = _arret.Token;
+            while (!jeton.IsCancellationRequested)
+            {
+                TcpClient client;
+                try { client = await ecoute.AcceptTcpClientAsync(jeton); }
+                catch { return; }
+                lock (_clients) _clients.Add(client);
+                _ = Task.Run(async () =>
+                {
+                    try { await servir(client); }
+                    catch { /* client fermé ou arrêt de l'imprimante */ }
+                    finally
+                    {
+                        lock (_clients) _clients.Remove(client);
+                        client.Close();
+                    }
+                });
+            }
+        }
+
+        #endregion
+
+        #region Commandes JSON (TCP)
+
+        private async Task ServirJson(TcpClient client)
+        {
+            NetworkStream flux = client.GetStream();
+            StreamReader lecteur = new StreamReader(flux, new UTF8Encoding(false));
+            string ligne;
+            // Les lignes JSON ne contiennent jamais de CR/LF brut : ReadLine découpe sur CRLF.
+            while ((ligne = await lecteur.ReadLineAsync()) != null)
+            {
+                if (ligne.Trim().Length == 0) continue;
+                JObject reponse = Traiter(ligne);
+                // Une seule écriture par réponse, le client s'arrêtant au premier bloc contenant CRLF.
+                byte[] octets = Encoding.UTF8.GetBytes(reponse.ToString(Formatting.None) + "\r\n");
+                await flux.WriteAsync(octets, 0, octets.Length);
+            }
+        }
+
+        /// <summary>
+        /// Calcule la réponse d'une ligne de requête.
+        /// </summary>
+        private JObject Traiter(string ligne)
+        {
+            JObject requete;
+            try { requete = JObject.Parse(ligne); }
+            catch (JsonException) { return Erreur(CodeParametreInvalide, "JSON invalide"); }
+
+            string cle = (string)requete["request_type"] + " " + (string)requete["path"];
+            Console.WriteLine("HD2 <- " + cle);
+            lock (_verrou)
+            {
+                try
+                {
+                    switch (cle)
+                    {
+                        case "get /info/heart_beat": return Ok();
+                        case "get /info/status": return Statut();
+                        case "get /system/system_settings": return ParametresSysteme();
+                        case "get /system/date_get": return LireHeure();
+                        case "put /system/date_set": return DefinirHeure(requete);
+                        case "post /engine/printjob": return DemarrerTravail(requete);
+                        case "delete /engine/printjob": return ArreterTravail(requete);
+                        case "put /engine/clear_cache": _imagesDynamiques.Clear(); return Ok();
+                        case "get /engine/real": return TempsReel();
+                        case "put /engine/printhead_clear": return NettoyerTetes(requete);
+                        case "post /engine/download_image": return RecevoirImageDynamique(requete);
+                        case "post /data/source": return CreerSource(requete);
+                        case "post /data/object": return CreerObjet(requete);
+                        case "post /data/data": return CreerMessage(requete);
+                        case "get /data/list": return ListerMessages(requete);
+                        case "delete /data/data": return SupprimerMessage(requete);
+                        case "put /project/ui_refresh": _rafraichissementsIHM++; return Ok();
+                        default: return Erreur(CodeRequeteInconnue, "Requête inconnue : " + cle);
+                    }
+                }
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is ArgumentException || ex is OverflowException)
+                {
+                    // Valeur d'un type inattendu (ex. "abc" pour un nombre).
+                    return Erreur(CodeParametreInvalide, ex.Message);
+                }
+            }
+        }
+
+        private static JObject Ok()
+        {
+            return new JObject(new JProperty("status", "ok"));
+        }
+
+        private static JObject Erreur(int code, string description)
+        {
+            Console.WriteLine("HD2 -> erreur " + code + " : " + description);
+            return new JObject(
+                new JProperty("status", "error"),
+                new JProperty("code", code),
+                new JProperty("descript", description));
+        }
+
+        private DateTime Horloge()
+        {
+            return DateTime.Now + _decalageHorloge;
+        }
+
+        private JObject Statut()
+        {
+            JArray tetes = new JArray();
+            foreach (Tete tete in _tetes)
+            {
+                tetes.Add(new JObject(
+                    new JProperty("id", tete.Id),
+                    new JProperty("attribute", new JObject(
+                        new JProperty("status", tete.Volume < tete.Capacite ? tete.Statut : "empty"),
+                        new JProperty("ink_type", tete.TypeEncre),
+                        new JProperty("ink_capacity", tete.Capacite),
+                        new JProperty("ink_volume", tete.Volume),
+                        new JProperty("temp", tete.Temp)))));
+            }
+            return new JObject(new JProperty("status", new JObject(
+                new JProperty("network", "connected"),
+                new JProperty("encoder", "ok"),
+                new JProperty("printhead", tetes))));
+        }
+
+        private JObject ParametresSysteme()
+        {
+            JObject reponse = Ok();
+            reponse.Add("device_name", NomAppareil);
+            reponse.Add("ip_assignment", "static");
+            reponse.Add("address", ((IPEndPoint)_ecouteTcp.LocalEndpoint).Address.ToString());
+            reponse.Add("netmask", "255.0.0.0");
+            reponse.Add("serial_number", NumeroSerie);
+            reponse.Add("version", Version);
+            reponse.Add("date", Horloge().ToString("yyyy-MM-dd HH:mm:ss"));
+            return reponse;
+        }
+
+        private JObject LireHeure()
+        {
+            DateTime maintenant = Horloge();
+            JObject reponse = Ok();
+            reponse.Add("year", maintenant.Year);
+            reponse.Add("month", maintenant.Month);
+            reponse.Add("day", maintenant.Day);
+            reponse.Add("hour", maintenant.Hour);
+            reponse.Add("minute", maintenant.Minute);
+            reponse.Add("second", maintenant.Second);
+            return reponse;
+        }
+
+        private JObject DefinirHeure(JObject requete)
+        {
+            string[] cles = { "year", "month", "day", "hour", "minute", "second" };
+            if (cles.Any(c => requete[c] == null))
+                return Erreur(CodeParametreInvalide, "Date incomplète");
+            // Le constructeur rejette les valeurs hors limites (ArgumentOutOfRangeException).
+            DateTime nouvelle = new DateTime((int)requete["year"], (int)requete["month"], (int)requete["day"],
+                (int)requete["hour"], (int)requete["minute"], (int)requete["second"]);
+            _decalageHorloge = nouvelle - DateTime.Now;
+            return Ok();
+        }
+
+        private JObject DemarrerTravail(JObject requete)
+        {
+            string nom = (string)requete["attribute"]?["print_data_name"];
+            Message message = _messages.Values.FirstOrDefault(m => m.Nom == nom);
+            if (message == null)
+                return Erreur(CodeIdInconnu, "Message inconnu : " + nom);
+
+            // L'envoi HTTP de l'image n'est pas attendu par le client : un fichier encore absent
+            // laisse un court délai à l'envoi en cours avant l'erreur.
+            DateTime limite = DateTime.Now.AddMilliseconds(AttenteImage);
+            foreach (Source source in SourcesDe(message))
+            {
+                while (!_images.ContainsKey(source.Chemin))
+                {
+                    int reste = (int)(limite - DateTime.Now).TotalMilliseconds;
+                    if (reste <= 0)
+                        return Erreur(CodeImageManquante, "Image absente : " + source.Chemin);
+                    Monitor.Wait(_verrou, reste);
+                }
+            }
+            if (_tetes.Any(t => t.Volume >= t.Capacite))
+                return Erreur(CodeEncreVide, "Encre vide");
+
+            _etat = "started";
+            _messageCourant = message.Nom;
+            _idTravail = ++_dernierIdTravail;
+            return new JObject(
+                new JProperty("status", "ok"),
+                new JProperty("id", _idTravail),
+                new JProperty("hash", requete["hash"]));
+        }
+
+        private JObject ArreterTravail(JObject requete)
+        {
+            int id = (int?)requete["id"] ?? 0;
+            // L'id 0 désigne le travail en cours.
+            if (id != 0 && (id != _idTravail || _etat == "stopped"))
+                return Erreur(CodeIdInconnu, "Travail inconnu : " + id);
+            _etat = "stopped";
+            _messageCourant = "";
+            return Ok();
+        }
+
+        private JObject TempsReel()
+        {
+            JObject reponse = Ok();
+            reponse.Add("state", _etat);
+            reponse.Add("print_data_name", _messageCourant);
+            reponse.Add("output", _sortie);
+            reponse.Add("used_ink", _encreUtilisee);
+            return reponse;
+        }
+
+        private JObject NettoyerTetes(JObject requete)
+        {
+            JArray ids = requete["id"] as JArray;
+            JArray colonnes = requete["columns"] as JArray;
+            if (ids == null || colonnes == null || ids.Count == 0 || ids.Count != colonnes.Count)
+                return Erreur(CodeParametreInvalide, "Tableaux id et columns absents ou de longueurs différentes");
+            foreach (JToken id in ids)
+            {
+                if (!_tetes.Any(t => t.Id == (int)id))
+                    return Erreur(CodeIdInconnu, "Tête inconnue : " + id);
+            }
+            if (colonnes.Any(c => (int)c <= 0))
+                return Erreur(CodeParametreInvalide, "Nombre de colonnes invalide");
+            return Ok();
+        }
+
+        private JObject RecevoirImageDynamique(JObject requete)
+        {
+            string nomSource = (string)requete["name"];
+            if (!_sources.Values.Any(s => s.Nom == nomSource))
+                return Erreur(CodeIdInconnu, "Source inconnue : " + nomSource);
+            byte[] image = Convert.FromBase64String((string)requete["content"] ?? "");
+            if (image.Length != (int?)requete["size"])
+                return Erreur(CodeImageInvalide, "Taille différente de size");
+            if (!EstBmp(image))
+                return Erreur(CodeImageInvalide, "Image BMP invalide");
+
+            if (!_imagesDynamiques.TryGetValue(nomSource, out var file))
+                _imagesDynamiques[nomSource] = file = new Queue<byte[]>();
+            file.Enqueue(image);
+            return Ok();
+        }
+
+        /// <summary>
+        /// Imprime, pendant un travail, la prochaine image dynamique en file d'une source du message.
+        /// </summary>
+        private void ImprimerSuivante(object etat)
+        {
+            lock (_verrou)
+            {
+                if (_etat != "started") return;
+                Message message = _messages.Values.FirstOrDefault(m => m.Nom == _messageCourant);
+                if (message == null) return;
+                foreach (Source source in SourcesDe(message))
+                {
+                    if (_imagesDynamiques.TryGetValue(source.Nom, out var file) && file.Count > 0)
+                    {
+                        file.Dequeue();
+                        _sortie++;
+                        _encreUtilisee += ConsommationParImpression;
+                        foreach (Tete tete in _tetes) tete.Volume += ConsommationParImpression;
+                        return;
+                    }
+                }
+            }
+        }
+
+        private IEnumerable<Source> SourcesDe(Message message)
+        {
+            return message.Objets.Where(_objets.ContainsKey)
+                .SelectMany(id => _objets[id].Sources)
+                .Where(_sources.ContainsKey)
+                .Select(id => _sources[id])
+                .ToList();
+        }
+
+        private JObject CreerSource(JObject requete)
+        {
+            string nom = (string)requete["name"];
+            string chemin = (string)requete["attribute"]?["path"];
+            if (string.IsNullOrEmpty(nom) || string.IsNullOrEmpty(chemin) || (string)requete["type"] != "image")
+                return Erreur(CodeParametreInvalide, "Source image sans nom ou sans chemin");
+            Source source = new Source { Id = ++_dernierIdSource, Nom = nom, Chemin = chemin, Page = (int?)requete["attribute"]["page"] ?? 0 };
+            _sources[source.Id] = source;
+            return Cree(requete, source.Id);
+        }
+
+        private JObject CreerObjet(JObject requete)
+        {
+            JArray liste = requete["source_list"] as JArray;
+            if (string.IsNullOrEmpty((string)requete["name"]) || liste == null || liste.Count == 0)
+                return Erreur(CodeParametreInvalide, "Objet sans nom ou sans source");
+            List<int> ids = liste.Select(s => (int)s["id"]).ToList();
+            int inconnu = ids.FirstOrDefault(id => !_sources.ContainsKey(id), -1);
+            if (inconnu != -1)
+                return Erreur(CodeIdInconnu, "Source inconnue : " + inconnu);
+            Objet objet = new Objet { Id = ++_dernierIdObjet, Nom = (string)requete["name"], Style = requete["style"] as JObject, Sources = ids };
+            _objets[objet.Id] = objet;
+            return Cree(requete, objet.Id);
+        }
+
+        private JObject CreerMessage(JObject requete)
+        {
+            JArray liste = requete["object_list"] as JArray;
+            if (string.IsNullOrEmpty((string)requete["name"]) || liste == null || liste.Count == 0)
+                return Erreur(CodeParametreInvalide, "Message sans nom ou sans objet");
+            List<int> ids = liste.Select(o => (int)o["id"]).ToList();
+            int inconnu = ids.FirstOrDefault(id => !_objets.ContainsKey(id), -1);
+            if (inconnu != -1)
+                return Erreur(CodeIdInconnu, "Objet inconnu : " + inconnu);
+            long maintenant = new DateTimeOffset(Horloge()).ToUnixTimeSeconds();
+            Message message = new Message { Id = ++_dernierIdMessage, Nom = (string)requete["name"], Creation = maintenant, Modification = maintenant, Objets = ids };
+            _messages[message.Id] = message;
+            JObject reponse = Cree(requete, message.Id);
+            reponse.Add("attribute", new JObject(
+                new JProperty("created_time", message.Creation),
+                new JProperty("modified_time", message.Modification)));
+            return reponse;
+        }
+
+        private static JObject Cree(JObject requete, int id)
+        {
+            return new JObject(
+                new JProperty("status", "ok"),
+                new JProperty("hash", requete["hash"]),
+                new JProperty("id", id));
+        }
+
+        private JObject ListerMessages(JObject requete)
+        {
+            int decalage = (int?)requete["offset"] ?? 0;
+            int nombre = (int?)requete["num"] ?? 10;
+            if (decalage < 0 || nombre < 0)
+                return Erreur(CodeParametreInvalide, "offset ou num négatif");
+            JArray liste = new JArray(_messages.Values.OrderBy(m => m.Id).Skip(decalage).Take(nombre).Select(m => new JObject(
+                new JProperty("id", m.Id),
+                new JProperty("name", m.Nom),
+                new JProperty("attribute", new JObject(
+                    new JProperty("created_time", m.Creation),
+                    new JProperty("modified_time", m.Modification),
+                    new JProperty("permission", "rw"))))));
+            JObject reponse = Ok();
+            reponse.Add("data_list", liste);
+            return reponse;
+        }
+
+        private JObject SupprimerMessage(JObject requete)
+        {
+            int id = (int?)requete["id"] ?? 0;
+            if (!_messages.Remove(id))
+                return Erreur(CodeIdInconnu, "Message inconnu : " + id);
+            return Ok();
+        }
+
+        #endregion
+
+        #region Dépôt des images (HTTP)
+
+        /// <summary>
+        /// Lit une requête HTTP/1.1 (en-têtes puis Content-Length octets), y répond puis ferme.
+        /// </summary>
+        private async Task ServirHttp(TcpClient client)
+        {
+            NetworkStream flux = client.GetStream();
+            MemoryStream recu = new MemoryStream();
+            byte[] tampon = new byte[8192];
+            int finEntetes = -1;
+            while (finEntetes < 0)
+            {
+                int lus = await flux.ReadAsync(tampon, 0, tampon.Length);
+                if (lus == 0) return;
+                recu.Write(tampon, 0, lus);
+                finEntetes = IndexDe(recu.GetBuffer(), (int)recu.Length, "\r\n\r\n"u8.ToArray());
+            }
+            string[] entetes = Encoding.ASCII.GetString(recu.GetBuffer(), 0, finEntetes).Split("\r\n");
+            string[] ligneRequete = entetes[0].Split(' ');
+            int longueur = entetes.Skip(1)
+                .Where(e => e.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                .Select(e => int.Parse(e.Substring(15).Trim())).FirstOrDefault();
+            while (recu.Length < finEntetes + 4 + longueur)
+            {
+                int lus = await flux.ReadAsync(tampon, 0, tampon.Length);
+                if (lus == 0) return;
+                recu.Write(tampon, 0, lus);
+            }
+            byte[] corps = recu.ToArray().Skip(finEntetes + 4).Take(longueur).ToArray();
+
+            int code;
+            JObject reponse = TraiterHttp(ligneRequete[0], ligneRequete.Length > 1 ? ligneRequete[1] : "", corps, out code);
+            byte[] contenu = Encoding.UTF8.GetBytes(reponse.ToString(Formatting.None));
+            byte[] entete = Encoding.ASCII.GetBytes("HTTP/1.1 " + code + " " + (code == 200 ? "OK" : "Error") + "\r\n" +
+                "Content-Type: application/json\r\nContent-Length: " + contenu.Length + "\r\nConnection: close\r\n\r\n");
+            await flux.WriteAsync(entete.Concat(contenu).ToArray());
+        }
+
+        private JObject TraiterHttp(string methode, string cible, byte[] corps, out int code)
+        {
+            const string Ressource = "/resource/file?path=";
+            Console.WriteLine("HD2 <- HTTP " + methode + " " + cible);
+            code = 404;
+            if (!cible.StartsWith(Ressource))
+                return Erreur(CodeRequeteInconnue, "Ressource inconnue : " + cible);
+            string chemin = Uri.UnescapeDataString(cible.Substring(Ressource.Length));
+            code = 400;
+            if (!chemin.StartsWith(PrefixeImages) || !chemin.EndsWith(".bmp") || chemin.Length <= PrefixeImages.Length + 4)
+                return Erreur(CodeParametreInvalide, "Chemin d'image invalide : " + chemin);
+
+            lock (_verrou)
+            {
+                if (methode == "POST")
+                {
+                    if (!EstBmp(corps))
+                        return Erreur(CodeImageInvalide, "Image BMP invalide");
+                    _images[chemin] = corps;
+                    Monitor.PulseAll(_verrou);
+                    code = 200;
+                    return Ok();
+                }
+                if (methode == "DELETE")
+                {
+                    code = _images.Remove(chemin) ? 200 : 404;
+                    return code == 200 ? Ok() : Erreur(CodeImageManquante, "Image absente : " + chemin);
+                }
+            }
+            code = 405;
+            return Erreur(CodeRequeteInconnue, "Méthode non prise en charge : " + methode);
+        }
+
+        /// <summary>
+        /// Vrai pour un fichier BMP complet : "BM" et taille d'en-tête égale à la longueur reçue.
+        /// </summary>
+        private static bool EstBmp(byte[] donnees)
+        {
+            return donnees.Length >= 54 && donnees[0] == 0x42 && donnees[1] == 0x4D
+                && BitConverter.ToInt32(donnees, 2) == donnees.Length;
+        }
+
+        private static int IndexDe(byte[] donnees, int longueur, byte[] motif)
+        {
+            for (int i = 0; i + motif.Length <= longueur; i++)
+            {
+                int j = 0;
+                while (j < motif.Length && donnees[i + j] == motif[j]) j++;
+                if (j == motif.Length) return i;
+            }
+            return -1;
+        }
+
+        #endregion
+    }
+}
