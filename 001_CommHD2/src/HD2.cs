@@ -1158,7 +1158,8 @@ namespace CommHD2
                     // En-tête DIB
                     ecrivain.Write(40);
                     ecrivain.Write(largeur);
-                    ecrivain.Write(hauteur);
+                    // Signed source height: rows keep their stored order, bottom-up or top-down.
+                    ecrivain.Write(BitConverter.ToInt32(donnees, 22));
                     ecrivain.Write((short)1);
                     ecrivain.Write((short)1); // 1 bit par pixel
                     ecrivain.Write(0);
@@ -1189,10 +1190,8 @@ namespace CommHD2
                     // after the first is misread.
                     int largeurLigneBMPSource = (largeur * profondeurCouleur + 31) / 32 * 4;
 
-                    // Rows are walked from the last stored row to the first, so the output holds
-                    // rows in the reverse of the source order. The height sign was dropped with
-                    // Math.Abs, so a top-down source is treated the same way.
-                    for (int ligne = hauteur - 1; ligne >= 0; ligne--)
+                    // Rows are copied in stored order, so the image is not flipped.
+                    for (int ligne = 0; ligne < hauteur; ligne++)
                     {
                         // The bit packing state is reset for every row, so no row ever starts
                         // mid-byte.
