@@ -52,19 +52,30 @@ namespace Tests
         }
 
         [Fact]
-        public void EnvoiImageBMP_PuisCreerMessageAvecImage()
+        public void EnvoiImageBMP_CreerMessageAvecImage_PuisSupprImageBMP()
         {
-            EnvoyerImage("logo");
+            // Plus de 10 caractères : l'envoi, la source du message et la suppression coupent le nom
+            // de la même façon.
+            const string NomImage = "logo_etiquette";
+            const string Fichier = "/data/image/logo_etiqu.bmp";
+            byte[] image = CreerBmp(64, 16);
+            Assert.True(_hd2.EnvoiImageBMP("127.0.0.1", NomImage, ref image));
+            Attendre(() => _imprimante.ContientImage(Fichier));
 
             int idMessage = 0, idSource = 0, idObjet = 0;
             string erreur = null;
-            Assert.True(_hd2.CreerMessageAvecImage("Etiquette", "logo", ref idMessage, ref idSource, ref idObjet, 64, 16, 10, 5, ref erreur));
+            Assert.True(_hd2.CreerMessageAvecImage("Etiquette", NomImage, ref idMessage, ref idSource, ref idObjet, 64, 16, 10, 5, ref erreur));
             Assert.Equal("", erreur);
             Assert.Equal(1, idSource);
             Assert.Equal(1, idObjet);
             Assert.Equal(1, idMessage);
             Assert.True(_hd2.RefreshIHM());
             Assert.Equal(1, _imprimante.RafraichissementsIHM);
+            // La source désigne bien le fichier déposé.
+            Assert.True(_hd2.DemarrerImpression("Etiquette"));
+
+            Assert.True(_hd2.SupprImageBMP("127.0.0.1", NomImage));
+            Attendre(() => !_imprimante.ContientImage(Fichier));
         }
 
         [Fact]

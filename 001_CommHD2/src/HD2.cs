@@ -300,8 +300,9 @@ namespace CommHD2
         {
             try
             {
+                // Same 10-character cut as EnvoiImageBMP, so the uploaded file is the one deleted.
                 HttpClient ClientHTTP = new HttpClient();
-                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
+                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + Strings.Left(NomImage, 10) + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Delete, Url);
                 // Fire and forget, as with the upload: a true result does not confirm the
@@ -530,7 +531,7 @@ namespace CommHD2
                     new JProperty("type", "image"),
                     new JProperty("name", nomSource),
                     new JProperty("attribute", new JObject(
-                        new JProperty("path", "/data/image/" + NomImage + ".bmp"),
+                        new JProperty("path", "/data/image/" + Strings.Left(NomImage, 10) + ".bmp"), // nom coupé comme à l'envoi
                         new JProperty("page", 0)))
                 );
 
