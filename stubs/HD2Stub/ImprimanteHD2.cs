@@ -225,9 +225,10 @@ namespace HD2Stub
                         default: return Erreur(CodeRequeteInconnue, "Requête inconnue : " + cle);
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is ArgumentException || ex is OverflowException)
+                catch (Exception ex)
                 {
-                    // Valeur d'un type inattendu (ex. "abc" pour un nombre).
+                    // Valeur absente ou d'un type inattendu (ex. "abc" pour un nombre, base64 invalide) :
+                    // la requête reçoit quand même sa réponse.
                     return Erreur(CodeParametreInvalide, ex.Message);
                 }
             }
