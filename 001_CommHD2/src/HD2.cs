@@ -23,6 +23,7 @@ namespace CommHD2
         private bool _estConnecte;
         private string _adresseIP;
         private int _port;
+        private int _portHttp;
         private StringBuilder _tamponReception;
         private readonly object _verrou;
         private int _delaiReponse;
@@ -32,6 +33,7 @@ namespace CommHD2
         {
             _estConnecte = false;
             _port = 9944;  // Port par défaut
+            _portHttp = 9966;  // Port HTTP des images par défaut
             _tamponReception = new StringBuilder();
             _verrou = new object();
             _delaiReponse = 3000; // 3 secondes par défaut
@@ -67,6 +69,15 @@ namespace CommHD2
         {
             get { return _port; }
             set { _port = value; }
+        }
+
+        /// <summary>
+        /// Port HTTP du dépôt des images (EnvoiImageBMP, SupprImageBMP).
+        /// </summary>
+        public int PortHttp
+        {
+            get { return _portHttp; }
+            set { _portHttp = value; }
         }
 
         /// <summary>
@@ -261,7 +272,7 @@ namespace CommHD2
                 HttpClient ClientHTTP = new HttpClient();
                 // The file path goes in the query string URL-encoded, with %2F standing for '/'.
                 // NomImage itself is inserted without encoding.
-                string Url = "http://" + AdresseIP + ":9966/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
+                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Post, Url);
                 RequeteHTTP.Content = new ByteArrayContent(Image_BMP);
@@ -289,8 +300,9 @@ namespace CommHD2
         {
             try
             {
+                // Same 10-character cut as EnvoiImageBMP, so the uploaded file is the one deleted.
                 HttpClient ClientHTTP = new HttpClient();
-                string Url = "http://" + AdresseIP + ":9966/resource/file?path=%2Fdata%2Fimage%2F" + NomImage + ".bmp";
+                string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + Strings.Left(NomImage, 10) + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Delete, Url);
                 // Fire and forget, as with the upload: a true result does not confirm the
@@ -519,7 +531,7 @@ namespace CommHD2
                     new JProperty("type", "image"),
                     new JProperty("name", nomSource),
                     new JProperty("attribute", new JObject(
-                        new JProperty("path", "/data/image/" + NomImage + ".bmp"),
+                        new JProperty("path", "/data/image/" + Strings.Left(NomImage, 10) + ".bmp"), // nom coupé comme à l'envoi
                         new JProperty("page", 0)))
                 );
 
@@ -1147,7 +1159,8 @@ namespace CommHD2
                     // En-tête DIB
                     ecrivain.Write(40);
                     ecrivain.Write(largeur);
-                    ecrivain.Write(hauteur);
+                    // Signed source height: rows keep their stored order, bottom-up or top-down.
+                    ecrivain.Write(BitConverter.ToInt32(donnees, 22));
                     ecrivain.Write((short)1);
                     ecrivain.Write((short)1); // 1 bit par pixel
                     ecrivain.Write(0);
@@ -1178,10 +1191,8 @@ namespace CommHD2
                     // after the first is misread.
                     int largeurLigneBMPSource = (largeur * profondeurCouleur + 31) / 32 * 4;
 
-                    // Rows are walked from the last stored row to the first, so the output holds
-                    // rows in the reverse of the source order. The height sign was dropped with
-                    // Math.Abs, so a top-down source is treated the same way.
-                    for (int ligne = hauteur - 1; ligne >= 0; ligne--)
+                    // Rows are copied in stored order, so the image is not flipped.
+                    for (int ligne = 0; ligne < hauteur; ligne++)
                     {
                         // The bit packing state is reset for every row, so no row ever starts
                         // mid-byte.
