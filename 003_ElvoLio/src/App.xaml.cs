@@ -89,6 +89,16 @@ namespace ElvoLio
             // The named mutex is owned for the whole life of the process.
             _mutex = new Mutex(true, MutexName, out _createdNew);
 
+            // Une seconde instance confie son fichier à la première par le canal nommé, puis
+            // s'arrête sans rien enregistrer.
+            if (!_createdNew)
+            {
+                EnvoyerFichierAInstanceOuverte();
+                _isSilentShutdown = true;
+                Shutdown();
+                return;
+            }
+
             // Set before anything else runs, so the session time added in OnExit covers the splash
             // and licence steps.
             SessionStartTime = DateTime.Now;
@@ -176,6 +186,25 @@ namespace ElvoLio
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// Client du canal lu par DemarrerServeurEcouteIPC : un message porte un chemin complet,
+        /// terminé par la fermeture du flux.
+        /// </summary>
+        private static void EnvoyerFichierAInstanceOuverte()
+        {
+            string filePath = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(a => !a.Equals("/POSTINSTALL", StringComparison.OrdinalIgnoreCase));
+            if (string.IsNullOrEmpty(filePath)) return;
+
+            try
+            {
+                using var pipeClient = new NamedPipeClientStream(".", "ElvoLioPipe", PipeDirection.Out);
+                pipeClient.Connect(3000);
+                using var sw = new StreamWriter(pipeClient);
+                sw.Write(Path.GetFullPath(filePath));
+            }
+            catch { }
         }
 
         protected override void OnExit(ExitEventArgs e)

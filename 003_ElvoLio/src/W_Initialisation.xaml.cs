@@ -35,6 +35,12 @@ namespace ElvoLio
         {
             InitializeComponent();
             Traduction_du_Main();
+
+            // Les points du sous-titre défilent tant que l'écran de démarrage est ouvert.
+            _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+            _timer.Tick += Timer_Tick3petitPoint;
+            _timer.Start();
+            Closed += (s, e) => _timer.Stop();
         }
 
         //animation de flottement verticale de l'image

@@ -200,7 +200,7 @@ namespace ElvoLio.UI.Pages
 
                         if (hasGcmFiles)
                         {
-                            throw new CryptographicException("La clé maître locale sys_master.key est temporairement illisible.");
+                            throw new CryptographicException("La clé maître locale sys_master.lconfig est temporairement illisible.");
                         }
 
                         try

@@ -164,7 +164,7 @@ using System.Windows.Media;
                 // 3. Échec du déchiffrement : tenter l'ancien format lié à la machine
                 try
                 {
-                    string machineId = new ElvoLio.Utils.GenerationCodeUnique().ObtenirSecureHardwareID();
+                    string machineId = new GenerationCodeUnique().ObtenirSecureHardwareID();
                     string jsonLegacy = ProtectionLicenceAES.LireLicenceUltraSecurisee(machineId, filePath);
                     
                     if (!string.IsNullOrEmpty(jsonLegacy))
@@ -189,7 +189,7 @@ using System.Windows.Media;
                 string oldAesPath = Path.Combine(ProtectionLicenceAES.AssurerCreationDossierCoreSystem(), "lbl_templates.db");
                 if (File.Exists(oldAesPath))
                 {
-                    string machineId = new ElvoLio.Utils.GenerationCodeUnique().ObtenirSecureHardwareID();
+                    string machineId = new GenerationCodeUnique().ObtenirSecureHardwareID();
                     string jsonLd = ProtectionLicenceAES.LireLicenceUltraSecurisee(machineId, oldAesPath);
                     if (!string.IsNullOrEmpty(jsonLd))
                     {

@@ -113,8 +113,16 @@ namespace ElvoLio.UI.Pages
                     }
                     if (result.patchNotes != null)
                     {
-                        string json = JsonSerializer.Serialize(result.patchNotes);
-                        File.WriteAllText(App.ObtenirCheminPatchNotes(), json);
+                        // Un cache des notes impossible à écrire n'empêche pas de proposer la mise à jour.
+                        try
+                        {
+                            string json = JsonSerializer.Serialize(result.patchNotes);
+                            File.WriteAllText(App.ObtenirCheminPatchNotes(), json);
+                        }
+                        catch (Exception exNotes)
+                        {
+                            logger.getReadLog(Gestion_Des_Logs.erreur, "[API VERSION] Cache des notes de version non écrit : " + exNotes.Message);
+                        }
                     }
 
                     if (!string.IsNullOrEmpty(result.latestVersion))
@@ -153,7 +161,7 @@ namespace ElvoLio.UI.Pages
             }
             catch (Exception ex)
             {
-                // Any failure, including a failed write of the notes cache, falls back to the last
+                // Any failure falls back to the last
                 // patch notes written to disk. A missing or unreadable cache yields null notes.
                 string jsonCachePath = App.ObtenirCheminPatchNotes();
                 if (File.Exists(jsonCachePath))
@@ -493,7 +501,7 @@ namespace ElvoLio.UI.Pages
                 // as a fresh activation being saved.
                 if (!ProtectionLicenceAES.VerifierEtAvancerHorlogeSecurisee(currentHardwareId, payload.licenseId, validCertifUtc, epochAttendu, estLicenceAvecDate && !estResynchronisationEnLigne && !sauvegarder, estResynchronisationEnLigne || sauvegarder))
                 {
-                    logger.getReadLog(Gestion_Des_Logs.critique, "[TEMPS/REPLAY] ❌ Recul d'horloge, sys_clock.db supprimé, ou rejeu d'ancien certificat !");
+                    logger.getReadLog(Gestion_Des_Logs.critique, "[TEMPS/REPLAY] ❌ Recul d'horloge, sys_clock.lconfig supprimé, ou rejeu d'ancien certificat !");
                     EchecSilencieux(marquerExpire: true); return false;
                 }
 
@@ -529,7 +537,7 @@ namespace ElvoLio.UI.Pages
                     // fails, the rights in memory are not updated.
                     if (!ProtectionLicenceAES.SauvegarderLicenceUltraSecurisee(fullKey, payload.hardwareId, nouveauChemin))
                     {
-                        logger.getReadLog(Gestion_Des_Logs.critique, "[DISQUE] ❌ Échec d'écriture de local_policy.db !");
+                        logger.getReadLog(Gestion_Des_Logs.critique, "[DISQUE] ❌ Échec d'écriture de local_policy.lconfig !");
                         EchecSilencieux(false); return false;
                     }
 
