@@ -93,7 +93,7 @@ namespace ElvoLio
                         string message = _lang.GetFormattedFromPage("Message_Info_Main", "24", new object[]{doc.NomAffichage });
                         string resultat = await W_MessageBox.DemanderChoixAsync(_lang.GetFromPage("Info_Generique", "Fermeture"), message, "attention", "");
 
-                        if (resultat == "annuler") return;
+                        if (resultat == "fermer") return;
                         if (resultat == "oui")
                         {
                             if (string.IsNullOrEmpty(doc.CheminDefinitif))

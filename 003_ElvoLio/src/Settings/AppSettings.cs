@@ -10,7 +10,7 @@ namespace ElvoLio.Settings
     {
         public string siteWeb { get; set; } = "https://editeur.example/";
         public string titre { get; set; } = "ElvoLio";
-        public bool saveTypeWindows { get; set; } = true;
+        public bool saveTypeWindows { get; set; } = false;
 
         public TimeSpan tempUtilisation { get; set; }
         public int nombreImpressions { get; set; }

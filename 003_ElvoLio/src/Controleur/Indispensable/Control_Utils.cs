@@ -320,9 +320,8 @@ namespace ElvoLio.Controleur.Indispensable
 
         }
         /// <summary>
-        /// Returns one above the highest ZIndex. A null canvas gives 100 and an empty canvas gives
-        /// int.MinValue + 1. This method has no try, so a child that is not a Grid throws
-        /// InvalidCastException.
+        /// Returns one above the highest ZIndex among the Grid children. A null canvas gives 100
+        /// and a canvas without Grid gives int.MinValue + 1.
         /// </summary>
         public int GetRetournerLaHauteurLaPlusHaute(Canvas canvas)
         {
@@ -330,7 +329,7 @@ namespace ElvoLio.Controleur.Indispensable
 
             int maximumHauteur = int.MinValue;
 
-            foreach (Grid uiel in canvas.Children)
+            foreach (Grid uiel in canvas.Children.OfType<Grid>())
             {
                 int zIndex = Panel.GetZIndex(uiel);
                 if (zIndex > maximumHauteur)

@@ -23,13 +23,13 @@ namespace ElvoLio.Controleur.Indispensable
         private string _currentPage = "Main";
         /// <summary>
         /// The constructor loads the preferred language at once. A missing config falls back to
-        /// fr-FR, and a failed load leaves every lookup on its bracket fallback.
+        /// fr, and a failed load leaves every lookup on its bracket fallback.
         /// </summary>
         public LanguageManager()
         {
             // INITIALISATION AU DÉMARRAGE
-            // On charge la préférence, ou 'fr-FR' par défaut si la config n'est pas prête
-            string langPref = ElvoLio.Settings.AppConfig.Current?.Interface?.choixLangue ?? "fr-FR";
+            // On charge la préférence, ou 'fr' par défaut si la config n'est pas prête
+            string langPref = ElvoLio.Settings.AppConfig.Current?.Interface?.choixLangue ?? "fr";
             Load(langPref);
         }
 

@@ -1430,10 +1430,14 @@ namespace ElvoLio.Controleur.Variables
                             }
                             else
                             {
-                                // Here only ChoixDate or the current time is used as the base
-                                // date; TextDateLien is not consulted, so a linked date prints as
-                                // today plus the day offset.
-                                if (!string.IsNullOrEmpty(dateF.ChoixDate))
+                                // As on screen: the linked date text first, then ChoixDate.
+                                if (dateF.TextDateLien != null)
+                                {
+                                    var assoDate = AssociationDate.FindAssociation(dateF.TextDateLien);
+                                    if (assoDate != null)
+                                        dateBase = assoDate.DateSave;
+                                }
+                                else if (!string.IsNullOrEmpty(dateF.ChoixDate))
                                 {
                                     if (DateTime.TryParse(dateF.ChoixDate, out var dateManuelle))
                                         dateBase = dateManuelle;
@@ -1445,15 +1449,27 @@ namespace ElvoLio.Controleur.Variables
                                 nbJours = snj;
 
                             dateBase = dateBase.AddDays(nbJours);
-                            // Print output always uses dd/MM/yyyy and ignores FormatDate,
-                            // including the special formats handled on screen.
-                            newTexte.Append(dateBase.ToString("dd/MM/yyyy"));
+                            // Same formats as on screen, including the three special ones.
+                            string fmt = string.IsNullOrEmpty(dateF.FormatDate) ? "dd/MM/yyyy" : dateF.FormatDate;
+                            newTexte.Append(fmt switch
+                            {
+                                "WEEK_NUMBER" => System.Globalization.CultureInfo.CurrentCulture.Calendar
+                                    .GetWeekOfYear(dateBase, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString("00"),
+                                "DAY_YEARS" => dateBase.DayOfYear.ToString("000"),
+                                "DAY_WEEK" => (dateBase.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dateBase.DayOfWeek).ToString(),
+                                _ => dateBase.ToString(fmt)
+                            });
                         }
                         break;
 
                     case "RS232":
                         var rs = FindAssociationByElementNameRS232(element, asso.IdVariable);
                         if (rs != null) newTexte.Append(rs.ValeurAfficher);
+                        break;
+
+                    case "Ethernet":
+                        var eth = FindAssociationByElementNameEthernet(element, asso.IdVariable);
+                        if (eth != null) newTexte.Append(eth.ValeurAfficher);
                         break;
 
                     case "Liste CSV":

@@ -24,13 +24,12 @@ public class CsvVariableProvider
 
     private bool ChargerPremierFichier(string dossier, bool ignorerEnTete)
     {
-        // Unlike ExcelDataService, urlEXCEL must be a folder here; a path to a single file returns
-        // false.
-        if (string.IsNullOrWhiteSpace(dossier) || !Directory.Exists(dossier))
+        // As in ExcelDataService, urlEXCEL may name a file or a folder.
+        if (string.IsNullOrWhiteSpace(dossier) || (!Directory.Exists(dossier) && !File.Exists(dossier)))
             return false;
 
 
-        string? premierFichier = Directory.GetFiles(dossier, "*.*")
+        string? premierFichier = File.Exists(dossier) ? dossier : Directory.GetFiles(dossier, "*.*")
             .FirstOrDefault(f => f.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".csv", StringComparison.OrdinalIgnoreCase));
 
         if (premierFichier == null)

@@ -121,20 +121,18 @@ namespace ElvoLio.UI.Controles.Elements
         {
             var bc = new BrushConverter();
 
-            // Dots become commas so a saved value like "12.5" parses as 12,5 under a comma-decimal
-            // culture; under a dot-decimal culture the comma is read as a group separator instead.
-            width = width.Replace(".", ",").Trim();
-            height = height.Replace(".", ",").Trim();
+            // Commas are read as decimal points, whatever the current culture.
+            width = width.Replace(",", ".").Trim();
+            height = height.Replace(",", ".").Trim();
 
             // "NaN", "Auto" or unparseable text leaves the current width unchanged.
-            if (!string.IsNullOrEmpty(width) && width != "NaN" && width != "Auto" && double.TryParse(width, out double w))
+            if (!string.IsNullOrEmpty(width) && width != "NaN" && width != "Auto" && double.TryParse(width, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double w))
                 ellipse.Width = w;
 
-            if (!string.IsNullOrEmpty(height) && height != "NaN" && height != "Auto" && double.TryParse(height, out double h))
+            if (!string.IsNullOrEmpty(height) && height != "NaN" && height != "Auto" && double.TryParse(height, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double h))
                 ellipse.Height = h;
 
-            // The stroke thickness is parsed without the comma swap, unlike width and height.
-            if (!string.IsNullOrEmpty(strokeThickness) && double.TryParse(strokeThickness, out double st))
+            if (!string.IsNullOrEmpty(strokeThickness) && double.TryParse(strokeThickness.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double st))
                 ellipse.StrokeThickness = st;
 
             if (!string.IsNullOrEmpty(fill) && bc.IsValid(fill))

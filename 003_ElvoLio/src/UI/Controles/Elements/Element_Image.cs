@@ -267,21 +267,21 @@ namespace ElvoLio.UI.Controles.Elements
 
         public void CustomizeImageFromXml(Image imageControl, Grid gridParent, string? width, string? height, string? scaleX, string? scaleY, int zIndex)
         {
-            // Dots are turned into commas before parsing with the current culture. A missing scale
+            // Commas are turned into dots before parsing with the invariant culture. A missing scale
             // defaults to "1".
-            string cleanWidth = width?.Replace('.', ',') ?? "";
-            string cleanHeight = height?.Replace('.', ',') ?? "";
-            string cleanScaleX = scaleX?.Replace('.', ',') ?? "1";
-            string cleanScaleY = scaleY?.Replace('.', ',') ?? "1";
+            string cleanWidth = width?.Replace(',', '.') ?? "";
+            string cleanHeight = height?.Replace(',', '.') ?? "";
+            string cleanScaleX = scaleX?.Replace(',', '.') ?? "1";
+            string cleanScaleY = scaleY?.Replace(',', '.') ?? "1";
 
             // An empty, "NaN" or "Auto" size leaves the image sized automatically.
             if (!string.IsNullOrEmpty(cleanWidth) && cleanWidth != "NaN" && cleanWidth != "Auto")
-                if (double.TryParse(cleanWidth, out double w)) imageControl.Width = w;
+                if (double.TryParse(cleanWidth, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double w)) imageControl.Width = w;
 
             if (!string.IsNullOrEmpty(cleanHeight) && cleanHeight != "NaN" && cleanHeight != "Auto")
-                if (double.TryParse(cleanHeight, out double h)) imageControl.Height = h;
+                if (double.TryParse(cleanHeight, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double h)) imageControl.Height = h;
 
-            if (double.TryParse(cleanScaleX, out double sx) && double.TryParse(cleanScaleY, out double sy))
+            if (double.TryParse(cleanScaleX, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double sx) && double.TryParse(cleanScaleY, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double sy))
             {
                 // A scale of exactly 1 on both axes leaves whatever LayoutTransform the image
                 // already has.

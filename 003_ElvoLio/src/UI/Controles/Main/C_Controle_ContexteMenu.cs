@@ -123,7 +123,7 @@ namespace ElvoLio.UI.Controles.Main
                 // the menu is open. A null target makes the click do nothing.
                 Action AvecCheckPositionnement(Action actionPosition) => () => { if (ObtenirGridCible() != null) actionPosition(); };
 
-                AddMenuItem(menuPositions, _lang.GetFromPage("Clic_Droit", "super_1"), "", "\uE883", AvecCheckPositionnement(() => mainWindow.bt_MonterHaut_Click(null, null)));
+                AddMenuItem(menuPositions, _lang.GetFromPage("Clic_Droit", "super_1"), "", "\uE883", AvecCheckPositionnement(() => mainWindow.bt_MonterToutEnHaut_Click(null, null)));
                 AddMenuItem(menuPositions, _lang.GetFromPage("Clic_Droit", "super_2"), "", "\uEB64", AvecCheckPositionnement(() => mainWindow.bt_MonterHaut_Click(null, null)));
                 AddMenuItem(menuPositions, _lang.GetFromPage("Clic_Droit", "super_3"), "", "\uEB61", AvecCheckPositionnement(() => mainWindow.bt_Descendre_Click(null, null)));
                 AddMenuItem(menuPositions, _lang.GetFromPage("Clic_Droit", "super_4"), "", "\uE882", AvecCheckPositionnement(() => mainWindow.bt_DescendreEnBas_Click(null, null)));

@@ -49,10 +49,11 @@ namespace ElvoLio.UI.Controles.Main
 
         public void sauvegardeAutomatique()
         {
-            // The autosave setting must be on. A null save path becomes "", which
-            // sauvegardeClassic then treats as "not yet saved" and turns into Save As.
-            if (!AppConfig.Current.Proprieter.sauvegardeAutomatique) return;
-            sauvegardeClassic(AppConfig.Current.Fichier.urlFichierSave ?? "");
+            // The autosave setting must be on. Like the window close, only a modified document
+            // that already has its file is saved, silently, onto that file.
+            DocumentState docActif = DocumentManager.DocumentActif;
+            if (!AppConfig.Current.Proprieter.sauvegardeAutomatique || docActif == null || !docActif.IsDirty || string.IsNullOrEmpty(docActif.CheminDefinitif)) return;
+            sauvegardeClassic(docActif.CheminDefinitif, true);
         }
 
         public void sauvegardeSous()
@@ -993,7 +994,7 @@ namespace ElvoLio.UI.Controles.Main
                 dateVal = "true";
                 formatVal = assocDate.DateFormat ?? "NaN";
                 autoVal = assocDate.DateAjourAutomatique.ToString();
-                dateTimeVal = assocDate.DateSave.ToString();
+                dateTimeVal = assocDate.DateSave.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
 
             string espCar = "NaN", espLigne = "NaN";
@@ -1044,9 +1045,8 @@ namespace ElvoLio.UI.Controles.Main
             xe.Add(new XElement("FontStyle", textBoxElement.FontStyle.ToString()));
             xe.Add(new XElement("TextAlignment", textBoxElement.TextAlignment.ToString()));
             xe.Add(new XElement("FontFamilly", textBoxElement.FontFamily?.ToString() ?? "Arial"));
-            // MaxWidth defaults to infinity in WPF, so this can save the infinity symbol of the
-            // current culture.
-            xe.Add(new XElement("MaxWidth", textBoxElement.MaxWidth.ToString().Replace(".", ",")));
+            // The custom maximum width lives on the parent Grid's limit; 0 means none.
+            xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(pixelGrid).ToString().Replace(".", ",")));
             xe.Add(new XElement("CaractereEspacements", espCar));
             xe.Add(new XElement("LigneEspacement", espLigne));
             xe.Add(new XElement("Courbure", courbureVal));
@@ -1077,9 +1077,8 @@ namespace ElvoLio.UI.Controles.Main
         {
             var props = ExtraireProprietesCommunes(ligne);
             string elementName = ligne.Name ?? "";
-            // The dash pattern becomes a comma list. Doubles are formatted in the current culture,
-            // so with a comma-decimal culture, values like 1.5 add extra commas.
-            string strokeDashArrayValue = ligne.StrokeDashArray != null ? string.Join(",", ligne.StrokeDashArray) : "";
+            // The dash pattern becomes a comma list of invariant-culture numbers, as the reader parses it.
+            string strokeDashArrayValue = ligne.StrokeDashArray != null ? string.Join(",", ligne.StrokeDashArray.Select(d => d.ToString(System.Globalization.CultureInfo.InvariantCulture))) : "";
 
             var xe = new XElement("element",
                 new XAttribute("id", elementName),
@@ -1216,7 +1215,7 @@ namespace ElvoLio.UI.Controles.Main
                             portEthernetVariable = assocEth.Port.ToString();
 
                             // Sauvegarde de la valeur affichée dans la valeur courante
-                            limitenum = assocEth.ValeurAfficher ?? "";
+                            valeurnum = assocEth.ValeurAfficher ?? "";
                         }
                         else
                         {
@@ -1232,7 +1231,7 @@ namespace ElvoLio.UI.Controles.Main
                             autoJour = assocDateVar.DateAutomatique?.ToString() ?? "NaN";
                             colonne = assocDateVar.Colonne?.ToString() ?? "NaN";
                             listeDateVariable = assocDateVar.Liste ?? "NaN";
-                            textdate = assocDateVar.TextDateLien?.ToString() ?? "NaN";
+                            textdate = assocDateVar.TextDateLien?.Name ?? "NaN";
                             choixDate = assocDateVar.ChoixDate ?? "NaN";
                             nbJour = assocDateVar.NombreJours ?? "NaN";
                             // A date variable with no format is saved as dd/MM/yyyy.
@@ -1374,7 +1373,7 @@ namespace ElvoLio.UI.Controles.Main
                         {
                             colonne = assocDateVar.Colonne?.ToString() ?? "NaN";
                             listeDateVariable = assocDateVar.Liste ?? "NaN";
-                            textdate = assocDateVar.TextDateLien?.ToString() ?? "NaN";
+                            textdate = assocDateVar.TextDateLien?.Name ?? "NaN";
                             choixDate = assocDateVar.ChoixDate ?? "NaN";
                             nbJour = assocDateVar.NombreJours ?? "NaN";
                             // The date format is read but not written in the old format.

@@ -63,7 +63,7 @@ namespace ElvoLio.UI.Controles.Main
                 new Ouvrir_Fichier().AjouterFichierAuxOnglets(mainWindow, nouveauDoc);
 
                 // Le titre : on affiche juste "nouveau_fichier 1"
-                mainWindow.Title = AppConfig.Current.Ouvert.TitrePage + " - " + Ofname;
+                mainWindow.Title = AppConfig.Current.Api.titre + " - " + Ofname;
 
                 // AJOUT ONGLET & CONNEXION MACHINE
                 // Note: On utilise la machine connectée stockée dans le config pour rétablir l’état

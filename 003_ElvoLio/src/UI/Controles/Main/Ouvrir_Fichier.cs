@@ -89,6 +89,7 @@ namespace ElvoLio.UI.Controles.Main
             Gestion.DocumentState? docActif = Gestion.DocumentManager.DocumentActif;
             if (docActif == null) return;
 
+            new C_Sauvegarde().sauvegardeAutomatique();
             var cache = new CacheOngletRAM();
 
             cache.CheminSauvegardeBackup = docActif.CheminDefinitif ?? "";
@@ -534,12 +535,14 @@ namespace ElvoLio.UI.Controles.Main
                     if (targetModel == Controleur.Machines.ModeleInterne.Sojet_HD1 || cache.MachineType == "HD1")
                     {
                         Settings.AppConfig.Current.Machine_HD1.width = cache.CanvasWidth;
-                        Settings.AppConfig.Current.Machine_HD1.height = 147.64;
+                        Settings.AppConfig.Current.Machine_HD1.height = cache.CanvasHeight;
+                        Settings.AppConfig.Current.Machine_HD1.retard = cache.Retard;
                     }
                     else if (targetModel == Controleur.Machines.ModeleInterne.Sojet_HD2 || cache.MachineType == "PHD")
                     {
                         Settings.AppConfig.Current.Machine_HD2.width = cache.CanvasWidth;
                         Settings.AppConfig.Current.Machine_HD2.height = cache.CanvasHeight;
+                        Settings.AppConfig.Current.Machine_HD2.retard = cache.Retard;
                     }
                     else if (targetModel == Controleur.Machines.ModeleInterne.Roland_MPX || cache.MachineType == "MPX")
                     {
@@ -789,14 +792,16 @@ namespace ElvoLio.UI.Controles.Main
                 return;
             }
 
+            if (Gestion.DocumentManager.DocumentsOuverts.Count >= 6) { ElvoLio.UI.Pages.W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Info_Generique", "info"), _lang.GetFromPage("Message_Erreur_Main", "16"), "attention", mainWindow, true, false, "", 20); return; }
+
             mainWindow.IsChangingMachineOrFile = true; // 🔒 Verrou pas plus haut que nécessaire
 
             mainWindow.NettoyerSelectionPourCollage(); // 🎯 TUE LE BUG ORPHELIN 
+            var docPrecedent = Gestion.DocumentManager.DocumentActif;
             RangerOngletActuel(mainWindow);
-            addFichierRecent(fileName);
 
             string xmlContent = await ExtraireXmlDepuisZipAsync(fileName);
-            if (string.IsNullOrEmpty(xmlContent)) { mainWindow.IsChangingMachineOrFile = false; ElvoLio.UI.Pages.W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Erreur_Generique", "err_ex") ?? "", _lang.GetFromPage("Message_Erreur_Main", "19") ?? "", "erreur", mainWindow, true, false, "", 20); return; }
+            if (string.IsNullOrEmpty(xmlContent)) { mainWindow.IsChangingMachineOrFile = false; if (docPrecedent != null) await ChargerOngletDepuisMemoire(mainWindow, docPrecedent); ElvoLio.UI.Pages.W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Erreur_Generique", "err_ex") ?? "", _lang.GetFromPage("Message_Erreur_Main", "19") ?? "", "erreur", mainWindow, true, false, "", 20); return; }
 
             XDocument xdoc = XDocument.Parse(xmlContent);
             string mdpSecret = "";
@@ -825,7 +830,8 @@ namespace ElvoLio.UI.Controles.Main
                 }
             }
 
-            if (!peutOuvrir) { mainWindow.IsChangingMachineOrFile = false; return; }
+            if (!peutOuvrir) { mainWindow.IsChangingMachineOrFile = false; if (docPrecedent != null) await ChargerOngletDepuisMemoire(mainWindow, docPrecedent); return; }
+            addFichierRecent(fileName);
 
             if (mainWindow.LayoutsEnMemoire != null) mainWindow.LayoutsEnMemoire.Clear(); // 🎯 Nettoyage pour éviter les clonages
 
@@ -900,7 +906,6 @@ namespace ElvoLio.UI.Controles.Main
 
         public void AjouterFichierAuxOnglets(W_Principal mainWindow, Gestion.DocumentState document)
         {
-            if (Gestion.DocumentManager.DocumentsOuverts.Count > 6) { ElvoLio.UI.Pages.W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Info_Generique", "info"), _lang.GetFromPage("Message_Erreur_Main", "16"), "attention", mainWindow, true, false, "", 20); return; }
             var border = CreerOngletUI(mainWindow, document);
             mainWindow.wp_OuvertureFichier.Children.Add(border);
             ActualiserCouleursOnglets(mainWindow);
@@ -955,10 +960,11 @@ namespace ElvoLio.UI.Controles.Main
                         ActualiserCouleursOnglets(mainWindow);
                     }
 
+                    new C_Sauvegarde().sauvegardeAutomatique();
                     string message = _lang.GetFormattedFromPage("Message_Info_Main", "24", documentAFermer.NomAffichage);
-                    string choix = await ElvoLio.UI.Pages.W_MessageBox.DemanderChoixAsync(_lang.GetFromPage("Info_Generique", "Fermeture"), message, "attention", "");
+                    string choix = documentAFermer.IsDirty ? await ElvoLio.UI.Pages.W_MessageBox.DemanderChoixAsync(_lang.GetFromPage("Info_Generique", "Fermeture"), message, "attention", "") : "non";
 
-                    if (choix == "annuler") return;
+                    if (choix == "fermer") return;
                     else if (choix == "oui")
                     {
                         C_Sauvegarde sauver = new C_Sauvegarde();
@@ -1205,8 +1211,8 @@ namespace ElvoLio.UI.Controles.Main
                 this.MachinePourOuverture = machineUsed;
                 Settings.AppConfig.Current.Ouvert.MachineSelect = machineUsed;
 
-                if (machineUsed == "HD1") { var s = Settings.AppConfig.Current.Machine_HD1; if (w > 0) s.width = w; if (h > 0) s.height = h; settingsFichier.retard = (int)ParseDoubleSafe(element.Attribute("Retard")?.Value, 0); }
-                else if (machineUsed == "PHD" || machineUsed == "HD2") { var s = Settings.AppConfig.Current.Machine_HD2; if (w > 0) s.width = w; if (h > 0) s.height = h; settingsFichier.retard = (int)ParseDoubleSafe(element.Attribute("Retard")?.Value, 0); }
+                if (machineUsed == "HD1") { var s = Settings.AppConfig.Current.Machine_HD1; if (w > 0) s.width = w; if (h > 0) s.height = h; s.retard = settingsFichier.retard = (int)ParseDoubleSafe(element.Attribute("Retard")?.Value, 0); }
+                else if (machineUsed == "PHD" || machineUsed == "HD2") { var s = Settings.AppConfig.Current.Machine_HD2; if (w > 0) s.width = w; if (h > 0) s.height = h; s.retard = settingsFichier.retard = (int)ParseDoubleSafe(element.Attribute("Retard")?.Value, 0); }
                 else if (machineUsed == "MPX") { var s = Settings.AppConfig.Current.Machine_Engraving; if (w > 0) s.width = w; if (h > 0) s.height = h; s.forme = element.Attribute("Forme")?.Value ?? "Rectangle"; s.angle = element.Attribute("Angle")?.Value ?? "Rectangulaire"; }
                 else if (machineUsed == "SRM20") { var s = Settings.AppConfig.Current.Machine_Srm20; if (w > 0) s.width = w; if (h > 0) s.height = h; s.forme = element.Attribute("Forme")?.Value ?? "Rectangle"; s.angle = element.Attribute("Angle")?.Value ?? "Rectangulaire"; }
                 else if (machineUsed == "Traceur") { var s = Settings.AppConfig.Current.Machine_Plotter; if (w > 0) s.width = w; if (h > 0) s.height = h; s.forme = element.Attribute("Forme")?.Value ?? "Rectangle"; s.angle = element.Attribute("Angle")?.Value ?? "Rectangulaire"; }
@@ -1231,8 +1237,6 @@ namespace ElvoLio.UI.Controles.Main
                 if (machineUsed != "StampElec" && machineUsed != "Banderolage") { if (w > 0) canvas.Width = w; if (h > 0) canvas.Height = h; }
             }
 
-            settingsFichier.retard = (short)ParseDoubleSafe(element.Attribute("Retard")?.Value, 100);
-
             foreach (var item in element.Elements())
             {
                 string type = item.Element("Type")?.Value ?? "";
@@ -1245,6 +1249,17 @@ namespace ElvoLio.UI.Controles.Main
                 else if (type.Contains("Rfid")) CreerElementRfid(item, canvas, left, top, rotation, zIndex, mainWindow);
                 else if (type.Contains("Image")) CreerElementImage(item, canvas, left, top, rotation, zIndex, mainWindow);
                 else if (type.Contains("Line")) CreerElementTrait(item, canvas, left, top, rotation, zIndex, mainWindow);
+            }
+
+            // Les textes liés à une date peuvent être chargés après l'élément qui porte la variable
+            foreach (var dateVar in AssociationsByDateVariable.Where(dv => dv.TextDateLien == null))
+            {
+                var parentElementXml = element.Elements().FirstOrDefault(x => x.Element("Name")?.Value == dateVar.Element?.Name);
+                string? textDateAssocier = parentElementXml?.Element("MultipleVariable")?.Elements()
+                    .FirstOrDefault(v => v.Attribute("id")?.Value == dateVar.idMultiVariable.ToString())?.Attribute("TextDateAssocier")?.Value
+                    ?? parentElementXml?.Element("TextDateAssocier")?.Value;
+                if (!string.IsNullOrEmpty(textDateAssocier) && textDateAssocier != "NaN")
+                    dateVar.TextDateLien = Elements.ElementTexteEnregistre.TrouverDepuisTextBoxNom(textDateAssocier)?.InputTexte;
             }
         }
 
@@ -1346,7 +1361,6 @@ namespace ElvoLio.UI.Controles.Main
         {
             Canvas.SetLeft(grid, left);
             Canvas.SetTop(grid, top);
-            Elements.Element_Texte.AppliquerRotation(grid, rotation);
 
             if (!string.IsNullOrEmpty(bloquage) && bloquage.Equals("true", StringComparison.OrdinalIgnoreCase))
             {
@@ -1363,6 +1377,7 @@ namespace ElvoLio.UI.Controles.Main
             {
                 Elements.AssociationAncrage.GetOuCreer(grid!).Ancrage = ancrageEnum;
             }
+            Elements.Element_Texte.AppliquerRotation(grid, rotation); // Pivot pris sur l'ancrage restauré
 
             // 🎯 CORRECTION : Lecture de la découpe ISOLÉE sur <Panel> (avec TryParse pour éviter le crash sur les vieux fichiers)
             if (item != null)
@@ -1409,7 +1424,7 @@ namespace ElvoLio.UI.Controles.Main
         private void CreerElementTexte(XElement item, Canvas canvas, double left, double top, double rotation, int zIndex, W_Principal? mainWindow)
         {
             string? name = item.Element("Name")?.Value ?? "", itemtexteDateAssocier = item.Element("TextDateAssocier")?.Value ?? "",
-                    text = item.Element("Contenu")?.Value?.Replace("&%20%&", "\r") ?? "", itemDateFormat = item.Element("Date")?.Value ?? "",
+                    text = item.Element("Contenu")?.Value?.Replace("&%20%&", "\r\n") ?? "", itemDateFormat = item.Element("Date")?.Value ?? "",
                     bloquage = item.Element("Bloquage")?.Value ?? "", groupement = item.Element("Groupement")?.Value ?? "",
                     limite = item.Element("LimtiteTaille")?.Value ?? "false";
 
@@ -1600,7 +1615,7 @@ namespace ElvoLio.UI.Controles.Main
             var existant = Variables.AssociationManagerRfid.AssociationsRfid.FirstOrDefault(a => a.Element.Name == nomElement);
             if (existant != null) Variables.AssociationManagerRfid.AssociationsRfid.Remove(existant);
 
-            Variables.AssociationManagerRfid.AssociationsRfid.Add(new Variables.AssociationManagerRfid.AssociationRfid(image, contenuRfid, "UHF", false, "00000000", 1));
+            Variables.AssociationManagerRfid.AssociationsRfid.Add(new Variables.AssociationManagerRfid.AssociationRfid(image, contenuRfid, item.Element("TypePuce")?.Value ?? "EPC_ASCII", false, "00000000", 1));
 
             Elements.Element_Rfid.Instance.CustomizeRfidFromXml(image, grid, item.Element("Width")?.Value ?? "100", item.Element("Height")?.Value ?? "40", zIndex);
 
@@ -1734,7 +1749,7 @@ namespace ElvoLio.UI.Controles.Main
                                 System.Windows.FrameworkElement? linkedDateText = null;
                                 if (!string.IsNullOrEmpty(textDateAssocier) && textDateAssocier != "NaN")
                                 {
-                                    if (mainWindow != null) linkedDateText = mainWindow.FindName(textDateAssocier) as FrameworkElement;
+                                    if (mainWindow != null) linkedDateText = Elements.ElementTexteEnregistre.TrouverDepuisTextBoxNom(textDateAssocier)?.InputTexte;
                                     else
                                     {
                                         var utilsDate = new ElvoLio.Controleur.Indispensable.Control_Utils();
@@ -1776,7 +1791,7 @@ namespace ElvoLio.UI.Controles.Main
                                 break;
 
                             case "Série":
-                                int.TryParse(colonne, out int colInt);
+                                int.TryParse(colonne.Split('&')[0], out int colInt);
                                 int.TryParse(departNum, out int depInt);
                                 int.TryParse(incrementationNum, out int incInt);
                                 int.TryParse(valeurNum, out int valInt);
@@ -1892,7 +1907,7 @@ namespace ElvoLio.UI.Controles.Main
                         // Note : L'ancien système des dates utilise id au lieu de idValeur.
                         // Cela ne crasher pas le tampon, car le tampon lit l'ID global de la caisse-forte.
                         AssociationsByDateVariable.Add(new Variables.AssociationManager.AssociationsDateVariable(elem, null, null,
-                                 lstVar, nbJourXml, textDateAssocier != "NaN" ? mainWindow?.FindName(textDateAssocier) as FrameworkElement : null, item.Element("ChoixDate")?.Value ?? "NaN", id, 0, "dd/MM/yyyy"));
+                                 lstVar, nbJourXml, textDateAssocier != "NaN" ? Elements.ElementTexteEnregistre.TrouverDepuisTextBoxNom(textDateAssocier)?.InputTexte : null, item.Element("ChoixDate")?.Value ?? "NaN", id, 0, "dd/MM/yyyy"));
                         MultiVariables.Add(new Variables.AssociationManager.MultiVariable(elem, id, "Date", emplacementOld));
                     }
                 }
@@ -1952,10 +1967,11 @@ namespace ElvoLio.UI.Controles.Main
             foreach (var entry in archive.Entries)
             {
                 string destinationPath = System.IO.Path.Combine(tempDir, System.IO.Path.GetFileName(entry.FullName));
-                bool isImage = entry.FullName.EndsWith(".png") || entry.FullName.EndsWith(".jpg")
-                          || entry.FullName.EndsWith(".jpeg") || entry.FullName.EndsWith(".webp")
-                          || entry.FullName.EndsWith(".gif") || entry.FullName.EndsWith(".pdf")
-                          || entry.FullName.EndsWith(".svg");
+                string extension = System.IO.Path.GetExtension(entry.FullName).ToLowerInvariant();
+                bool isImage = extension == ".png" || extension == ".jpg"
+                          || extension == ".jpeg" || extension == ".webp" || extension == ".bmp"
+                          || extension == ".gif" || extension == ".pdf"
+                          || extension == ".svg";
 
                 if (entry.FullName.StartsWith("Ressources/") && isImage)
                 {
