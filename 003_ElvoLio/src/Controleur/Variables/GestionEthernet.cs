@@ -64,7 +64,7 @@ namespace ElvoLio.Controleur.Variables
 
                     while (!token.IsCancellationRequested && client.Connected)
                     {
-                        string? message = await reader.ReadLineAsync();
+                        string? message = await reader.ReadLineAsync(token);
 
                         if (message == null) break; // Déconnexion détectée par le serveur
 
@@ -109,8 +109,8 @@ namespace ElvoLio.Controleur.Variables
         {
             foreach (var cts in _activeClients.Values)
             {
-                // Cancel only ends the loop at its next check or awaited call that takes the
-                // token; ReadLineAsync does not take it.
+                // Cancel ends the loop at its next check or awaited call that takes the token,
+                // including the pending ReadLineAsync.
                 cts.Cancel();
                 cts.Dispose();
             }

@@ -95,6 +95,9 @@ namespace ElvoLio.UI.Controles.Main
                     // is saved onto its own path.
                     if (docExistant != null && docExistant.Id != docActif.Id)
                     {
+                        // Its file is about to be replaced, so its changes are not asked about:
+                        // the tab then closes at once, without switching the active document.
+                        docExistant.IsDirty = false;
                         Ouvrir_Fichier.FermerOnglet(mainWindow, docExistant.Id);
                     }
 

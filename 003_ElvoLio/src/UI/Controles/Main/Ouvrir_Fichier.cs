@@ -1921,6 +1921,8 @@ namespace ElvoLio.UI.Controles.Main
                 try
                 {
                     if (!File.Exists(zipFilePath)) return "";
+                    string contenuBrut = File.ReadAllText(zipFilePath);
+                    if (contenuBrut.TrimStart().StartsWith("<")) return contenuBrut; // Ancien .tprint : le XML seul, sans archive
 
                     string configPath = System.IO.Path.Combine(ElvoLio.Controleur.Indispensable.Control_Utils.configDir ?? "", "config.config");
                     if (File.Exists(configPath))
