@@ -387,9 +387,8 @@ namespace ElvoLio.UI.Controles.Elements
             if (!string.IsNullOrEmpty(borderBrush) && brushConverter.IsValid(borderBrush))
                 textBox.BorderBrush = (Brush)brushConverter.ConvertFromString(borderBrush);
 
-            // Font size uses the current culture here, unlike the sizes below, which accept either
-            // ',' or '.' as the decimal mark.
-            if (!string.IsNullOrEmpty(fontSize) && double.TryParse(fontSize, out double size))
+            // Font size, like the sizes below, accepts either ',' or '.' as the decimal mark.
+            if (!string.IsNullOrEmpty(fontSize) && double.TryParse(fontSize.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double size))
                 textBox.FontSize = size;
             else
                 textBox.FontSize = 100;
