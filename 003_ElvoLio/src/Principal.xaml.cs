@@ -329,9 +329,7 @@ namespace ElvoLio
             W_Fenetre_Principal.DragLeave += W_Fenetre_Principal_DragLeave;
 
             // Barre de titre et menu
-            var gr_BarreTitre = new Grid();
             gr_BarreTitre.MouseDown += TitleBar_MouseDown;
-            var bt_Logo = new Button();
             bt_Logo.Click += mi_Logo_Elnolin_Click;
 
             // The "new" menu item and bt_AddFichier share one handler, so both entry points behave
@@ -411,8 +409,9 @@ namespace ElvoLio
             // Position et ancrage
             for (int i = 0; i < 9; i++)
             {
-                var rb_Ancrage = new RadioButton();
+                var rb_Ancrage = new RadioButton { GroupName = "Ancrage", Tag = ((UI.Controles.Elements.PointAncrage)i).ToString() };
                 rb_Ancrage.Click += bt_ChangerAncrage_Click;
+                ug_Ancrage.Children.Add(rb_Ancrage);
             }
             // Position handlers run on each keystroke and whenever X or Y is written from code. An
             // element moved on the canvas that updates these boxes therefore re-enters these
@@ -531,7 +530,6 @@ namespace ElvoLio
             br_Prog4.MouseLeftButtonDown += br_Prog_MouseLeftButtonDown;
 
             // Machines
-            var lb_Machines = new ListBox();
             // SelectionChanged also fires when the selection is cleared or set from code, so
             // SelectedItem can be null inside the handler.
             lb_Machines.SelectionChanged += LbMachines_SelectionChanged;

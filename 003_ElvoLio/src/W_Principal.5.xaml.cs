@@ -421,7 +421,9 @@ namespace ElvoLio
                     clearLeCadreSelection();
                     clearSelect();
                 }
-                if (parentThumb == null && !isClickInGrid && !isClickInPannel)
+                // Le cadre de sélection ne part que de la zone d'édition : la capture de la souris
+                // fermerait sinon les menus ouverts avant que leur élément ne reçoive le clic.
+                if (parentThumb == null && !isClickInGrid && !isClickInPannel && IsClickInside(clickedElement, scrollViewer_grid))
                 {
                     // Background surfaces start a rubber band: the work grid, the main grid, a
                     // page border, or anything that is not a Canvas, StackPanel, window or
