@@ -150,7 +150,7 @@ namespace ElvoLio
             br_Liste_Deroulante.Child = Remplir(new StackPanel(), tb_Synchro_fichier_csv, st_Parent_Liste);
             Cadre(br_Liste_Deroulante);
 
-            var zoneEdition = Remplir(new Grid(), scrollViewer_grid, grid_DragAndDrop, br_Liste_Deroulante, ComposerListeMachines(), br_Modificaiton);
+            var zoneEdition = Remplir(new Grid(), scrollViewer_grid, grid_DragAndDrop, br_Liste_Deroulante, br_Modificaiton, ComposerListeMachines());
             gr_Fenetre_Edition.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             gr_Fenetre_Edition.ColumnDefinitions.Add(new ColumnDefinition());
             Placer(gr_Fenetre_Edition, outils, 0);
