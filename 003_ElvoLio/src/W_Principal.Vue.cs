@@ -191,6 +191,8 @@ namespace ElvoLio
             {
                 // Les pages 2 à 4 n'apparaissent que selon le nombre d'étiquettes (AppliquerMasqueCanvas)
                 var page = new Grid { Margin = new Thickness(0, 20, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed };
+                canvas[i].Visibility = page.Visibility;
+                bordures[i].IsEnabled = i == 0;
                 ombres[i].Margin = new Thickness(4, 4, -4, -4);
                 ombres[i].Opacity = 0.5;
                 ombres[i].SetResourceReference(Border.BackgroundProperty, "Couleur_Brush_Border");
