@@ -20,6 +20,12 @@ namespace ElvoLio
     public partial class W_Principal
     {
         //------------------------------------------ENVOI DES IMPRESSIONS-------------------------------------------
+        /// <summary>
+        /// Envoie à la machine les BMP déjà générés dans le dossier d'impression (voir DemarrerEnvoiMultiple).
+        /// </summary>
+        private Task LancerImpressionOptimisee(List<Canvas> listeCanvas, IMachineManager machine, int quantite, bool contientDesVariables, string titreChargement)
+            => DemarrerEnvoiMultiple(titreChargement, machine, contientDesVariables, listeCanvas, quantite);
+
         private async Task DemarrerEnvoiMultiple(string titreChargement, IMachineManager machineActive, bool estVariable, List<Canvas> listeCanvas, int quantiteTotal)
         {
             // --- ÉTAPE 1 : RÉCUPÉRATION DES IMAGES ---

@@ -1,4 +1,3 @@
-using InTheHand.Net.Bluetooth.AttributeIds;
 using ElvoLio.Controleur.Indispensable;
 using ElvoLio.Controleur.Variables;
 using ElvoLio.Settings;

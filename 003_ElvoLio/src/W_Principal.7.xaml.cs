@@ -386,7 +386,7 @@ namespace ElvoLio
                     _hauteurActive =  s.height; 
                     _formeActive = s.forme ?? "Rectangle";
                     _angleActive = s.angle ?? "Arrondi";
-                    bool _rotationActive = s.rotation;
+                    bool _rotationActive = s.rotation == "90";
 
                     // When all labels are identical, only one panel is shown whatever nbEtiquette
                     // holds; a zero or negative count also falls back to one panel.
@@ -521,7 +521,7 @@ namespace ElvoLio
                 // Plain Windows-spooler printers, and unknown printers handled by
                 // ImprimanteManager, open the Windows printing preferences dialog instead of the
                 // in-app settings.
-                if ((def == null && machineVM.Manager is ImprimanteManager) || (def != null && def.Moteur == TypeProtocoleMachine.SpooleurWindows && !def.SupporteCodeBrut))
+                if ((def == null && machineVM.Manager is ImprimanteManager) || (def != null && def.Moteur == ModeleInterne.Spouleur_Windows && !def.SupporteCodeBrut))
                 {
                     try
                     {
@@ -639,6 +639,27 @@ namespace ElvoLio
 
             ActiveMachine.MessageErreur = message;
             ActiveMachine.StatutCouleurHex = succes ? "#10B981" : "#EF4444";
+        }
+
+        /// <summary>
+        /// Encodage RFID refusé sur une étiquette : barre d'info en rouge et fenêtre d'erreur avec la valeur,
+        /// le TID de la dernière étiquette réussie et la réponse de l'imprimante.
+        /// </summary>
+        public void AfficherDetailsErreurRfid(int index, string valeurEncodee, string dernierTidOk, string reponse)
+        {
+            string details = $"Étiquette n°{index + 1}\nValeur : {valeurEncodee}\nDernier TID valide : {(string.IsNullOrEmpty(dernierTidOk) ? "-" : dernierTidOk)}\nRéponse de l'imprimante : {reponse}";
+            AfficherRetourRfidBarreInfo(false, $"Échec encodage RFID (étiquette n°{index + 1}) : {reponse}");
+            W_MessageBox.AfficherMessageBox("RFID", details, "erreur", this);
+        }
+
+        /// <summary>
+        /// Encodage RFID réussi sur une étiquette : barre d'info en vert et fenêtre de confirmation avec la valeur et le TID lu.
+        /// </summary>
+        public void AfficherReussiteRfid(int index, string valeurEncodee, string tid)
+        {
+            string message = $"Étiquette n°{index + 1}\nValeur : {valeurEncodee}\nTID : {tid}";
+            AfficherRetourRfidBarreInfo(true, $"Encodage RFID OK (étiquette n°{index + 1}) — {tid}");
+            W_MessageBox.AfficherMessageBox("RFID", message, "succes", this);
         }
 
         /// <summary>

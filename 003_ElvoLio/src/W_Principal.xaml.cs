@@ -392,7 +392,7 @@ namespace ElvoLio
                     FrameworkElement conteneurParent = (element.Parent as Grid) ?? (FrameworkElement)element;
                     // The transform to the canvas is cloned and frozen so it stays fixed and can
                     // be replayed inside the DrawingVisual after the layout is restored.
-                    Transform transform = element.TransformToAncestor(canvas).Clone();
+                    Transform transform = (Transform)element.TransformToAncestor(canvas).Clone();
                     transform.Freeze();
 
                     // When no explicit Width or Height is set (NaN), the measured size is used so

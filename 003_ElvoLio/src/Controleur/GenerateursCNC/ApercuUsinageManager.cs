@@ -1,4 +1,5 @@
 using Clipper2Lib;
+using FillRule = Clipper2Lib.FillRule;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -333,7 +334,7 @@ namespace ElvoLio.Controleur.GenerateursCNC
                 string cle = ObtenirCleFusion(gridParent);
                 bool estGroupe = cle.StartsWith("GRP_");
 
-                var stt = (assoc?.Force ?? 70, assoc?.Vitesse ?? 400, cle);
+                var stt = (assoc?.Force ?? 400, assoc?.Vitesse ?? 70, cle);
                 double currentSurface = ObtenirSurfaceGrid(gridParent);
                 if (!groupes.ContainsKey(stt))
                 {

@@ -123,16 +123,16 @@ namespace ElvoLio.Controleur.GenerateursCNC
                 }
 
                 var trajetsSortants = GenerateurRML1.OptimiserTrajetsOutil(
-                    optimisationActive: true,
-                    inverserFormesFermees: false,
-                    contoursFermes: contoursFermes,
-                    trajetsOuverts: contoursOuverts,
-                    outil: null
+                    contour: true,
+                    remplir: false,
+                    fermes: contoursFermes,
+                    ouverts: contoursOuverts,
+                    remplissages: null
                 );
 
                 foreach (var traj in trajetsSortants)
                 {
-                    TracerUnPathD(traj.Path, traj.EstFerme);
+                    TracerUnPathD(traj.chemin, traj.estFerme);
                 }
             }
 

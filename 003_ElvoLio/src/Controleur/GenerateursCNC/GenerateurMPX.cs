@@ -1,4 +1,5 @@
 using Clipper2Lib;
+using FillRule = Clipper2Lib.FillRule;
 using ElvoLio.Controleur;
 using ElvoLio.Controleur.Variables;
 using System;

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Clipper2Lib;
+using FillRule = Clipper2Lib.FillRule;
 using ElvoLio.Controleur.GenerateursCNC;
 using ElvoLio.Controleur.Variables;
 

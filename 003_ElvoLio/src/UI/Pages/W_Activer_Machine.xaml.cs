@@ -374,7 +374,7 @@ namespace ElvoLio.UI.Pages
             foreach (var machine in machinesFiltrees.OrderBy(m => m.Fabricant).ThenBy(m => m.NomModele).ToList())
             {
                 // These engines use Windows drivers, so their cards get the system-driver badge.
-                bool isDriverWindows = (machine.Moteur == ModeleInterne.Generique || machine.Moteur == ModeleInterne.Roland_MPX || machine.Moteur == ModeleInterne.Roland_SRM20);
+                bool isDriverWindows = (machine.Moteur == ModeleInterne.Spouleur_Windows || machine.Moteur == ModeleInterne.Roland_MPX || machine.Moteur == ModeleInterne.Roland_SRM20);
                 AjouterCarteMachine(machine.NomModele, machine.Fabricant, machine.ProtocoleDefaut, isDriverWindows);
             }
         }

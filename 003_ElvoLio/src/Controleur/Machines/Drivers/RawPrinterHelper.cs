@@ -69,6 +69,10 @@ namespace ElvoLio.Controleur.Machines.Drivers
         [DllImport("winspool.Drv", EntryPoint = "WritePrinter", SetLastError = true, ExactSpelling = true)]
         private static extern bool WritePrinter(nint hPrinter, nint pBytes, int dwCount, out int dwWritten);
 
+        // ReadPrinter - Lit la réponse d'une imprimante bidirectionnelle (port USB/réseau du spouleur).
+        [DllImport("winspool.Drv", EntryPoint = "ReadPrinter", SetLastError = true, ExactSpelling = true)]
+        private static extern bool ReadPrinter(nint hPrinter, byte[] pBuf, int cbBuf, out int pNoBytesRead);
+
         // SendStringToPrinter - When the function is given a printer name
         // and a string, the function sends its ASCII bytes
         // to the print queue.
@@ -157,6 +161,75 @@ namespace ElvoLio.Controleur.Machines.Drivers
                 }
                 // This runs after every successful open, including the early returns inside the
                 // try.
+                ClosePrinter(hPrinter);
+            }
+        }
+
+        /// <summary>
+        /// Envoie des octets bruts puis lit la réponse de l'imprimante sur la même file (imprimante
+        /// bidirectionnelle, ex : retour ^HV d'une Zebra RFID), jusqu'au marqueur de fin ou au délai.
+        /// </summary>
+        public static bool SendBytesAndReadFromPrinter(string printerName, byte[] data, string marqueurFin, int timeoutMs, out string reponse, out string error)
+        {
+            reponse = "";
+            error = null;
+
+            if (!OpenPrinter(printerName, out nint hPrinter, IntPtr.Zero))
+            {
+                error = "OpenPrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                return false;
+            }
+
+            IntPtr pUnmanagedBytes = IntPtr.Zero;
+            try
+            {
+                DOCINFOA di = new() { pDocName = "Impression ElvoLio RAW", pOutputFile = null, pDataType = "RAW" };
+                if (StartDocPrinter(hPrinter, 1, di) == 0)
+                {
+                    error = "StartDocPrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    return false;
+                }
+
+                bool written;
+                try
+                {
+                    StartPagePrinter(hPrinter);
+                    pUnmanagedBytes = Marshal.AllocCoTaskMem(data.Length);
+                    Marshal.Copy(data, 0, pUnmanagedBytes, data.Length);
+                    written = WritePrinter(hPrinter, pUnmanagedBytes, data.Length, out int dwWritten) && dwWritten == data.Length;
+                    EndPagePrinter(hPrinter);
+                }
+                finally
+                {
+                    EndDocPrinter(hPrinter);
+                }
+
+                if (!written)
+                {
+                    error = "WritePrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    return false;
+                }
+
+                // La réponse arrive par morceaux : on lit jusqu'au marqueur de fin ou jusqu'au délai.
+                StringBuilder recu = new StringBuilder();
+                byte[] tampon = new byte[1024];
+                DateTime limite = DateTime.Now.AddMilliseconds(timeoutMs);
+                while (DateTime.Now < limite && !recu.ToString().Contains(marqueurFin))
+                {
+                    if (!ReadPrinter(hPrinter, tampon, tampon.Length, out int lus))
+                    {
+                        error = "ReadPrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                        break;
+                    }
+                    if (lus > 0) recu.Append(Encoding.ASCII.GetString(tampon, 0, lus));
+                    else System.Threading.Thread.Sleep(50);
+                }
+                reponse = recu.ToString();
+                return reponse.Contains(marqueurFin);
+            }
+            finally
+            {
+                if (pUnmanagedBytes != IntPtr.Zero) Marshal.FreeCoTaskMem(pUnmanagedBytes);
                 ClosePrinter(hPrinter);
             }
         }
