@@ -252,6 +252,7 @@ namespace ElvoLio.Controleur.Machines
             return await Task.Run(async () =>
             {
                 bool success = true;
+                _annulationDemandee = false;
 
                 short retard = (short)AppConfig.Current.Machine_HD1.retard;
 
@@ -271,6 +272,7 @@ namespace ElvoLio.Controleur.Machines
 
                 for (int i = 0; i < imagesBytes.Count; i++)
                 {
+                    if (_annulationDemandee) return false;
                     try
                     {
                         // With 3 images this gives 80, 86 and 92 percent for images 0, 1 and 2.
@@ -383,13 +385,34 @@ namespace ElvoLio.Controleur.Machines
             return Task.FromResult(false);
         }
 
-        // --- ATTENTE PHYSIQUE POUR HD1 (Inutile) ---
-        public Task<bool> AttendreActionPhysiqueAsync(bool estVariable)
-        {
-            return Task.FromResult(true);
-        }
-
         #endregion
+
+        /// <summary>
+        /// Returns true immediately for non-variable jobs or when not connected. Otherwise polls the
+        /// product counter every 150 ms until it exceeds the value read at the start, meaning the
+        /// mark was made; a lost connection or cancellation returns false.
+        /// </summary>
+        public async Task<bool> AttendreActionPhysiqueAsync(bool estVariable)
+        {
+            return await Task.Run(() =>
+            {
+                if (!estVariable || !_estConnecte) return true;
+
+                uint compteurDepart = 0; short status = 0;
+                if (_hd1Api.InfosImpression_HD1(ref _client, _deviceID, ref compteurDepart, ref status) != 1) return false;
+
+                uint compteurActuel = compteurDepart;
+                do
+                {
+                    if (_annulationDemandee) return false;
+                    System.Threading.Thread.Sleep(150);
+                    int res = _hd1Api.InfosImpression_HD1(ref _client, _deviceID, ref compteurActuel, ref status);
+                    if (res == -1 || res == -2 || res == -3) return false;
+                } while (compteurActuel <= compteurDepart);
+
+                return true;
+            });
+        }
 
         public async Task<bool> ArreterImpressionAsync()
         {
@@ -408,11 +431,12 @@ namespace ElvoLio.Controleur.Machines
             {
                 int res = _hd1Api.RebootHD1(ref _client, _deviceID);
                 // After a successful reboot the socket is closed and the manager is marked as
-                // disconnected. The client is not recreated here.
+                // disconnected; a fresh client is ready for the next ConnecterAsync.
                 if (res == 1)
                 {
                     _estConnecte = false;
                     _client.Close();
+                    _client = new TcpClient();
                     return true;
                 }
                 return false;

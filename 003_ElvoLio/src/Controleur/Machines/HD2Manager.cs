@@ -341,7 +341,7 @@ namespace ElvoLio.Controleur.Machines
 
                             if (!_hd2Api.EnvoiImageBMP(AdresseOuPort, "ElvoLio", ref brut)) throw new Exception("Erreur lors de l'envoi de l'image BMP vers la HD-2+.");
 
-                            _hd2Api.CreerMessageAvecImage("Elvolio", "ElvoLio", 0, 0, w, h); _hd2Api.RefreshIHM();
+                            _hd2Api.CreerMessageAvecImage("Elvolio", "ElvoLio", w, h, 0, 0); _hd2Api.RefreshIHM();
 
                             // Fixed pause after creating the message before starting it.
                             await Task.Delay(4000);

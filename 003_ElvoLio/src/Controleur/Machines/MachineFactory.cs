@@ -27,10 +27,9 @@ namespace ElvoLio.Controleur.Machines
             {
                 // Catalogue order matters for the partial match in ObtenirDefinition, which
                 // returns the first entry whose model name is contained in the given name. For
-                // example, "StampElec HD25 B" contains "StampElec HD", which comes first, so it
-                // resolves to StampElec_970 and not StampElec_1025. Likewise, "T60 III" text also
-                // contains "T60 II". When adding a model whose name contains another model's name,
-                // place it before the shorter one.
+                // example, "StampElec HD25 B" also contains "StampElec HD", so "StampElec HD25"
+                // is listed first. Likewise, "T60 III" text also contains "T60 II". When adding a
+                // model whose name contains another model's name, place it before the shorter one.
                 Categorie = "Imprimantes",
                 Fabricant = "Système",
                 NomModele = "Imprimante Standard",
@@ -73,18 +72,6 @@ namespace ElvoLio.Controleur.Machines
             {
                 Categorie = "JetEncre",
                 Fabricant = "Traçamatrix",
-                NomModele = "StampElec HD",
-                Moteur = ModeleInterne.StampElec_970,
-                ProtocoleDefaut = "USB/BT",
-                SupporteCodeBrut = false,
-                CodeUsinage = TypeCodeUsinage.Aucun,
-                IconeUnicode = "\uE798", // Color
-                GroupeSauvegarde = "StampElec_970"
-            },
-            new DefinitionMachine
-            {
-                Categorie = "JetEncre",
-                Fabricant = "Traçamatrix",
                 NomModele = "StampElec HD25",
                 Moteur = ModeleInterne.StampElec_1025,
                 ProtocoleDefaut = "USB/BT",
@@ -92,6 +79,18 @@ namespace ElvoLio.Controleur.Machines
                 CodeUsinage = TypeCodeUsinage.Aucun,
                 IconeUnicode = "\uE798", // Color
                 GroupeSauvegarde = "StampElec_1025"
+            },
+            new DefinitionMachine
+            {
+                Categorie = "JetEncre",
+                Fabricant = "Traçamatrix",
+                NomModele = "StampElec HD",
+                Moteur = ModeleInterne.StampElec_970,
+                ProtocoleDefaut = "USB/BT",
+                SupporteCodeBrut = false,
+                CodeUsinage = TypeCodeUsinage.Aucun,
+                IconeUnicode = "\uE798", // Color
+                GroupeSauvegarde = "StampElec_970"
             },
             new DefinitionMachine
             {
@@ -236,6 +235,22 @@ namespace ElvoLio.Controleur.Machines
                 IconeUnicode = "\uE131", // Font/Palette
                 GroupeSauvegarde = "Imprimante",
                 HardwareIdUsb = "VID_0483&PID_5750"
+            },
+
+            // =============================================================
+            // 5. BANDEROLAGE (CT Techno)
+            // =============================================================
+            new DefinitionMachine
+            {
+                Categorie = "Banderolage",
+                Fabricant = "CT Techno",
+                NomModele = "TTO-53i",
+                Moteur = ModeleInterne.TTO,
+                ProtocoleDefaut = "TCP",
+                SupporteCodeBrut = false,
+                CodeUsinage = TypeCodeUsinage.Aucun,
+                IconeUnicode = "\uE815",
+                GroupeSauvegarde = "TTO"
             }
         };
 

@@ -121,14 +121,20 @@ namespace ElvoLio.Controleur.Machines
                         if (!string.IsNullOrEmpty(sn))
                         {
                             var prmCreationClee = new GenerationCodeUnique();
+                            string pcHardwareId = !string.IsNullOrEmpty(W_ActiverLicence.ActiveHardwareId)
+                                                  ? W_ActiverLicence.ActiveHardwareId
+                                                  : prmCreationClee.ObtenirSecureHardwareID();
                             string localHardwareId = prmCreationClee.FormatHardwareIDBase32(prmCreationClee.GenerationAdressePC(), 20);
-                            string genCleDecoded = $"{localHardwareId}|{NomMachine}|{sn}";
-                            string hashBrut = prmCreationClee.ComputeSha256Hash(genCleDecoded);
+                            string hashPC = prmCreationClee.ComputeSha256Hash($"{pcHardwareId}|{NomMachine}|{sn}");
+                            string hashBrut = prmCreationClee.ComputeSha256Hash($"{localHardwareId}|{NomMachine}|{sn}");
 
-                            // The key is a SHA-256 of "local hardware id|printer name|serial";
-                            // connection succeeds only when that hash is in the authorised list,
-                            // so renaming the machine or changing the PC invalidates it.
-                            if (W_ActiverLicence.ImprimantesAutorisees.Contains(hashBrut))
+                            // The key is a SHA-256 of "PC id|printer name|serial", with the PC id
+                            // taken from the licence hardware id or from the local address id, or
+                            // the stored unique id; renaming the machine or changing the PC
+                            // invalidates the hashes.
+                            if (W_ActiverLicence.ImprimantesAutorisees.Contains(hashPC) ||
+                                W_ActiverLicence.ImprimantesAutorisees.Contains(hashBrut) ||
+                                (!string.IsNullOrEmpty(IdUnique) && W_ActiverLicence.ImprimantesAutorisees.Contains(IdUnique)))
                             {
                                 NumeroSerieMateriel = sn;
                                 _estConnecte = true;

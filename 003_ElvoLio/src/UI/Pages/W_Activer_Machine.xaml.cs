@@ -874,7 +874,7 @@ namespace ElvoLio.UI.Pages
                     Categorie = "Traceur",
                     Fabricant = "Secabo",
                     NomModele = nomModele,
-                    Moteur = ModeleInterne.Spouleur_Windows_Usinage,
+                    Moteur = ModeleInterne.Plotter_Decoupe,
                     ProtocoleDefaut = "USB",
                     SupporteCodeBrut = true,
                     CodeUsinage = TypeCodeUsinage.HPGL,
