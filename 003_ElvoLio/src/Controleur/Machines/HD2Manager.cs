@@ -165,11 +165,11 @@ namespace ElvoLio.Controleur.Machines
                         {
                             // A default level of zero or unparsable is treated as an empty or
                             // missing cartridge rather than dividing by it.
-                            if (double.TryParse(sDef, out double val) && val > 0.0)
+                            if (double.TryParse(sDef, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val) && val > 0.0)
                             {
                                 // A failed parse leaves valDep at 0, so the level reads 100.
                                 // Example: sDef "500", sCur "125" gives 100 - 25 = 75.
-                                double.TryParse(sCur, out double valDep);
+                                double.TryParse(sCur, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double valDep);
                                 _dernierStatutConnu.NiveauEncre = 100.0 - Math.Round((valDep / val) * 100.0, 2);
                             }
                             else
@@ -209,7 +209,7 @@ namespace ElvoLio.Controleur.Machines
                 if (_hd2Api.ObtenirInfoTete(0, ref sN, ref sS, ref defL, ref curL, ref dCap))
                 {
                     echecsLecture = 0;
-                    double.TryParse(defL, out double val);
+                    double.TryParse(defL, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val);
                     if (val > 0)
                     {
                         // Only after a low-ink alert was shown is the popup switched back to the

@@ -195,7 +195,6 @@ namespace ElvoLio.Controleur.Machines
                     }
                     else
                     {
-                        _estConnecte = true;
                         statut.EstConnecte = true;
                         EtatImprimanteTexte = statut.EstEnImpression
                             ? (_lang.GetFromPage("Message_Info_Main", "22") ?? "Impression en cours...")
@@ -260,6 +259,7 @@ namespace ElvoLio.Controleur.Machines
         public async Task<bool> DemarrerImpressionRawAsync(string commandesBrutes)
         {
             if (string.IsNullOrEmpty(commandesBrutes)) return false;
+            if (!_estConnecte && !await ConnecterAsync()) return false;
             return await Task.Run(() =>
             {
                 if (RawPrinterHelper.SendBytesToPrinter(NomMachine, Encoding.UTF8.GetBytes(commandesBrutes), out string raw_msg_err)) return true;
@@ -276,6 +276,7 @@ namespace ElvoLio.Controleur.Machines
         public async Task<bool> DemarrerImpressionAsync(List<byte[]> imagesBytes, bool modeSerie = false, int quantiter = 0)
         {
             if (imagesBytes == null || imagesBytes.Count == 0) return false;
+            if (!_estConnecte && !await ConnecterAsync()) return false;
 
             return await Task.Run(() =>
             {
@@ -343,6 +344,8 @@ namespace ElvoLio.Controleur.Machines
         /// </summary>
         public async Task<(bool succes, string reponse)> EnvoyerZplAvecRetourRfidAsync(string zpl, int timeoutMs)
         {
+            if (!_estConnecte && !await ConnecterAsync()) return (false, "Imprimante non connectée.");
+
             var echange = Task.Run(() => EchangerZpl(zpl, timeoutMs));
             if (await Task.WhenAny(echange, Task.Delay(timeoutMs + 1000)) != echange)
                 return (false, "Aucune réponse de l'imprimante (délai dépassé).");
