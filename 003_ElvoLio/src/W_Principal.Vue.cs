@@ -320,16 +320,16 @@ namespace ElvoLio
                     cb_FormatCode.Items.Add(new ComboBoxItem { Tag = format.Split(':')[0], Content = format.Split(':')[1] });
             }
 
-            // Formats de date : le Tag est un modèle .NET ou un jeton d'AssociationDate ; la
+            // Formats de date : les mêmes modèles que la fenêtre des variables (W_Variable) ; la
             // traduction remplace le texte des éléments qu'elle nomme
             ComboBoxItem[] itemsDate = { cb_item_1, cb_item_2, cb_item_3, cb_item_4, cb_item_5, cb_item_6, cb_item_7, cb_item_8,
                 cb_item_9, cb_item_10, cb_item_11, cb_item_12, cb_item_13, cb_item_14, cb_item_15, cb_item_16, cb_item_17, cb_item_18,
                 cb_item_19, cb_item_20, cb_item_21, cb_item_22, cb_item_23, cb_item_24, cb_item_25, cb_item_26, cb_item_27, cb_item_28,
                 cb_item_29, cb_item_30, cb_item_31, cb_item_32 };
-            string[] modelesDate = { "dd/MM/yyyy", "dd/MM/yy", "dd-MM-yyyy", "dd.MM.yyyy", "yyyy-MM-dd", "yyyy/MM/dd", "MM/dd/yyyy",
-                "yyyyMMdd", "ddMMyyyy", "ddMMyy", "WEEK_NUMBER", "DAY_YEARS", "DAY_WEEK", "MM/yyyy", "MM/yy", "yyyy", "yy", "dd", "MM",
-                "HH:mm", "HH:mm:ss", "dd/MM/yyyy HH:mm", "ddd", "dddd", "MMM", "MMMM", "MMMM yyyy", "dd MMM yyyy", "dd MMMM yyyy",
-                "dddd dd MMMM yyyy", "yyMMdd", "yyyy-MM-dd HH:mm:ss" };
+            string[] modelesDate = { "dd/MM/yyyy", "dd/MM/yy", "dd-MM-yyyy", "dd-MM-yy", "dd.MM.yyyy", "dd.MM.yy", "MM/dd/yyyy", "MM/dd/yy",
+                "yyyy-MM-dd", "yyyy/MM/dd", "yyyyMMdd", "ddMMyyyy", "ddMMyy", "yyMMdd", "dd MMMM yyyy", "d MMMM yyyy",
+                "dd MMM yyyy", "dddd dd MMMM yyyy", "ddd dd/MM/yyyy", "MMMM yyyy", "MMM yyyy", "MM/yyyy", "MM/yy",
+                "yyyy", "yy", "MMMM", "MM", "dd", "dddd", "dd/MM/yyyy HH:mm", "dd/MM/yyyy HH:mm:ss", "HH:mm" };
             for (int i = 0; i < itemsDate.Length; i++)
             {
                 itemsDate[i].Tag = modelesDate[i];
