@@ -299,6 +299,13 @@ namespace ElvoLio
             bt_BalayageGravure.Content = cb_BalayageGravure;
             bt_ContourGravure.Content = cb_ContourGravure;
             bt_RemplirGravure.Content = cb_RemplirGravure;
+            // Le bouton coche sa case : un clic sur la case elle-même la cocherait deux fois
+            // (son Click remonte jusqu'au bouton), elle ne reçoit donc ni clic ni focus
+            foreach (CheckBox caseBouton in new[] { cb_LimiterTaille, cb_DateAutomatique, cb_VerrouillerRfid, cb_BalayageGravure, cb_ContourGravure, cb_RemplirGravure })
+            {
+                caseBouton.IsHitTestVisible = false;
+                caseBouton.Focusable = false;
+            }
 
             // Formats de code par catégorie : l'en-tête n'est pas sélectionnable, le Tag de chaque
             // format est le nom lu par Element_Code
