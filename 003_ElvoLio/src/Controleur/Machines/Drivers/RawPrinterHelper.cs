@@ -197,6 +197,8 @@ namespace ElvoLio.Controleur.Machines.Drivers
                     pUnmanagedBytes = Marshal.AllocCoTaskMem(data.Length);
                     Marshal.Copy(data, 0, pUnmanagedBytes, data.Length);
                     written = WritePrinter(hPrinter, pUnmanagedBytes, data.Length, out int dwWritten) && dwWritten == data.Length;
+                    // L'erreur est lue avant EndPagePrinter / EndDocPrinter, qui la remplaceraient.
+                    if (!written) error = "WritePrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
                     EndPagePrinter(hPrinter);
                 }
                 finally
@@ -204,11 +206,7 @@ namespace ElvoLio.Controleur.Machines.Drivers
                     EndDocPrinter(hPrinter);
                 }
 
-                if (!written)
-                {
-                    error = "WritePrinter : " + new Win32Exception(Marshal.GetLastWin32Error()).Message;
-                    return false;
-                }
+                if (!written) return false;
 
                 // La réponse arrive par morceaux : on lit jusqu'au marqueur de fin ou jusqu'au délai.
                 StringBuilder recu = new StringBuilder();
