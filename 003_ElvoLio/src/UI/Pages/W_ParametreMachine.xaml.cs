@@ -26,13 +26,9 @@ namespace ElvoLio.UI.Pages
 
             bool estStampElec = machine.Manager is StampElecManager;
             bool estHD2 = machine.Manager is HD2Manager;
-            bool estReseau = machine.Manager is HD1Manager || estHD2 || machine.Manager is TTOSeleniumManager;
 
             sp_StampElec.Visibility = estStampElec ? Visibility.Visible : Visibility.Collapsed;
             sp_HD2.Visibility = estHD2 ? Visibility.Visible : Visibility.Collapsed;
-            sp_Reseau.Visibility = estReseau ? Visibility.Visible : Visibility.Collapsed;
-
-            tb_AdresseIp.Text = Parametres.AdresseIp;
 
             // Mêmes valeurs par défaut que CStampElec.FunctionStamp / ConfigurationSons quand la clé manque.
             SelectionnerTag(cb_OptionMolette, LireReglage("optionMolette", "1"));
@@ -66,9 +62,6 @@ namespace ElvoLio.UI.Pages
 
         private void bt_Valider_Click(object sender, RoutedEventArgs e)
         {
-            if (sp_Reseau.Visibility == Visibility.Visible)
-                Parametres.AdresseIp = tb_AdresseIp.Text.Trim();
-
             if (_machine.Manager is StampElecManager stampElec)
             {
                 Parametres.Reglages["optionMolette"] = TagSelectionne(cb_OptionMolette);
