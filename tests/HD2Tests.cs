@@ -60,7 +60,7 @@ namespace Tests
             const string Fichier = "/data/image/logo_etiqu.bmp";
             byte[] image = CreerBmp(64, 16);
             Assert.True(_hd2.EnvoiImageBMP("127.0.0.1", NomImage, ref image));
-            Attendre(() => _imprimante.ContientImage(Fichier));
+            Assert.True(_imprimante.ContientImage(Fichier));
 
             int idMessage = 0, idSource = 0, idObjet = 0;
             string erreur = null;
@@ -75,7 +75,7 @@ namespace Tests
             Assert.True(_hd2.DemarrerImpression("Etiquette"));
 
             Assert.True(_hd2.SupprImageBMP("127.0.0.1", NomImage));
-            Attendre(() => !_imprimante.ContientImage(Fichier));
+            Assert.False(_imprimante.ContientImage(Fichier));
         }
 
         [Fact]
@@ -240,7 +240,6 @@ namespace Tests
         [Fact]
         public void StatutNonOk_RetourneFaux()
         {
-            _imprimante.AttenteImage = 200;
             int idTravail = 5;
             // Message inconnu
             Assert.False(_hd2.DemarrerImpression("Absent", ref idTravail));
@@ -305,11 +304,9 @@ namespace Tests
             Assert.False(_hd2.EnvoyerImageDynamique("image", Path.Combine(_dossier, "absent.bmp")));
             Assert.Equal(0, _imprimante.ImagesEnAttente("image"));
 
-            // Le dépôt HTTP n'attend pas la réponse : l'image tronquée est refusée par l'imprimante,
-            // et le message qui la désigne ne démarre pas.
-            _imprimante.AttenteImage = 300;
+            // L'image tronquée est refusée par l'imprimante, et le message qui la désigne ne démarre pas.
             byte[] tronquee = CreerBmp(32, 8).Take(70).ToArray();
-            Assert.True(_hd2.EnvoiImageBMP("127.0.0.1", "tronquee", ref tronquee));
+            Assert.False(_hd2.EnvoiImageBMP("127.0.0.1", "tronquee", ref tronquee));
             Assert.True(_hd2.CreerMessageAvecImage("Tronquee", "tronquee"));
             Assert.False(_hd2.DemarrerImpression("Tronquee"));
             Assert.False(_imprimante.ContientImage("/data/image/tronquee.bmp"));
@@ -319,8 +316,6 @@ namespace Tests
         {
             byte[] image = CreerBmp(64, 16);
             Assert.True(_hd2.EnvoiImageBMP("127.0.0.1", nomImage, ref image));
-            // L'envoi n'est pas attendu par HD2 : on attend que l'imprimante ait le fichier.
-            Attendre(() => _imprimante.ContientImage("/data/image/" + nomImage + ".bmp"));
         }
 
         private void CreerMessage(string nomMessage, string nomImage)

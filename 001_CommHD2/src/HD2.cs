@@ -278,16 +278,13 @@ namespace CommHD2
                 RequeteHTTP.Content = new ByteArrayContent(Image_BMP);
                 RequeteHTTP.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
-                // The request is not awaited, so true means only that it was started; HTTP errors
-                // and the response are never seen.
-                ClientHTTP.SendAsync(RequeteHTTP);
+                // La réponse est attendue : le message qui référence l'image n'est créé qu'après le dépôt.
+                return ClientHTTP.SendAsync(RequeteHTTP).GetAwaiter().GetResult().IsSuccessStatusCode;
             }
             catch (Exception ex)
             {
                 return false;
             }
-
-            return true;
         }
 
         /// <summary>
@@ -305,16 +302,12 @@ namespace CommHD2
                 string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + Strings.Left(NomImage, 10) + ".bmp";
 
                 HttpRequestMessage RequeteHTTP = new HttpRequestMessage(HttpMethod.Delete, Url);
-                // Fire and forget, as with the upload: a true result does not confirm the
-                // deletion.
-                ClientHTTP.SendAsync(RequeteHTTP);
+                return ClientHTTP.SendAsync(RequeteHTTP).GetAwaiter().GetResult().IsSuccessStatusCode;
             }
             catch
             {
                 return false;
             }
-
-            return true;
         }
 
         #endregion

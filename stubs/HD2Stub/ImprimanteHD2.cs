@@ -70,7 +70,6 @@ namespace HD2Stub
             NumeroSerie = "HD2000123";
             Version = "1.0.0";
             DelaiImpression = 100;
-            AttenteImage = 2000;
             ConsommationParImpression = 1;
             _tetes.Add(new Tete { Id = 0, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 35.5 });
             _tetes.Add(new Tete { Id = 1, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 36.0 });
@@ -82,9 +81,6 @@ namespace HD2Stub
 
         /// <summary>Délai (ms) d'impression d'une image dynamique en file ; lu au démarrage.</summary>
         public int DelaiImpression { get; set; }
-
-        /// <summary>Attente maximale (ms) d'un envoi d'image en cours quand un travail démarre.</summary>
-        public int AttenteImage { get; set; }
 
         /// <summary>Encre consommée par chaque impression, dans chaque tête.</summary>
         public int ConsommationParImpression { get; set; }
@@ -318,18 +314,10 @@ namespace HD2Stub
             if (message == null)
                 return Erreur(CodeIdInconnu, "Message inconnu : " + nom);
 
-            // L'envoi HTTP de l'image n'est pas attendu par le client : un fichier encore absent
-            // laisse un court délai à l'envoi en cours avant l'erreur.
-            DateTime limite = DateTime.Now.AddMilliseconds(AttenteImage);
             foreach (Source source in SourcesDe(message))
             {
-                while (!_images.ContainsKey(source.Chemin))
-                {
-                    int reste = (int)(limite - DateTime.Now).TotalMilliseconds;
-                    if (reste <= 0)
-                        return Erreur(CodeImageManquante, "Image absente : " + source.Chemin);
-                    Monitor.Wait(_verrou, reste);
-                }
+                if (!_images.ContainsKey(source.Chemin))
+                    return Erreur(CodeImageManquante, "Image absente : " + source.Chemin);
             }
             if (_tetes.Any(t => t.Volume >= t.Capacite))
                 return Erreur(CodeEncreVide, "Encre vide");
@@ -568,7 +556,6 @@ namespace HD2Stub
                     if (!EstBmp(corps))
                         return Erreur(CodeImageInvalide, "Image BMP invalide");
                     _images[chemin] = corps;
-                    Monitor.PulseAll(_verrou);
                     code = 200;
                     return Ok();
                 }
