@@ -60,8 +60,8 @@ namespace ElvoLio
             AppConfig.Initialize();
 
             // The language is chosen only on first run. The OS code is mapped to the app's own
-            // codes, for example "ja" becomes "jp". Any code outside the supported list falls back
-            // to "en".
+            // codes, for example "ja" becomes "jp". Any code outside the supported list, or whose
+            // Langues/<code>.lang file is not shipped, falls back to "en".
             if (string.IsNullOrEmpty(AppConfig.Current.Interface.choixLangue))
             {
                 string detected = System.Globalization.CultureInfo.InstalledUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
@@ -75,7 +75,8 @@ namespace ElvoLio
                     _ => detected
                 };
                 var supported = new System.Collections.Generic.List<string> { "fr", "en", "cn", "de", "es", "it", "nl", "pl", "pt", "ar", "tr", "ru", "jp", "vn", "kr", "th", "in" };
-                AppConfig.Current.Interface.choixLangue = supported.Contains(mapped) ? mapped : "en";
+                bool fichierLivre = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Langues", mapped + ".lang"));
+                AppConfig.Current.Interface.choixLangue = supported.Contains(mapped) && fichierLivre ? mapped : "en";
                 AppConfig.Save();
             }
 
