@@ -964,6 +964,9 @@ namespace ElvoLio.UI.Controles.Main
                 new XElement("Groupement", props.Groupement),
                 new XElement("Contenu", valeur),
                 new XElement("TypePuce", typePuce), 
+                new XElement("VerrouillerPuce", assoc?.VerrouillerPuce ?? false),
+                new XElement("MotDePasseHex", assoc?.MotDePasseHex ?? "00000000"),
+                new XElement("NbEssais", assoc?.NbEssais ?? 1),
                 new XElement("Bloquage", props.Bloquage),
                 new XElement("ZPannel", props.ZIndex),
                 new XElement("MiroirHorizontal", props.MiroirHorizontal),
@@ -1047,6 +1050,7 @@ namespace ElvoLio.UI.Controles.Main
             xe.Add(new XElement("Weight", textBoxElement.FontWeight.ToString()));            
             xe.Add(new XElement("FontStyle", textBoxElement.FontStyle.ToString()));
             xe.Add(new XElement("TextAlignment", textBoxElement.TextAlignment.ToString()));
+            xe.Add(new XElement("Souligne", textBoxElement.TextDecorations == TextDecorations.Underline));
             xe.Add(new XElement("FontFamilly", textBoxElement.FontFamily?.ToString() ?? "Arial"));
             // The custom maximum width lives on the parent Grid's limit; 0 means none.
             xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(pixelGrid).ToString().Replace(".", ",")));

@@ -1433,6 +1433,7 @@ namespace ElvoLio.UI.Controles.Main
 
             System.Windows.Shapes.Path sPath = new System.Windows.Shapes.Path { Name = name + "_Path" };
             TextBox encapsuler_textbox = new TextBox { Name = name, Text = text };
+            if (item.Element("Souligne")?.Value == "true") encapsuler_textbox.TextDecorations = TextDecorations.Underline;
 
             string courText = item.Element("Courbure")?.Value?.Replace(',', '.') ?? "0";
             double.TryParse(courText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double courbureInitiale);
@@ -1615,7 +1616,7 @@ namespace ElvoLio.UI.Controles.Main
             var existant = Variables.AssociationManagerRfid.AssociationsRfid.FirstOrDefault(a => a.Element.Name == nomElement);
             if (existant != null) Variables.AssociationManagerRfid.AssociationsRfid.Remove(existant);
 
-            Variables.AssociationManagerRfid.AssociationsRfid.Add(new Variables.AssociationManagerRfid.AssociationRfid(image, contenuRfid, item.Element("TypePuce")?.Value ?? "EPC_ASCII", false, "00000000", 1));
+            Variables.AssociationManagerRfid.AssociationsRfid.Add(new Variables.AssociationManagerRfid.AssociationRfid(image, contenuRfid, item.Element("TypePuce")?.Value ?? "EPC_ASCII", item.Element("VerrouillerPuce")?.Value == "true", item.Element("MotDePasseHex")?.Value ?? "00000000", int.TryParse(item.Element("NbEssais")?.Value, out int essais) ? essais : 1));
 
             Elements.Element_Rfid.Instance.CustomizeRfidFromXml(image, grid, item.Element("Width")?.Value ?? "100", item.Element("Height")?.Value ?? "40", zIndex);
 
