@@ -661,14 +661,14 @@ namespace ElvoLio.UI.Controles.Main
                     }
                 }
 
-                // Rounded to two decimals, formatted in the current culture, then any dot is
+                // Rounded to two decimals, formatted in the invariant culture, then the dot is
                 // turned into a comma. Example: 12.345 becomes "12,35" (with the rounding to even,
                 // 12.345 gives 12.34 in double arithmetic, depending on representation).
-                props.Left = double.IsNaN(canvasLeft) ? "0" : Math.Round(canvasLeft, 2).ToString().Replace(".", ",");
-                props.Top = double.IsNaN(canvasTop) ? "0" : Math.Round(canvasTop, 2).ToString().Replace(".", ",");
+                props.Left = double.IsNaN(canvasLeft) ? "0" : Math.Round(canvasLeft, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",");
+                props.Top = double.IsNaN(canvasTop) ? "0" : Math.Round(canvasTop, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",");
 
                 RotateTransform rotateT = parentGrid.RenderTransform as RotateTransform;
-                if (rotateT != null) props.Rotation = Math.Round(rotateT.Angle, 2).ToString().Replace(".", ",");
+                if (rotateT != null) props.Rotation = Math.Round(rotateT.Angle, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",");
 
                 // Bloquage is "true" whenever a lock association exists for the Grid, whatever
                 // that association holds.
@@ -711,8 +711,8 @@ namespace ElvoLio.UI.Controles.Main
             // Without a ScaleTransform it stays "1".
             if (element.LayoutTransform is ScaleTransform scaleTL)
             {
-                props.WidthScale = Math.Round(scaleTL.ScaleX, 2).ToString().Replace(".", ",");
-                props.HeightScale = Math.Round(scaleTL.ScaleY, 2).ToString().Replace(".", ",");
+                props.WidthScale = Math.Round(scaleTL.ScaleX, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",");
+                props.HeightScale = Math.Round(scaleTL.ScaleY, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",");
             }
 
             // MIROIR UNIVERSEL (RenderTransform directement sur la forme)
@@ -989,8 +989,8 @@ namespace ElvoLio.UI.Controles.Main
             
             // --- CALCUL DE LA HAUTEUR CORRIGÉ ---
             string elementHeight = textBoxElement.ActualHeight > 0 
-                ? Math.Round(textBoxElement.ActualHeight, 2).ToString().Replace(".", ",") 
-                : (textBoxElement.Height > 0 ? Math.Round(textBoxElement.Height, 2).ToString().Replace(".", ",") : "10");
+                ? Math.Round(textBoxElement.ActualHeight, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",") 
+                : (textBoxElement.Height > 0 ? Math.Round(textBoxElement.Height, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",") : "10");
 
             // Without a date association, all four date fields are saved as "NaN".
             string dateVal = "NaN", formatVal = "NaN", autoVal = "NaN", dateTimeVal = "NaN";
@@ -1042,8 +1042,8 @@ namespace ElvoLio.UI.Controles.Main
             xe.Add(new XElement("BorderBrush", "#00FFFFFF"));
             xe.Add(new XElement("Background", textBoxElement.Background?.ToString() ?? "#00FFFFFF"));
             xe.Add(new XElement("Foreground", textBoxElement.Foreground?.ToString() ?? "#FF000000"));
-            xe.Add(new XElement("FontSize", textBoxElement.FontSize.ToString()));
-            xe.Add(new XElement("Width", Math.Round(textBoxElement.Width, 2).ToString().Replace(".", ",")));
+            xe.Add(new XElement("FontSize", textBoxElement.FontSize.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            xe.Add(new XElement("Width", Math.Round(textBoxElement.Width, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")));
             xe.Add(new XElement("WidthScale", props.WidthScale));
             xe.Add(new XElement("Height", elementHeight));
             xe.Add(new XElement("Heightscale", props.HeightScale));
@@ -1053,7 +1053,7 @@ namespace ElvoLio.UI.Controles.Main
             xe.Add(new XElement("Souligne", textBoxElement.TextDecorations == TextDecorations.Underline));
             xe.Add(new XElement("FontFamilly", textBoxElement.FontFamily?.ToString() ?? "Arial"));
             // The custom maximum width lives on the parent Grid's limit; 0 means none.
-            xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(pixelGrid).ToString().Replace(".", ",")));
+            xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(pixelGrid).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")));
             xe.Add(new XElement("CaractereEspacements", espCar));
             xe.Add(new XElement("LigneEspacement", espLigne));
             xe.Add(new XElement("Courbure", courbureVal));
@@ -1094,15 +1094,15 @@ namespace ElvoLio.UI.Controles.Main
                 new XElement("CanvasLeft", props.Left),
                 new XElement("CanvasTop", props.Top),
                 new XElement("Rotation", props.Rotation),
-                new XElement("Width", Math.Round(ligne.X2, 2).ToString().Replace(".", ",")),
-                new XElement("Height", Math.Round(ligne.StrokeThickness, 2).ToString().Replace(".", ",")),
+                new XElement("Width", Math.Round(ligne.X2, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
+                new XElement("Height", Math.Round(ligne.StrokeThickness, 2).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
                 new XElement("Stroke", ligne.Stroke?.ToString() ?? ""),
-                new XElement("StrokeThickness", ligne.StrokeThickness.ToString()),
+                new XElement("StrokeThickness", ligne.StrokeThickness.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                 new XElement("StrokeDashArray", strokeDashArrayValue),
-                new XElement("X1", ligne.X1.ToString().Replace(".", ",")),
-                new XElement("Y1", ligne.Y1.ToString().Replace(".", ",")),
-                new XElement("X2", ligne.X2.ToString().Replace(".", ",")),
-                new XElement("Y2", ligne.Y2.ToString().Replace(".", ",")),
+                new XElement("X1", ligne.X1.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
+                new XElement("Y1", ligne.Y1.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
+                new XElement("X2", ligne.X2.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
+                new XElement("Y2", ligne.Y2.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")),
                 new XElement("Bloquage", props.Bloquage),
                 new XElement("Groupement", props.Groupement),
                 new XElement("MiroirHorizontal", props.MiroirHorizontal),
