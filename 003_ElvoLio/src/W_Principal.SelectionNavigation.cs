@@ -199,15 +199,17 @@ public partial class W_Principal : Window, INotifyPropertyChanged
             return;
         // Redo and undo are the same call because BasculerMiroir negates the scale each time, and
         // a second negation cancels the first.
+        // On garde la grille : l'annulation retourne cet élément, pas celui sélectionné ensuite.
+        Grid cible = gridFocus;
         Controle_Z_Y.Instance.ExecuteAction(
             redoAction: () =>
             {
-                BasculerMiroir(gridFocus, horizontal);
+                BasculerMiroir(cible, horizontal);
                 ActualiserBoutonsMiroir();
             },
             undoAction: () =>
             {
-                BasculerMiroir(gridFocus, horizontal);
+                BasculerMiroir(cible, horizontal);
                 ActualiserBoutonsMiroir();
             },
             nomAppelant: "AppliquerMiroirElements"
