@@ -49,7 +49,7 @@ namespace ElvoLio
             {
                 // Seuls les champs internal sont des contrôles de la vue ; W_Fenetre_Principal est
                 // encore null ici.
-                if (champ.IsAssembly && champ.GetValue(this) is FrameworkElement element && element != this)
+                if (champ.IsAssembly && champ.GetValue(this) is FrameworkElement element)
                 {
                     element.Name = champ.Name;
                     RegisterName(champ.Name, element);
@@ -75,7 +75,6 @@ namespace ElvoLio
         /// </summary>
         private Grid ComposerRacine()
         {
-            ComposerMenu();
             ComposerContenus();
             ComposerPanneauModification();
 
@@ -83,18 +82,20 @@ namespace ElvoLio
             // fenêtre sans bordure, voir Gestion_Fenetre.getMaximized)
             for (int i = 0; i < 4; i++)
                 gr_BarreTitre.ColumnDefinitions.Add(new ColumnDefinition { Width = i == 2 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
-            var menuFenetre = new UC_Menu();
+            foreach (Control item in new Control[] { mi_Nouveau, mi_Ouvrir, mi_Fichier_Recent, new Separator(), mi_Enregistrer, mi_Enregistrer_sous,
+                new Separator(), mi_Clavier, mi_Parametre_Defaut, mi_Sep_Imp, mi_Imprimer, mi_Quitter })
+                mi_Fichier.Items.Add(item);
+            foreach (MenuItem item in new[] { mi_Fichier, mi_Utilisateur, mi_Machine, mi_Parametre, mi_menu_Aide })
+                menu_Fichier.Items.Add(item);
+            menu_Fichier.VerticalAlignment = VerticalAlignment.Center;
             Placer(gr_BarreTitre, bt_Logo, 0);
             Placer(gr_BarreTitre, menu_Fichier, 1);
-            Placer(gr_BarreTitre, menuFenetre, 3);
+            Placer(gr_BarreTitre, new UC_Menu(), 3);
 
             // Documents ouverts | machine active | commandes machine
             for (int i = 0; i < 3; i++)
                 sp_GestionPC.ColumnDefinitions.Add(new ColumnDefinition { Width = i == 0 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
-            var documents = new DockPanel();
-            DockPanel.SetDock(bt_AddFichier, Dock.Left);
-            Remplir(documents, bt_AddFichier, wp_OuvertureFichier);
-            Placer(sp_GestionPC, documents, 0);
+            Placer(sp_GestionPC, Remplir(new DockPanel(), bt_AddFichier, wp_OuvertureFichier), 0);
             Placer(sp_GestionPC, gr_Info_Machine, 1);
             Placer(sp_GestionPC, br_CommandeMachine, 2);
             br_CommandeMachine.Child = Remplir(new StackPanel { Orientation = Orientation.Horizontal }, bt_Reload, br_PausePC, bt_LireRfidPC, bt_SendPC);
@@ -162,19 +163,6 @@ namespace ElvoLio
             Grid.SetRow(sp_GestionPC, 1);
             Grid.SetRow(gr_Fenetre_Edition, 2);
             return Remplir(racine, gr_BarreTitre, sp_GestionPC, gr_Fenetre_Edition);
-        }
-
-        /// <summary>
-        /// Menu Fichier et menus de la barre de titre.
-        /// </summary>
-        private void ComposerMenu()
-        {
-            foreach (Control item in new Control[] { mi_Nouveau, mi_Ouvrir, mi_Fichier_Recent, new Separator(), mi_Enregistrer, mi_Enregistrer_sous,
-                new Separator(), mi_Clavier, mi_Parametre_Defaut, mi_Sep_Imp, mi_Imprimer, mi_Quitter })
-                mi_Fichier.Items.Add(item);
-            foreach (MenuItem item in new[] { mi_Fichier, mi_Utilisateur, mi_Machine, mi_Parametre, mi_menu_Aide })
-                menu_Fichier.Items.Add(item);
-            menu_Fichier.VerticalAlignment = VerticalAlignment.Center;
         }
 
         /// <summary>
