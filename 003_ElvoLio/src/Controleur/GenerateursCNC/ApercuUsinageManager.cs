@@ -321,8 +321,8 @@ namespace ElvoLio.Controleur.GenerateursCNC
         }
 
         /// <summary>
-        /// Plotter preview. Grids are grouped by force, speed and merge key, with defaults of 70
-        /// and 400 when there is no association. Only outlines are drawn, with no fill.
+        /// Plotter preview. Grids are grouped by force, speed and merge key, with defaults of 400
+        /// and 70 when there is no association. Only outlines are drawn, with no fill.
         /// </summary>
         private static void ConstruireApercuTraceur(Canvas canvas, StreamGeometryContext ctx)
         {

@@ -27,8 +27,6 @@ namespace ElvoLio.Controleur.Machines
         private readonly LanguageManager _lang = new LanguageManager();
         private readonly Gestion_Des_Logs _logs = new Gestion_Des_Logs();
 
-        // Échelle physique de l'application : 300 px par pouce (CANVAS_DPI des générateurs).
-        private const double DPI_ETIQUETTE = 300.0;
         // Marqueurs de la réponse ^HV envoyée par l'imprimante après l'encodage (TID:<hex>#END#).
         private const string DEBUT_TID = "TID:";
         private const string FIN_TID = "#END#";
@@ -80,15 +78,7 @@ namespace ElvoLio.Controleur.Machines
         /// <summary>
         /// Clé matérielle stable de la file (n° de série, PnP ID ou empreinte WMI), vide si la file n'existe pas.
         /// </summary>
-        private string GenererIdentifiant()
-        {
-            try
-            {
-                if (ObtenirFileWmi() == null) return "";
-                return new GenerationIdImprimante().GetPrinterPnPDeviceID(NomMachine) ?? "";
-            }
-            catch { return ""; }
-        }
+        private string GenererIdentifiant() => new GenerationIdImprimante().GetPrinterPnPDeviceID(NomMachine) ?? "";
 
         /// <summary>
         /// Vérifie seulement que la file existe et mémorise sa clé ; aucune vérification de licence.
@@ -271,7 +261,7 @@ namespace ElvoLio.Controleur.Machines
         /// <summary>
         /// Imprime chaque BMP sur une page. La liste contient déjà une image par copie et par canvas
         /// (fichiers …_statique_{j} / …_dyn_Index{i}), donc quantiter n'est pas multipliée ici.
-        /// Chaque image est posée à sa taille physique : pixels / 300 pouces.
+        /// Chaque image est posée à sa taille physique (Control_Utils.convertirPxEnMm, 300 px par pouce).
         /// </summary>
         public async Task<bool> DemarrerImpressionAsync(List<byte[]> imagesBytes, bool modeSerie = false, int quantiter = 0)
         {
@@ -293,11 +283,11 @@ namespace ElvoLio.Controleur.Machines
 
                         document.PrintPage += (sender, e) =>
                         {
-                            e.Graphics.PageUnit = GraphicsUnit.Inch;
+                            e.Graphics.PageUnit = GraphicsUnit.Millimeter;
                             using (var ms = new MemoryStream(imagesBytes[currentImageIndex]))
                             using (Image image = Image.FromStream(ms))
                             {
-                                var cible = new RectangleF(0f, 0f, (float)(image.Width / DPI_ETIQUETTE), (float)(image.Height / DPI_ETIQUETTE));
+                                var cible = new RectangleF(0f, 0f, (float)Control_Utils.convertirPxEnMm(image.Width), (float)Control_Utils.convertirPxEnMm(image.Height));
                                 e.Graphics.DrawImage(image, cible, new RectangleF(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
                             }
                             currentImageIndex++;
@@ -370,8 +360,7 @@ namespace ElvoLio.Controleur.Machines
                 return (false, $"{MARQUEUR_NON_RFID} Aucun encodeur RFID ZPL détecté sur '{NomMachine}'.");
 
             string cmdLecture = $"^XA^FN1^RFR,H,0,12,2^FS^HV1,24,{DEBUT_TID},{FIN_TID}^FS^XZ";
-            var (succes, reponse) = await EnvoyerZplAvecRetourRfidAsync(cmdLecture, timeoutMs);
-            return (succes, reponse ?? "");
+            return await EnvoyerZplAvecRetourRfidAsync(cmdLecture, timeoutMs);
         }
 
         private static string ExtraireTid(string reponse)
@@ -390,8 +379,7 @@ namespace ElvoLio.Controleur.Machines
         private (bool envoye, string reponse) EchangerZpl(string zpl, int timeoutMs)
         {
             byte[] donnees = Encoding.UTF8.GetBytes(zpl);
-            string port = AdresseOuPort ?? "";
-            string hote = port.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ? port.Substring(3) : port;
+            string hote = AdresseOuPort.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ? AdresseOuPort.Substring(3) : AdresseOuPort;
 
             try
             {
