@@ -10,12 +10,6 @@ namespace CommHD2
     {
         private string _Statut;
 
-        private int? _Hash;
-
-        private int? _Code;
-
-        private string _Description;
-
         public ReponseStandard()
         {
         }
@@ -25,27 +19,6 @@ namespace CommHD2
         {
             get { return _Statut; }
             set { _Statut = value; }
-        }
-
-        [JsonProperty("hash")]
-        public int? Hash
-        {
-            get { return _Hash; }
-            set { _Hash = value; }
-        }
-
-        [JsonProperty("code")]
-        public int? Code
-        {
-            get { return _Code; }
-            set { _Code = value; }
-        }
-
-        [JsonProperty("descript")]
-        public string Description
-        {
-            get { return _Description; }
-            set { _Description = value; }
         }
     }
 
@@ -202,19 +175,10 @@ namespace CommHD2
     /// </summary>
     public class ElementTeteImpression
     {
-        private int? _Id;
-
         private AttributTeteImpression _Attribut;
 
         public ElementTeteImpression()
         {
-        }
-
-        [JsonProperty("id")]
-        public int? Id
-        {
-            get { return _Id; }
-            set { _Id = value; }
         }
 
         [JsonProperty("attribute")]
