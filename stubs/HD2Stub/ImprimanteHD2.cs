@@ -21,24 +21,12 @@ namespace HD2Stub
     /// </summary>
     public class ImprimanteHD2 : IDisposable
     {
-        /// <summary>Chemin ou type de requête inconnu.</summary>
-        public const int CodeRequeteInconnue = 1;
-        /// <summary>Paramètre absent, mal formé ou hors limites.</summary>
-        public const int CodeParametreInvalide = 2;
-        /// <summary>Id (ou nom) de source, d'objet, de message, de travail ou de tête inconnu.</summary>
-        public const int CodeIdInconnu = 3;
-        /// <summary>Fichier image d'une source absent du dépôt.</summary>
-        public const int CodeImageManquante = 4;
-        /// <summary>Plus d'encre dans une tête.</summary>
-        public const int CodeEncreVide = 5;
-        /// <summary>Image qui n'est pas un BMP complet.</summary>
-        public const int CodeImageInvalide = 6;
+        /// <summary>Délai (ms) d'impression d'une image dynamique en file.</summary>
+        private const int DelaiImpression = 100;
 
-        private const string PrefixeImages = "/data/image/";
-
-        private class Source { public int Id; public string Nom; public string Chemin; public int Page; }
-        private class Objet { public int Id; public string Nom; public JObject Style; public List<int> Sources; }
-        private class Message { public int Id; public string Nom; public long Creation; public long Modification; public List<int> Objets; }
+        private class Source { public int Id; public string Nom; public string Chemin; }
+        private class Objet { public int Id; public List<int> Sources; }
+        private class Message { public int Id; public string Nom; public List<int> Objets; }
         private class Tete { public int Id; public string Statut; public string TypeEncre; public int Capacite; public int Volume; public double Temp; }
 
         private readonly object _verrou = new object();
@@ -57,7 +45,6 @@ namespace HD2Stub
         private int _dernierIdSource, _dernierIdObjet, _dernierIdMessage, _dernierIdTravail;
         private string _etat = "stopped";
         private string _messageCourant = "";
-        private int _idTravail;
         private int _sortie;
         private int _encreUtilisee;
         private readonly Dictionary<string, Queue<byte[]>> _imagesDynamiques = new Dictionary<string, Queue<byte[]>>();
@@ -66,24 +53,16 @@ namespace HD2Stub
 
         public ImprimanteHD2()
         {
-            NomAppareil = "HD2-SIMULEE";
-            NumeroSerie = "HD2000123";
-            Version = "1.0.0";
-            DelaiImpression = 100;
-            ConsommationParImpression = 1;
             _tetes.Add(new Tete { Id = 0, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 35.5 });
             _tetes.Add(new Tete { Id = 1, Statut = "ok", TypeEncre = "black", Capacite = 500, Volume = 0, Temp = 36.0 });
         }
 
-        public string NomAppareil { get; set; }
-        public string NumeroSerie { get; set; }
-        public string Version { get; set; }
-
-        /// <summary>Délai (ms) d'impression d'une image dynamique en file ; lu au démarrage.</summary>
-        public int DelaiImpression { get; set; }
+        public string NomAppareil { get; } = "HD2-SIMULEE";
+        public string NumeroSerie { get; } = "HD2000123";
+        public string Version { get; } = "1.0.0";
 
         /// <summary>Encre consommée par chaque impression, dans chaque tête.</summary>
-        public int ConsommationParImpression { get; set; }
+        public int ConsommationParImpression { get; } = 1;
 
         public int PortTcp { get; private set; }
         public int PortHttp { get; private set; }
@@ -176,7 +155,6 @@ namespace HD2Stub
             // Les lignes JSON ne contiennent jamais de CR/LF brut : ReadLine découpe sur CRLF.
             while ((ligne = await lecteur.ReadLineAsync()) != null)
             {
-                if (ligne.Trim().Length == 0) continue;
                 JObject reponse = Traiter(ligne);
                 // Une seule écriture par réponse, le client s'arrêtant au premier bloc contenant CRLF.
                 byte[] octets = Encoding.UTF8.GetBytes(reponse.ToString(Formatting.None) + "\r\n");
@@ -189,10 +167,7 @@ namespace HD2Stub
         /// </summary>
         private JObject Traiter(string ligne)
         {
-            JObject requete;
-            try { requete = JObject.Parse(ligne); }
-            catch (JsonException) { return Erreur(CodeParametreInvalide, "JSON invalide"); }
-
+            JObject requete = JObject.Parse(ligne);
             string cle = (string)requete["request_type"] + " " + (string)requete["path"];
             Console.WriteLine("HD2 <- " + cle);
             lock (_verrou)
@@ -207,7 +182,7 @@ namespace HD2Stub
                         case "get /system/date_get": return LireHeure();
                         case "put /system/date_set": return DefinirHeure(requete);
                         case "post /engine/printjob": return DemarrerTravail(requete);
-                        case "delete /engine/printjob": return ArreterTravail(requete);
+                        case "delete /engine/printjob": return ArreterTravail();
                         case "put /engine/clear_cache": _imagesDynamiques.Clear(); return Ok();
                         case "get /engine/real": return TempsReel();
                         case "put /engine/printhead_clear": return NettoyerTetes(requete);
@@ -218,14 +193,13 @@ namespace HD2Stub
                         case "get /data/list": return ListerMessages(requete);
                         case "delete /data/data": return SupprimerMessage(requete);
                         case "put /project/ui_refresh": _rafraichissementsIHM++; return Ok();
-                        default: return Erreur(CodeRequeteInconnue, "Requête inconnue : " + cle);
+                        default: return Erreur("Requête inconnue : " + cle);
                     }
                 }
                 catch (Exception ex)
                 {
-                    // Valeur absente ou d'un type inattendu (ex. "abc" pour un nombre, base64 invalide) :
-                    // la requête reçoit quand même sa réponse.
-                    return Erreur(CodeParametreInvalide, ex.Message);
+                    // Valeur absente ou d'un type inattendu : la requête reçoit quand même sa réponse.
+                    return Erreur(ex.Message);
                 }
             }
         }
@@ -235,18 +209,12 @@ namespace HD2Stub
             return new JObject(new JProperty("status", "ok"));
         }
 
-        private static JObject Erreur(int code, string description)
+        private static JObject Erreur(string description)
         {
-            Console.WriteLine("HD2 -> erreur " + code + " : " + description);
+            Console.WriteLine("HD2 -> erreur : " + description);
             return new JObject(
                 new JProperty("status", "error"),
-                new JProperty("code", code),
                 new JProperty("descript", description));
-        }
-
-        private DateTime Horloge()
-        {
-            return DateTime.Now + _decalageHorloge;
         }
 
         private JObject Statut()
@@ -255,7 +223,6 @@ namespace HD2Stub
             foreach (Tete tete in _tetes)
             {
                 tetes.Add(new JObject(
-                    new JProperty("id", tete.Id),
                     new JProperty("attribute", new JObject(
                         new JProperty("status", tete.Volume < tete.Capacite ? tete.Statut : "empty"),
                         new JProperty("ink_type", tete.TypeEncre),
@@ -273,18 +240,15 @@ namespace HD2Stub
         {
             JObject reponse = Ok();
             reponse.Add("device_name", NomAppareil);
-            reponse.Add("ip_assignment", "static");
             reponse.Add("address", ((IPEndPoint)_ecouteTcp.LocalEndpoint).Address.ToString());
-            reponse.Add("netmask", "255.0.0.0");
             reponse.Add("serial_number", NumeroSerie);
             reponse.Add("version", Version);
-            reponse.Add("date", Horloge().ToString("yyyy-MM-dd HH:mm:ss"));
             return reponse;
         }
 
         private JObject LireHeure()
         {
-            DateTime maintenant = Horloge();
+            DateTime maintenant = DateTime.Now + _decalageHorloge;
             JObject reponse = Ok();
             reponse.Add("year", maintenant.Year);
             reponse.Add("month", maintenant.Month);
@@ -297,10 +261,6 @@ namespace HD2Stub
 
         private JObject DefinirHeure(JObject requete)
         {
-            string[] cles = { "year", "month", "day", "hour", "minute", "second" };
-            if (cles.Any(c => requete[c] == null))
-                return Erreur(CodeParametreInvalide, "Date incomplète");
-            // Le constructeur rejette les valeurs hors limites (ArgumentOutOfRangeException).
             DateTime nouvelle = new DateTime((int)requete["year"], (int)requete["month"], (int)requete["day"],
                 (int)requete["hour"], (int)requete["minute"], (int)requete["second"]);
             _decalageHorloge = nouvelle - DateTime.Now;
@@ -312,31 +272,28 @@ namespace HD2Stub
             string nom = (string)requete["attribute"]?["print_data_name"];
             Message message = _messages.Values.FirstOrDefault(m => m.Nom == nom);
             if (message == null)
-                return Erreur(CodeIdInconnu, "Message inconnu : " + nom);
+                return Erreur("Message inconnu : " + nom);
 
             foreach (Source source in SourcesDe(message))
             {
                 if (!_images.ContainsKey(source.Chemin))
-                    return Erreur(CodeImageManquante, "Image absente : " + source.Chemin);
+                    return Erreur("Image absente : " + source.Chemin);
             }
             if (_tetes.Any(t => t.Volume >= t.Capacite))
-                return Erreur(CodeEncreVide, "Encre vide");
+                return Erreur("Encre vide");
 
             _etat = "started";
             _messageCourant = message.Nom;
-            _idTravail = ++_dernierIdTravail;
             return new JObject(
                 new JProperty("status", "ok"),
-                new JProperty("id", _idTravail),
-                new JProperty("hash", requete["hash"]));
+                new JProperty("id", ++_dernierIdTravail));
         }
 
-        private JObject ArreterTravail(JObject requete)
+        /// <summary>
+        /// Arrête le travail en cours (HD2 envoie toujours l'id 0, qui le désigne).
+        /// </summary>
+        private JObject ArreterTravail()
         {
-            int id = (int?)requete["id"] ?? 0;
-            // L'id 0 désigne le travail en cours.
-            if (id != 0 && (id != _idTravail || _etat == "stopped"))
-                return Erreur(CodeIdInconnu, "Travail inconnu : " + id);
             _etat = "stopped";
             _messageCourant = "";
             return Ok();
@@ -354,17 +311,13 @@ namespace HD2Stub
 
         private JObject NettoyerTetes(JObject requete)
         {
-            JArray ids = requete["id"] as JArray;
-            JArray colonnes = requete["columns"] as JArray;
-            if (ids == null || colonnes == null || ids.Count == 0 || ids.Count != colonnes.Count)
-                return Erreur(CodeParametreInvalide, "Tableaux id et columns absents ou de longueurs différentes");
-            foreach (JToken id in ids)
+            foreach (JToken id in requete["id"])
             {
                 if (!_tetes.Any(t => t.Id == (int)id))
-                    return Erreur(CodeIdInconnu, "Tête inconnue : " + id);
+                    return Erreur("Tête inconnue : " + id);
             }
-            if (colonnes.Any(c => (int)c <= 0))
-                return Erreur(CodeParametreInvalide, "Nombre de colonnes invalide");
+            if (requete["columns"].Any(c => (int)c <= 0))
+                return Erreur("Nombre de colonnes invalide");
             return Ok();
         }
 
@@ -372,12 +325,10 @@ namespace HD2Stub
         {
             string nomSource = (string)requete["name"];
             if (!_sources.Values.Any(s => s.Nom == nomSource))
-                return Erreur(CodeIdInconnu, "Source inconnue : " + nomSource);
-            byte[] image = Convert.FromBase64String((string)requete["content"] ?? "");
-            if (image.Length != (int?)requete["size"])
-                return Erreur(CodeImageInvalide, "Taille différente de size");
+                return Erreur("Source inconnue : " + nomSource);
+            byte[] image = Convert.FromBase64String((string)requete["content"]);
             if (!EstBmp(image))
-                return Erreur(CodeImageInvalide, "Image BMP invalide");
+                return Erreur("Image BMP invalide");
 
             if (!_imagesDynamiques.TryGetValue(nomSource, out var file))
                 _imagesDynamiques[nomSource] = file = new Queue<byte[]>();
@@ -411,55 +362,30 @@ namespace HD2Stub
 
         private IEnumerable<Source> SourcesDe(Message message)
         {
-            return message.Objets.Where(_objets.ContainsKey)
-                .SelectMany(id => _objets[id].Sources)
-                .Where(_sources.ContainsKey)
-                .Select(id => _sources[id])
-                .ToList();
+            return message.Objets.SelectMany(id => _objets[id].Sources).Select(id => _sources[id]).ToList();
         }
 
         private JObject CreerSource(JObject requete)
         {
-            string nom = (string)requete["name"];
-            string chemin = (string)requete["attribute"]?["path"];
-            if (string.IsNullOrEmpty(nom) || string.IsNullOrEmpty(chemin) || (string)requete["type"] != "image")
-                return Erreur(CodeParametreInvalide, "Source image sans nom ou sans chemin");
-            Source source = new Source { Id = ++_dernierIdSource, Nom = nom, Chemin = chemin, Page = (int?)requete["attribute"]["page"] ?? 0 };
+            Source source = new Source { Id = ++_dernierIdSource, Nom = (string)requete["name"], Chemin = (string)requete["attribute"]["path"] };
             _sources[source.Id] = source;
             return Cree(requete, source.Id);
         }
 
         private JObject CreerObjet(JObject requete)
         {
-            JArray liste = requete["source_list"] as JArray;
-            if (string.IsNullOrEmpty((string)requete["name"]) || liste == null || liste.Count == 0)
-                return Erreur(CodeParametreInvalide, "Objet sans nom ou sans source");
-            List<int> ids = liste.Select(s => (int)s["id"]).ToList();
-            int inconnu = ids.FirstOrDefault(id => !_sources.ContainsKey(id), -1);
-            if (inconnu != -1)
-                return Erreur(CodeIdInconnu, "Source inconnue : " + inconnu);
-            Objet objet = new Objet { Id = ++_dernierIdObjet, Nom = (string)requete["name"], Style = requete["style"] as JObject, Sources = ids };
+            Objet objet = new Objet { Id = ++_dernierIdObjet, Sources = requete["source_list"].Select(s => (int)s["id"]).ToList() };
             _objets[objet.Id] = objet;
             return Cree(requete, objet.Id);
         }
 
         private JObject CreerMessage(JObject requete)
         {
-            JArray liste = requete["object_list"] as JArray;
-            if (string.IsNullOrEmpty((string)requete["name"]) || liste == null || liste.Count == 0)
-                return Erreur(CodeParametreInvalide, "Message sans nom ou sans objet");
-            List<int> ids = liste.Select(o => (int)o["id"]).ToList();
-            int inconnu = ids.FirstOrDefault(id => !_objets.ContainsKey(id), -1);
-            if (inconnu != -1)
-                return Erreur(CodeIdInconnu, "Objet inconnu : " + inconnu);
-            long maintenant = new DateTimeOffset(Horloge()).ToUnixTimeSeconds();
-            Message message = new Message { Id = ++_dernierIdMessage, Nom = (string)requete["name"], Creation = maintenant, Modification = maintenant, Objets = ids };
+            if (string.IsNullOrEmpty((string)requete["name"]))
+                return Erreur("Message sans nom");
+            Message message = new Message { Id = ++_dernierIdMessage, Nom = (string)requete["name"], Objets = requete["object_list"].Select(o => (int)o["id"]).ToList() };
             _messages[message.Id] = message;
-            JObject reponse = Cree(requete, message.Id);
-            reponse.Add("attribute", new JObject(
-                new JProperty("created_time", message.Creation),
-                new JProperty("modified_time", message.Modification)));
-            return reponse;
+            return Cree(requete, message.Id);
         }
 
         private static JObject Cree(JObject requete, int id)
@@ -472,17 +398,9 @@ namespace HD2Stub
 
         private JObject ListerMessages(JObject requete)
         {
-            int decalage = (int?)requete["offset"] ?? 0;
-            int nombre = (int?)requete["num"] ?? 10;
-            if (decalage < 0 || nombre < 0)
-                return Erreur(CodeParametreInvalide, "offset ou num négatif");
-            JArray liste = new JArray(_messages.Values.OrderBy(m => m.Id).Skip(decalage).Take(nombre).Select(m => new JObject(
+            JArray liste = new JArray(_messages.Values.OrderBy(m => m.Id).Skip((int)requete["offset"]).Take((int)requete["num"]).Select(m => new JObject(
                 new JProperty("id", m.Id),
-                new JProperty("name", m.Nom),
-                new JProperty("attribute", new JObject(
-                    new JProperty("created_time", m.Creation),
-                    new JProperty("modified_time", m.Modification),
-                    new JProperty("permission", "rw"))))));
+                new JProperty("name", m.Nom))));
             JObject reponse = Ok();
             reponse.Add("data_list", liste);
             return reponse;
@@ -490,9 +408,9 @@ namespace HD2Stub
 
         private JObject SupprimerMessage(JObject requete)
         {
-            int id = (int?)requete["id"] ?? 0;
+            int id = (int)requete["id"];
             if (!_messages.Remove(id))
-                return Erreur(CodeIdInconnu, "Message inconnu : " + id);
+                return Erreur("Message inconnu : " + id);
             return Ok();
         }
 
@@ -530,7 +448,7 @@ namespace HD2Stub
             byte[] corps = recu.ToArray().Skip(finEntetes + 4).Take(longueur).ToArray();
 
             int code;
-            JObject reponse = TraiterHttp(ligneRequete[0], ligneRequete.Length > 1 ? ligneRequete[1] : "", corps, out code);
+            JObject reponse = TraiterHttp(ligneRequete[0], ligneRequete[1], corps, out code);
             byte[] contenu = Encoding.UTF8.GetBytes(reponse.ToString(Formatting.None));
             byte[] entete = Encoding.ASCII.GetBytes("HTTP/1.1 " + code + " " + (code == 200 ? "OK" : "Error") + "\r\n" +
                 "Content-Type: application/json\r\nContent-Length: " + contenu.Length + "\r\nConnection: close\r\n\r\n");
@@ -539,34 +457,28 @@ namespace HD2Stub
 
         private JObject TraiterHttp(string methode, string cible, byte[] corps, out int code)
         {
-            const string Ressource = "/resource/file?path=";
             Console.WriteLine("HD2 <- HTTP " + methode + " " + cible);
-            code = 404;
-            if (!cible.StartsWith(Ressource))
-                return Erreur(CodeRequeteInconnue, "Ressource inconnue : " + cible);
-            string chemin = Uri.UnescapeDataString(cible.Substring(Ressource.Length));
-            code = 400;
-            if (!chemin.StartsWith(PrefixeImages) || !chemin.EndsWith(".bmp") || chemin.Length <= PrefixeImages.Length + 4)
-                return Erreur(CodeParametreInvalide, "Chemin d'image invalide : " + chemin);
-
+            // Cible : /resource/file?path=<chemin encodé>
+            string chemin = Uri.UnescapeDataString(cible.Substring(cible.IndexOf('=') + 1));
             lock (_verrou)
             {
                 if (methode == "POST")
                 {
+                    code = 400;
                     if (!EstBmp(corps))
-                        return Erreur(CodeImageInvalide, "Image BMP invalide");
+                        return Erreur("Image BMP invalide");
                     _images[chemin] = corps;
-                    code = 200;
-                    return Ok();
                 }
-                if (methode == "DELETE")
+                else
                 {
-                    code = _images.Remove(chemin) ? 200 : 404;
-                    return code == 200 ? Ok() : Erreur(CodeImageManquante, "Image absente : " + chemin);
+                    // DELETE
+                    code = 404;
+                    if (!_images.Remove(chemin))
+                        return Erreur("Image absente : " + chemin);
                 }
             }
-            code = 405;
-            return Erreur(CodeRequeteInconnue, "Méthode non prise en charge : " + methode);
+            code = 200;
+            return Ok();
         }
 
         /// <summary>
