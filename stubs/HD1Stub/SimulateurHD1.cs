@@ -15,6 +15,7 @@ namespace HD1Stub
     public class SimulateurHD1 : IDisposable
     {
         private const string BlocMessage = "\u000B\0ZALRETOR\0";
+        private const string Nom = "HD1";
 
         private readonly object _etat = new object();
         private readonly List<TcpClient> _clients = new List<TcpClient>();
@@ -39,13 +40,11 @@ namespace HD1Stub
 
         public uint NumSerie { get; }
         public int Port { get; private set; }
-        public string Nom { get; set; } = "HD1";
         public uint CompteurProduit { get; set; }
         public bool EnImpression { get; set; }
         public uint PartsV { get; set; } = 1;
         public double PasMax { get; set; } = 5000;
         public double PasRestants { get; set; } = 5000;
-        public double ConsommationParProduit { get; set; } = 1;
         public ushort Retard { get; private set; }
         /// <summary>Dernier fichier BMP reçu en entier et valide, null sinon.</summary>
         public byte[] Image { get; private set; }
@@ -83,7 +82,8 @@ namespace HD1Stub
                 if (!EnImpression)
                     return;
                 CompteurProduit++;
-                PasRestants = Math.Max(0, PasRestants - ConsommationParProduit);
+                // Un pas d'encre par produit
+                PasRestants = Math.Max(0, PasRestants - 1);
                 if (PasRestants == 0)
                     EnImpression = false;
             }
