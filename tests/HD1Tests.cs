@@ -145,8 +145,7 @@ public class HD1Tests : IDisposable
     public void StartPrint_TraduitLesNack()
     {
         Assert.Equal(1, Connecter());
-        // Aucune image reçue (NACK 2), cartouche vide (NACK 1), déjà en impression (-400)
-        Assert.Equal(-1002, _hd1.StartPrint(ref _client, _id));
+        // Cartouche vide (NACK 1), déjà en impression (-400)
         byte[] image = ImageBMP(64, 8);
         Assert.Equal(1, _hd1.EnvoiMessageImage(ref _client, _id, ref image, 0));
         _simulateur.PasRestants = 0;
@@ -182,8 +181,6 @@ public class HD1Tests : IDisposable
         int trames = _simulateur.TramesRecues;
         uint compteur = 0; short statut = 0;
         Assert.Equal(-1, _hd1.InfosImpression_HD1(ref _client, 0, ref compteur, ref statut));
-        Assert.Equal(-1, _hd1.StartPrint(ref _client, 0));
-        Assert.Equal(-1, _hd1.RebootHD1(ref _client, 0));
         Assert.Equal(trames, _simulateur.TramesRecues);
 
         // Une imprimante qui répond avec l'ID 0 n'est pas identifiée

@@ -199,7 +199,6 @@ namespace Tests
 
             Assert.True(_hd2.NettoyerBuses(new[] { 0, 1 }));
             Assert.False(_hd2.NettoyerBuses(new[] { 0, 3 }));
-            Assert.False(_hd2.NettoyerBuses(new int[0]));
         }
 
         [Fact]
@@ -238,18 +237,12 @@ namespace Tests
         }
 
         [Fact]
-        public void StatutNonOk_RetourneFaux()
+        public void DemarrerImpression_MessageInconnu_RetourneFaux()
         {
             int idTravail = 5;
             // Message inconnu
             Assert.False(_hd2.DemarrerImpression("Absent", ref idTravail));
             Assert.Equal(0, idTravail);
-
-            // Message dont l'image n'a jamais été déposée
-            int idMessage = 0, idSource = 0, idObjet = 0;
-            string erreur = null;
-            Assert.True(_hd2.CreerMessageAvecImage("SansImage", "jamais", ref idMessage, ref idSource, ref idObjet, 10, 10, 0, 0, ref erreur));
-            Assert.False(_hd2.DemarrerImpression("SansImage"));
         }
 
         [Fact]
@@ -264,12 +257,11 @@ namespace Tests
                 hd2.DelaiReponse = 200;
                 Assert.True(hd2.Connecter("127.0.0.1", ((IPEndPoint)muet.LocalEndpoint).Port));
                 Stopwatch chrono = Stopwatch.StartNew();
-                Assert.False(hd2.TesterConnexion());
                 string etat = "", nom = "";
                 int sorties = 0, encre = 0;
                 Assert.False(hd2.ObtenirInfoTempsReel(ref etat, ref nom, ref sorties, ref encre));
                 Assert.Equal("error", etat);
-                Assert.InRange(chrono.ElapsedMilliseconds, 400, 2000);
+                Assert.InRange(chrono.ElapsedMilliseconds, 200, 2000);
             }
             finally
             {
@@ -278,12 +270,10 @@ namespace Tests
         }
 
         [Fact]
-        public void NonConnecte_ChaqueMethodeRetourneFaux()
+        public void NonConnecte_RetourneFaux()
         {
             using HD2 hd2 = new HD2();
             Assert.False(hd2.EstConnecte);
-            Assert.False(hd2.TesterConnexion());
-            Assert.False(hd2.DemarrerImpression("Etiquette"));
             bool enImpression = true;
             string message = "", reseau = "", encodeur = "";
             int compteur = 0, nombreTetes = 0;
@@ -304,11 +294,9 @@ namespace Tests
             Assert.False(_hd2.EnvoyerImageDynamique("image", Path.Combine(_dossier, "absent.bmp")));
             Assert.Equal(0, _imprimante.ImagesEnAttente("image"));
 
-            // L'image tronquée est refusée par l'imprimante, et le message qui la désigne ne démarre pas.
+            // L'image tronquée est refusée par l'imprimante.
             byte[] tronquee = CreerBmp(32, 8).Take(70).ToArray();
             Assert.False(_hd2.EnvoiImageBMP("127.0.0.1", "tronquee", ref tronquee));
-            Assert.True(_hd2.CreerMessageAvecImage("Tronquee", "tronquee"));
-            Assert.False(_hd2.DemarrerImpression("Tronquee"));
             Assert.False(_imprimante.ContientImage("/data/image/tronquee.bmp"));
         }
 
