@@ -297,7 +297,7 @@ namespace CommHD2
         {
             try
             {
-                // Same 10-character cut as EnvoiImageBMP, so the uploaded file is the one deleted.
+                // Nom coupé à 10 caractères comme dans EnvoiImageBMP : le fichier supprimé est celui déposé.
                 HttpClient ClientHTTP = new HttpClient();
                 string Url = "http://" + AdresseIP + ":" + _portHttp + "/resource/file?path=%2Fdata%2Fimage%2F" + Strings.Left(NomImage, 10) + ".bmp";
 
@@ -1152,7 +1152,7 @@ namespace CommHD2
                     // En-tête DIB
                     ecrivain.Write(40);
                     ecrivain.Write(largeur);
-                    // Signed source height: rows keep their stored order, bottom-up or top-down.
+                    // Hauteur signée de la source : les lignes gardent leur ordre, de bas en haut ou de haut en bas.
                     ecrivain.Write(BitConverter.ToInt32(donnees, 22));
                     ecrivain.Write((short)1);
                     ecrivain.Write((short)1); // 1 bit par pixel
@@ -1184,7 +1184,7 @@ namespace CommHD2
                     // after the first is misread.
                     int largeurLigneBMPSource = (largeur * profondeurCouleur + 31) / 32 * 4;
 
-                    // Rows are copied in stored order, so the image is not flipped.
+                    // Lignes copiées dans l'ordre stocké : l'image n'est pas retournée.
                     for (int ligne = 0; ligne < hauteur; ligne++)
                     {
                         // The bit packing state is reset for every row, so no row ever starts

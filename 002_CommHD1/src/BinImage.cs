@@ -20,14 +20,14 @@ namespace CommHD1
         public const int TailleBloc = 4096;
 
         /// <summary>
-        /// Construit une trame bloc d'image. Retourne null pour un ID à 0, un bloc vide ou trop long.
+        /// Construit une trame bloc d'image. Retourne null pour un ID à 0 ou une position hors du fichier.
         /// </summary>
         /// <param name="ID_HD1">Cible</param>
         /// <param name="Image">Fichier BMP complet</param>
         /// <param name="Position">Position du bloc dans le fichier</param>
         public static string Message(uint ID_HD1, byte[] Image, int Position)
         {
-            if (ID_HD1 == 0 | Image == null)
+            if (ID_HD1 == 0)
                 return null;
             int Taille = Math.Min(TailleBloc, Image.Length - Position);
             if (Position < 0 | Taille <= 0)
