@@ -50,17 +50,12 @@ namespace ElvoLio.UI.Pages
         #endregion
 
         #region DROITS DE LA LICENCE
-        private static List<string> _imprimantesAutorisees = new List<string>();
         /// <summary>
         /// Identifiants des machines autorisées, toutes catégories confondues. Jamais null : la
         /// liste est remplacée, jamais modifiée sur place, car les gestionnaires la lisent depuis
         /// d'autres threads.
         /// </summary>
-        public static List<string> ImprimantesAutorisees
-        {
-            get => _imprimantesAutorisees;
-            set => _imprimantesAutorisees = value ?? new List<string>();
-        }
+        public static List<string> ImprimantesAutorisees { get; set; } = new List<string>();
         public static int MaxImprimantes { get; set; }
         public static int MaxJetEncre { get; set; }
         public static int MaxBanderolage { get; set; }

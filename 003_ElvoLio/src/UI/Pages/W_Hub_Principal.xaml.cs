@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using ElvoLio.Controleur.Indispensable;
@@ -248,11 +250,12 @@ namespace ElvoLio.UI.Pages
 
         /// <summary>
         /// Montre les notes de version que ValiderLicence.VerifierMiseAJourAsync a enregistrées,
-        /// avec le lien de la mise à jour trouvée par App au démarrage.
+        /// avec le lien de la mise à jour trouvée par App au démarrage, puis l'installe si
+        /// l'utilisateur l'accepte.
         /// </summary>
         private async void bt_MiseAJour_Click(object sender, RoutedEventArgs e)
         {
-            // Les notes de la version proposée, sinon les dernières reçues.
+            // Les notes dans la langue de l'interface, sinon les premières reçues.
             PatchNotesData notes = null;
             try
             {
@@ -260,9 +263,9 @@ namespace ElvoLio.UI.Pages
                 if (File.Exists(chemin))
                 {
                     var toutesLesNotes = JsonSerializer.Deserialize<Dictionary<string, PatchNotesData>>(File.ReadAllText(chemin));
-                    if (toutesLesNotes != null && !toutesLesNotes.TryGetValue(App.UpdateVersion ?? "", out notes))
+                    if (toutesLesNotes != null && !toutesLesNotes.TryGetValue(AppConfig.Current.Interface.choixLangue ?? "", out notes))
                     {
-                        notes = toutesLesNotes.Values.LastOrDefault();
+                        notes = toutesLesNotes.Values.FirstOrDefault();
                     }
                 }
             }
@@ -274,8 +277,42 @@ namespace ElvoLio.UI.Pages
 
             if (reponse == "oui" && !string.IsNullOrEmpty(urlMaj))
             {
-                Process.Start(new ProcessStartInfo { FileName = urlMaj, UseShellExecute = true });
+                await InstallerMiseAJourAsync(urlMaj);
             }
+        }
+
+        /// <summary>
+        /// Télécharge l'installateur dans le dossier temporaire (ElvoLio_Update_*.exe, effacé par
+        /// App au démarrage suivant) et ne le lance qu'après Control_Utils.VerifierInstalleurMiseAJour :
+        /// empreinte du manifeste signé (ValiderLicence.DernierSha256MiseAJour), Authenticode et
+        /// éditeur. L'application se ferme pour laisser l'installateur la remplacer.
+        /// </summary>
+        private async Task InstallerMiseAJourAsync(string urlMaj)
+        {
+            string cheminSetup = Path.Combine(Path.GetTempPath(), "ElvoLio_Update_" + App.UpdateVersion + ".exe");
+            bool verifie = false;
+            try
+            {
+                using (var client = new HttpClient())
+                {
+                    await File.WriteAllBytesAsync(cheminSetup, await client.GetByteArrayAsync(urlMaj));
+                }
+                verifie = Control_Utils.VerifierInstalleurMiseAJour(cheminSetup, ValiderLicence.DernierSha256MiseAJour);
+            }
+            catch { }
+
+            if (!verifie)
+            {
+                try { File.Delete(cheminSetup); } catch { }
+                W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Erreur_Generique", "err"), _lang.GetFromPage("Erreur_Generique", "err_produite_retry"), "erreur", this);
+                return;
+            }
+
+            string choix = await W_MessageBox.DemanderChoixAsync(_lang.GetFromPage("MessageBox", "titre_maj_prete"), App.UpdateVersion, "redemarrer");
+            if (choix != "oui") return;
+
+            Process.Start(new ProcessStartInfo { FileName = cheminSetup, UseShellExecute = true });
+            Application.Current.Shutdown();
         }
 
         /// <summary>

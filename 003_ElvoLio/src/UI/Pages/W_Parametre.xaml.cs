@@ -42,25 +42,25 @@ namespace ElvoLio.UI.Pages
             bt_Annuler.Content = _lang.GetFromPage("Copies", "bt_Annuler");
             bt_Enregistrer.Content = _lang.GetFromPage("Menu", "Enregistrer");
 
-            ti_General.Header = _lang.GetFromPage("Parametre", "titre_General") ?? "Général";
-            ti_Langues.Header = _lang.GetFromPage("Parametre", "titre_Langues") ?? "Langues";
-            ti_Utilisateurs.Header = _lang.GetFromPage("Parametre", "titre_Utilisateurs") ?? "Utilisateurs";
-            ti_Informations.Header = _lang.GetFromPage("Parametre", "titre_Informations") ?? "Informations";
+            ti_General.Header = _lang.GetFromPage("Parametre", "titre_General");
+            ti_Langues.Header = _lang.GetFromPage("Parametre", "titre_Langues");
+            ti_Utilisateurs.Header = _lang.GetFromPage("Parametre", "titre_Utilisateurs");
+            ti_Informations.Header = _lang.GetFromPage("Parametre", "titre_Informations");
 
-            lb_Theme.Text = _lang.GetFromPage("Parametre", "lb_Theme") ?? "Thème";
-            lb_Unite.Text = _lang.GetFromPage("Parametre", "lb_Unite") ?? "Unité de mesure";
-            ch_SauvegardeAuto.Content = _lang.GetFromPage("Parametre", "ch_SauvegardeAuto") ?? "Sauvegarde automatique";
-            ch_NotifMaj.Content = _lang.GetFromPage("Parametre", "ch_NotifMaj") ?? "Notifications de mise à jour";
+            lb_Theme.Text = _lang.GetFromPage("Parametre", "lb_Theme");
+            lb_Unite.Text = _lang.GetFromPage("Parametre", "lb_Unite");
+            ch_SauvegardeAuto.Content = _lang.GetFromPage("Parametre", "ch_SauvegardeAuto");
+            ch_NotifMaj.Content = _lang.GetFromPage("Parametre", "ch_NotifMaj");
             ch_DateWeekend.Content = _lang.GetFromPage("Parametre", "drt_NotifDateWeekend");
-            lb_DossierSave.Text = _lang.GetFromPage("Parametre", "lb_DossierSave") ?? "Dossier de sauvegarde";
-            lb_Excel.Text = _lang.GetFromPage("Parametre", "lb_Excel") ?? "Dossier du fichier Excel";
-            lb_DossierMasque.Text = _lang.GetFromPage("Parametre", "lb_DossierMasque") ?? "Fichier des masques";
+            lb_DossierSave.Text = _lang.GetFromPage("Parametre", "lb_DossierSave");
+            lb_Excel.Text = _lang.GetFromPage("Parametre", "lb_Excel");
+            lb_DossierMasque.Text = _lang.GetFromPage("Parametre", "lb_DossierMasque");
 
-            lb_NomUtilisateur.Text = _lang.GetFromPage("Parametre", "lb_NomUtilisateur") ?? "Nom";
+            lb_NomUtilisateur.Text = _lang.GetFromPage("Parametre", "lb_NomUtilisateur");
             lb_MotDePasse.Text = _lang.GetFromPage("Copies", "titre_Motdepasse");
-            bt_AjouterUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_AjouterUtilisateur") ?? "Ajouter";
-            bt_SupprimerUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_SupprimerUtilisateur") ?? "Supprimer";
-            bt_ModifierUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_ModifierUtilisateur") ?? "Enregistrer l'utilisateur";
+            bt_AjouterUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_AjouterUtilisateur");
+            bt_SupprimerUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_SupprimerUtilisateur");
+            bt_ModifierUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_ModifierUtilisateur");
         }
 
         private void ChargerParametres()
