@@ -515,6 +515,14 @@ namespace ElvoLio
             e.Handled = true;
 
             if (sender is Button btn && btn.DataContext is MachineViewModel machineVM)
+                OuvrirParametresMachine(machineVM, this);
+        }
+
+        /// <summary>
+        /// Paramètres d'une machine, depuis l'éditeur ou le hub.
+        /// </summary>
+        internal static void OuvrirParametresMachine(MachineViewModel machineVM, Window owner)
+        {
             {
                 var def = MachineFactory.ObtenirDefinition(machineVM.Nom);
 
@@ -534,14 +542,14 @@ namespace ElvoLio
                     }
                     catch (Exception ex)
                     {
-                        W_MessageBox.AfficherMessageBox(_lang.GetFromPage("MessageBox", "titre_4") ?? "Erreur", $"Impossible d'ouvrir les propriétés d'impression Windows.\n{ex.Message}", "erreur", this);
+                        W_MessageBox.AfficherMessageBox(new LanguageManager().GetFromPage("MessageBox", "titre_4") ?? "Erreur", $"Impossible d'ouvrir les propriétés d'impression Windows.\n{ex.Message}", "erreur", owner);
                     }
                 }
                 else
                 {
                     // Ouvre la fenêtre modale
                     W_ParametreMachine fenetreParam = new W_ParametreMachine(machineVM);
-                    fenetreParam.Owner = Window.GetWindow(this); // Centre la fenêtre par rapport à l'app
+                    fenetreParam.Owner = Window.GetWindow(owner); // Centre la fenêtre par rapport à l'app
                     fenetreParam.ShowDialog(); // Bloque l'utilisateur tant qu'il n'a pas cliqué sur OK/Annuler
                 }
             }

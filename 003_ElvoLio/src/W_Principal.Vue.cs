@@ -208,8 +208,31 @@ namespace ElvoLio
                 tb.SetBinding(TextBlock.ForegroundProperty, new Binding("ActiveMachine.StatutCouleurHex") { Source = this });
             foreach (TextBlock tb in new[] { txt_TypeMachineActuelle, tb_InfoMachine })
                 tb.VerticalAlignment = VerticalAlignment.Center;
+
+            // Encre (ni tampon ni file Windows), batterie des tampons, file Windows et bouton TTO
+            var encre = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            encre.SetBinding(TextBlock.TextProperty, new Binding("ActiveMachine.NiveauEncre") { Source = this, StringFormat = "{0:0} %" });
+            encre.SetBinding(VisibilityProperty, new Binding("ActiveMachine.AfficherEncre") { Source = this, Converter = new BooleanToVisibilityConverter(), FallbackValue = Visibility.Collapsed });
+            var batterieIcone = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            var batterieTexte = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            batterieIcone.SetResourceReference(TextBlock.FontFamilyProperty, "Segoe_Fluent_Icons");
+            batterieIcone.SetBinding(TextBlock.TextProperty, new Binding("ActiveMachine.BatteryIcone") { Source = this });
+            batterieTexte.SetBinding(TextBlock.TextProperty, new Binding("ActiveMachine.BatteryTexte") { Source = this });
+            foreach (TextBlock tb in new[] { batterieIcone, batterieTexte })
+                tb.SetBinding(TextBlock.ForegroundProperty, new Binding("ActiveMachine.BatteryCouleur") { Source = this });
+            var batterie = Remplir(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0, 0, 0) }, batterieIcone, batterieTexte);
+            batterie.SetBinding(VisibilityProperty, new Binding("ActiveMachine.BatteryVisibility") { Source = this, FallbackValue = Visibility.Collapsed });
+            var spouleur = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            spouleur.SetBinding(TextBlock.TextProperty, new Binding("ActiveMachine.InfoSpouleurTexte") { Source = this });
+            spouleur.SetBinding(VisibilityProperty, new Binding("ActiveMachine.AfficherSpouleur") { Source = this, Converter = new BooleanToVisibilityConverter(), FallbackValue = Visibility.Collapsed });
+            var boutonTTO = new Button { Margin = new Thickness(8, 0, 0, 0) };
+            boutonTTO.SetBinding(ContentControl.ContentProperty, new Binding("ActiveMachine.TexteBoutonTTO") { Source = this });
+            boutonTTO.SetBinding(ButtonBase.CommandProperty, new Binding("ActiveMachine.ActionBoutonTTOCommand") { Source = this });
+            boutonTTO.SetBinding(VisibilityProperty, new Binding("ActiveMachine.TTOVisibility") { Source = this, FallbackValue = Visibility.Collapsed });
+            // Commandes montrées tant que la machine active répond
+            br_CommandeMachine.SetBinding(VisibilityProperty, new Binding("ActiveMachine.PanneauCommandeVisibility") { Source = this });
             gr_Info_Machine.Children.Add(Remplir(new StackPanel { Orientation = Orientation.Horizontal },
-                BtnSelectMachine, txt_TypeMachineActuelle, tb_InfoMachine, icone, statut, message));
+                BtnSelectMachine, txt_TypeMachineActuelle, tb_InfoMachine, icone, statut, message, encre, batterie, spouleur, boutonTTO));
         }
 
         /// <summary>
@@ -229,15 +252,44 @@ namespace ElvoLio
             parametres.SetResourceReference(Control.FontFamilyProperty, "Segoe_Fluent_Icons");
             parametres.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(BtnParametresMachine_Click));
             ligne.AppendChild(parametres);
-            var nom = new FrameworkElementFactory(typeof(TextBlock));
-            nom.SetBinding(TextBlock.TextProperty, new Binding("Nom"));
+            FrameworkElementFactory Texte(string chemin, string format = null)
+            {
+                var texte = new FrameworkElementFactory(typeof(TextBlock));
+                texte.SetBinding(TextBlock.TextProperty, new Binding(chemin) { StringFormat = format });
+                texte.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+                return texte;
+            }
+            var icone = Texte("IconeCode");
+            icone.SetResourceReference(TextBlock.FontFamilyProperty, "Segoe_Fluent_Icons");
+            icone.SetValue(TextBlock.FontSizeProperty, 20.0);
+            icone.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            ligne.AppendChild(icone);
+            var nom = Texte("Nom");
             nom.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
             nom.SetValue(DockPanel.DockProperty, Dock.Top);
             ligne.AppendChild(nom);
-            var etat = new FrameworkElementFactory(typeof(TextBlock));
-            etat.SetBinding(TextBlock.TextProperty, new Binding("StatutTexte"));
+            var description = Texte("Description");
+            description.SetValue(DockPanel.DockProperty, Dock.Top);
+            ligne.AppendChild(description);
+            // État | encre | file Windows | marque d'erreur
+            var etatLigne = new FrameworkElementFactory(typeof(StackPanel));
+            etatLigne.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var etat = Texte("StatutTexte");
             etat.SetBinding(TextBlock.ForegroundProperty, new Binding("StatutCouleurHex"));
-            ligne.AppendChild(etat);
+            etatLigne.AppendChild(etat);
+            var encre = Texte("NiveauEncre", "{0:0} %");
+            encre.SetBinding(VisibilityProperty, new Binding("EncreVisibility"));
+            etatLigne.AppendChild(encre);
+            var spouleur = Texte("InfoSpouleurTexte");
+            spouleur.SetBinding(VisibilityProperty, new Binding("SpouleurVisibility"));
+            etatLigne.AppendChild(spouleur);
+            var erreur = new FrameworkElementFactory(typeof(TextBlock));
+            erreur.SetValue(TextBlock.TextProperty, "\uE783");
+            erreur.SetValue(TextBlock.ForegroundProperty, Brushes.Red);
+            erreur.SetResourceReference(TextBlock.FontFamilyProperty, "Segoe_Fluent_Icons");
+            erreur.SetBinding(VisibilityProperty, new Binding("HasErreur") { Converter = new BooleanToVisibilityConverter() });
+            etatLigne.AppendChild(erreur);
+            ligne.AppendChild(etatLigne);
             lb_Machines.ItemTemplate = new DataTemplate { VisualTree = ligne };
 
             var liste = new Border { Child = lb_Machines, Width = 320, MaxHeight = 400, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };

@@ -189,6 +189,8 @@ namespace ElvoLio.Controleur.Machines
                         EtatImprimanteTexte = statut.EstEnImpression
                             ? (_lang.GetFromPage("Message_Info_Main", "22") ?? "Impression en cours...")
                             : (_lang.GetFromPage("Message_Statut_Imp", "3") ?? "Prête");
+                        // L'erreur RFID reste affichée jusqu'à la prochaine lecture ou gravure réussie.
+                        if (ErreurRfidActive) statut.MessageErreur = DernierMessageRfid;
                     }
                 }
                 catch

@@ -68,7 +68,9 @@ namespace ElvoLio.UI.Pages
         /// Mode sans machine connectée (licence accueil) : licence valide qui n'autorise aucune
         /// machine, la session sert uniquement à la conception.
         /// </summary>
-        public static bool EstModeSansMachine => !EstExpire && !string.IsNullOrEmpty(LicenseId) && ImprimantesAutorisees.Count == 0;
+        public static bool EstModeSansMachine => !EstExpire && !string.IsNullOrEmpty(LicenseId)
+            && MaxImprimantes == 0 && MaxJetEncre == 0 && MaxBanderolage == 0 && MaxGravure == 0
+            && MaxTraceur == 0 && MaxPrintAndCut == 0 && MaxLaser == 0;
 
         /// <summary>
         /// Nombre de machines autorisées pour une catégorie de <see cref="CategoriesMachine"/> ;

@@ -241,11 +241,8 @@ namespace ElvoLio.UI.Pages
 
         private void bt_ModifierMachine_Click(object sender, RoutedEventArgs e)
         {
-            if (lb_Machines.SelectedItem is not MachineViewModel machineVM) return;
-
-            W_ParametreMachine fenetreParam = new W_ParametreMachine(machineVM);
-            fenetreParam.Owner = this;
-            fenetreParam.ShowDialog();
+            if (lb_Machines.SelectedItem is MachineViewModel machineVM)
+                W_Principal.OuvrirParametresMachine(machineVM, this);
         }
 
         /// <summary>
