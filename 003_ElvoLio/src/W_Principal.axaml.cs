@@ -321,7 +321,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                         // The curvature sign is dropped, so the diameter field is always positive.
                         tb_DiametreCourbure.Text = Utils.convertirPxAuFormatUtilisateur(Math.Abs(assoc.Courbure)).ToString("0.##", CultureInfo.InvariantCulture);
 
-                        tb_Espacement_Ligne.Text = assoc.EspacementLigne.ToString("0.##", CultureInfo.InvariantCulture);
+                        tb_Espacement_Ligne.Text = Utils.convertirPxAuFormatUtilisateur(assoc.EspacementLigne).ToString("0.##", CultureInfo.InvariantCulture);
 
                         double cs = assoc.EspacementCaractere;
                         // Zero is shown as 0 without conversion. Any other spacing is converted

@@ -1,7 +1,12 @@
-// Stand-in du paquet SharpVectors (lecteur SVG vers WPF), qui n'est pas servi ici.
-// Seuls les membres qu'appelle Element_Image.GenererSource existent. Aucun rendu SVG n'est fait :
-// Read renvoie null, cas que l'appelant traite déjà (l'import SVG ne fait alors rien).
+// Stand-in du paquet SharpVectors (lecteur SVG vers WPF), qui n'est pas servi ici. Seuls les membres
+// qu'appelle Element_Image.GenererSource existent ; le rendu est confié au paquet Svg, qui dessine le
+// fichier en image à sa taille, posée dans un DrawingGroup.
+using System.Drawing.Imaging;
+using System.IO;
+using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Svg;
 
 namespace SharpVectors.Renderers.Wpf
 {
@@ -18,7 +23,7 @@ namespace SharpVectors.Converters
     using SharpVectors.Renderers.Wpf;
 
     /// <summary>
-    /// Lecteur de fichiers SVG. Sans moteur de rendu, il ne produit aucun dessin.
+    /// Lecteur de fichiers SVG.
     /// </summary>
     public class FileSvgReader
     {
@@ -27,11 +32,26 @@ namespace SharpVectors.Converters
         }
 
         /// <summary>
-        /// Renvoie null : le rendu SVG n'est pas disponible dans ce stand-in.
+        /// Dessin du fichier SVG, rendu à la taille que le document déclare.
         /// </summary>
         public DrawingGroup Read(string svgFileName)
         {
-            return null;
+            SvgDocument document = SvgDocument.Open(svgFileName);
+            using (System.Drawing.Bitmap rendu = document.Draw())
+            using (MemoryStream flux = new MemoryStream())
+            {
+                rendu.Save(flux, ImageFormat.Png);
+                flux.Position = 0;
+                BitmapImage image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = flux;
+                image.EndInit();
+
+                DrawingGroup dessin = new DrawingGroup();
+                dessin.Children.Add(new ImageDrawing(image, new Rect(0, 0, rendu.Width, rendu.Height)));
+                return dessin;
+            }
         }
     }
 }

@@ -51,6 +51,8 @@ namespace ElvoLio.UI.Pages
         public W_Masque_Etiquette(ModeleInterne modele, bool editer = false, bool forceChoixMachine = false)
         {
             InitializeComponent();
+            // Avant ChargerMasqueDepuisConfig, qui y sélectionne l'imprimante enregistrée
+            getRemplirImprimante();
 
             _modeleMachine = modele;
             isEditing = editer;

@@ -58,6 +58,7 @@ namespace ElvoLio.UI.Pages
 
             lb_NomUtilisateur.Text = _lang.GetFromPage("Parametre", "lb_NomUtilisateur");
             lb_MotDePasse.Text = _lang.GetFromPage("Copies", "titre_Motdepasse");
+            lb_DossierUtilisateur.Text = _lang.GetFromPage("Parametre", "lb_DossierUtilisateur");
             bt_AjouterUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_AjouterUtilisateur");
             bt_SupprimerUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_SupprimerUtilisateur");
             bt_ModifierUtilisateur.Content = _lang.GetFromPage("Parametre", "bt_ModifierUtilisateur");
@@ -182,6 +183,12 @@ namespace ElvoLio.UI.Pages
             if (dossier != null) tb_DossierMasque.Text = TemplateManager.DeplacerOuLierFichierMasque(dossier);
         }
 
+        private void bt_DossierUtilisateur_Click(object sender, RoutedEventArgs e)
+        {
+            // Dossier proposé par Ouvrir_Fichier à cet utilisateur.
+            tb_DossierUtilisateur.Text = ChoisirDossier(tb_DossierUtilisateur.Text) ?? tb_DossierUtilisateur.Text;
+        }
+
         // =====================================================================
         // UTILISATEURS
         // =====================================================================
@@ -192,6 +199,7 @@ namespace ElvoLio.UI.Pages
 
             tb_NomUtilisateur.Text = utilisateur.Nom;
             pb_MotDePasse.Clear();
+            tb_DossierUtilisateur.Text = utilisateur.DossierParDefaut;
 
             foreach (var categorie in UtilisateurManager.CategoriesDroitsDisponibles)
             {
@@ -231,6 +239,7 @@ namespace ElvoLio.UI.Pages
             {
                 Nom = tb_NomUtilisateur.Text.Trim(),
                 MotDePasse = string.IsNullOrEmpty(pb_MotDePasse.Password) ? "" : utils.Encrypt(pb_MotDePasse.Password),
+                DossierParDefaut = tb_DossierUtilisateur.Text,
                 Droits = LireDroits()
             };
             UtilisateurManager.AjouterUtilisateur(nouvelUtilisateur);
@@ -248,6 +257,7 @@ namespace ElvoLio.UI.Pages
             }
             // Un mot de passe vide laisse l'ancien en place.
             if (!string.IsNullOrEmpty(pb_MotDePasse.Password)) utilisateur.MotDePasse = utils.Encrypt(pb_MotDePasse.Password);
+            utilisateur.DossierParDefaut = tb_DossierUtilisateur.Text;
             utilisateur.Droits = LireDroits();
 
             UtilisateurManager.SauvegarderUtilisateurs();
