@@ -523,35 +523,33 @@ namespace ElvoLio
         /// </summary>
         internal static void OuvrirParametresMachine(MachineViewModel machineVM, Window owner)
         {
-            {
-                var def = MachineFactory.ObtenirDefinition(machineVM.Nom);
+            var def = MachineFactory.ObtenirDefinition(machineVM.Nom);
 
-                // Plain Windows-spooler printers, and unknown printers handled by
-                // ImprimanteManager, open the Windows printing preferences dialog instead of the
-                // in-app settings.
-                if ((def == null && machineVM.Manager is ImprimanteManager) || (def != null && def.Moteur == ModeleInterne.Spouleur_Windows && !def.SupporteCodeBrut))
+            // Plain Windows-spooler printers, and unknown printers handled by
+            // ImprimanteManager, open the Windows printing preferences dialog instead of the
+            // in-app settings.
+            if ((def == null && machineVM.Manager is ImprimanteManager) || (def != null && def.Moteur == ModeleInterne.Spouleur_Windows && !def.SupporteCodeBrut))
+            {
+                try
                 {
-                    try
+                    Process.Start(new ProcessStartInfo
                     {
-                        Process.Start(new ProcessStartInfo
-                        {
-                            FileName = "rundll32.exe",
-                            Arguments = $"printui.dll,PrintUIEntry /e /n \"{machineVM.Nom?.Replace("\"", "")}\"",
-                            UseShellExecute = true
-                        });
-                    }
-                    catch (Exception ex)
-                    {
-                        W_MessageBox.AfficherMessageBox(new LanguageManager().GetFromPage("MessageBox", "titre_4") ?? "Erreur", $"Impossible d'ouvrir les propriétés d'impression Windows.\n{ex.Message}", "erreur", owner);
-                    }
+                        FileName = "rundll32.exe",
+                        Arguments = $"printui.dll,PrintUIEntry /e /n \"{machineVM.Nom?.Replace("\"", "")}\"",
+                        UseShellExecute = true
+                    });
                 }
-                else
+                catch (Exception ex)
                 {
-                    // Ouvre la fenêtre modale
-                    W_ParametreMachine fenetreParam = new W_ParametreMachine(machineVM);
-                    fenetreParam.Owner = Window.GetWindow(owner); // Centre la fenêtre par rapport à l'app
-                    fenetreParam.ShowDialog(); // Bloque l'utilisateur tant qu'il n'a pas cliqué sur OK/Annuler
+                    W_MessageBox.AfficherMessageBox(new LanguageManager().GetFromPage("MessageBox", "titre_4") ?? "Erreur", $"Impossible d'ouvrir les propriétés d'impression Windows.\n{ex.Message}", "erreur", owner);
                 }
+            }
+            else
+            {
+                // Ouvre la fenêtre modale
+                W_ParametreMachine fenetreParam = new W_ParametreMachine(machineVM);
+                fenetreParam.Owner = Window.GetWindow(owner); // Centre la fenêtre par rapport à l'app
+                fenetreParam.ShowDialog(); // Bloque l'utilisateur tant qu'il n'a pas cliqué sur OK/Annuler
             }
         }
 
