@@ -285,7 +285,7 @@ namespace ElvoLio
             etatLigne.AppendChild(spouleur);
             var erreur = new FrameworkElementFactory(typeof(TextBlock));
             erreur.SetValue(TextBlock.TextProperty, "\uE783");
-            erreur.SetValue(TextBlock.ForegroundProperty, Brushes.Red);
+            erreur.SetBinding(TextBlock.ForegroundProperty, new Binding("StatutCouleurHex"));
             erreur.SetResourceReference(TextBlock.FontFamilyProperty, "Segoe_Fluent_Icons");
             erreur.SetBinding(VisibilityProperty, new Binding("HasErreur") { Converter = new BooleanToVisibilityConverter() });
             etatLigne.AppendChild(erreur);
