@@ -95,7 +95,7 @@ internal static class BinVerifTrame
         // The code of the NACK byte at position 15 maps to -1000 minus that code: 1 gives -1001
         // and 19 gives -1019. Any other value, or a reply too short to have position 15, gives
         // -9999.
-        switch (Strings.AscW(Microsoft.VisualBasic.Strings.Mid(ChaineRx, 15, 1)))
+        switch (Strings.Len(ChaineRx) < 15 ? 0 : Strings.AscW(Microsoft.VisualBasic.Strings.Mid(ChaineRx, 15, 1)))
         {
             case 1:
                 {
