@@ -45,6 +45,7 @@ namespace ElvoLio
         double startAtan2;
         Point _startMouseCanvas;
         double initialThumbValue;
+        bool dragAutorise;
         private W_Principal m => Application.Current.MainWindow as W_Principal;
         public FrameworkElement GetElementFromThumb(Thumb thumb)
         {
@@ -63,7 +64,8 @@ namespace ElvoLio
         }
         public void RotateThumb_DragStarted(object sender, DragStartedEventArgs e)
         {
-            if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
+            dragAutorise = UtilisateurManager.PeutFaire("Princ_ModifElements");
+            if (!dragAutorise)
             {
                 return;
             }
@@ -89,7 +91,7 @@ namespace ElvoLio
         }
         public void RotateThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
             Canvas parentCanvas = utils.FindParentCanvas(parentGrid);
             if (parentCanvas == null) return;
             Point currentMousePos = Mouse.GetPosition(parentCanvas);
@@ -115,7 +117,7 @@ namespace ElvoLio
         }
         public void RotateThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
             if (m != null) m.isDraggingMove = false;
             double finalAngle = 0;
             if (parentGrid.RenderTransform is RotateTransform rt)
@@ -141,7 +143,8 @@ namespace ElvoLio
         }
         public void Thumb_DragStarted(object sender, DragStartedEventArgs e)
         {
-            if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
+            dragAutorise = UtilisateurManager.PeutFaire("Princ_ModifElements");
+            if (!dragAutorise)
             {
                 return;
             }
@@ -272,7 +275,7 @@ namespace ElvoLio
         }
         public async void Thumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
-            if (!(sender is Thumb thumb)) return;
+            if (!dragAutorise || !(sender is Thumb thumb)) return;
             if (thumb.Parent is Grid parentGrid)
             {
                 // A single text element goes back to auto size, so the grid fits its text again
@@ -673,7 +676,7 @@ namespace ElvoLio
         {
             // Nothing is resized when the start size is zero or negative, because every ratio
             // below divides by it.
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
@@ -703,7 +706,7 @@ namespace ElvoLio
         }
         public void TopRightThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
@@ -721,7 +724,7 @@ namespace ElvoLio
         }
         public void BottomLeftThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
@@ -739,7 +742,7 @@ namespace ElvoLio
         }
         public void BottomRightThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0 || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
@@ -757,7 +760,7 @@ namespace ElvoLio
         }
         public void TopMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
             // Shapes have a minimum size of 12 px. Text and lines may shrink to 1 px, because a
@@ -777,7 +780,7 @@ namespace ElvoLio
         }
         public void BottomMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialHeight <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialHeight <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
             bool containsTextOrLines = parentGrid.Children.OfType<TextBox>().Any() || parentGrid.Children.OfType<Shapes.Line>().Any();
@@ -793,7 +796,7 @@ namespace ElvoLio
         }
         public void LeftMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             bool containsTextOrLines = parentGrid.Children.OfType<TextBox>().Any() || parentGrid.Children.OfType<Shapes.Line>().Any();
@@ -809,7 +812,7 @@ namespace ElvoLio
         }
         public void RightMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid) || initialWidth <= 0) return;
             Vector localDelta = ObtenirDeltaSourisCanvas(parentGrid);
             double currentW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
             bool containsTextOrLines = parentGrid.Children.OfType<TextBox>().Any() || parentGrid.Children.OfType<Shapes.Line>().Any();
@@ -1097,7 +1100,8 @@ namespace ElvoLio
         }
         public void RadiusThumb_DragStarted(object sender, DragStartedEventArgs e)
         {
-            if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
+            dragAutorise = UtilisateurManager.PeutFaire("Princ_ModifElements");
+            if (!dragAutorise)
             {
                 return;
             }
@@ -1124,7 +1128,7 @@ namespace ElvoLio
         }
         public void RadiusThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
             Canvas parentCanvas = utils.FindParentCanvas(parentGrid);
             if (parentCanvas == null) return;
             Point currentMousePos = Mouse.GetPosition(parentCanvas);
@@ -1175,7 +1179,7 @@ namespace ElvoLio
         }
         public void RadiusThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
-            if (!(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
+            if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
             if (m != null) m.isDraggingMove = false;
             TextBox? txt = parentGrid.Children.OfType<TextBox>().FirstOrDefault();
             Shapes.Rectangle? rect = (txt == null) ? parentGrid.Children.OfType<Shapes.Rectangle>().FirstOrDefault(r => r.Name != null && !r.Name.Contains("curseur")) : null;
