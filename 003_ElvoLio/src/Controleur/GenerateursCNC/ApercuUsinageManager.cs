@@ -413,7 +413,18 @@ namespace ElvoLio.Controleur.GenerateursCNC
                         scaleX = width / di.Width;
                         scaleY = height / di.Height;
                     }
-                    ExtraireDrawingRecursive(di.Drawing, transform, cheminsFermes, cheminsOuverts, scaleX, scaleY);
+                    // The image shows the drawing starting at its bounds, so that origin is moved to
+                    // the top-left corner of the image.
+                    GeneralTransform transformDessin = transform;
+                    Rect bornes = di.Drawing.Bounds;
+                    if (!bornes.IsEmpty)
+                    {
+                        var groupeTransform = new GeneralTransformGroup();
+                        groupeTransform.Children.Add(new TranslateTransform(-bornes.X * scaleX, -bornes.Y * scaleY));
+                        groupeTransform.Children.Add(transform);
+                        transformDessin = groupeTransform;
+                    }
+                    ExtraireDrawingRecursive(di.Drawing, transformDessin, cheminsFermes, cheminsOuverts, scaleX, scaleY);
                 }
                 else if (img.Source is BitmapSource source)
                 {
