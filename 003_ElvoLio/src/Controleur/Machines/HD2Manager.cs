@@ -35,6 +35,7 @@ namespace ElvoLio.Controleur.Machines
         private readonly int _delaiConnexionSec = 5; 
 
         private bool _requeteEnCours = false;
+        private bool _impressionEnCours = false;
         private int _echecsReseauConsecutifs = 0;
 
         public HD2Manager(string nomMachine, Settings.ParametresConnexion parametres, string numeroSerie = "", string idUnique = "")
@@ -45,6 +46,7 @@ namespace ElvoLio.Controleur.Machines
         public async Task<bool> TestConnectionAsync()
         {
             if (string.IsNullOrEmpty(AdresseOuPort)) return false;
+            if (_estConnecte) return true;
             return await Task.Run(() =>
             {
                 if (_hd2Api.Connecter(AdresseOuPort, 9944))
@@ -134,7 +136,7 @@ namespace ElvoLio.Controleur.Machines
         public async Task<MachineStatut> ObtenirStatutActuelAsync()
         {
             if (!_estConnecte) return new MachineStatut { EstConnecte = false };
-            if (_requeteEnCours) return _dernierStatutConnu;
+            if (_requeteEnCours || _impressionEnCours) return _dernierStatutConnu;
             // Polls closer than _delaiStatutSec seconds apart return the cached status; the
             // timestamp only moves on a successful read, so failed reads are retried on every
             // call.
@@ -241,6 +243,10 @@ namespace ElvoLio.Controleur.Machines
         {
             if (!_estConnecte || imagesBytes == null || imagesBytes.Count == 0) return false;
 
+            _impressionEnCours = true;
+            try
+            {
+            while (_requeteEnCours) await Task.Delay(50);
             return await Task.Run(async () =>
             {
                 _annulationDemandee = false;
@@ -382,6 +388,8 @@ namespace ElvoLio.Controleur.Machines
                 });
                 return true;
             });
+            }
+            finally { _impressionEnCours = false; }
         }
 
         /// <summary>
