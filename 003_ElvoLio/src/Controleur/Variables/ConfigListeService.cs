@@ -351,8 +351,9 @@ namespace ElvoLio.Controleur.Variables
                 var combosNode = doc.Root?.Element("Comboboxes");
                 if (combosNode != null)
                 {
-                    // Nodes are captured before RemoveAll, so renaming one cannot match a later
-                    // name in the loop: lookups use this snapshot, and each name is matched once.
+                    // Nodes are captured before RemoveAll and a matched node leaves the snapshot,
+                    // so renaming one cannot match a later name in the loop: lookups use this
+                    // snapshot, and each node is matched once.
                     var nodes = combosNode.Elements("Combobox").ToList();
                     combosNode.RemoveAll();
                     int nouvelIndex = 1;
@@ -361,6 +362,7 @@ namespace ElvoLio.Controleur.Variables
                         var nodeToMove = nodes.FirstOrDefault(x => x.Attribute("Name")?.Value == oldName);
                         if (nodeToMove != null)
                         {
+                            nodes.Remove(nodeToMove);
                             nodeToMove.SetAttributeValue("Name", $"Liste{nouvelIndex}");
                             combosNode.Add(nodeToMove);
                             nouvelIndex++;
