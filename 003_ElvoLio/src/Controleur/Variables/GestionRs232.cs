@@ -16,6 +16,7 @@ namespace ElvoLio.Controleur.Variables
         private static LanguageManager _lang => LanguageManager.Instance;
 
         private Dictionary<string, SerialPort> serialPorts = new Dictionary<string, SerialPort>();
+        private readonly Dictionary<string, string> receiveBuffers = new Dictionary<string, string>();
         private Gestion_Des_Logs logs = new Gestion_Des_Logs();
         private bool _isInitialized = false; // FLAG ANTI-INITIALISATION MULTIPLE
 
@@ -118,9 +119,10 @@ namespace ElvoLio.Controleur.Variables
                     catch (Exception ex) { System.Diagnostics.Trace.WriteLine("Erreur lors de la fermeture du port " + port.PortName + " : " + ex.Message); }
                 }
             }
-            // Clearing the dictionary lets the next initialisation rebuild ports from the current
-            // associations.
+            // Clearing the dictionaries lets the next initialisation rebuild ports from the current
+            // associations, with no partial line kept from before.
             serialPorts.Clear();
+            lock (receiveBuffers) receiveBuffers.Clear();
             _isInitialized = false; // On réouvre la possibilité de relancer
         }
 
@@ -133,10 +135,27 @@ namespace ElvoLio.Controleur.Variables
             try
             {
                 if (sender is not SerialPort spReceiver) return;
-                // ReadLine blocks until a newline arrives, so a device that never sends one holds
-                // this handler until the port's read timeout.
-                string message = spReceiver.ReadLine();
+                // Available data is read without blocking; an incomplete trailing line is kept per
+                // port until its newline arrives, and every complete line is handled.
+                string received = spReceiver.ReadExisting();
+                string newLine = spReceiver.NewLine;
+                string pending;
+                lock (receiveBuffers)
+                {
+                    receiveBuffers.TryGetValue(portCOM, out string previous);
+                    pending = (previous ?? "") + received;
+                    int lastNewLine = pending.LastIndexOf(newLine, StringComparison.Ordinal);
+                    if (lastNewLine < 0)
+                    {
+                        receiveBuffers[portCOM] = pending;
+                        return;
+                    }
+                    receiveBuffers[portCOM] = pending.Substring(lastNewLine + newLine.Length);
+                    pending = pending.Substring(0, lastNewLine);
+                }
 
+                foreach (string message in pending.Split(new[] { newLine }, StringSplitOptions.None))
+                {
                 var associations = AssociationManager.AssociationsByRS232;
                 if (associations != null)
                 {
@@ -157,6 +176,7 @@ namespace ElvoLio.Controleur.Variables
                             });
                         }
                     }
+                }
                 }
             }
             catch (Exception ex)
