@@ -451,8 +451,10 @@ namespace ElvoLio.Settings
                 AppSettings save = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
                 return save;
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.WriteLine($"[SETTINGS] Erreur lecture chiffrée : {ex.Message}");
+                try { File.Copy(chemin, chemin + ".bak", true); } catch { }
                 return new AppSettings();
             }
         }
