@@ -239,6 +239,14 @@ namespace ElvoLio.Settings
                     // Any failure (decryption, JSON, hardware ID, copy) lands here with the same
                     // result as an empty read: the defaults are built and nothing is saved.
                     fichierCorrompu = true;
+                    try
+                    {
+                        File.Copy(FichierUtilisateurs, FichierUtilisateurs + ".bak", true);
+                    }
+                    catch (Exception exCopie)
+                    {
+                        Trace.WriteLine("[USERS] Copie .bak impossible : " + exCopie.Message);
+                    }
                 }
             }
 
