@@ -256,10 +256,8 @@ namespace ElvoLio.UI.Controles
                 if (!(member is PropertyInfo prop)) return;
 
                 object valObj = prop.GetValue(obj);
-                // A null current value is not recorded and the new value is not set.
-                if (valObj == null) return;
-
-                TProp oldValue = (TProp)valObj;
+                // A null current value is recorded as the default value, so undo restores it.
+                TProp oldValue = valObj == null ? default(TProp) : (TProp)valObj;
 
                 // A cloneable old value is cloned so undo restores a snapshot and not an object
                 // changed in place.
