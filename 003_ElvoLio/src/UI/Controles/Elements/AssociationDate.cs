@@ -125,7 +125,7 @@ namespace ElvoLio.UI.Controles.Elements
                 case "WEEK_NUMBER":
                     // ISO-style weeks starting Monday with the first four-day week as week 1, so
                     // early January can report 52 or 53.
-                    int weekOfDay = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(Time, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+                    int weekOfDay = ISOWeek.GetWeekOfYear(Time);
                     // Two digits, e.g. week 5 shows "05".
                     texteActuel = $"{weekOfDay:00}";
                     break;
