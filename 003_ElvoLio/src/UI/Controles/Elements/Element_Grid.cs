@@ -1396,14 +1396,18 @@ namespace ElvoLio.UI.Controles.Elements
             {
                 // Enter and Space are inserted here because this handler marks them handled, so
                 // they never reach TextInput.
-                ElementEnEdition.InputTexte.Text = text.Insert(curseurAvant, "\n");
-                ElementEnEdition.IndexCurseur++;
+                int pos = ElementEnEdition.InputTexte.SelectionLength > 0 ? ElementEnEdition.InputTexte.SelectionStart : curseurAvant;
+                if (ElementEnEdition.InputTexte.SelectionLength > 0) text = text.Remove(pos, ElementEnEdition.InputTexte.SelectionLength);
+                ElementEnEdition.InputTexte.Text = text.Insert(pos, "\n");
+                ElementEnEdition.IndexCurseur = pos + 1;
                 AncreSelection = -1;
             }
             else if (e.Key == Key.Space)
             {
-                ElementEnEdition.InputTexte.Text = text.Insert(curseurAvant, " ");
-                ElementEnEdition.IndexCurseur++;
+                int pos = ElementEnEdition.InputTexte.SelectionLength > 0 ? ElementEnEdition.InputTexte.SelectionStart : curseurAvant;
+                if (ElementEnEdition.InputTexte.SelectionLength > 0) text = text.Remove(pos, ElementEnEdition.InputTexte.SelectionLength);
+                ElementEnEdition.InputTexte.Text = text.Insert(pos, " ");
+                ElementEnEdition.IndexCurseur = pos + 1;
                 AncreSelection = -1;
             }
             else
