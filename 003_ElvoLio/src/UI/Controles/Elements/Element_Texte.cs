@@ -812,6 +812,12 @@ namespace ElvoLio.UI.Controles.Elements
 
                     AjusterPositionPourAncrage(parentGrid, visualWidth, visualHeight);
 
+                    if (segment != null)
+                    {
+                        segment.NativeWidth = getRenderBounds.Width;
+                        segment.NativeHeight = getRenderBounds.Height;
+                    }
+
                     parentGrid.MaxWidth = double.PositiveInfinity;
                     parentGrid.MaxHeight = double.PositiveInfinity;
                     parentGrid.Width = visualWidth;
