@@ -236,8 +236,8 @@ namespace ElvoLio.UI.Controles.Elements
         {
             Line? ligne = FindSiblingLine(gridParent);
             Controle_Z_Y.Instance.ExecuteAction(
-                () => { if (ligne != null) ligne.StrokeThickness = newThickness; },
-                () => { if (ligne != null) ligne.StrokeThickness = oldThickness; },
+                () => { if (ligne != null) { ligne.StrokeThickness = newThickness; ligne.Y1 = newThickness / 2; ligne.Y2 = newThickness / 2; gridParent.Height = newThickness; } },
+                () => { if (ligne != null) { ligne.StrokeThickness = oldThickness; ligne.Y1 = oldThickness / 2; ligne.Y2 = oldThickness / 2; gridParent.Height = oldThickness; } },
                 "getChangerEpaisseur"
             );
         }
