@@ -35,8 +35,12 @@ namespace ElvoLio.UI.Gestion
                 {
                     var clickPoint = e.GetPosition(window);
                     getRestaurer(window);
-                    window.Left = System.Windows.Forms.Cursor.Position.X - window.Width / 2;
-                    window.Top = System.Windows.Forms.Cursor.Position.Y - clickPoint.Y;
+                    var cursor = new Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
+                    var source = PresentationSource.FromVisual(window);
+                    if (source?.CompositionTarget != null)
+                        cursor = source.CompositionTarget.TransformFromDevice.Transform(cursor);
+                    window.Left = cursor.X - window.Width / 2;
+                    window.Top = cursor.Y - clickPoint.Y;
                 }
                 window.DragMove();
             }
