@@ -33,6 +33,7 @@ namespace ElvoLio.UI.Pages
         private string typeMachineSelectionne = "Imprimantes";
         private string nomMachineSelectionnee = "";
         private string fabricantSelectionne = "Tous";
+        private bool _basculeFiltreEnCours;
         private CancellationTokenSource? _printerSearchCts;
         private ComboBox? _cbFilesWindowsMatching;
         private TextBlock? _tbInfoFilesWindows;
@@ -267,6 +268,7 @@ namespace ElvoLio.UI.Pages
             rb.Checked += async (s, e) =>
             {
                 fabricantSelectionne = nomFabricant;
+                if (_basculeFiltreEnCours) return;
                 if (!string.IsNullOrEmpty(tbRecherche.Text))
                 {
                     // The handler is detached while the search is cleared, so clearing it does not
@@ -293,7 +295,9 @@ namespace ElvoLio.UI.Pages
             if (radioTous != null && radioTous.IsChecked == false)
             {
                 fabricantSelectionne = texteTous;
-                radioTous.IsChecked = true;
+                _basculeFiltreEnCours = true;
+                try { radioTous.IsChecked = true; }
+                finally { _basculeFiltreEnCours = false; }
             }
         }
 
