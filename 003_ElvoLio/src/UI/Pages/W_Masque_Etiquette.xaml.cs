@@ -351,7 +351,7 @@ namespace ElvoLio.UI.Pages
 
                 // The search box is cleared with its handler detached. Otherwise its TextChanged
                 // would run the filter a second time with an empty search.
-                if (!string.IsNullOrEmpty(txt_RechercheMachine.Text))
+                if (nomFabricant != _texteTous && !string.IsNullOrEmpty(txt_RechercheMachine.Text))
                 {
                     txt_RechercheMachine.TextChanged -= txt_RechercheMachine_TextChanged;
                     txt_RechercheMachine.Text = "";
