@@ -137,6 +137,7 @@ public partial class W_MessageBox : Window
             {
                 existingPopup.RightOffset = right;
                 existingPopup.getEtatMessage(type, resterActif, choixAfaire, message, messageCritique);
+                existingPopup.tb_Titre.Text = titre;
                 return;
             }
 
@@ -406,6 +407,7 @@ public partial class W_MessageBox : Window
             case "chargement":
                 this.tb_Titre.Text = _lang.GetFromPage("Info_Generique", "traitement") ?? "";
                 this.Title = _lang.GetFromPage("Info_Generique", "traitement") ?? "";
+                resterOuvert = true;
                 getPleinEcran();
                 this.br_Icon.Visibility = Visibility.Collapsed;
                 this.st_Button.Visibility = Visibility.Collapsed;
