@@ -554,9 +554,9 @@ namespace ElvoLio.UI.Pages
 
                         if (assocListe == null)
                         {
-                            // Returning here skips the handler reattachment at the end of the
-                            // method.
-                            return;
+                            // Leaving the switch here still reaches the handler reattachment at
+                            // the end of the method.
+                            break;
                         }
 
                         foreach (ComboBoxItem item in cb_directListeVariable.Items)
@@ -740,8 +740,8 @@ namespace ElvoLio.UI.Pages
 
                     if (ddd == null)
                     {
-                        // A missing date association also returns before handlers are reattached.
-                        return;
+                        // A missing date association leaves the switch, and handlers are reattached.
+                        break;
                     }
 
                     if (!string.IsNullOrEmpty(ddd.FormatDate))
@@ -1203,6 +1203,10 @@ namespace ElvoLio.UI.Pages
                     list_Variable.Items.Add($"Variable {nouveauNumero} - {uneVariable.TypeVariable}");
                     nouveauNumero++;
                 }
+
+                lastVariableListSelect = -1;
+                removeValeurVariable();
+                updateValeur();
             }
         }
 
