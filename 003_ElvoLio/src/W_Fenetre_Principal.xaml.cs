@@ -67,6 +67,7 @@ namespace ElvoLio
             // =========================================================================================
             // 1. SYSTÈME ANTI-DOUBLE CLIC (Le code cède directement si l'impression est en cours)
             // =========================================================================================
+            if (bt_Imprimer_Texte.Text == _lang.GetFromPage("Main", "bt_Arret_En_Cours")) return;
             if (bt_Imprimer_Texte.Text == _lang.GetFromPage("Main", "bt_Arreter_Texte"))
             {
                 // The flag is set before the manager is told to stop, so page loops checking it
