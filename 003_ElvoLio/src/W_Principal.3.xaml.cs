@@ -104,6 +104,7 @@ namespace ElvoLio
         public void tb_Position_X_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (!Utils.IsNumeric(this.tb_Position_X.Text)) return;
+            if (!Utils.IsNumeric(this.tb_Position_Y.Text)) return;
             // Both guards skip text that the code wrote itself, such as during a drag or a refresh
             // of the fields, so only user typing moves the element.
             if (this.isDraggingMove || this.isUpdatingUI) return;
@@ -143,6 +144,7 @@ namespace ElvoLio
         public void tb_Position_Y_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (!Utils.IsNumeric(this.tb_Position_Y.Text)) return;
+            if (!Utils.IsNumeric(this.tb_Position_X.Text)) return;
             if (this.isDraggingMove || this.isUpdatingUI) return;
             if (this.gridFocus == null) return;
 
@@ -156,6 +158,18 @@ namespace ElvoLio
             Point newTopLeft = CalculerTopLeftDepuisAncrage(this.gridFocus, x, y);
             Canvas.SetLeft(this.gridFocus, newTopLeft.X);
             Canvas.SetTop(this.gridFocus, newTopLeft.Y);
+
+            // Synchronisation TextBox liée (si verrouillé)
+            if (AssociationLimiteTexte.FindAssociation(this.gridFocus) != null)
+            {
+                TextBox siblingTb = Element_Texte.FindSiblingTextBox(this.gridFocus);
+                Path siblingPath = Element_Texte.FindSiblingPath(this.gridFocus);
+
+                if (siblingTb != null && siblingPath != null)
+                {
+                    Element_Texte.MettreAJourGeometrie(siblingTb, siblingPath);
+                }
+            }
         }
 
         // -------------------------------
