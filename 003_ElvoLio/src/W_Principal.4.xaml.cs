@@ -195,18 +195,19 @@ namespace ElvoLio
                         double newGridH = targetPx;
                         double newGridW = isProportionnel ? (initialGridSize[0] * scaleY) : oldGridW;
 
-                        // Both the apply and the revert lambdas capture gridFocus itself, so they
-                        // act on whichever grid that field refers to when undo or redo runs.
+                        // Both the apply and the revert lambdas capture the group grid as it is
+                        // now, so undo or redo always act on this group.
+                        var groupe = gridFocus;
                         Controle_Z_Y.Instance.ExecuteAction(() =>
                         {
                             foreach (var kv in newMargins) kv.Key.Margin = kv.Value;
-                            gridFocus.Height = newGridH;
-                            gridFocus.Width = newGridW;
+                            groupe.Height = newGridH;
+                            groupe.Width = newGridW;
                         }, () =>
                         {
                             foreach (var kv in oldMargins) kv.Key.Margin = kv.Value;
-                            gridFocus.Height = oldGridH;
-                            gridFocus.Width = oldGridW;
+                            groupe.Height = oldGridH;
+                            groupe.Width = oldGridW;
                         }, "tb_Taille_H_TextChanged");
                     }
                     else
@@ -301,16 +302,17 @@ namespace ElvoLio
                         double newGridW = targetPx;
                         double newGridH = isProportionnel ? (initialGridSize[1] * scaleX) : oldGridH;
 
+                        var groupe = gridFocus;
                         Controle_Z_Y.Instance.ExecuteAction(() =>
                         {
                             foreach (var kv in newMargins) kv.Key.Margin = kv.Value;
-                            gridFocus.Width = newGridW;
-                            gridFocus.Height = newGridH;
+                            groupe.Width = newGridW;
+                            groupe.Height = newGridH;
                         }, () =>
                         {
                             foreach (var kv in oldMargins) kv.Key.Margin = kv.Value;
-                            gridFocus.Width = oldGridW;
-                            gridFocus.Height = oldGridH;
+                            groupe.Width = oldGridW;
+                            groupe.Height = oldGridH;
                         }, "tb_Taille_W_TextChanged");
                     }
                     else
