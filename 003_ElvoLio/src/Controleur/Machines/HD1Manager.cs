@@ -18,6 +18,7 @@ namespace ElvoLio.Controleur.Machines
         private bool _estConnecte = false;
         private bool _annulationDemandee = false;
         private bool _requeteEnCours = false;
+        private bool _impressionEnCours = false;
         public string IdUnique { get; }
         public string NomMachine { get; }
         public string TypeMachine => "Jet d'encre industriel";
@@ -178,7 +179,7 @@ namespace ElvoLio.Controleur.Machines
         public async Task<MachineStatut> ObtenirStatutActuelAsync()
         {
             if (!_estConnecte) return new MachineStatut { EstConnecte = false };
-            if (_requeteEnCours) return _dernierStatutConnu;
+            if (_requeteEnCours || _impressionEnCours) return _dernierStatutConnu;
             if ((DateTime.Now - _derniereRequeteStatut).TotalSeconds < _delaiStatutSec) return _dernierStatutConnu;
 
             _requeteEnCours = true;
@@ -249,6 +250,10 @@ namespace ElvoLio.Controleur.Machines
         {
             if (!_estConnecte || imagesBytes == null || imagesBytes.Count == 0) return false;
 
+            _impressionEnCours = true;
+            try
+            {
+            while (_requeteEnCours) await Task.Delay(50);
             return await Task.Run(async () =>
             {
                 bool success = true;
@@ -341,6 +346,8 @@ namespace ElvoLio.Controleur.Machines
                 return success;
 
             });
+            }
+            finally { _impressionEnCours = false; }
         }
 
         // --- Sécurité anti-crash : attente d'une cartouche valide ---
