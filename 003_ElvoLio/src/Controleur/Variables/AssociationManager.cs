@@ -1040,12 +1040,9 @@ namespace ElvoLio.Controleur.Variables
                             string dateStr = "";
                             switch (fmt)
                             {
-                                // Week numbering here uses the first four-day week and Monday as
-                                // the first day of the week, formatted on two digits.
+                                // ISO 8601 week number, as on screen, formatted on two digits.
                                 case "WEEK_NUMBER":
-                                    dateStr = System.Globalization.CultureInfo.CurrentCulture.Calendar
-                                        .GetWeekOfYear(newDate, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)
-                                        .ToString("00");
+                                    dateStr = System.Globalization.ISOWeek.GetWeekOfYear(newDate).ToString("00");
                                     break;
                                 case "DAY_YEARS":
                                     // Example: February 1 gives "032".
@@ -1453,8 +1450,7 @@ namespace ElvoLio.Controleur.Variables
                             string fmt = string.IsNullOrEmpty(dateF.FormatDate) ? "dd/MM/yyyy" : dateF.FormatDate;
                             newTexte.Append(fmt switch
                             {
-                                "WEEK_NUMBER" => System.Globalization.CultureInfo.CurrentCulture.Calendar
-                                    .GetWeekOfYear(dateBase, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString("00"),
+                                "WEEK_NUMBER" => System.Globalization.ISOWeek.GetWeekOfYear(dateBase).ToString("00"),
                                 "DAY_YEARS" => dateBase.DayOfYear.ToString("000"),
                                 "DAY_WEEK" => (dateBase.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dateBase.DayOfWeek).ToString(),
                                 _ => dateBase.ToString(fmt)
