@@ -10,7 +10,7 @@ using Button = System.Windows.Controls.Button;
 namespace ElvoLio;
 
 /// <summary>
-/// Logique d'interaction pour MainWindow.xaml
+/// Logique d'interaction pour W_Principal
 /// </summary>
 public partial class W_Principal : Window, INotifyPropertyChanged, IComponentConnector, IStyleConnector
 {

@@ -6,7 +6,7 @@ using System.Windows.Controls.Primitives;
 namespace ElvoLio
 {
     /// <summary>
-    /// Takes away the handles added by c_thumn_creation; all Thumb children go, whatever their
+    /// Takes away the handles added by c_thumb_creation; all Thumb children go, whatever their
     /// names.
     /// </summary>
     internal class c_thumb_remove

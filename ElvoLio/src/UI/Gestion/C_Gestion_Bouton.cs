@@ -99,7 +99,7 @@ namespace ElvoLio.UI.Gestion
             // Mettre à jour les grilles (resize, etc.)
             if (mainWindow.gridFocus != null)
             {
-                c_thumn_creation.UpdateThumbsScaleEnTempsReel(mainWindow.gridFocus);
+                c_thumb_creation.UpdateThumbsScaleEnTempsReel(mainWindow.gridFocus);
             }
             mainWindow.ActualiserRegles();
             mainWindow.ActualiserApercuUsinage(false);

@@ -151,7 +151,7 @@ namespace ElvoLio.UI.Gestion
                     var grid = utils.findGridFocus();
 
                     if (grid != null)
-                        c_thumn_creation.UpdateThumbsScaleEnTempsReel(grid);
+                        c_thumb_creation.UpdateThumbsScaleEnTempsReel(grid);
 
                     handled = true;
                 }

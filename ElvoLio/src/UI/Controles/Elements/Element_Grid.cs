@@ -21,7 +21,7 @@ namespace ElvoLio.UI.Controles.Elements
         ElvoLio.Controleur.Indispensable.Control_Utils utils = new ElvoLio.Controleur.Indispensable.Control_Utils();
 
         private int id_Grid = 1;
-        c_thumn_creation thumb = new c_thumn_creation();
+        c_thumb_creation thumb = new c_thumb_creation();
         c_thumb_remove remove_thumb = new c_thumb_remove();
 
         ElvoLio.UI.Controles.Main.C_Controle_ContexteMenu context_Menu = new ElvoLio.UI.Controles.Main.C_Controle_ContexteMenu();

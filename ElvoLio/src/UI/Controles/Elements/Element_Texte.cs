@@ -1481,7 +1481,7 @@ namespace ElvoLio.UI.Controles.Elements
                 gridFocus.RenderTransform = new RotateTransform(angle);
 
             // The resize handles are refreshed to follow the new rotation.
-            new c_thumn_creation().ActualiserCurseursThumbs(gridFocus);
+            new c_thumb_creation().ActualiserCurseursThumbs(gridFocus);
         }
 
         public static double LireAngle(Grid gridFocus)

@@ -13,9 +13,9 @@ namespace ElvoLio
     /// Creates the resize, rotate and corner-rounding handles of one item grid and keeps their
     /// cursors and on-screen size in step with rotation and zoom.
     /// </summary>
-    internal class c_thumn_creation
+    internal class c_thumb_creation
     {
-        C_thumb_mouvement thumn_Mouvement = new C_thumb_mouvement();
+        C_thumb_mouvement thumb_Mouvement = new C_thumb_mouvement();
         /// <summary>
         /// Appended to every handle name, so names stay unique per instance; other code matches
         /// handles with StartsWith on the base name, never on the full name.
@@ -269,31 +269,31 @@ namespace ElvoLio
             if (parentGrid.RenderTransform is RotateTransform rt) currentRotationAngle = rt.Angle;
 
             Thumb thumbTopLeft = CreateThumb("topLeftThumb", HorizontalAlignment.Left, VerticalAlignment.Top, GetRotatedCursor(Cursors.SizeNWSE, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.TopLeftThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.TopLeftThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbTopRight = CreateThumb("topRightThumb", HorizontalAlignment.Right, VerticalAlignment.Top, GetRotatedCursor(Cursors.SizeNESW, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.TopRightThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.TopRightThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbBottomLeft = CreateThumb("bottomLeftThumb", HorizontalAlignment.Left, VerticalAlignment.Bottom, GetRotatedCursor(Cursors.SizeNESW, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.BottomLeftThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.BottomLeftThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbBottomRight = CreateThumb("bottomRightThumb", HorizontalAlignment.Right, VerticalAlignment.Bottom, GetRotatedCursor(Cursors.SizeNWSE, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.BottomRightThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.BottomRightThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbTopMiddle = CreateThumb("topMiddleThumb", HorizontalAlignment.Center, VerticalAlignment.Top, GetRotatedCursor(Cursors.SizeNS, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.TopMiddleThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.TopMiddleThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbBottomMiddle = CreateThumb("bottomMiddleThumb", HorizontalAlignment.Center, VerticalAlignment.Bottom, GetRotatedCursor(Cursors.SizeNS, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.BottomMiddleThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.BottomMiddleThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbLeftMiddle = CreateThumb("leftMiddleThumb", HorizontalAlignment.Left, VerticalAlignment.Center, GetRotatedCursor(Cursors.SizeWE, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.LeftMiddleThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.LeftMiddleThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb thumbRightMiddle = CreateThumb("rightMiddleThumb", HorizontalAlignment.Right, VerticalAlignment.Center, GetRotatedCursor(Cursors.SizeWE, currentRotationAngle),
-                new DragDeltaEventHandler(thumn_Mouvement.RightMiddleThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumn_Mouvement.Thumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.RightMiddleThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.Thumb_DragStarted_Coter), new DragCompletedEventHandler(thumb_Mouvement.Thumb_DragCompleted));
 
             Thumb rotateThumb = CreateRotateThumb("rotateThumb",
-                new DragDeltaEventHandler(thumn_Mouvement.RotateThumb_DragDelta), new DragStartedEventHandler(thumn_Mouvement.RotateThumb_DragStarted), new DragCompletedEventHandler(thumn_Mouvement.RotateThumb_DragCompleted));
+                new DragDeltaEventHandler(thumb_Mouvement.RotateThumb_DragDelta), new DragStartedEventHandler(thumb_Mouvement.RotateThumb_DragStarted), new DragCompletedEventHandler(thumb_Mouvement.RotateThumb_DragCompleted));
 
             // A grid holding a TextBox gets the rounding handle with a fixed 40; if not, the first
             // Rectangle whose name does not contain "curseur" supplies its RadiusX. With neither,
@@ -304,17 +304,17 @@ namespace ElvoLio
             if (textBox != null)
             {
                 Thumb radiusThumb = CreateRadiusThumb("radiusThumb", 40,
-                    new DragDeltaEventHandler(thumn_Mouvement.RadiusThumb_DragDelta),
-                    new DragStartedEventHandler(thumn_Mouvement.RadiusThumb_DragStarted),
-                    new DragCompletedEventHandler(thumn_Mouvement.RadiusThumb_DragCompleted));
+                    new DragDeltaEventHandler(thumb_Mouvement.RadiusThumb_DragDelta),
+                    new DragStartedEventHandler(thumb_Mouvement.RadiusThumb_DragStarted),
+                    new DragCompletedEventHandler(thumb_Mouvement.RadiusThumb_DragCompleted));
                 parentGrid.Children.Add(radiusThumb);
             }
             else if (cadre != null)
             {
                 Thumb radiusThumb = CreateRadiusThumb("radiusThumb", cadre.RadiusX,
-                    new DragDeltaEventHandler(thumn_Mouvement.RadiusThumb_DragDelta),
-                    new DragStartedEventHandler(thumn_Mouvement.RadiusThumb_DragStarted),
-                    new DragCompletedEventHandler(thumn_Mouvement.RadiusThumb_DragCompleted));
+                    new DragDeltaEventHandler(thumb_Mouvement.RadiusThumb_DragDelta),
+                    new DragStartedEventHandler(thumb_Mouvement.RadiusThumb_DragStarted),
+                    new DragCompletedEventHandler(thumb_Mouvement.RadiusThumb_DragCompleted));
                 parentGrid.Children.Add(radiusThumb);
             }
             // Adding the resize and rotate handles after the rounding handle puts them above it in
