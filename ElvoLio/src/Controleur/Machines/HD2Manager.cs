@@ -146,14 +146,14 @@ namespace ElvoLio.Controleur.Machines
             {
                 return await Task.Run(() =>
                 {
-                    bool bImpr = false; string s1 = "", s2 = "", s3 = ""; int codeStatut = 0, progress = 0;
-                    if (_hd2Api.ObtenirEtatMachine(ref bImpr, ref s1, ref codeStatut, ref s2, ref s3, ref progress))
+                    bool bImpr = false; string messageActuel = "", statutReseau = "", statutEncodeur = ""; int compteurImpressions = 0, nombreTetes = 0;
+                    if (_hd2Api.ObtenirEtatMachine(ref bImpr, ref messageActuel, ref compteurImpressions, ref statutReseau, ref statutEncodeur, ref nombreTetes))
                     {
                         _echecsReseauConsecutifs = 0;
                        
                         // A status text containing "erreur" drops the connection flag, so the next
                         // call reports disconnected and ConnecterAsync must run again.
-                        if (s2.Contains("erreur", StringComparison.OrdinalIgnoreCase))
+                        if (statutReseau.Contains("erreur", StringComparison.OrdinalIgnoreCase))
                         {                         
                             _estConnecte = false;
                             _dernierStatutConnu.EstConnecte = false; 
@@ -162,17 +162,17 @@ namespace ElvoLio.Controleur.Machines
                         _dernierStatutConnu.EstConnecte = true; 
                         _dernierStatutConnu.EstEnImpression = bImpr; 
                         _dernierStatutConnu.MessageErreur = "";
-                        string sN = "", sS = "", sDef = "", sCur = ""; double dCap = 0;
-                        if (_hd2Api.ObtenirInfoTete(0, ref sN, ref sS, ref sDef, ref sCur, ref dCap))
+                        string statutTete = "", typeEncre = "", capaciteEncre = "", volumeUtilise = ""; double temperature = 0;
+                        if (_hd2Api.ObtenirInfoTete(0, ref statutTete, ref typeEncre, ref capaciteEncre, ref volumeUtilise, ref temperature))
                         {
-                            // A default level of zero or unparsable is treated as an empty or
+                            // An ink capacity of zero or unparsable is treated as an empty or
                             // missing cartridge rather than dividing by it.
-                            if (double.TryParse(sDef, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val) && val > 0.0)
+                            if (double.TryParse(capaciteEncre, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double capacite) && capacite > 0.0)
                             {
-                                // A failed parse leaves valDep at 0, so the level reads 100.
-                                // Example: sDef "500", sCur "125" gives 100 - 25 = 75.
-                                double.TryParse(sCur, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double valDep);
-                                _dernierStatutConnu.NiveauEncre = 100.0 - Math.Round((valDep / val) * 100.0, 2);
+                                // A failed parse leaves volumeConsomme at 0, so the level reads 100.
+                                // Example: capaciteEncre "500", volumeUtilise "125" gives 100 - 25 = 75.
+                                double.TryParse(volumeUtilise, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double volumeConsomme);
+                                _dernierStatutConnu.NiveauEncre = 100.0 - Math.Round((volumeConsomme / capacite) * 100.0, 2);
                             }
                             else
                             {
@@ -195,7 +195,7 @@ namespace ElvoLio.Controleur.Machines
         }
 
         /// <summary>
-        /// Loops until the head reports a positive default level, re-reading every 1.5 s. Returns
+        /// Loops until the head reports a positive ink capacity, re-reading every 1.5 s. Returns
         /// false on cancellation or after six failed reads in a row; a read with no cartridge does
         /// not count as a failure, so it waits indefinitely for the operator.
         /// </summary>
@@ -207,12 +207,12 @@ namespace ElvoLio.Controleur.Machines
             {
                 if (_annulationDemandee) return false;
 
-                string sN = "", sS = "", defL = "", curL = ""; double dCap = 0;
-                if (_hd2Api.ObtenirInfoTete(0, ref sN, ref sS, ref defL, ref curL, ref dCap))
+                string statutTete = "", typeEncre = "", capaciteEncre = "", volumeUtilise = ""; double temperature = 0;
+                if (_hd2Api.ObtenirInfoTete(0, ref statutTete, ref typeEncre, ref capaciteEncre, ref volumeUtilise, ref temperature))
                 {
                     echecsLecture = 0;
-                    double.TryParse(defL, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val);
-                    if (val > 0)
+                    double.TryParse(capaciteEncre, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double capacite);
+                    if (capacite > 0)
                     {
                         // Only after a low-ink alert was shown is the popup switched back to the
                         // normal printing text.
@@ -403,8 +403,8 @@ namespace ElvoLio.Controleur.Machines
             {
                 if (!estVariable || !_estConnecte) return true;
 
-                bool bImpr = false; string type = "", status = "", warnErr = ""; int countOld = 0, progress = 0;
-                if (!_hd2Api.ObtenirEtatMachine(ref bImpr, ref type, ref countOld, ref status, ref warnErr, ref progress)) return false;
+                bool bImpr = false; string messageActuel = "", statutReseau = "", statutEncodeur = ""; int countOld = 0, nombreTetes = 0;
+                if (!_hd2Api.ObtenirEtatMachine(ref bImpr, ref messageActuel, ref countOld, ref statutReseau, ref statutEncodeur, ref nombreTetes)) return false;
 
                 int countCurrent;
                 do
@@ -412,8 +412,8 @@ namespace ElvoLio.Controleur.Machines
                     if (_annulationDemandee) return false;
                     Thread.Sleep(150);
                     countCurrent = 0;
-                    if (!_hd2Api.ObtenirEtatMachine(ref bImpr, ref type, ref countCurrent, ref status, ref warnErr, ref progress)) return false;
-                    if (status.Contains("erreur", StringComparison.OrdinalIgnoreCase)) return false;
+                    if (!_hd2Api.ObtenirEtatMachine(ref bImpr, ref messageActuel, ref countCurrent, ref statutReseau, ref statutEncodeur, ref nombreTetes)) return false;
+                    if (statutReseau.Contains("erreur", StringComparison.OrdinalIgnoreCase)) return false;
                 } while (countCurrent <= countOld);
 
                 return true;
