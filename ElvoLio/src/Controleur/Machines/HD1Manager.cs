@@ -187,10 +187,10 @@ namespace ElvoLio.Controleur.Machines
             {
                 return await Task.Run(() =>
                 {
-                    uint GRSM = 0;
+                    uint compteurProduit = 0;
                     short status = 0;
 
-                    int resPost = _hd1Api.InfosImpression_HD1(ref _client, _deviceID, ref GRSM, ref status);
+                    int resPost = _hd1Api.InfosImpression_HD1(ref _client, _deviceID, ref compteurProduit, ref status);
 
                     if (resPost == 1)
                     {
