@@ -237,47 +237,46 @@ namespace ElvoLio.Controleur.GenerateursCNC
                 bool contours = assoc != null ? assoc.GraverContour : true;
                 bool remplir = assoc != null ? assoc.RemplirGravure : true;
                 // The spacing is rounded to 3 decimals so near-equal values share a group key.
-                double profondeur = assoc != null && assoc.EspacementRemplissageMm >= 0.01 ? Math.Round(assoc.EspacementRemplissageMm, 3) : 0.08;
+                double espacement = assoc != null && assoc.EspacementRemplissageMm >= 0.01 ? Math.Round(assoc.EspacementRemplissageMm, 3) : 0.08;
 
                 if (!contours && !remplir) return;
 
                 string cle = ObtenirCleFusion(gridParent);
                 bool estGroupe = cle.StartsWith("GRP_");
 
-                var sttGroupe = (contours, remplir, profondeur, cle);
+                var cleGroupe = (contours, remplir, espacement, cle);
                 // Each group keeps the largest surface among its grids, and this value sets the
                 // drawing order.
                 double currentSurface = ObtenirSurfaceGrid(gridParent);
-                if (!groupes.ContainsKey(sttGroupe))
+                if (!groupes.ContainsKey(cleGroupe))
                 {
-                    groupes[sttGroupe] = (new PathsD(), new PathsD(), currentSurface, estGroupe);
+                    groupes[cleGroupe] = (new PathsD(), new PathsD(), currentSurface, estGroupe);
                 }
-                else if (currentSurface > groupes[sttGroupe].Item3)
+                else if (currentSurface > groupes[cleGroupe].Item3)
                 {
-                    groupes[sttGroupe] = (groupes[sttGroupe].Item1, groupes[sttGroupe].Item2, currentSurface, estGroupe);
+                    groupes[cleGroupe] = (groupes[cleGroupe].Item1, groupes[cleGroupe].Item2, currentSurface, estGroupe);
                 }
 
-                ExtraireGeometriesGrid(canvas, gridParent, groupes[sttGroupe].Item1, groupes[sttGroupe].Item2);
+                ExtraireGeometriesGrid(canvas, gridParent, groupes[cleGroupe].Item1, groupes[cleGroupe].Item2);
             });
 
             // Groups are drawn from smallest to largest surface.
             foreach (var group in groupes.OrderBy(g => g.Value.Item3))
             {
-                var (contourFerme, fillGrave, espacement, _) = group.Key;
+                var (contours, remplir, espacement, _) = group.Key;
                 bool isGroupe = group.Value.Item4;
 
                 var cheminsFermes = group.Value.Item1;
-                var cheminsOuvertsBrute = group.Value.Item2;
+                var cheminsOuverts = group.Value.Item2;
 
                 // Grouped elements use EvenOdd so overlapping shapes can form holes. A single
                 // element uses NonZero so overlapping parts merge.
                 var cheminsUnis = cheminsFermes.Count > 0 ? Clipper.Union(cheminsFermes, isGroupe ? FillRule.EvenOdd : FillRule.NonZero) : cheminsFermes;
-                var cheminsOuverts = cheminsOuvertsBrute;
 
-                if (contourFerme) DessinerPathsDansContext(ctx, cheminsUnis, true);
-                if (contourFerme) DessinerPathsDansContext(ctx, cheminsOuverts, false);
+                if (contours) DessinerPathsDansContext(ctx, cheminsUnis, true);
+                if (contours) DessinerPathsDansContext(ctx, cheminsOuverts, false);
 
-                if (fillGrave && cheminsUnis.Count > 0)
+                if (remplir && cheminsUnis.Count > 0)
                 {
                     // Converts the spacing in mm to canvas units at 300 per inch (mm / 25.4 *
                     // 300). For example 0.08 mm gives about 0.94, and the step never goes below
@@ -334,17 +333,17 @@ namespace ElvoLio.Controleur.GenerateursCNC
                 string cle = ObtenirCleFusion(gridParent);
                 bool estGroupe = cle.StartsWith("GRP_");
 
-                var stt = (assoc?.Force ?? 400, assoc?.Vitesse ?? 70, cle);
+                var cleGroupe = (assoc?.Force ?? 400, assoc?.Vitesse ?? 70, cle);
                 double currentSurface = ObtenirSurfaceGrid(gridParent);
-                if (!groupes.ContainsKey(stt))
+                if (!groupes.ContainsKey(cleGroupe))
                 {
-                    groupes[stt] = (new PathsD(), new PathsD(), currentSurface, estGroupe);
+                    groupes[cleGroupe] = (new PathsD(), new PathsD(), currentSurface, estGroupe);
                 }
-                else if (currentSurface > groupes[stt].Item3)
+                else if (currentSurface > groupes[cleGroupe].Item3)
                 {
-                    groupes[stt] = (groupes[stt].Item1, groupes[stt].Item2, currentSurface, estGroupe);
+                    groupes[cleGroupe] = (groupes[cleGroupe].Item1, groupes[cleGroupe].Item2, currentSurface, estGroupe);
                 }
-                ExtraireGeometriesGrid(canvas, gridParent, groupes[stt].Item1, groupes[stt].Item2);
+                ExtraireGeometriesGrid(canvas, gridParent, groupes[cleGroupe].Item1, groupes[cleGroupe].Item2);
             });
 
             foreach (var group in groupes.OrderBy(g => g.Value.Item3))
@@ -605,8 +604,8 @@ namespace ElvoLio.Controleur.GenerateursCNC
                 PathD cheminCourant = new();
                 // The scale is applied before the transform, so drawing coordinates are first
                 // brought to the image size and then placed on the canvas.
-                var annuaireStart = transform.Transform(new Point(figure.StartPoint.X * scaleX, figure.StartPoint.Y * scaleY));
-                cheminCourant.Add(new PointD(annuaireStart.X, annuaireStart.Y));
+                var pointDepart = transform.Transform(new Point(figure.StartPoint.X * scaleX, figure.StartPoint.Y * scaleY));
+                cheminCourant.Add(new PointD(pointDepart.X, pointDepart.Y));
 
                 // Only line segments are read. The geometry is expected to be flattened already,
                 // so curves have become polylines.
