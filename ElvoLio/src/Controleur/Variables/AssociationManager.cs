@@ -689,8 +689,8 @@ namespace ElvoLio.Controleur.Variables
             var associationCoupe = AssociationCoupe.AssociationsCoupe.FirstOrDefault(a => a.GridParent == sourceElement);
             if (associationCoupe != null)
             {
-                var ancienAssoCoupe = AssociationCoupe.GetOuCreer(newElement);
-                ancienAssoCoupe.CopierDepuis(associationCoupe);
+                var nouvelleAssoCoupe = AssociationCoupe.GetOuCreer(newElement);
+                nouvelleAssoCoupe.CopierDepuis(associationCoupe);
             }
         }
         /// <summary>
@@ -1073,64 +1073,64 @@ namespace ElvoLio.Controleur.Variables
                         }
                         break;
                     case "Liste CSV":
-                        var LEcsv = FindAssociationByElementCSV(element, asso.IdVariable);
-                        if (LEcsv != null)
+                        var assoCsv = FindAssociationByElementCSV(element, asso.IdVariable);
+                        if (assoCsv != null)
                         {
-                            if (string.IsNullOrEmpty(LEcsv.ValeurAfficher))
-                                newTexte.Append($"{_lang.GetFromPage("Modification", "Colonne_CSV_Variable")} - {LEcsv.ColonneCSV}");
+                            if (string.IsNullOrEmpty(assoCsv.ValeurAfficher))
+                                newTexte.Append($"{_lang.GetFromPage("Modification", "Colonne_CSV_Variable")} - {assoCsv.ColonneCSV}");
                             else
-                                newTexte.Append(LEcsv.ValeurAfficher);
+                                newTexte.Append(assoCsv.ValeurAfficher);
                         }
                         break;
                     case "Liste directe":
-                        var LEdir = FindAssociationByElementNameDirecte(element, asso.IdVariable);
-                        if (LEdir != null)
+                        var assoDirecte = FindAssociationByElementNameDirecte(element, asso.IdVariable);
+                        if (assoDirecte != null)
                         {
-                            if (string.IsNullOrEmpty(LEdir.ValeurAfficher))
-                                newTexte.Append($"{LEdir.ListeDirecte}");
+                            if (string.IsNullOrEmpty(assoDirecte.ValeurAfficher))
+                                newTexte.Append($"{assoDirecte.ListeDirecte}");
                             else
-                                newTexte.Append(LEdir.ValeurAfficher);
+                                newTexte.Append(assoDirecte.ValeurAfficher);
                         }
                         break;
                     case "Scan":
-                        var LEscan = FindAssociationByElementNameScan(element, asso.IdVariable);
-                        if (LEscan != null)
+                        var assoScan = FindAssociationByElementNameScan(element, asso.IdVariable);
+                        if (assoScan != null)
                         {
-                            if (string.IsNullOrEmpty(LEscan.Valeur))
+                            if (string.IsNullOrEmpty(assoScan.Valeur))
                             {
                                 var txtScan = AssociationManager._lang.GetFromPage("Modification", "new_Scan_Variable") ?? "Attente d'un scan";
                                 newTexte.Append(txtScan);
                             }
                             else
-                                newTexte.Append(LEscan.Valeur);
+                                newTexte.Append(assoScan.Valeur);
                         }
                         break;
                     case "Fixe":
-                        var LEfixe = FindAssociationByElementNameFixe(element, asso.IdVariable);
-                        if (LEfixe != null)
+                        var assoFixe = FindAssociationByElementNameFixe(element, asso.IdVariable);
+                        if (assoFixe != null)
                         {
-                            newTexte.Append(LEfixe.Text);
+                            newTexte.Append(assoFixe.Text);
                         }
                         break;
                     case "Ethernet":
-                        var Ethernetvalue = FindAssociationByElementNameEthernet(element, asso.IdVariable);
-                        if (Ethernetvalue != null)
+                        var assoEthernet = FindAssociationByElementNameEthernet(element, asso.IdVariable);
+                        if (assoEthernet != null)
                         {
-                            newTexte.Append(Ethernetvalue.ValeurAfficher);
+                            newTexte.Append(assoEthernet.ValeurAfficher);
                         }
                         break;
                 }
             }
 
-            var main = newTexte.ToString();
+            var texteFinal = newTexte.ToString();
 
             // Appliquer le résultat sur l'élément courant
             if (element is TextBox tbRoot)
             {
                 // Assigning only on change avoids re-raising TextChanged and redrawing when the
                 // text is identical.
-                if (tbRoot.Text != main) // anti-clignotement
-                    tbRoot.Text = main;
+                if (tbRoot.Text != texteFinal) // anti-clignotement
+                    tbRoot.Text = texteFinal;
             }
             else if (element is Image imgRoot)
             {
@@ -1141,14 +1141,14 @@ namespace ElvoLio.Controleur.Variables
                     var grid = new Control_Utils().FindParentGrid(imgRoot);
                     // The code or RFID is redrawn only when its content changed and its grid was
                     // found. The side panel is updated only when this grid has focus.
-                    if (findRfid != null && grid != null && findRfid.Contenu != main)
+                    if (findRfid != null && grid != null && findRfid.Contenu != texteFinal)
                     {
-                        findRfid.Contenu = main;
+                        findRfid.Contenu = texteFinal;
                         Element_Rfid.MettreAJourVisuelRfid(imgRoot);
 
                         if (Application.Current.MainWindow is W_Principal w && w.gridFocus == grid)
                         {
-                            w.tb_Donnees_Rfid.Text = main;
+                            w.tb_Donnees_Rfid.Text = texteFinal;
                         }
                     }
                 }
@@ -1156,14 +1156,14 @@ namespace ElvoLio.Controleur.Variables
                 {
                     var findCode = ElvoLio.UI.Controles.Elements.AssociationManagerCode.FindAssociationByCode(imgRoot);
                     var grid = new Control_Utils().FindParentGrid(imgRoot);
-                    if (findCode != null && grid != null && findCode.Contenu != main)
+                    if (findCode != null && grid != null && findCode.Contenu != texteFinal)
                     {
-                        findCode.Contenu = main;
+                        findCode.Contenu = texteFinal;
                         Element_Code.ModifierCode(grid, findCode, false);
 
                         if (Application.Current.MainWindow is W_Principal w && w.gridFocus == grid)
                         {
-                            w.tb_Donnees_Code.Text = main;
+                            w.tb_Donnees_Code.Text = texteFinal;
                         }
                     }
                 }
@@ -1539,45 +1539,45 @@ namespace ElvoLio.Controleur.Variables
             Controle_Z_Y.Instance.ExecuteAction(
                 async () =>
                 {
-                    HashSet<FrameworkElement> visited = new();
+                    HashSet<FrameworkElement> elementsARafraichir = new();
                     foreach (var numero in AssociationManager.AssociationsByNumero)
                     {
                         numero.ValeurActuelle = numero.Depart;
                         numero.RepetitionEnCours = 1;
                         // The HashSet gathers elements so that one holding several counters or
                         // series is refreshed only once.
-                        if (numero.Element != null) visited.Add(numero.Element);
+                        if (numero.Element != null) elementsARafraichir.Add(numero.Element);
                     }
                     foreach (var serie in AssociationManager.AssociationsBySerie)
                     {
                         serie.ValeurCourante = serie.ValeurDeDepartEnregistrer;
-                        if (serie.Element != null) visited.Add(serie.Element);
+                        if (serie.Element != null) elementsARafraichir.Add(serie.Element);
                     }
 
                     // Each refresh starts a fresh visited set, so an element linked to several
                     // reset elements can be rebuilt more than once.
-                    foreach (var el in visited)
+                    foreach (var el in elementsARafraichir)
                     {
                         await AssociationManager.getMettreAJourVariable(el);
                     }
                 },
                 async () =>
                 {
-                    HashSet<FrameworkElement> visited = new();
+                    HashSet<FrameworkElement> elementsARafraichir = new();
 
                     foreach (var t in etatAvantNumero)
                     {
                         t.n.ValeurActuelle = t.ValeurActuelle;
                         t.n.RepetitionEnCours = t.RepetitionEnCours;
-                        if (t.n.Element != null) visited.Add(t.n.Element);
+                        if (t.n.Element != null) elementsARafraichir.Add(t.n.Element);
                     }
                     foreach (var t in etatAvantSerie)
                     {
                         t.s.ValeurCourante = t.ValeurCourante;
-                        if (t.s.Element != null) visited.Add(t.s.Element);
+                        if (t.s.Element != null) elementsARafraichir.Add(t.s.Element);
                     }
 
-                    foreach (var el in visited)
+                    foreach (var el in elementsARafraichir)
                     {
                         await AssociationManager.getMettreAJourVariable(el);
                     }
