@@ -754,8 +754,7 @@ namespace ElvoLio.Controleur.Variables
                             : FindAssociationByElementNameDirecte(sourceElement, asso.IdVariable);
                         if (findOneDirecte != null)
                         {
-                            string converter = findOneDirecte.ListeDirecte.ToString();
-                            AssociationByListeDirecte.Add(new AssociationListeDirecte(newElement, converter, null, incrementEmplacement));
+                            AssociationByListeDirecte.Add(new AssociationListeDirecte(newElement, findOneDirecte.ListeDirecte.ToString(), null, incrementEmplacement));
                             updateMultiVariable(newElement, "Liste directe", incrementEmplacement);
                             mettreAJourDernierValeur(newElement, incrementEmplacement, "Directe");
                         }
@@ -967,8 +966,7 @@ namespace ElvoLio.Controleur.Variables
                             var csvProvider = new CsvVariableProvider(true); // ouverture unique (read-ahead)
                             if (csvProvider.FichierCharge)
                             {
-                                var valeur = csvProvider.ObtenirValeurLigne(serie.ValeurCourante, serie.Colonne);
-                                newTexte.Append(valeur);
+                                newTexte.Append(csvProvider.ObtenirValeurLigne(serie.ValeurCourante, serie.Colonne));
                             }
                             else
                                 newTexte.Append($"Série (Ligne {serie.ValeurCourante})");
@@ -1016,8 +1014,7 @@ namespace ElvoLio.Controleur.Variables
                                 }
                                 else if (dateF.ChoixDate != null)
                                 {
-                                    DateTime.TryParse(dateF.ChoixDate, out var tmpDate);
-                                    dateBase = tmpDate;
+                                    DateTime.TryParse(dateF.ChoixDate, out dateBase);
                                 }
                             }
 
@@ -1098,8 +1095,7 @@ namespace ElvoLio.Controleur.Variables
                         {
                             if (string.IsNullOrEmpty(assoScan.Valeur))
                             {
-                                var txtScan = AssociationManager._lang.GetFromPage("Modification", "new_Scan_Variable") ?? "Attente d'un scan";
-                                newTexte.Append(txtScan);
+                                newTexte.Append(AssociationManager._lang.GetFromPage("Modification", "new_Scan_Variable") ?? "Attente d'un scan");
                             }
                             else
                                 newTexte.Append(assoScan.Valeur);
@@ -1400,8 +1396,7 @@ namespace ElvoLio.Controleur.Variables
                         {
                             // On lit la ligne correspondante à l'index d'impression
                             int ligneCible = serie.ValeurCourante + (indexImpression * serie.Incrementation);
-                            string val = lecteurCsv.ObtenirValeurLigne(ligneCible, serie.Colonne);
-                            newTexte.Append(val);
+                            newTexte.Append(lecteurCsv.ObtenirValeurLigne(ligneCible, serie.Colonne));
                         }
                         break;
 
@@ -1410,8 +1405,7 @@ namespace ElvoLio.Controleur.Variables
                         if (lien != null && lien.ElementParent != null)
                         {
                             // Appel récursif pour résoudre la valeur de l'élément parent avec le bon index
-                            string subTexte = ObtenirValeurCalculeePourIndex(lien.ElementParent, indexImpression, lecteurCsv);
-                            newTexte.Append(subTexte ?? "");
+                            newTexte.Append(ObtenirValeurCalculeePourIndex(lien.ElementParent, indexImpression, lecteurCsv) ?? "");
                         }
                         break;
 
