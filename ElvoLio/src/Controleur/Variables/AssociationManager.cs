@@ -1166,7 +1166,7 @@ namespace ElvoLio.Controleur.Variables
             }
 
             // Si j’ai un lien sortant, je remets à jour mes parents liés
-            await getMettrAJourLien(element, visited);
+            await getMettreAJourLien(element, visited);
         }
 
 
@@ -1174,7 +1174,7 @@ namespace ElvoLio.Controleur.Variables
         /// Refreshes every element that takes this element as its link parent, in IdVariable order.
         /// Links with an IdVariable below 1 are skipped by the lookup.
         /// </summary>
-        public static async Task getMettrAJourLien(FrameworkElement elementParent, HashSet<FrameworkElement> visited)
+        public static async Task getMettreAJourLien(FrameworkElement elementParent, HashSet<FrameworkElement> visited)
         {
             var findListeAsso = FindAssociationByElementNameLienList(elementParent);
             if (findListeAsso == null) return;

@@ -488,7 +488,7 @@ namespace ElvoLio.UI.Controles.Elements
                 }
 
                 var processed = new HashSet<FrameworkElement>();
-                await AssociationManager.getMettrAJourLien(imageCode, processed);
+                await AssociationManager.getMettreAJourLien(imageCode, processed);
             }
             catch (Exception) { }
         }

@@ -1314,7 +1314,7 @@ namespace ElvoLio.UI.Controles.Elements
                     {
                         MettreAJourGeometrie(textBox, textPath);
                         HashSet<FrameworkElement> visited = new();
-                        await Controleur.Variables.AssociationManager.getMettrAJourLien(textBox, visited);
+                        await Controleur.Variables.AssociationManager.getMettreAJourLien(textBox, visited);
                     }
                 }
             }
