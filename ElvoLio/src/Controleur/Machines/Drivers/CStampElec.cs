@@ -24,12 +24,11 @@ namespace ElvoLio.Controleur.Machines.Drivers
                 CStampElec.Parametre.PrintIntensity.NORMAL,
                 CStampElec.Parametre.KindOfClock.SENSINGROLLER,
                 CStampElec.Parametre.KindOfPrintStart.PRINTTRIGGER,
-                250, 250, IntPtr.Zero, 0, IntPtr.Zero, 0, 0, 0, 0);
+                CStampElec.Parametre.DEF_PRINTSPEED, 250, IntPtr.Zero, 0, IntPtr.Zero, 0, 0, 0, 0);
 
             // Print parameters are sent before the function, the same order FunctionStamp uses. No
             // sound configuration is applied in this mode.
-            CStampElec.Parametre.DeviceFunction Fonction = CStampElec.Parametre.DeviceFunction.STATUSPRINT;
-            CStampElec.Parametre.RMAPI_SetDeviceFunctionParameters(deviceID, Fonction);
+            CStampElec.Parametre.RMAPI_SetDeviceFunctionParameters(deviceID, CStampElec.Parametre.DeviceFunction.STATUSPRINT);
         }
         
         // =====================================================================
@@ -109,12 +108,12 @@ namespace ElvoLio.Controleur.Machines.Drivers
             // TryParse leaves the result at 0 on failure. An unparsable option or intensity
             // becomes 0, which matches no case and keeps the default. An unparsable orientation
             // also becomes 0, which is the 0° case.
-            int.TryParse(opt, out int o);
-            int.TryParse(ori, out int r);
+            int.TryParse(opt, out int numOption);
+            int.TryParse(ori, out int numOrientation);
             // The intensity setting and the library enum are numbered differently: setting 0 maps
             // to ECONOMICAL (enum 1) and setting 1 maps to NORMAL (enum 0). Keep this mapping
             // rather than casting the number directly.
-            int.TryParse(inten, out int i);
+            int.TryParse(inten, out int numIntensite);
 
             // Valeurs par défaut
             CStampElec.Parametre.DeviceFunction Fonction = CStampElec.Parametre.DeviceFunction.STATUSPRINT;
@@ -124,7 +123,7 @@ namespace ElvoLio.Controleur.Machines.Drivers
             CStampElec.Parametre.PrintIntensity Intensite = CStampElec.Parametre.PrintIntensity.NORMAL;
 
             // 1. Fonction
-            switch (o)
+            switch (numOption)
             {
                 // Settings 1 to 5 match the DeviceFunction values one for one; any other number
                 // keeps STATUSPRINT.
@@ -136,14 +135,14 @@ namespace ElvoLio.Controleur.Machines.Drivers
             }
 
             // 2. Orientation
-            switch (r)
+            switch (numOrientation)
             {
                 case 0: Rotation = CStampElec.Parametre.PrintRotation.ROTATED0DEG; break;
                 case 1: Rotation = CStampElec.Parametre.PrintRotation.ROTATED180DEG; break;
             }
 
             // 3. Intensité
-            switch (i)
+            switch (numIntensite)
             {
                 // Setting 0 selects ECONOMICAL; the enum values are inverted relative to the
                 // setting numbers.
@@ -158,7 +157,7 @@ namespace ElvoLio.Controleur.Machines.Drivers
                 Rotation, Intensite,
                 CStampElec.Parametre.KindOfClock.SENSINGROLLER,
                 CStampElec.Parametre.KindOfPrintStart.PRINTTRIGGER,
-                250, 250, IntPtr.Zero, 0, IntPtr.Zero, 0, 0, 0, 0);
+                CStampElec.Parametre.DEF_PRINTSPEED, 250, IntPtr.Zero, 0, IntPtr.Zero, 0, 0, 0, 0);
 
             // Envoi de la fonction
             CStampElec.Parametre.RMAPI_SetDeviceFunctionParameters(deviceID, Fonction);
@@ -190,7 +189,7 @@ namespace ElvoLio.Controleur.Machines.Drivers
             bool sonCycle = !parametres.Reglages.ContainsKey("son_FinDeCycle") || parametres.Reglages["son_FinDeCycle"] == "true";
             bool sonBase = !parametres.Reglages.ContainsKey("sons_Base") || parametres.Reglages["sons_Base"] == "true";
             bool sonPile = !parametres.Reglages.ContainsKey("sons_Piles") || parametres.Reglages["sons_Piles"] == "true";
-            bool sonCafoul = !parametres.Reglages.ContainsKey("sons_Cartouche") || parametres.Reglages["sons_Cartouche"] == "true";
+            bool sonCartouche = !parametres.Reglages.ContainsKey("sons_Cartouche") || parametres.Reglages["sons_Cartouche"] == "true";
             bool sonErreur = !parametres.Reglages.ContainsKey("sons_Erreur") || parametres.Reglages["sons_Erreur"] == "true";
 
             // Son au début et à la fin de l'impression
@@ -201,11 +200,11 @@ namespace ElvoLio.Controleur.Machines.Drivers
             // unchecked, warn is 2 | 4 = 6 (0x06).
             int warn = (sonBase ? (int)CStampElec.Signal.WarningSignals.SHUTTEROPEN : (int)CStampElec.Signal.WarningSignals.OFF) |
                        (sonPile ? (int)CStampElec.Signal.WarningSignals.BATTERYALMOSTEMPTY : (int)CStampElec.Signal.WarningSignals.OFF) |
-                       (sonCafoul ? (int)CStampElec.Signal.WarningSignals.CARTRIDGEALMOSTEMPTY : (int)CStampElec.Signal.WarningSignals.OFF);
+                       (sonCartouche ? (int)CStampElec.Signal.WarningSignals.CARTRIDGEALMOSTEMPTY : (int)CStampElec.Signal.WarningSignals.OFF);
 
             // The correctable-error argument is sent as a plain 0 or 1, matching the
             // CORRECTABLEERRORSIGNALS constant (1) rather than a bit mask.
-            int corr = sonErreur ? 1 : 0;
+            int corr = sonErreur ? CStampElec.Signal.CORRECTABLEERRORSIGNALS : 0;
             
             // Envoi final à la molette
             CStampElec.Signal.RMAPI_SetDeviceSignalParameters(deviceID, func, warn, corr);
