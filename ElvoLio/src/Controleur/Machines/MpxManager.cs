@@ -244,11 +244,11 @@ namespace ElvoLio.Controleur.Machines
                     // On récupère les vraies mesures de la lentille
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        MachineEngravingSettings AppState = AppConfig.Current?.Machine_Engraving;
-                        if (AppState != null)
+                        MachineEngravingSettings reglagesGravure = AppConfig.Current?.Machine_Engraving;
+                        if (reglagesGravure != null)
                         {
-                            userPlaqueWidthMm = Control_Utils.convertirPxEnMm(AppState.width);
-                            userPlaqueHeightMm = Control_Utils.convertirPxEnMm(AppState.height);
+                            userPlaqueWidthMm = Control_Utils.convertirPxEnMm(reglagesGravure.width);
+                            userPlaqueHeightMm = Control_Utils.convertirPxEnMm(reglagesGravure.height);
                         }
                     });
 
@@ -318,8 +318,7 @@ namespace ElvoLio.Controleur.Machines
 
                             // Progress runs from 75 to 99 percent; for example 2 of 4 images gives
                             // 75 + 12 = 87.
-                            int subPercentage = (int)(((double)currentImageIndex / imagesBytes.Count) * 24.0);
-                            int finalPercentage = 75 + subPercentage;
+                            int finalPercentage = 75 + (int)(((double)currentImageIndex / imagesBytes.Count) * 24.0);
                             string txtChargement = _lang.GetFromPage("Message_Info_Main", "22");
 
                             // InvokeAsync does not wait, so the progress update never blocks
