@@ -418,7 +418,7 @@ namespace ElvoLio.Controleur.Indispensable
             };
         }
         /// <summary>
-        /// 300 dots per inch. convertirPxEnMm repeats the same value as a literal.
+        /// 300 dots per inch.
         /// </summary>
         private const double DPI = 300;
         /// <summary>
@@ -426,7 +426,7 @@ namespace ElvoLio.Controleur.Indispensable
         /// </summary>
         public static double convertirPxEnMm(double value)
         {
-            return Math.Round(value * 25.4 / 300, 2);
+            return Math.Round(value * 25.4 / DPI, 2);
         }
 
         /// <summary>
