@@ -547,13 +547,13 @@ namespace ElvoLio.Controleur.Indispensable
             byte[] nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
             byte[] key = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
-            byte[] cipherBytes = Encoding.UTF8.GetBytes(plainText);
+            byte[] plainBytes = Encoding.UTF8.GetBytes(plainText);
             // GCM ciphertext is the same length as the plaintext.
-            byte[] encryptedBytes = new byte[cipherBytes.Length];
+            byte[] encryptedBytes = new byte[plainBytes.Length];
             byte[] tag = new byte[AesGcm.TagByteSizes.MaxSize];
 
             using var aesGcm = new AesGcm(key, AesGcm.TagByteSizes.MaxSize);
-            aesGcm.Encrypt(nonce, cipherBytes, encryptedBytes, tag);
+            aesGcm.Encrypt(nonce, plainBytes, encryptedBytes, tag);
             // The derived key is wiped as soon as it has been used. The salt and nonce are not
             // secret and are stored in clear in the buffer.
             CryptographicOperations.ZeroMemory(key);
