@@ -25,7 +25,7 @@ namespace ElvoLio.Controleur.Machines
 
         private ElvoLio.Controleur.Indispensable.LanguageManager _lang = new ElvoLio.Controleur.Indispensable.LanguageManager();
         public string AdresseOuPort => Parametres == null ? "" : Parametres.AdresseIp;
-        public string IconeUnicde => "\uE798";
+        public string IconeUnicode => "\uE798";
         public string NumeroSerieMateriel { get; private set; } = "";
 
         public ParametresConnexion Parametres { get; set; }

@@ -18,7 +18,7 @@ namespace ElvoLio.Controleur.Machines
         public string NomMachine { get; }
         public string TypeMachine => "Jet d'encre industriel";
         public string AdresseOuPort => Parametres == null ? "" : Parametres.AdresseIp;
-        public string IconeUnicde => "\uE798";
+        public string IconeUnicode => "\uE798";
         public Settings.ParametresConnexion Parametres { get; set; }
         private ElvoLio.Controleur.Indispensable.LanguageManager _lang = new ElvoLio.Controleur.Indispensable.LanguageManager();
 

@@ -14,7 +14,7 @@ namespace ElvoLio.Controleur.Machines
         /// </summary>
         string TypeMachine { get; }   // "USB", "TCP", "COM", "LPT", "Windows" donc on sait si on doit afficher la fenetre de selection USB, IP ect...
         string AdresseOuPort { get; }
-        string IconeUnicde { get; } 
+        string IconeUnicode { get; } 
         string NumeroSerieMateriel { get; }
 
         // Ces variables sont gérés par l'interface graphique !

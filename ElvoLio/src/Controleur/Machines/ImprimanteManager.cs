@@ -37,7 +37,7 @@ namespace ElvoLio.Controleur.Machines
         public string IdUnique { get; }
         public string AdresseOuPort => Parametres?.PortCom ?? "";
         public string TypeMachine => "Imprimante (Spouleur Windows)";
-        public string IconeUnicde => "\uE8AD";
+        public string IconeUnicode => "\uE8AD";
         public string NumeroSerieMateriel { get; private set; }
         public ParametresConnexion Parametres { get; set; }
 

@@ -62,13 +62,13 @@ namespace ElvoLio.Controleur.Machines
 
             // Provisional icon from the manager; the catalogue icon below takes precedence when
             // one exists.
-            IconeCode = manager.IconeUnicde;
+            IconeCode = manager.IconeUnicode;
             IdUnique = manager.IdUnique;
 
             var def = MachineFactory.ObtenirDefinition(manager.NomMachine);
             // The catalogue icon wins over the manager's, so every model of one category shows the
             // same glyph.
-            IconeCode = def != null && !string.IsNullOrEmpty(def.IconeUnicode) ? def.IconeUnicode : manager.IconeUnicde;
+            IconeCode = def != null && !string.IsNullOrEmpty(def.IconeUnicode) ? def.IconeUnicode : manager.IconeUnicode;
 
             // Red disconnected look until the first poll answers.
             StatutTexte = "Déconnecté";

@@ -29,7 +29,7 @@ namespace ElvoLio.Controleur.Machines
         public string IdUnique { get; }
         public string AdresseOuPort => "Pilote Roland MPX (Hybride Balayage + RML-1)";
         public string TypeMachine => "Gravure Mécanique (MPX)";
-        public string IconeUnicde => "\uF07E";
+        public string IconeUnicode => "\uF07E";
         public string NumeroSerieMateriel { get; private set; }
         public ParametresConnexion Parametres { get; set; }
 

@@ -24,7 +24,7 @@ namespace ElvoLio.Controleur.Machines
         public string IdUnique { get; }
         public string AdresseOuPort => string.IsNullOrEmpty(Parametres?.PortCom) ? "USB Direct" : "USB (" + Parametres.PortCom + ")";
         public string TypeMachine => "Traceur de découpe";
-        public string IconeUnicde => "\uE131";
+        public string IconeUnicode => "\uE131";
         public string NumeroSerieMateriel { get; private set; }
         public ParametresConnexion Parametres { get; set; }
 

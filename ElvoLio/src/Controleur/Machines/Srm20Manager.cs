@@ -23,7 +23,7 @@ namespace ElvoLio.Controleur.Machines
         public string IdUnique { get; }
         public string AdresseOuPort => "Pilote Roland RML-1 (Origine Bas-Gauche)";
         public string TypeMachine => "Fraiseuse CNC (SRM-20)";
-        public string IconeUnicde => "\uF07E"; // Icône CNC/Scie
+        public string IconeUnicode => "\uF07E"; // Icône CNC/Scie
         public string? NumeroSerieMateriel { get; private set; }
         public ParametresConnexion Parametres { get; set; }
 

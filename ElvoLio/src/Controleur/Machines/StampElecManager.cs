@@ -43,7 +43,7 @@ namespace ElvoLio.Controleur.Machines
         public string NomMachine { get; }
         public string TypeMachine => "Tampon électronique";
         public string AdresseOuPort => EstBluetooth ? Parametres.MacBluetooth : "USB";
-        public string IconeUnicde => "\uE798";
+        public string IconeUnicode => "\uE798";
         public string NumeroSerieMateriel { get; private set; } = "";
         public ParametresConnexion Parametres { get; set; }
 

@@ -25,7 +25,7 @@ namespace ElvoLio.Controleur.Machines
         public string TypeMachine => "TTO-53i (Banderolage)";
         public string AdresseOuPort => Parametres.AdresseIp;
         public string EtatBoutonRecommande { get; private set; } = "CONNEXION";
-        public string IconeUnicde => "\uE815";
+        public string IconeUnicode => "\uE815";
         public string? NumeroSerieMateriel { get; private set; } = null;
         public ParametresConnexion Parametres { get; set; }
 

@@ -22,7 +22,7 @@ namespace ElvoLio.UI.Pages
             _machine = machine;
 
             lb_Titre.Text = machine.Nom;
-            tb_IconeMachine.Text = machine.Manager.IconeUnicde;
+            tb_IconeMachine.Text = machine.Manager.IconeUnicode;
 
             bool estStampElec = machine.Manager is StampElecManager;
             bool estHD2 = machine.Manager is HD2Manager;
