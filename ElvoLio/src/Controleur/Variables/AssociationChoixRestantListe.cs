@@ -35,16 +35,15 @@ namespace ElvoLio.Controleur.Variables
         }
 
         /// <summary>
-        /// Despite the parameter name, this compares against Item1, the name, using ordinal string
-        /// equality.
+        /// Compares against Item1, the name, using ordinal string equality.
         /// </summary>
-        public static List<Tuple<string, int, int>> FindAssociationsByName(string ChoixColone)
+        public static List<Tuple<string, int, int>> FindAssociationsByName(string nom)
         {
             List<Tuple<string, int, int>> resultat = new List<Tuple<string, int, int>>();
 
             foreach (var association in AssociationsChoixRestantListe)
             {
-                if (association.Item1 == ChoixColone)
+                if (association.Item1 == nom)
                 {
                     resultat.Add(association);
                 }
