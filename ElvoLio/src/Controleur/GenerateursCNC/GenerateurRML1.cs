@@ -45,19 +45,19 @@ namespace ElvoLio.Controleur.GenerateursCNC
 
     void TraiterGridRML(Grid gridParent)
     {
-        var associationRemplissage = AssociationCoupe.AssociationsCoupe.FirstOrDefault(assoc => assoc.GridParent == gridParent);
+        var associationCoupe = AssociationCoupe.AssociationsCoupe.FirstOrDefault(assoc => assoc.GridParent == gridParent);
         // Each setting falls back to a default when there is no association or its value is below
         // the minimum. Depth and plateau use absolute values.
         var config = new ConfigurationGravureRML(
-                Contour: associationRemplissage?.GraverContour ?? true,
-                Remplir: associationRemplissage?.RemplirGravure ?? true,
-                EspacementMm: (associationRemplissage != null && associationRemplissage.EspacementRemplissageMm >= 0.01) ? Math.Round(associationRemplissage.EspacementRemplissageMm, 3) : 0.08,
-                ProfondeurMm: (associationRemplissage != null && associationRemplissage.ProfondeurGravureMm >= 0.01) ? Math.Round(Math.Abs(associationRemplissage.ProfondeurGravureMm), 3) : 0.20,
-                PalierMm: (associationRemplissage != null && associationRemplissage.PalierDescenteMm >= 0.01) ? Math.Round(Math.Abs(associationRemplissage.PalierDescenteMm), 3) : 0.20,
-                RemonteeMm: (associationRemplissage != null && associationRemplissage.HauteurRemonteeMm >= 0.0) ? Math.Round(Math.Abs(associationRemplissage.HauteurRemonteeMm), 3) : 0.50,
-                VitesseZ: (associationRemplissage != null && associationRemplissage.VitesseDescenteMmS >= 0.1) ? Math.Round(associationRemplissage.VitesseDescenteMmS, 1) : 5.0,
-                VitesseXY: (associationRemplissage != null && associationRemplissage.VitesseAvanceMmS >= 0.1) ? Math.Round(associationRemplissage.VitesseAvanceMmS, 1) : 15.0,
-                RotationRpm: (associationRemplissage != null && associationRemplissage.VitesseRotationRpm >= 100) ? associationRemplissage.VitesseRotationRpm : 7000
+                Contour: associationCoupe?.GraverContour ?? true,
+                Remplir: associationCoupe?.RemplirGravure ?? true,
+                EspacementMm: (associationCoupe != null && associationCoupe.EspacementRemplissageMm >= 0.01) ? Math.Round(associationCoupe.EspacementRemplissageMm, 3) : 0.08,
+                ProfondeurMm: (associationCoupe != null && associationCoupe.ProfondeurGravureMm >= 0.01) ? Math.Round(Math.Abs(associationCoupe.ProfondeurGravureMm), 3) : 0.20,
+                PalierMm: (associationCoupe != null && associationCoupe.PalierDescenteMm >= 0.01) ? Math.Round(Math.Abs(associationCoupe.PalierDescenteMm), 3) : 0.20,
+                RemonteeMm: (associationCoupe != null && associationCoupe.HauteurRemonteeMm >= 0.0) ? Math.Round(Math.Abs(associationCoupe.HauteurRemonteeMm), 3) : 0.50,
+                VitesseZ: (associationCoupe != null && associationCoupe.VitesseDescenteMmS >= 0.1) ? Math.Round(associationCoupe.VitesseDescenteMmS, 1) : 5.0,
+                VitesseXY: (associationCoupe != null && associationCoupe.VitesseAvanceMmS >= 0.1) ? Math.Round(associationCoupe.VitesseAvanceMmS, 1) : 15.0,
+                RotationRpm: (associationCoupe != null && associationCoupe.VitesseRotationRpm >= 100) ? associationCoupe.VitesseRotationRpm : 7000
             );
 
         // Grids with neither outlining nor filling turned on are left out of every group.
