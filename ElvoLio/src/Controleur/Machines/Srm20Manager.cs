@@ -146,8 +146,8 @@ namespace ElvoLio.Controleur.Machines
                         // Missing WMI values default to status 3, which is treated as idle, and to
                         // extended status 0.
                         bool hardOffline = (bool?)printer["WorkOffline"] ?? false;
-                        int status = Convert.ToInt32(printer["PrinterStatus"] ?? (object)3);
-                        int extStatus = Convert.ToInt32(printer["ExtendedPrinterStatus"] ?? (object)0);
+                        int status = Convert.ToInt32(printer["PrinterStatus"] ?? 3);
+                        int extStatus = Convert.ToInt32(printer["ExtendedPrinterStatus"] ?? 0);
 
                         // Status 4 means a job is printing; a busy machine is still reported as
                         // connected.
@@ -185,8 +185,7 @@ namespace ElvoLio.Controleur.Machines
                 {
                     // RML-1 commands are ASCII, so non-ASCII characters become '?'.
                     byte[] data = Encoding.ASCII.GetBytes(commandesBrutes);
-                    bool success = RawPrinterHelper.SendBytesToPrinter(NomMachine, data, out string errorMsg);
-                    if (success)
+                    if (RawPrinterHelper.SendBytesToPrinter(NomMachine, data, out string errorMsg))
                     {
                         return true;
                     }
