@@ -26,7 +26,7 @@ namespace ElvoLio.Controleur.Variables
             {
                 // First match wins; if several ComboBoxes share a name, later ones are never
                 // returned.
-                if (((System.Windows.FrameworkElement)association.Item1).Name == ComboBoxName)
+                if (association.Item1.Name == ComboBoxName)
                 {
                     return association; // Renvoi de tout le bloc si le texte correspond
                 }
@@ -45,7 +45,7 @@ namespace ElvoLio.Controleur.Variables
                 // containing "Oui" is skipped.
                 if (!association.Item5.Contains("Oui"))
                 { 
-                    string comboBoxName = ((System.Windows.FrameworkElement)association.Item1).Name;
+                    string comboBoxName = association.Item1.Name;
                     int value;
 
                     // Names are expected as "Liste" plus a number, e.g. "Liste12" gives 12; an
