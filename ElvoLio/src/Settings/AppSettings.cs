@@ -441,15 +441,13 @@ namespace ElvoLio.Settings
                 {
                     // Si l'identifiant ne correspond pas ou structure altérée : copie en sécurité .bak, RAZ simple
                     File.Copy(chemin, chemin + ".bak", true);
-                    AppSettings defaut = new AppSettings();
-                    return defaut;
+                    return new AppSettings();
                 }
 
                 // JSON holding the literal null deserializes to null, hence the fallback.
                 // Properties absent from the JSON keep their initializer defaults, so newly added
                 // settings load from old files.
-                AppSettings save = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
-                return save;
+                return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             }
             catch (Exception ex)
             {
