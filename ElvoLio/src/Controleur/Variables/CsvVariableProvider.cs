@@ -17,8 +17,7 @@ public class CsvVariableProvider
 
     public CsvVariableProvider(bool ignorerEnTete = true)
     {
-        string dossier = AppConfig.Current.Fichier.urlEXCEL;
-        FichierCharge = ChargerPremierFichier(dossier, ignorerEnTete);
+        FichierCharge = ChargerPremierFichier(AppConfig.Current.Fichier.urlEXCEL, ignorerEnTete);
             
     }
 
