@@ -260,7 +260,7 @@ namespace ElvoLio.Settings
     }
 
     // =========================================================================
-    // NOUVELLES CLASSES : MODULE DE CONNEXION MULTI-PROTOCOLE
+    // MODULE DE CONNEXION MULTI-PROTOCOLE
     // =========================================================================
     public class ParametresConnexion
     {

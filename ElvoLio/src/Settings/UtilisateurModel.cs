@@ -21,7 +21,7 @@ namespace ElvoLio.Settings
         /// </summary>
         public Dictionary<string, bool> Droits { get; set; } = new Dictionary<string, bool>();
 
-        // --- NOUVELLES LIGNES POUR TES STATISTIQUES ---
+        // Statistiques
         public int NombreImpressions { get; set; } = 0;
         public TimeSpan TempsUtilisation { get; set; } = TimeSpan.Zero;
         public int TotalElementsCrees { get; set; } = 0;

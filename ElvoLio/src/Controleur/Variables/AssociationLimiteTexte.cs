@@ -17,7 +17,7 @@ namespace ElvoLio.Controleur.Variables
             public Grid Element { get; set; }
             public bool EstLimite { get; set; }
 
-            // 🚨 AJOUT : Largeur maximale personnalisée (si > 0, s'impose à la répétition)
+            // Largeur maximale personnalisée (si > 0, s'impose à la répétition)
             public double LargeurMaxPersonnalisee { get; set; }
 
             public LimiteTexte(Grid element, bool limite, double largeurMax = 0)
@@ -52,7 +52,7 @@ namespace ElvoLio.Controleur.Variables
             }
         }
 
-        // 🚨 NOUVEAU : Permet de fixer la largeur manuellement depuis le Grid
+        // Permet de fixer la largeur manuellement depuis le Grid
         public static void SetLargeurMax(Grid grid, double largeurMax)
         {
             if (grid == null) return;
