@@ -78,7 +78,7 @@ namespace ElvoLio.Controleur.GenerateursCNC
 
             void TraiterGridRML(Grid gridParent)
             {
-                var assoc = AssociationCoupe.AssociationsCoupe.FirstOrDefault(by => by.GridParent == gridParent);
+                var assoc = AssociationCoupe.AssociationsCoupe.FirstOrDefault(a => a.GridParent == gridParent);
 
                 // Grids set to sweep engraving only, with no contour or fill, are left out here.
                 if (assoc != null && assoc.GraverBalayage && !assoc.GraverContour && !assoc.RemplirGravure)
