@@ -13,10 +13,10 @@ public static class AssociationBloquage
         public Grid? Element { get; set; }
         public bool bloquer { get; set; }
 
-        public Bloquage(Grid? element, bool b)
+        public Bloquage(Grid? element, bool bloquer)
         {
             this.Element = element;
-            bloquer = b;
+            this.bloquer = bloquer;
         }
     }
 
