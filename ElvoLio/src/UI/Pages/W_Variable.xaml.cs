@@ -404,8 +404,7 @@ namespace ElvoLio.UI.Pages
 
             if (lastVariableListSelect >= 0 && lastVariableListSelect < list_Variable.Items.Count)
             {
-                var rt = list_Variable.Items[lastVariableListSelect];
-                string item = rt?.ToString();
+                string item = list_Variable.Items[lastVariableListSelect]?.ToString();
                 // Replacing the list item below raises list_Variable_SelectionChanged. The flag
                 // makes that handler return, so it does not reset the page while a value is being
                 // saved.
@@ -534,8 +533,7 @@ namespace ElvoLio.UI.Pages
 
             tw_Variable.IsSelected = true;
 
-            var match = uneVariable.TypeVariable;
-            switch (match)
+            switch (uneVariable.TypeVariable)
             {
                 case "Liste CSV":
                 case "Liste directe":
@@ -1460,8 +1458,7 @@ namespace ElvoLio.UI.Pages
         {
             if (cb_directListeVariable.SelectedIndex != -1)
             {
-                object selectedItemObj = cb_directListeVariable.SelectedItem;
-                ComboBoxItem selectedItem = selectedItemObj as ComboBoxItem;
+                ComboBoxItem selectedItem = cb_directListeVariable.SelectedItem as ComboBoxItem;
 
                 if (selectedItem != null && selectedItem.Tag != null)
                 {
@@ -1533,8 +1530,7 @@ namespace ElvoLio.UI.Pages
                 if (cb_choixvariableJour.SelectedIndex <= -1)
                     return;
 
-                int choixColonneCSV = cb_choixvariableJour.SelectedIndex;
-                colonneCSV = choixColonneCSV;
+                colonneCSV = cb_choixvariableJour.SelectedIndex;
             }
             else if (!string.IsNullOrEmpty(tb_AjoutDate.Text) && tb_AjoutDate.Text != "")
             {
