@@ -457,11 +457,11 @@ namespace ElvoLio.UI.Pages
         /// </summary>
         private void updateValeur()
         {
-            var vv = AssociationManager.FindAllAssociationsByElementName(frameworkElement);
+            var variables = AssociationManager.FindAllAssociationsByElementName(frameworkElement);
 
             string valeur = "";
 
-            foreach (var variable in vv)
+            foreach (var variable in variables)
             {
                 switch (variable.TypeVariable)
                 {
@@ -538,13 +538,13 @@ namespace ElvoLio.UI.Pages
                 case "Liste CSV":
                 case "Liste directe":
                     tw_CSV.IsSelected = true;
-                    var association2 = AssociationManager.FindAssociationByElementCSV(frameworkElement, uneVariable.IdVariable);
+                    var assocCsv = AssociationManager.FindAssociationByElementCSV(frameworkElement, uneVariable.IdVariable);
 
-                    if (association2 != null)
+                    if (assocCsv != null)
                     {
                         // The column index is used directly as the combo index. This holds because
                         // the three CSV combos are filled in header order in chargerLesComboBox.
-                        cb_choixvariable.SelectedIndex = (int)association2.ColonneCSV;
+                        cb_choixvariable.SelectedIndex = (int)assocCsv.ColonneCSV;
                     }
                     else
                     {
@@ -585,21 +585,21 @@ namespace ElvoLio.UI.Pages
                     break;
                 case "Fixe":
                     tw_Fixe.IsSelected = true;
-                    var ass = AssociationManager.FindAssociationByElementNameFixe(frameworkElement, uneVariable.IdVariable);
+                    var assocFixe = AssociationManager.FindAssociationByElementNameFixe(frameworkElement, uneVariable.IdVariable);
                     
-                    if (ass == null)
+                    if (assocFixe == null)
                     {
                         break;
                     }
 
-                    tb_Fixe.Text = ass.Text;
+                    tb_Fixe.Text = assocFixe.Text;
 
                     break;
                 case "Scan":
                     tw_Scan.IsSelected = true;
-                    var ass2 = AssociationManager.FindAssociationByElementNameScan(frameworkElement, uneVariable.IdVariable);
+                    var assocScan = AssociationManager.FindAssociationByElementNameScan(frameworkElement, uneVariable.IdVariable);
                     
-                    if (ass2 != null)
+                    if (assocScan != null)
                     {
                         cb_variable.IsChecked = true;
                         cb_Scan.IsChecked = true;
@@ -734,21 +734,21 @@ namespace ElvoLio.UI.Pages
                     break;
                 case "Date":
                     tw_Date.IsSelected = true;
-                    var ddd = AssociationManager.FindAssociationByElementNameDateVariable(frameworkElement, uneVariable.IdVariable);
+                    var assocDateVariable = AssociationManager.FindAssociationByElementNameDateVariable(frameworkElement, uneVariable.IdVariable);
 
-                    if (ddd == null)
+                    if (assocDateVariable == null)
                     {
                         // A missing date association leaves the switch, and handlers are reattached.
                         break;
                     }
 
-                    if (!string.IsNullOrEmpty(ddd.FormatDate))
+                    if (!string.IsNullOrEmpty(assocDateVariable.FormatDate))
                     {
-                        tb_FormatDateModif.Text = ddd.FormatDate;
+                        tb_FormatDateModif.Text = assocDateVariable.FormatDate;
                         int indexF = 0;
                         foreach (ComboBoxItem itemF in cb_FormatDate.Items)
                         {
-                            if (itemF.Tag != null && itemF.Tag.ToString() == ddd.FormatDate)
+                            if (itemF.Tag != null && itemF.Tag.ToString() == assocDateVariable.FormatDate)
                             {
                                 cb_FormatDate.SelectedIndex = indexF;
                                 break;
@@ -759,10 +759,10 @@ namespace ElvoLio.UI.Pages
 
                     // Only one date source is loaded: text link first, then automatic date, then
                     // the fixed date.
-                    if (ddd.TextDateLien != null)
+                    if (assocDateVariable.TextDateLien != null)
                     {
                         cb_dateTexte.IsChecked = true;
-                        string valTxBox = ddd.TextDateLien.Name.Replace("_", " ");
+                        string valTxBox = assocDateVariable.TextDateLien.Name.Replace("_", " ");
 
                         getEtatCBDateTexte();
                         int index = 0;
@@ -777,14 +777,14 @@ namespace ElvoLio.UI.Pages
                             index++;
                         }
                     }
-                    else if (ddd.DateAutomatique.HasValue && ddd.DateAutomatique.Value)
+                    else if (assocDateVariable.DateAutomatique.HasValue && assocDateVariable.DateAutomatique.Value)
                     {
                         cb_dateJour.IsChecked = true;
                         getEtatCBDateAuto();
                     }
-                    else if (ddd.ChoixDate != null)
+                    else if (assocDateVariable.ChoixDate != null)
                     {
-                        if (DateTime.TryParse(ddd.ChoixDate, out DateTime dateSauvegardee))
+                        if (DateTime.TryParse(assocDateVariable.ChoixDate, out DateTime dateSauvegardee))
                         {
                             dp_Date.SelectedDate = dateSauvegardee;
                         }
@@ -796,13 +796,13 @@ namespace ElvoLio.UI.Pages
                     }
 
                     // Only one offset source is loaded: CSV column, then list, then a day count.
-                    if (ddd.Colonne != null)
+                    if (assocDateVariable.Colonne != null)
                     {
                         cb_dateAjouterCsv.IsChecked = true;
                         getEtatDateCSV();
-                        cb_choixvariableJour.SelectedIndex = (int)ddd.Colonne;
+                        cb_choixvariableJour.SelectedIndex = (int)assocDateVariable.Colonne;
                     }
-                    else if (ddd.Liste != null)
+                    else if (assocDateVariable.Liste != null)
                     {
                         cb_dateAjouterListe.IsChecked = true;
                         getEtatDateListe();
@@ -810,7 +810,7 @@ namespace ElvoLio.UI.Pages
 
                         foreach (ComboBoxItem uneListe in cb_choixvariableListe.Items)
                         {
-                            if (uneListe.Tag != null && uneListe.Tag.ToString().Contains(ddd.Liste))
+                            if (uneListe.Tag != null && uneListe.Tag.ToString().Contains(assocDateVariable.Liste))
                             {
                                 cb_choixvariableListe.SelectedIndex = i;
                                 break;
@@ -818,9 +818,9 @@ namespace ElvoLio.UI.Pages
                             i++;
                         }
                     }
-                    else if (ddd.NombreJours != null)
+                    else if (assocDateVariable.NombreJours != null)
                     {
-                        tb_AjoutDate.Text = ddd.NombreJours;
+                        tb_AjoutDate.Text = assocDateVariable.NombreJours;
                         getEtatDateFixe();
                     }
 
@@ -1140,17 +1140,17 @@ namespace ElvoLio.UI.Pages
         }
 
         /// <summary>
-        /// Adds a placeholder slot. lastVariableListSelect becomes idvar - 1, which assumes slots
+        /// Adds a placeholder slot. lastVariableListSelect becomes emplacement - 1, which assumes slots
         /// are numbered 1..n in list order, so slot 3 is list index 2.
         /// </summary>
         private void bt_PlusVariable_Click(object sender, RoutedEventArgs e)
         {
-            int idvar = AssociationManager.GetNextEmplacementForElement(frameworkElement, AssociationManager.MultiVariables);
+            int emplacement = AssociationManager.GetNextEmplacementForElement(frameworkElement, AssociationManager.MultiVariables);
             int newId = AssociationManager.GetNextIdVariable();
 
-            list_Variable.Items.Add($"{_lang.GetFromPage("Modification", "Menu_titre_5")} {idvar} - {_lang.GetFromPage("Message_Info_Modification", "1")}");
-            lastVariableListSelect = idvar - 1;
-            AssociationManager.MultiVariables.Add(new MultiVariable(frameworkElement, newId, _lang.GetFromPage("Message_Info_Modification", "1"), idvar));
+            list_Variable.Items.Add($"{_lang.GetFromPage("Modification", "Menu_titre_5")} {emplacement} - {_lang.GetFromPage("Message_Info_Modification", "1")}");
+            lastVariableListSelect = emplacement - 1;
+            AssociationManager.MultiVariables.Add(new MultiVariable(frameworkElement, newId, _lang.GetFromPage("Message_Info_Modification", "1"), emplacement));
 
             list_Variable.SelectedIndex = list_Variable.Items.Count - 1;
         }
@@ -1769,10 +1769,10 @@ namespace ElvoLio.UI.Pages
             }
             else
             {
-                var ass = AssociationManager.FindAssociationByElementNameScan(frameworkElement);
-                if (ass != null)
+                var assocScan = AssociationManager.FindAssociationByElementNameScan(frameworkElement);
+                if (assocScan != null)
                 {
-                    AssociationManager.AssociationsByScan.Remove(ass);
+                    AssociationManager.AssociationsByScan.Remove(assocScan);
                 }
             }
         }
