@@ -112,12 +112,12 @@ namespace ElvoLio.UI.Pages
         Grid grid = new();
         Gestion_Fenetre gf = new ();
         Control_Utils utils = new();
-        private int lastEntretValInc = 1;
+        private int derniereIncrementationValide = 1;
         private bool _isUpdating = false;
         private int lastVariableListSelect = 0;
         private AssociationManager.SnapshotVariables _snapshotInitial;
         private Point _dragStartPoint;
-        private int lastEntretValDep = 1;
+        private int derniereLigneDepValide = 1;
 
         public W_Variable(Grid gridParent)
         {
@@ -1806,7 +1806,7 @@ namespace ElvoLio.UI.Pages
 
             if (int.TryParse(text, out int testInt))
             {
-                lastEntretValDep = testInt;
+                derniereLigneDepValide = testInt;
 
                 if (text.Length > 1 && !text.StartsWith("0,") && text.StartsWith("0"))
                 {
@@ -1819,7 +1819,7 @@ namespace ElvoLio.UI.Pages
             }
             else
             {
-                tb_LigneDep.Text = lastEntretValDep.ToString();
+                tb_LigneDep.Text = derniereLigneDepValide.ToString();
                 tb_LigneDep.CaretIndex = tb_LigneDep.Text.Length;
             }
         }
@@ -1835,7 +1835,7 @@ namespace ElvoLio.UI.Pages
 
             if (int.TryParse(text, out int testInt))
             {
-                lastEntretValInc = testInt;
+                derniereIncrementationValide = testInt;
 
                 if (text.Length > 1 && !text.StartsWith("0,") && text.StartsWith("0"))
                 {
@@ -1848,7 +1848,7 @@ namespace ElvoLio.UI.Pages
             }
             else
             {
-                tb_incrementation.Text = lastEntretValInc.ToString();
+                tb_incrementation.Text = derniereIncrementationValide.ToString();
                 tb_incrementation.CaretIndex = tb_incrementation.Text.Length;
             }
         }
