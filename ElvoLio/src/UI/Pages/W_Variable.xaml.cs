@@ -344,7 +344,7 @@ namespace ElvoLio.UI.Pages
                 // The element being edited is excluded, so it cannot link to itself.
                 if (textBox.NomElement != frameworkElement.Name)
                 {
-                    string affichageTexte = textBox.NomElement.ToString().Replace("_", " ") + " - " + textBox.InputTexte.Text;
+                    string affichageTexte = textBox.NomElement.Replace("_", " ") + " - " + textBox.InputTexte.Text;
 
                     ComboBoxItem Item = new ComboBoxItem()
                     {
@@ -361,7 +361,7 @@ namespace ElvoLio.UI.Pages
             {
                 if (code.Image.Name != frameworkElement.Name)
                 {
-                    string affichageTexte = code.Image.Name.ToString().Replace("_", " ") + " - " + code.Contenu;
+                    string affichageTexte = code.Image.Name.Replace("_", " ") + " - " + code.Contenu;
 
                     ComboBoxItem Item = new ComboBoxItem()
                     {
@@ -380,7 +380,7 @@ namespace ElvoLio.UI.Pages
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
             gf.Bouger_TitleBar(
-                (System.Windows.Controls.Grid)sender,
+                sender,
                 e,
                 Window.GetWindow(this)
             );
@@ -544,7 +544,7 @@ namespace ElvoLio.UI.Pages
                     {
                         // The column index is used directly as the combo index. This holds because
                         // the three CSV combos are filled in header order in chargerLesComboBox.
-                        cb_choixvariable.SelectedIndex = (int)assocCsv.ColonneCSV;
+                        cb_choixvariable.SelectedIndex = assocCsv.ColonneCSV;
                     }
                     else
                     {
