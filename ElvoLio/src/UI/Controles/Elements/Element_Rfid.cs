@@ -96,11 +96,11 @@ namespace ElvoLio.UI.Controles.Elements
 
             var asso = AssociationManagerRfid.FindAssociationByRfid(img);
             // Without an association the badge shows "RFID" with the default EPC_ASCII type.
-            string txe = asso != null ? asso.Contenu : "RFID";
-            string tpye = asso != null ? asso.TypePuce : "EPC_ASCII";
+            string contenu = asso != null ? asso.Contenu : "RFID";
+            string typePuce = asso != null ? asso.TypePuce : "EPC_ASCII";
 
-            img.Source = GenererVisuelRfidAvecTexte(txe, tpye);
-            img.Tag = $"RFID : {txe}";
+            img.Source = GenererVisuelRfidAvecTexte(contenu, typePuce);
+            img.Tag = $"RFID : {contenu}";
         }
 
         #region Inserer et et Customize XML RFID
@@ -146,7 +146,7 @@ namespace ElvoLio.UI.Controles.Elements
         public void getDupliquerRfid(Grid newGrid, System.Windows.Controls.Image sourceRfid)
         {
             id_Rfid++;
-            Image targetRect = new Image
+            Image rfidCopie = new Image
             {
                 Name = $"Rfid_{id_Rfid}",
                 Width = sourceRfid.Width,
@@ -156,7 +156,7 @@ namespace ElvoLio.UI.Controles.Elements
                 Tag = sourceRfid.Tag
             };
 
-            newGrid.Children.Add(targetRect);
+            newGrid.Children.Add(rfidCopie);
 
             // Propager l'association RFID du gestionnaire
             var assoSource = AssociationManagerRfid.FindAssociationByRfid(sourceRfid);
@@ -165,8 +165,8 @@ namespace ElvoLio.UI.Controles.Elements
             if (assoSource != null)
             {
                 var associationsRfid = AssociationManagerRfid.AssociationsRfid;
-                associationsRfid.Add(new AssociationManagerRfid.AssociationRfid(targetRect, assoSource.Contenu, assoSource.TypePuce, assoSource.VerrouillerPuce, assoSource.MotDePasseHex, assoSource.NbEssais));
-                MettreAJourVisuelRfid(targetRect);
+                associationsRfid.Add(new AssociationManagerRfid.AssociationRfid(rfidCopie, assoSource.Contenu, assoSource.TypePuce, assoSource.VerrouillerPuce, assoSource.MotDePasseHex, assoSource.NbEssais));
+                MettreAJourVisuelRfid(rfidCopie);
             }
         }
 
@@ -367,15 +367,15 @@ namespace ElvoLio.UI.Controles.Elements
             }
 
             // Largeur de la tête d'impression en points et centrage horizontal
-            int asicWidth = (int)Math.Round(largeurTeteMm * dpi / 25.4);
+            int largeurTetePoints = (int)Math.Round(largeurTeteMm * dpi / 25.4);
             // The image is centred on the head width, then shifted by the left margin. A 108 mm
             // head and 50 mm image give 29 mm; negative centring is floored to 0.
             double offsetCenterMm = Math.Max(0, (largeurTeteMm - targetWidthMm) / 2.0) + marginLeftMm;
             int xPxStart = Math.Max(0, (int)Math.Round(offsetCenterMm * dpi / 25.4));
             int yPxStart = Math.Max(0, (int)Math.Round(marginTopMm * dpi / 25.4));
 
-            // Injection dynamique de ^PW{asicWidth} avant ^FO pour forcer l'alignement exact dans la grille de l'imprimante
-            return $"^PW{asicWidth}^LH0,0^FO{xPxStart},{yPxStart}^GFA,{totalBytes},{totalBytes},{bytesPerRow},{sb}^FS";
+            // Injection dynamique de ^PW{largeurTetePoints} avant ^FO pour forcer l'alignement exact dans la grille de l'imprimante
+            return $"^PW{largeurTetePoints}^LH0,0^FO{xPxStart},{yPxStart}^GFA,{totalBytes},{totalBytes},{bytesPerRow},{sb}^FS";
         }
 
         #endregion
