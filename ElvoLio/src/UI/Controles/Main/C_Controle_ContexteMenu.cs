@@ -154,7 +154,7 @@ namespace ElvoLio.UI.Controles.Main
                 bool estSurImage = estSurElement && gridCible.Children.OfType<Image>().Any();
                 bool estSurTexte = estSurElement && gridCible.Children.OfType<TextBox>().Any();
 
-                void majWeb(ItemCollection items)
+                void majEtatItems(ItemCollection items)
                 {
                     foreach (var item in items)
                     {
@@ -191,11 +191,11 @@ namespace ElvoLio.UI.Controles.Main
 
                         // Recurses so submenu entries get the same enable and colour rules as
                         // top-level ones.
-                        if (mi.Items.Count > 0) majWeb(mi.Items);
+                        if (mi.Items.Count > 0) majEtatItems(mi.Items);
                     }
                 }
 
-                majWeb(contextMenu.Items);
+                majEtatItems(contextMenu.Items);
             };
 
             // With a null element the menu is built but never attached.
