@@ -37,8 +37,8 @@ namespace ElvoLio.UI.Controles.Main
                 mainWindow.IsChangingMachineOrFile = true; // Protéger contre les events machine
 
                 // 2. CRÉATION D'UN NOUVEAU DOCUMENT PUR EN MÉMOIRE
-                string Ofname = GenererNomNouveauFichier();
-                var nouveauDoc = DocumentManager.CreerNouveauDocument(Ofname);
+                string nomAffichage = GenererNomNouveauFichier();
+                var nouveauDoc = DocumentManager.CreerNouveauDocument(nomAffichage);
 
                 DocumentManager.DocumentActif = nouveauDoc;
 
@@ -63,7 +63,7 @@ namespace ElvoLio.UI.Controles.Main
                 new Ouvrir_Fichier().AjouterFichierAuxOnglets(mainWindow, nouveauDoc);
 
                 // Le titre : on affiche juste "nouveau_fichier 1"
-                mainWindow.Title = AppConfig.Current.Api.titre + " - " + Ofname;
+                mainWindow.Title = AppConfig.Current.Api.titre + " - " + nomAffichage;
 
                 // AJOUT ONGLET & CONNEXION MACHINE
                 // Note: On utilise la machine connectée stockée dans le config pour rétablir l’état
@@ -177,7 +177,7 @@ namespace ElvoLio.UI.Controles.Main
         /// </summary>
         private string GenererNomNouveauFichier()
         {
-            string Ofname;
+            string nomAffichage;
             string nouveauFichier = _lang.GetFromPage("Info_Generique", "nouveau_fichier");
             if (string.IsNullOrEmpty(nouveauFichier))
             {
@@ -187,11 +187,11 @@ namespace ElvoLio.UI.Controles.Main
             int compteur = 1;
             do
             {
-                Ofname = $"{nouveauFichier} {compteur}";
+                nomAffichage = $"{nouveauFichier} {compteur}";
                 compteur++;
-            } while (DocumentManager.DocumentsOuverts.Values.Any(d => d.NomAffichage == Ofname));
+            } while (DocumentManager.DocumentsOuverts.Values.Any(d => d.NomAffichage == nomAffichage));
             
-            return Ofname;
+            return nomAffichage;
         }
 
         /// <summary>

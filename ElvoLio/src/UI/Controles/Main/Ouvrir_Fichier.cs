@@ -835,8 +835,8 @@ namespace ElvoLio.UI.Controles.Main
 
             if (mainWindow.LayoutsEnMemoire != null) mainWindow.LayoutsEnMemoire.Clear(); // 🎯 Nettoyage pour éviter les clonages
 
-            string ofName = Path.GetFileNameWithoutExtension(fileName);
-            var doc = Gestion.DocumentManager.OuvrirDocumentExistant(fileName, ofName);
+            string nomAffichage = Path.GetFileNameWithoutExtension(fileName);
+            var doc = Gestion.DocumentManager.OuvrirDocumentExistant(fileName, nomAffichage);
             Gestion.DocumentManager.DocumentActif = doc;
             Controle_Z_Y.Instance.ChangerDocumentActif(doc.Id);
 
@@ -851,7 +851,7 @@ namespace ElvoLio.UI.Controles.Main
             Controle_Z_Y.Instance.ViderHistorique();
             doc.IsDirty = false;
 
-            mainWindow.Title = Settings.AppConfig.Current.Api.titre + " - " + ofName;
+            mainWindow.Title = Settings.AppConfig.Current.Api.titre + " - " + nomAffichage;
             Settings.AppConfig.Current.Ouvert.UrlFihcierOuvert = fileName;
         }
 
