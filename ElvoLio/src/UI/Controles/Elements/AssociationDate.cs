@@ -125,9 +125,9 @@ namespace ElvoLio.UI.Controles.Elements
                 case "WEEK_NUMBER":
                     // ISO-style weeks starting Monday with the first four-day week as week 1, so
                     // early January can report 52 or 53.
-                    int weekOfDay = ISOWeek.GetWeekOfYear(Time);
+                    int numeroSemaine = ISOWeek.GetWeekOfYear(Time);
                     // Two digits, e.g. week 5 shows "05".
-                    texteActuel = $"{weekOfDay:00}";
+                    texteActuel = $"{numeroSemaine:00}";
                     break;
 
                 case "DAY_YEARS":
