@@ -247,9 +247,9 @@ namespace ElvoLio.UI.Controles.Elements
         // padded with '0' up to 13 or 8, so the Substring calls below never run out of range.
         // Longer input is not truncated; only the first 13 or 8 digits are shown.
         string dataPropre = new string((contenu ?? "").Where(char.IsDigit).ToArray());
-        int moduleCible = isEan13 ? 13 : 8;
-        if (dataPropre.Length == moduleCible - 1) dataPropre += CalculerCleControleEan(dataPropre);
-        dataPropre = dataPropre.PadRight(moduleCible, '0');
+        int nbChiffres = isEan13 ? 13 : 8;
+        if (dataPropre.Length == nbChiffres - 1) dataPropre += CalculerCleControleEan(dataPropre);
+        dataPropre = dataPropre.PadRight(nbChiffres, '0');
 
         double h1 = 60 * tailleModule; 
         double h2 = 49 * tailleModule; 
