@@ -157,11 +157,11 @@ namespace ElvoLio.UI.Controles.Elements
             text.Padding = new Thickness(0);
             textPath.Margin = new Thickness(0);
 
-            double depthMm = AppConfig.Current.Apparence.Texte.Hauteur;
-            if (depthMm <= 0) depthMm = 15.0;
+            double hauteurTexte = AppConfig.Current.Apparence.Texte.Hauteur;
+            if (hauteurTexte <= 0) hauteurTexte = 15.0;
             // Hauteur is read in the user's unit and converted to screen units. A zero or negative
             // value falls back to 15.
-            double targetActualHeight = controlUtils.convertirAuFormatUtilisateur(depthMm);
+            double targetActualHeight = controlUtils.convertirAuFormatUtilisateur(hauteurTexte);
 
             Typeface refTf = new Typeface(text.FontFamily, text.FontStyle, text.FontWeight, text.FontStretch);
             FormattedText ftRef = new FormattedText("TEXT", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, refTf, 100, Brushes.Black, 96.0);
@@ -712,11 +712,11 @@ namespace ElvoLio.UI.Controles.Elements
 
                 // The bounds are used to move the whole arc to the Grid's origin. The same
                 // transform is put on the selection so the two stay aligned.
-                Rect getRenderBounds = arcLettres.IsEmpty() ? Rect.Empty : arcLettres.GetRenderBounds(null);
+                Rect bornesGeometrie = arcLettres.IsEmpty() ? Rect.Empty : arcLettres.GetRenderBounds(null);
 
                 TransformGroup trans = new TransformGroup();
-                if (!getRenderBounds.IsEmpty)
-                    trans.Children.Add(new TranslateTransform(-getRenderBounds.Left, -getRenderBounds.Top));
+                if (!bornesGeometrie.IsEmpty)
+                    trans.Children.Add(new TranslateTransform(-bornesGeometrie.Left, -bornesGeometrie.Top));
 
                 trans.Children.Add(new ScaleTransform(echelleCourante.ScaleX, echelleCourante.ScaleY));
 
@@ -765,11 +765,11 @@ namespace ElvoLio.UI.Controles.Elements
                         double x = rayonAbsolu * Math.Sin(angle);
                         double y = rayonAbsolu * 2 * Math.Pow(Math.Sin(angle / 2), 2);
 
-                        double unrotY = estInverse ? -y : y;
-                        double rotY = estInverse ? angleDeg + 180.0 : angleDeg;
+                        double ySigne = estInverse ? -y : y;
+                        double angleCurseurDeg = estInverse ? angleDeg + 180.0 : angleDeg;
 
-                        chordPos[i] = new Point(x, unrotY);
-                        caretAngle[i] = rotY;
+                        chordPos[i] = new Point(x, ySigne);
+                        caretAngle[i] = angleCurseurDeg;
 
                         if (i < text.Length)
                         {
@@ -805,17 +805,17 @@ namespace ElvoLio.UI.Controles.Elements
 
                 // The curved bounds depend on the angle, so the Grid is sized to the drawn arc,
                 // not to any straight width.
-                if (parentGrid != null && !getRenderBounds.IsEmpty)
+                if (parentGrid != null && !bornesGeometrie.IsEmpty)
                 {
-                    double visualWidth = getRenderBounds.Width * Math.Abs(echelleCourante.ScaleX);
-                    double visualHeight = getRenderBounds.Height * Math.Abs(echelleCourante.ScaleY);
+                    double visualWidth = bornesGeometrie.Width * Math.Abs(echelleCourante.ScaleX);
+                    double visualHeight = bornesGeometrie.Height * Math.Abs(echelleCourante.ScaleY);
 
                     AjusterPositionPourAncrage(parentGrid, visualWidth, visualHeight);
 
                     if (segment != null)
                     {
-                        segment.NativeWidth = getRenderBounds.Width;
-                        segment.NativeHeight = getRenderBounds.Height;
+                        segment.NativeWidth = bornesGeometrie.Width;
+                        segment.NativeHeight = bornesGeometrie.Height;
                     }
 
                     parentGrid.MaxWidth = double.PositiveInfinity;
@@ -1072,10 +1072,10 @@ namespace ElvoLio.UI.Controles.Elements
 
                                 // No spacing is added after the last letter of a word, matching
                                 // how word widths were measured.
-                                double cWidth = c < word.Length - 1 ? espCarDip : 0;
+                                double espacementApres = c < word.Length - 1 ? espCarDip : 0;
                                 if (selIndex >= selStart && selIndex < selStart + selLength)
-                                    selPath.Children.Add(new RectangleGeometry(new Rect(xOffset, currentY, ft.WidthIncludingTrailingWhitespace + cWidth, lineH)));
-                                xOffset += ft.WidthIncludingTrailingWhitespace + cWidth;
+                                    selPath.Children.Add(new RectangleGeometry(new Rect(xOffset, currentY, ft.WidthIncludingTrailingWhitespace + espacementApres, lineH)));
+                                xOffset += ft.WidthIncludingTrailingWhitespace + espacementApres;
                                 selIndex++;
                                 if (selIndex < newPositions.Length) newPositions[selIndex] = new Point(xOffset, currentY);
                             }
@@ -1166,17 +1166,17 @@ namespace ElvoLio.UI.Controles.Elements
 
                 // Text made only of spaces or newlines has no outlines. A box from the measured
                 // widths and line heights is used instead, so the Grid never collapses to nothing.
-                Rect getRenderBounds = unionPath.IsEmpty() ? Rect.Empty : unionPath.GetRenderBounds(null);
+                Rect bornesGeometrie = unionPath.IsEmpty() ? Rect.Empty : unionPath.GetRenderBounds(null);
 
-                if (getRenderBounds.IsEmpty)
+                if (bornesGeometrie.IsEmpty)
                 {
                     double safeMaxWidth = Math.Max(globalWrapWidth, maxActualWidth);
-                    getRenderBounds = new Rect(0, 0, safeMaxWidth > 0 ? safeMaxWidth : textBox.FontSize * 0.5, currentY > 0 ? currentY : textBox.FontSize * 1.25);
+                    bornesGeometrie = new Rect(0, 0, safeMaxWidth > 0 ? safeMaxWidth : textBox.FontSize * 0.5, currentY > 0 ? currentY : textBox.FontSize * 1.25);
                 }
 
                 TransformGroup trans = new TransformGroup();
-                if (!getRenderBounds.IsEmpty)
-                    trans.Children.Add(new TranslateTransform(-getRenderBounds.Left, -getRenderBounds.Top));
+                if (!bornesGeometrie.IsEmpty)
+                    trans.Children.Add(new TranslateTransform(-bornesGeometrie.Left, -bornesGeometrie.Top));
 
                 trans.Children.Add(new ScaleTransform(echelleCourante.ScaleX, echelleCourante.ScaleY));
 
@@ -1187,9 +1187,9 @@ namespace ElvoLio.UI.Controles.Elements
                 if (selectionPath != null)
                     selectionPath.Data = selPath;
 
-                if (parentGrid != null && !getRenderBounds.IsEmpty)
+                if (parentGrid != null && !bornesGeometrie.IsEmpty)
                 {
-                    double visualWidth = getRenderBounds.Width * Math.Abs(echelleCourante.ScaleX);
+                    double visualWidth = bornesGeometrie.Width * Math.Abs(echelleCourante.ScaleX);
                     // Trailing newlines add no geometry, so their lines are added back by hand.
                     // Otherwise a caret on the new empty line would fall outside the box.
                     int trailingNewlines = 0;
@@ -1199,7 +1199,7 @@ namespace ElvoLio.UI.Controles.Elements
                         else if (text[i] != '\r') break;
                     }
 
-                    double drawingHeightDip = getRenderBounds.Height + (trailingNewlines * lineH);
+                    double drawingHeightDip = bornesGeometrie.Height + (trailingNewlines * lineH);
                     double visualHeight = drawingHeightDip * Math.Abs(echelleCourante.ScaleY);
 
                     // Anchor correction must run before Width and Height change, because it reads
@@ -1223,7 +1223,7 @@ namespace ElvoLio.UI.Controles.Elements
                     {
                         // Native sizes are unscaled. ModifierTaille divides a target size by them
                         // to get the new scale.
-                        segment.NativeWidth = getRenderBounds.Width;
+                        segment.NativeWidth = bornesGeometrie.Width;
                         segment.NativeHeight = drawingHeightDip;
                     }
                 }
@@ -1257,8 +1257,8 @@ namespace ElvoLio.UI.Controles.Elements
                         double gridW = double.IsNaN(parentGrid.Width) ? parentGrid.ActualWidth : parentGrid.Width;
                         double gridH = double.IsNaN(parentGrid.Height) ? parentGrid.ActualHeight : parentGrid.Height;
 
-                        if (gridW == 0 && !getRenderBounds.IsEmpty) gridW = getRenderBounds.Width * Math.Abs(echelleCourante.ScaleX);
-                        if (gridH == 0 && !getRenderBounds.IsEmpty) gridH = getRenderBounds.Height * Math.Abs(echelleCourante.ScaleY);
+                        if (gridW == 0 && !bornesGeometrie.IsEmpty) gridW = bornesGeometrie.Width * Math.Abs(echelleCourante.ScaleX);
+                        if (gridH == 0 && !bornesGeometrie.IsEmpty) gridH = bornesGeometrie.Height * Math.Abs(echelleCourante.ScaleY);
 
                         Point pivot = new Point(gridW * textPath.RenderTransformOrigin.X, gridH * textPath.RenderTransformOrigin.Y);
                         Transform fullRenderTransform = new TransformGroup
