@@ -928,7 +928,7 @@ namespace ElvoLio.UI.Controles.Elements
                 // text wrap the same way. The '\r' still counts in the caret indices further down.
                 string[] paragraphs = text.Split('\n');
 
-                int textAlign = (int)textBox.TextAlignment;
+                TextAlignment textAlign = textBox.TextAlignment;
                 List<List<dynamic>> allRenderLines = new();
                 double maxActualWidth = 0;
 
@@ -1036,11 +1036,10 @@ namespace ElvoLio.UI.Controles.Elements
                             drawnLineWidth -= spaceWidth;
                         double espaceJustifie = 0.0;
 
-                        // These compare against the TextAlignment enum values: 1 Right, 2 Center,
-                        // 3 Justify. Left (0) keeps offset 0.
-                        if (textAlign == 1) xOffset = globalWrapWidth - drawnLineWidth;
-                        else if (textAlign == 2) xOffset = (globalWrapWidth - drawnLineWidth) / 2.0;
-                        else if (textAlign == 3 && line.Mots.Count > 1)
+                        // Left alignment keeps offset 0.
+                        if (textAlign == TextAlignment.Right) xOffset = globalWrapWidth - drawnLineWidth;
+                        else if (textAlign == TextAlignment.Center) xOffset = (globalWrapWidth - drawnLineWidth) / 2.0;
+                        else if (textAlign == TextAlignment.Justify && line.Mots.Count > 1)
                         {
                             bool isLastLine = (lIndex == lines.Count - 1);
                             bool isInfinityWidth = double.IsInfinity(finalMaxDip);
