@@ -637,9 +637,7 @@ namespace ElvoLio.UI.Controles.Elements
                 if (selectionPath != null) selectionPath.Data = null;
 
                 Typeface refTf = new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch);
-                var dpiInfo = VisualTreeHelper.GetDpi(textBox);
-                double ppd = dpiInfo.PixelsPerDip;
-                FormattedText ft = new FormattedText("A", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, refTf, textBox.FontSize, Brushes.Black, ppd);
+                FormattedText ft = new FormattedText("A", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, refTf, textBox.FontSize, Brushes.Black, VisualTreeHelper.GetDpi(textBox).PixelsPerDip);
                 Rect bounds = ft.BuildGeometry(new Point(0, 0)).Bounds;
 
                 if (parentGrid != null)
