@@ -428,7 +428,7 @@ namespace ElvoLio.UI.Pages
         {
             if (AppConfig.Current == null) AppConfig.Initialize();
 
-            var uniteUS = new Control_Utils();
+            var convertisseur = new Control_Utils();
             // While this flag is set, RadioButton_AutoNext_Checked does not advance the wizard
             // when these loads check a radio button.
             _isProgrammaticChange = true;
@@ -442,20 +442,20 @@ namespace ElvoLio.UI.Pages
                 {
                     // Fixed pixel defaults for a new mask, passed through the same user-unit
                     // conversion as the saved values.
-                    tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(708.66).ToString("0.##");
-                    tb_Hauteur.Text = uniteUS.convertirPxAuFormatUtilisateur(236.22).ToString("0.##");
+                    tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(708.66).ToString("0.##");
+                    tb_Hauteur.Text = convertisseur.convertirPxAuFormatUtilisateur(236.22).ToString("0.##");
                     tb_EscpacementGauche.Text = "0"; tb_EspacementDroit.Text = "0"; tb_EscpacementHaut.Text = "0"; tb_EspacementInterEtiquette.Text = "0"; tb_nbEtiquette.Text = "1";
                     cb_EtiquettesIdentiques.IsChecked = true;
                     rb_FormeRect.IsChecked = true; rb_AngleArrondi.IsChecked = true; rb_Rot0.IsChecked = true;
                 }
                 else
                 {
-                    tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(m.width).ToString("0.##");
-                    tb_Hauteur.Text = uniteUS.convertirPxAuFormatUtilisateur(m.height).ToString("0.##");
-                    tb_EscpacementGauche.Text = uniteUS.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementG).ToString("0.##");
-                    tb_EspacementDroit.Text = uniteUS.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementD).ToString("0.##");
-                    tb_EscpacementHaut.Text = uniteUS.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementH).ToString("0.##");
-                    tb_EspacementInterEtiquette.Text = uniteUS.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.interEtiquette).ToString("0.##");
+                    tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(m.width).ToString("0.##");
+                    tb_Hauteur.Text = convertisseur.convertirPxAuFormatUtilisateur(m.height).ToString("0.##");
+                    tb_EscpacementGauche.Text = convertisseur.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementG).ToString("0.##");
+                    tb_EspacementDroit.Text = convertisseur.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementD).ToString("0.##");
+                    tb_EscpacementHaut.Text = convertisseur.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.espacementH).ToString("0.##");
+                    tb_EspacementInterEtiquette.Text = convertisseur.convertirPxAuFormatUtilisateur(AppConfig.Current.Machine_Imprimante.interEtiquette).ToString("0.##");
 
                     cb_EtiquettesIdentiques.IsChecked = m.etiquettesIdentiques;
                     tb_nbEtiquette.Text = m.nbEtiquette.ToString();
@@ -486,11 +486,11 @@ namespace ElvoLio.UI.Pages
                 // HD1 always uses the 147.64 px preset height, and this is written into the config
                 // even before saving.
                 AppConfig.Current.Machine_HD1.height = 147.64;
-                valeurSelectHauteurHD2 = uniteUS.convertirPxAuFormatUtilisateur(147.64);
+                valeurSelectHauteurHD2 = convertisseur.convertirPxAuFormatUtilisateur(147.64);
 
                 // A new mask, or a saved width of zero or less, falls back to 1400 px.
                 double largeur = (!isEditing || AppConfig.Current.Machine_HD1.width <= 0) ? 1400 : AppConfig.Current.Machine_HD1.width;
-                tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(largeur).ToString("0.##");
+                tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(largeur).ToString("0.##");
                 // Utilisation du retard sauvegardé pour l'initialiser
                 tb_Hauteur.Text = (!isEditing ? 0 : AppConfig.Current.Ouvert.retard).ToString();
             }
@@ -499,10 +499,10 @@ namespace ElvoLio.UI.Pages
                 // Only the two preset heights, 147.64 and 295.28 px, are accepted from config. Any
                 // other stored value resets to the smaller one.
                 double hauteur = (!isEditing || (AppConfig.Current.Machine_HD2.height != 147.64 && AppConfig.Current.Machine_HD2.height != 295.28)) ? 147.64 : AppConfig.Current.Machine_HD2.height;
-                valeurSelectHauteurHD2 = uniteUS.convertirPxAuFormatUtilisateur(hauteur);
+                valeurSelectHauteurHD2 = convertisseur.convertirPxAuFormatUtilisateur(hauteur);
 
                 double largeur = (!isEditing || AppConfig.Current.Machine_HD2.width <= 0) ? 1400 : AppConfig.Current.Machine_HD2.width;
-                tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(largeur).ToString("0.##");
+                tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(largeur).ToString("0.##");
                 tb_Hauteur.Text = (!isEditing ? 0 : AppConfig.Current.Ouvert.retard).ToString();
             }
             else if (_typeWizard == TypeWizardMasque.Usinage)
@@ -513,8 +513,8 @@ namespace ElvoLio.UI.Pages
                     var srm = AppConfig.Current.Machine_Srm20;
                     double defL = !isEditing ? 2400 : srm.width;
                     double defH = !isEditing ? 1800 : srm.height;
-                    tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
-                    tb_Hauteur.Text = uniteUS.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
+                    tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
+                    tb_Hauteur.Text = convertisseur.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
                     // Exactly one of each pair is checked: rounded and round only when editing
                     // with that value saved, otherwise rectangle and square.
                     rb_FormeRond.IsChecked = isEditing && srm.forme == "Rond"; rb_FormeRect.IsChecked = !isEditing || srm.forme != "Rond";
@@ -525,8 +525,8 @@ namespace ElvoLio.UI.Pages
                     var plotter = AppConfig.Current.Machine_Plotter;
                     double defL = !isEditing ? 1417.32 : plotter.width;
                     double defH = !isEditing ? 1417.32 : plotter.height;
-                    tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
-                    tb_Hauteur.Text = uniteUS.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
+                    tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
+                    tb_Hauteur.Text = convertisseur.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
                     rb_FormeRond.IsChecked = isEditing && plotter.forme == "Rond"; rb_FormeRect.IsChecked = !isEditing || plotter.forme != "Rond";
                     rb_AngleArrondi.IsChecked = isEditing && plotter.angle == "Arrondi"; rb_AngleDroit.IsChecked = !isEditing || plotter.angle != "Arrondi";
                 }
@@ -535,8 +535,8 @@ namespace ElvoLio.UI.Pages
                     var mpx = AppConfig.Current.Machine_Engraving;
                     double defL = !isEditing ? 590.55 : mpx.width;
                     double defH = !isEditing ? 590.55 : mpx.height;
-                    tb_Largeur.Text = uniteUS.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
-                    tb_Hauteur.Text = uniteUS.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
+                    tb_Largeur.Text = convertisseur.convertirPxAuFormatUtilisateur(defL).ToString("0.##");
+                    tb_Hauteur.Text = convertisseur.convertirPxAuFormatUtilisateur(defH).ToString("0.##");
                     rb_FormeRond.IsChecked = isEditing && mpx.forme == "Rond"; rb_FormeRect.IsChecked = !isEditing || mpx.forme != "Rond";
                     rb_AngleArrondi.IsChecked = isEditing && mpx.angle == "Arrondi"; rb_AngleDroit.IsChecked = !isEditing || mpx.angle != "Arrondi";
                 }
@@ -551,19 +551,19 @@ namespace ElvoLio.UI.Pages
         private void SauvegarderMasqueDansConfig()
         {
             if (AppConfig.Current == null) AppConfig.Initialize();
-            var uniteUS = new Control_Utils();
+            var convertisseur = new Control_Utils();
 
             if (_typeWizard == TypeWizardMasque.Complet)
             {
                 var m = AppConfig.Current.Machine_Imprimante;
 
-                m.width = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
-                m.height = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Hauteur.Text));
+                m.width = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
+                m.height = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Hauteur.Text));
 
-                m.espacementG = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_EscpacementGauche.Text));
-                m.espacementD = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_EspacementDroit.Text));
-                m.espacementH = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_EscpacementHaut.Text));
-                m.interEtiquette = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_EspacementInterEtiquette.Text));
+                m.espacementG = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_EscpacementGauche.Text));
+                m.espacementD = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_EspacementDroit.Text));
+                m.espacementH = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_EscpacementHaut.Text));
+                m.interEtiquette = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_EspacementInterEtiquette.Text));
 
                 // A count that is not an integer leaves the previous count unchanged.
                 if (int.TryParse(tb_nbEtiquette.Text, out int nb)) m.nbEtiquette = nb;
@@ -583,10 +583,10 @@ namespace ElvoLio.UI.Pages
             }
             else if (_modeleMachine == ModeleInterne.Sojet_HD2)
             {
-                AppConfig.Current.Machine_HD2.width = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
+                AppConfig.Current.Machine_HD2.width = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
                 // Height comes from the selected preset rather than the height box, because that
                 // box holds the delay for this machine.
-                AppConfig.Current.Machine_HD2.height = uniteUS.convertirAuFormatUtilisateur(valeurSelectHauteurHD2);
+                AppConfig.Current.Machine_HD2.height = convertisseur.convertirAuFormatUtilisateur(valeurSelectHauteurHD2);
 
                 // Sauvegarde de cohérence
                 if (int.TryParse(tb_Hauteur.Text, out int retard))
@@ -597,8 +597,8 @@ namespace ElvoLio.UI.Pages
             }
             else if (_modeleMachine == ModeleInterne.Sojet_HD1)
             {
-                AppConfig.Current.Machine_HD1.width = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
-                AppConfig.Current.Machine_HD1.height = uniteUS.convertirAuFormatUtilisateur(valeurSelectHauteurHD2);
+                AppConfig.Current.Machine_HD1.width = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
+                AppConfig.Current.Machine_HD1.height = convertisseur.convertirAuFormatUtilisateur(valeurSelectHauteurHD2);
 
                 if (int.TryParse(tb_Hauteur.Text, out int retard))
                 {
@@ -608,8 +608,8 @@ namespace ElvoLio.UI.Pages
             }
             else if (_typeWizard == TypeWizardMasque.Usinage)
             {
-                double savedW = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
-                double savedH = uniteUS.convertirAuFormatUtilisateur(ExtraireDouble(tb_Hauteur.Text));
+                double savedW = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Largeur.Text));
+                double savedH = convertisseur.convertirAuFormatUtilisateur(ExtraireDouble(tb_Hauteur.Text));
                 // Usinage has no continuous shape, so only round or rectangle is stored.
                 string forme = rb_FormeRond.IsChecked == true ? "Rond" : "Rectangle";
                 string angle = rb_AngleArrondi.IsChecked == true ? "Arrondi" : "Rectangulaire";
@@ -1003,8 +1003,8 @@ namespace ElvoLio.UI.Pages
         {
             var brushDone = (SolidColorBrush)FindResource("Indigo600");
             var brushFutBg = (SolidColorBrush)FindResource("Couleur_BackGround_White");
-            var brushFutIcon = (SolidColorBrush)FindResource("Slate300");
-            var brushFutText = (SolidColorBrush)FindResource("Slate400");
+            var brushFutBordure = (SolidColorBrush)FindResource("Slate300");
+            var brushFutIcone = (SolidColorBrush)FindResource("Slate400");
             var brushTextDone = (SolidColorBrush)FindResource("Slate500");
 
             // The template list (99) is highlighted as step 1, since it belongs to the mode
@@ -1039,8 +1039,8 @@ namespace ElvoLio.UI.Pages
                 {
                     // Future
                     item.BackgroundBrush = brushFutBg;
-                    item.BorderBrush = brushFutIcon;
-                    item.IconBrush = brushFutText;
+                    item.BorderBrush = brushFutBordure;
+                    item.IconBrush = brushFutIcone;
                     item.TextBrush = brushTextDone;
                     item.FontWeight = FontWeights.Normal;
                     item.Icon = GetIconForStep(item.Id); // Retore original icon
@@ -1377,8 +1377,8 @@ namespace ElvoLio.UI.Pages
 
 
             // ---- CALCUL DE CENTRAGE ET ZOOM ----
-            double visualDenominatorX_AnchorMin = 280;
-            double visualDenominatorY_AnchorMin = 380;
+            double largeurCadreApercu = 280;
+            double hauteurCadreApercu = 380;
             // Full strip width: for example, 3 labels of 100 with a gap of 5 and margins of 10
             // give 300 + 10 + 20 = 330.
             double unscaledPaperWidth = (pxW * qty) + (pxInter * (qty - 1)) + pxLeft + pxRight;
@@ -1388,8 +1388,8 @@ namespace ElvoLio.UI.Pages
             double visW = isRot90 ? unscaledPaperHeight : unscaledPaperWidth;
             double visH = isRot90 ? unscaledPaperWidth : unscaledPaperHeight;
 
-            double scaleW = visualDenominatorX_AnchorMin / visW;
-            double scaleH = visualDenominatorY_AnchorMin / visH;
+            double scaleW = largeurCadreApercu / visW;
+            double scaleH = hauteurCadreApercu / visH;
 
             // Fits the paper into 280x380, capped at 1.5x so small labels are not blown up. For
             // example, a 330 wide by 60 high paper scales by min(0.85, 6.33, 1.5) = 0.85.
