@@ -163,10 +163,10 @@ namespace ElvoLio.UI.Gestion
             {
                 case (int)WindowsMessages.WM_LBUTTONDOWN:
                     // Shift is treated the same as Ctrl here for adding to the selection.
-                    bool isCtrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+                    bool ajoutSelection = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
                     // While a line is being created, left clicks are left to the drawing tool.
                     if (System.Windows.Application.Current.MainWindow is W_Principal mw0 && mw0.creationTraitActive) break;
-                    if (isCtrl && System.Windows.Application.Current.MainWindow is W_Principal mw)
+                    if (ajoutSelection && System.Windows.Application.Current.MainWindow is W_Principal mw)
                     {
                         mw.TraiterShiftClic();
                         handled = true;
@@ -300,12 +300,12 @@ namespace ElvoLio.UI.Gestion
                 case Key.A when ctrl:
                     if (Element_Grid.ElementEnEdition != null) break;
 
-                    if (Keyboard.FocusedElement is System.Windows.Controls.TextBox tbq)
+                    if (Keyboard.FocusedElement is System.Windows.Controls.TextBox zoneTexte)
                     {
                         // Always true here, since this case is only reached with Ctrl held.
                         if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                         {
-                            tbq.SelectAll();
+                            zoneTexte.SelectAll();
                             handled = true;
                         }
                         break;
