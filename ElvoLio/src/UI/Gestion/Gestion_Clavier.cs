@@ -58,7 +58,7 @@ namespace ElvoLio.UI.Gestion
                 // moved children are captured now, excluding the outline border and resize thumbs.
                 if (gridToMove.Name == "gridTempSelect")
                 {
-                    elementsBouges = ((Panel)gridToMove).Children.OfType<FrameworkElement>()
+                    elementsBouges = gridToMove.Children.OfType<FrameworkElement>()
                         .Where(e => e.Name != "br_Contour" && !(e is System.Windows.Controls.Primitives.Thumb))
                         .ToList();
 
@@ -131,10 +131,9 @@ namespace ElvoLio.UI.Gestion
 
             if (msg.message == (int)WindowsMessages.WM_MOUSEWHEEL)
             {
-                nint wParam = msg.wParam;
                 // The wheel delta is the signed high word of wParam; positive means the wheel
                 // moved away from the user.
-                int delta = (short)(wParam.ToInt64() >> 16);
+                int delta = (short)(msg.wParam.ToInt64() >> 16);
 
                 if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
                 {
