@@ -1004,23 +1004,23 @@ namespace ElvoLio.UI.Controles.Main
             }
 
             string espCar = "NaN", espLigne = "NaN";
-            System.Windows.Shapes.Path courbureTexte = null; // Cherchera le parent natif (imprInProg)
+            System.Windows.Shapes.Path cheminTexte = null; // Cherchera le parent natif (imprInProg)
             double courbureVal = 0;
 
-            Grid pixelGrid = utils.FindParentGrid(textBoxElement);
-            if (pixelGrid != null)
+            Grid gridParent = utils.FindParentGrid(textBoxElement);
+            if (gridParent != null)
             {
-                var typo = AssociationTypographie.GetOuCreer(pixelGrid);
+                var typo = AssociationTypographie.GetOuCreer(gridParent);
                 espCar = typo.EspacementCaractere.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 espLigne = typo.EspacementLigne.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 
                 // Recherche native directe du Path sœur devenu transparent (imprInProg)
-                courbureTexte = Element_Texte.FindSiblingPath(pixelGrid);
-                courbureVal = AssociationTypographie.GetOuCreer(pixelGrid).Courbure;
+                cheminTexte = Element_Texte.FindSiblingPath(gridParent);
+                courbureVal = AssociationTypographie.GetOuCreer(gridParent).Courbure;
             }
 
-            string strokeText = (courbureTexte as Shape)?.Stroke?.ToString() ?? "#00FFFFFF";
-            string strokeThick = courbureTexte != null ? ((Shape)courbureTexte).StrokeThickness.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
+            string strokeText = (cheminTexte as Shape)?.Stroke?.ToString() ?? "#00FFFFFF";
+            string strokeThick = cheminTexte != null ? ((Shape)cheminTexte).StrokeThickness.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
 
             var xe = new XElement("element",
                 new XAttribute("id", elementName),
@@ -1053,7 +1053,7 @@ namespace ElvoLio.UI.Controles.Main
             xe.Add(new XElement("Souligne", textBoxElement.TextDecorations == TextDecorations.Underline));
             xe.Add(new XElement("FontFamilly", textBoxElement.FontFamily?.ToString() ?? "Arial"));
             // The custom maximum width lives on the parent Grid's limit; 0 means none.
-            xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(pixelGrid).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")));
+            xe.Add(new XElement("MaxWidth", AssociationLimiteTexte.GetLargeurMax(gridParent).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", ",")));
             xe.Add(new XElement("CaractereEspacements", espCar));
             xe.Add(new XElement("LigneEspacement", espLigne));
             xe.Add(new XElement("Courbure", courbureVal));
