@@ -1019,8 +1019,8 @@ namespace ElvoLio.UI.Controles.Main
                 courbureVal = AssociationTypographie.GetOuCreer(gridParent).Courbure;
             }
 
-            string strokeText = (cheminTexte as Shape)?.Stroke?.ToString() ?? "#00FFFFFF";
-            string strokeThick = cheminTexte != null ? ((Shape)cheminTexte).StrokeThickness.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
+            string strokeText = cheminTexte?.Stroke?.ToString() ?? "#00FFFFFF";
+            string strokeThick = cheminTexte != null ? cheminTexte.StrokeThickness.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
 
             var xe = new XElement("element",
                 new XAttribute("id", elementName),
