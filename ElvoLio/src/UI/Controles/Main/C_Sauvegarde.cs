@@ -1145,8 +1145,7 @@ namespace ElvoLio.UI.Controles.Main
                         if (assocCSV != null)
                         {
                             // For CSV, the saved Colonne is the starting row shown to the user.
-                            int col = assocCSV.ColonneCSV; // Ligne de départ affichée
-                            colonne = col.ToString(); // Sauvegardé dans "Colonne" standard
+                            colonne = assocCSV.ColonneCSV.ToString(); // Sauvegardé dans "Colonne" standard
                         }
                         break;
                     case "Liste directe":
@@ -1317,8 +1316,7 @@ namespace ElvoLio.UI.Controles.Main
                         var assocCSV = AssociationManager.FindAssociationByElementCSV(elem, idVariable);
                         if (assocCSV != null)
                         {
-                            int col = assocCSV.ColonneCSV;
-                            colonne = col.ToString();
+                            colonne = assocCSV.ColonneCSV.ToString();
                         }
                         break;
                     case "Liste directe":
