@@ -1204,7 +1204,7 @@ namespace ElvoLio.UI.Controles.Main
                         if (assocRS232 != null)
                         {
                             colonne = "RS232";
-                            portcom = assocRS232.PortCOM?.ToString() ?? "NaN";
+                            portcom = assocRS232.PortCOM ?? "NaN";
                             vitesseserie = assocRS232.VitesseSerial.ToString();
                             paritynum = assocRS232.ValeurParity.ToString();
                             databitnum = assocRS232.ValeurDataBit.ToString();
@@ -1364,7 +1364,7 @@ namespace ElvoLio.UI.Controles.Main
                         if (assocRS232 != null)
                         {
                             colonne = "RS232";
-                            portcom = assocRS232.PortCOM?.ToString() ?? "NaN";
+                            portcom = assocRS232.PortCOM ?? "NaN";
                             vitesseserie = assocRS232.VitesseSerial.ToString();
                             paritynum = assocRS232.ValeurParity.ToString();
                             databitnum = assocRS232.ValeurDataBit.ToString();
