@@ -247,13 +247,13 @@ namespace ElvoLio.UI.Controles.Main
         /// </summary>
         public void SaveAvantEvent()
         {
-            W_MessageBox W_MessageBox = new W_MessageBox(_lang.GetFromPage("Message_Info_Main", "11") ?? "", 
+            W_MessageBox question = new W_MessageBox(_lang.GetFromPage("Message_Info_Main", "11") ?? "", 
                                                          _lang.GetFromPage("Message_Info_Main", "12") ?? "", 
                                                          "info", true, true, "");
             
-            W_MessageBox.Closed += (sender, e) =>
+            question.Closed += (sender, e) =>
             {
-                if (W_MessageBox.ReturnValue == "oui")
+                if (question.ReturnValue == "oui")
                 {
                     // The decision is made on urlFichierSave, but the path actually saved to is
                     // UrlFihcierOuvert. These are two separate settings.
@@ -269,7 +269,7 @@ namespace ElvoLio.UI.Controles.Main
             };
             // ShowDialog blocks. The save runs in the Closed handler, so it has finished before
             // this method returns.
-            W_MessageBox.ShowDialog();
+            question.ShowDialog();
         }
 
         // ------------------------------------------------------------
