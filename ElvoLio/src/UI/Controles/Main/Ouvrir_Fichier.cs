@@ -1824,10 +1824,10 @@ namespace ElvoLio.UI.Controles.Main
 
                                 // On change colonne par limiteNum
                                 int.TryParse(sVar.Attribute("LimiteNum")?.Value, out int limiteNum);
-                                int.TryParse(sVar.Attribute("RepititonNum")?.Value, out int resetNum);
+                                int.TryParse(sVar.Attribute("RepititonNum")?.Value, out int repetitionNum);
                                 int.TryParse(sVar.Attribute("ZeroNum")?.Value, out int zeroNum);
 
-                                AssociationsByNumero.Add(new Variables.AssociationManager.AssociationNumero(elem, depNum, valNum, limiteNum, incrNum, resetNum, zeroNum, 1, vIdValeur));
+                                AssociationsByNumero.Add(new Variables.AssociationManager.AssociationNumero(elem, depNum, valNum, limiteNum, incrNum, repetitionNum, zeroNum, 1, vIdValeur));
                                 MultiVariables.Add(new Variables.AssociationManager.MultiVariable(elem, vIdValeur, "Numéro", emplacement));
                                 break;
 
