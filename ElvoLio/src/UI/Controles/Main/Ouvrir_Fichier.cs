@@ -767,8 +767,7 @@ namespace ElvoLio.UI.Controles.Main
 
         public async void OuvertureDeLapp()
         {
-            Window? mainWindowBase = Application.Current.MainWindow;
-            W_Principal? mainWindow = mainWindowBase as W_Principal;
+            W_Principal? mainWindow = Application.Current.MainWindow as W_Principal;
             if (mainWindow == null) return;
 
             string[] args = Environment.GetCommandLineArgs();
@@ -1608,7 +1607,7 @@ namespace ElvoLio.UI.Controles.Main
             Elements.Element_Rfid.Instance.id_Rfid = Math.Max(num, Elements.Element_Rfid.Instance.id_Rfid) + 1;
 
             System.Windows.Controls.Image image = new System.Windows.Controls.Image { Name = nomElement, Stretch = System.Windows.Media.Stretch.Uniform };
-            image.Source = (ImageSource)(DrawingImage)Application.Current.MainWindow.FindResource("ElvolioRfidLogo");
+            image.Source = (DrawingImage)Application.Current.MainWindow.FindResource("ElvolioRfidLogo");
 
             Grid grid = Elements.Element_Grid.Instance.CreerGridDansCanvas(canvas!, null, image)!;
             grid.Children.Add(image);
