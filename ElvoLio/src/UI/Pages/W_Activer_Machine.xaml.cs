@@ -785,9 +785,8 @@ namespace ElvoLio.UI.Pages
                 {
                     foreach (ManagementObject device in searcher.Get())
                     {
-                        var pObj = (ManagementObject)device;
-                        string pnpId = pObj["PNPDeviceID"]?.ToString()!;
-                        string caption = pObj["Caption"]?.ToString()!;
+                        string pnpId = device["PNPDeviceID"]?.ToString()!;
+                        string caption = device["Caption"]?.ToString()!;
                         if (!string.IsNullOrEmpty(pnpId) && !string.IsNullOrEmpty(caption))
                         {
                             resultats[pnpId] = caption;
