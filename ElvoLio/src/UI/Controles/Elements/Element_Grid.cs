@@ -422,13 +422,12 @@ namespace ElvoLio.UI.Controles.Elements
             if (sender is Grid grid)
             {
                 // Si le Grid appartient à un groupe (fusion), sélectionner tous les membres
-                var grid1 = grid;
                 // Grouped grids are selected as a multi-selection, and the event is marked handled
                 // so the click does not also start a single-grid selection.
-                string groupeId = AssociationGroupage.GetGroupeId(grid1);
+                string groupeId = AssociationGroupage.GetGroupeId(grid);
                 if (groupeId != null)
                 {
-                    var dansCanvas = grid1.Parent as Canvas;
+                    var dansCanvas = grid.Parent as Canvas;
                     var mainWindow = Application.Current.MainWindow as W_Principal;
                     if (dansCanvas != null && mainWindow != null)
                     {
@@ -1045,20 +1044,18 @@ namespace ElvoLio.UI.Controles.Elements
         {
             // Récupérer le Z-Index actuel et l'incrémenter
             int currentZIndex = Panel.GetZIndex(element);
-            int newZIndex = currentZIndex + 1;
 
             // Appliquer le nouveau Z-Index à l'élément
-            Panel.SetZIndex(element, newZIndex);
+            Panel.SetZIndex(element, currentZIndex + 1);
         }
 
         public void DescendreZIndex(FrameworkElement element)
         {
             // Récupérer le Z-Index actuel et le décrémenter
             int currentZIndex = Panel.GetZIndex(element);
-            int newZIndex = currentZIndex - 1;
 
             // Appliquer le nouveau Z-Index à l'élément
-            Panel.SetZIndex(element, newZIndex);
+            Panel.SetZIndex(element, currentZIndex - 1);
         }
 
         public void MonterToutHautZIndex(FrameworkElement element)
