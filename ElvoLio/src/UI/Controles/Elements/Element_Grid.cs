@@ -26,7 +26,7 @@ namespace ElvoLio.UI.Controles.Elements
 
         ElvoLio.UI.Controles.Main.C_Controle_ContexteMenu context_Menu = new ElvoLio.UI.Controles.Main.C_Controle_ContexteMenu();
 
-        private W_Principal m => Application.Current.MainWindow as W_Principal;
+        private W_Principal fenetrePrincipale => Application.Current.MainWindow as W_Principal;
 
         public static Element_Grid Instance { get; } = new Element_Grid();
 
@@ -329,7 +329,7 @@ namespace ElvoLio.UI.Controles.Elements
         private void Grid_MouseEnter(object sender, MouseEventArgs e)
         {
             // En mode Pan/Zoom les éléments ne se manipulent pas : on ne touche pas au curseur
-            if (m != null && m.isDragModeActive)
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive)
                 return;
 
             if (sender is Grid grid)
@@ -353,7 +353,7 @@ namespace ElvoLio.UI.Controles.Elements
         {
             // En mode Pan/Zoom les éléments ne font pas l'objet d'une manipulation :
             // pas de cadre de sélection ni d'ouverture du panneau de propriétés.
-            if (m != null && m.isDragModeActive)
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive)
                 return;
 
             if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
@@ -380,7 +380,7 @@ namespace ElvoLio.UI.Controles.Elements
         private void Grid_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             // En mode Pan/Zoom, le clic droit ne doit pas toucher les éléments
-            if (m != null && m.isDragModeActive)
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive)
                 return;
 
             if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
@@ -413,7 +413,7 @@ namespace ElvoLio.UI.Controles.Elements
         private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // La gestion du drag et du curseur se fait dans Grid_MouseDown
-            if (m != null && m.isDragModeActive)
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive)
                 return;
 
             if (!UtilisateurManager.PeutFaire("Princ_ModifElements"))
@@ -606,7 +606,7 @@ namespace ElvoLio.UI.Controles.Elements
         /// </summary>
         private void Grid_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (m != null && m.isDragModeActive) return;
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive) return;
             if (!UtilisateurManager.PeutFaire("Princ_ModifPositions"))
                 return;
 
@@ -622,7 +622,7 @@ namespace ElvoLio.UI.Controles.Elements
             draggedElement = sender as FrameworkElement;
             if (draggedElement != null)
             {
-                if (m == null) return;
+                if (fenetrePrincipale == null) return;
 
                 draggedElement.Cursor = Cursors.Hand;
                 // Capturing the mouse keeps MouseMove and MouseUp on this grid even when the
@@ -652,7 +652,7 @@ namespace ElvoLio.UI.Controles.Elements
                     // Grid_MouseUp.
                     Controleur.GenerateursCNC.ApercuUsinageManager.SuspendreApercu(canvasParent);
 
-                    m.isDraggingMove = true;
+                    fenetrePrincipale.isDraggingMove = true;
                     isDraggingMove = true;
                 }
             }
@@ -664,7 +664,7 @@ namespace ElvoLio.UI.Controles.Elements
         /// </summary>
         private void Grid_MouseMove(object sender, MouseEventArgs e)
         {
-            if (m != null && m.isDragModeActive) return;
+            if (fenetrePrincipale != null && fenetrePrincipale.isDragModeActive) return;
 
             var grid = (Grid)sender;
 
@@ -682,12 +682,12 @@ namespace ElvoLio.UI.Controles.Elements
             if (AssociationBloquage.FindAssociationByBloquage(grid) != null) return;
             if (isDraggingMove && draggedElement != null)
             {
-                if (m == null) return;
+                if (fenetrePrincipale == null) return;
 
-                bool isTruTex = false;
-                if (m.ActiveMachine != null && MachineFactory.IdentifierModele(m.ActiveMachine.Nom) == ModeleInterne.StampElec_970)
+                bool estStampElec970 = false;
+                if (fenetrePrincipale.ActiveMachine != null && MachineFactory.IdentifierModele(fenetrePrincipale.ActiveMachine.Nom) == ModeleInterne.StampElec_970)
                 {
-                    isTruTex = true;
+                    estStampElec970 = true;
                 }
 
                 var oldCanvasParent = utils.FindParentCanvas(draggedElement);
@@ -712,13 +712,13 @@ namespace ElvoLio.UI.Controles.Elements
                     }
                 }
 
-                Point posInRootCanvas = e.GetPosition(m.gr_Principal);
+                Point posInRootCanvas = e.GetPosition(fenetrePrincipale.gr_Principal);
 
                 Canvas canvasCible = null;
                 // The dragged element is skipped so the hit test finds the canvas below it. Hidden
                 // or disabled canvases are skipped too, so the element cannot be dropped into
                 // them.
-                VisualTreeHelper.HitTest(m.gr_Principal,
+                VisualTreeHelper.HitTest(fenetrePrincipale.gr_Principal,
                     (DependencyObject target) =>
                     {
                         // Ignorer l'élément qu'on est en train de tirer
@@ -773,10 +773,10 @@ namespace ElvoLio.UI.Controles.Elements
                 // The element is only moved to another canvas for the StampElec_970 model. Its
                 // on-screen position is taken before it is detached, then converted into the
                 // target canvas, so it does not jump.
-                if (canvasCible != null && oldCanvasParent != null && canvasCible != oldCanvasParent && isTruTex)
+                if (canvasCible != null && oldCanvasParent != null && canvasCible != oldCanvasParent && estStampElec970)
                 {
-                    m.ChangerPannelActif(canvasCible);
-                    var startPosInRoot = draggedElement.TransformToAncestor(m.gr_Principal).Transform(new Point(0, 0));
+                    fenetrePrincipale.ChangerPannelActif(canvasCible);
+                    var startPosInRoot = draggedElement.TransformToAncestor(fenetrePrincipale.gr_Principal).Transform(new Point(0, 0));
                     oldCanvasParent.Children.Remove(draggedElement);
                     canvasCible.Children.Add(draggedElement);
                     draggedElement.UpdateLayout();
@@ -784,7 +784,7 @@ namespace ElvoLio.UI.Controles.Elements
                     // again after it is added to the new canvas.
                     draggedElement.CaptureMouse();
 
-                    var newPosInNewCanvas = m.gr_Principal.TransformToDescendant(canvasCible).Transform(startPosInRoot);
+                    var newPosInNewCanvas = fenetrePrincipale.gr_Principal.TransformToDescendant(canvasCible).Transform(startPosInRoot);
                     Canvas.SetLeft(draggedElement, newPosInNewCanvas.X);
                     Canvas.SetTop(draggedElement, newPosInNewCanvas.Y);
 
@@ -810,17 +810,17 @@ namespace ElvoLio.UI.Controles.Elements
                     Canvas.SetTop(draggedElement, newTop);
 
                     // Afficher les coordonnées du point d'ancrage sélectionné (haut-gauche par défaut)
-                    if (m != null)
+                    if (fenetrePrincipale != null)
                     {
-                        Point anchor = m.ObtenirCoordonneesAncrage((Grid)draggedElement, newLeft, newTop);
-                        m.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(anchor.X).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-                        m.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(anchor.Y).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+                        Point anchor = fenetrePrincipale.ObtenirCoordonneesAncrage((Grid)draggedElement, newLeft, newTop);
+                        fenetrePrincipale.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(anchor.X).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+                        fenetrePrincipale.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(anchor.Y).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                     }
 
                     // Faire suivre les éléments limités en caractères de la multi-sélection en temps réel (bords verts)
-                    if (m != null && m.elementsSelectionnes.Count > 0 && m.gridSelectionTemp != null)
+                    if (fenetrePrincipale != null && fenetrePrincipale.elementsSelectionnes.Count > 0 && fenetrePrincipale.gridSelectionTemp != null)
                     {
-                        foreach (var el in m.elementsSelectionnes)
+                        foreach (var el in fenetrePrincipale.elementsSelectionnes)
                         {
                             if (el is Grid childGrid && AssociationLimiteTexte.FindAssociation(childGrid) != null)
                             {
@@ -863,13 +863,13 @@ namespace ElvoLio.UI.Controles.Elements
                 draggedElement.ReleaseMouseCapture();
                 draggedElement = null;
 
-                if (m == null) return;
+                if (fenetrePrincipale == null) return;
 
                 // Le drag est terminé
-                m.isDraggingMove = false;
+                fenetrePrincipale.isDraggingMove = false;
 
                 // Relance l'aperçu d'usinage après le drag
-                m.ActualiserApercuUsinage(true);
+                fenetrePrincipale.ActualiserApercuUsinage(true);
 
                 if (sender is Grid grid)
                 {
@@ -972,7 +972,7 @@ namespace ElvoLio.UI.Controles.Elements
                         }
 
                         // Toujours relancer l'aperçu d'usinage une seule fois à la fin du drag
-                        m.ActualiserApercuUsinage();
+                        fenetrePrincipale.ActualiserApercuUsinage();
                     }
                 }
             }
