@@ -109,7 +109,7 @@ public partial class W_MessageBox : Window
         this.BeginAnimation(OpacityProperty, anim);
     }
     
-    private int resteOuvert = 6000; // Durée par défaut en ms
+    private int delaiFermetureAutoMs = 6000; // Durée par défaut en ms
 
     /// <summary>
     /// Affiche un message d'information.
@@ -567,13 +567,13 @@ public partial class W_MessageBox : Window
             this.bt_Ok.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "Popup_Progress_Fill");
         }
         
-        // Only plain notifications auto-close, after resteOuvert ms (6000 by default).
+        // Only plain notifications auto-close, after delaiFermetureAutoMs (6000 ms by default).
         // Cancellation from a later call ends up in the empty catch.
         if (!resterOuvert)
         {
             try
             {
-                await Task.Delay(resteOuvert, token);
+                await Task.Delay(delaiFermetureAutoMs, token);
                 if (!token.IsCancellationRequested)
                     await getFermerPage();
             }
