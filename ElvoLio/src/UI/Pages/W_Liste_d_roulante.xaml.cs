@@ -17,7 +17,7 @@ namespace ElvoLio.UI.Pages
         private Color colorGris = (Color)ColorConverter.ConvertFromString("#E0E0E0");
         private Color colorBleu = (Color)ColorConverter.ConvertFromString("#0078D4");
         Gestion.Gestion_Fenetre gf = new Gestion.Gestion_Fenetre();
-        private DateTime maintenant = DateTime.Now;
+        private DateTime debutAppui = DateTime.Now;
         private int nbListe;
         private Border? draggedBorder;
 
@@ -551,7 +551,7 @@ namespace ElvoLio.UI.Pages
             if (!UtilisateurManager.PeutFaire("List_Ajouter")) return;
 
             // No more than 8 cards may exist. The limit counts the Border children of the panel.
-            if (CompterCanvasDansWrapPanel() >= 8)
+            if (CompterCartesDansWrapPanel() >= 8)
             {
                 W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Info_Generique", "attention"), _lang.GetFromPage("Message_Erreur_Liste", "3"), "attention", this);
                 return;
@@ -729,7 +729,7 @@ namespace ElvoLio.UI.Pages
             }
         }
 
-        public int CompterCanvasDansWrapPanel()
+        public int CompterCartesDansWrapPanel()
         {
             if (wrap_ajoutListe == null) return 0;
             return wrap_ajoutListe.Children.OfType<Border>().Count();
@@ -741,13 +741,13 @@ namespace ElvoLio.UI.Pages
         /// </summary>
         private void Border_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) 
         {
-            maintenant = DateTime.Now;
+            debutAppui = DateTime.Now;
         }
 
         private void Border_MouseMove(object sender, MouseEventArgs e)
         {
             if (!UtilisateurManager.PeutFaire("List_Modifier")) return;
-            if (maintenant.AddMilliseconds(600) < DateTime.Now && e.LeftButton == MouseButtonState.Pressed)
+            if (debutAppui.AddMilliseconds(600) < DateTime.Now && e.LeftButton == MouseButtonState.Pressed)
             {
                 if (sender is Border border)
                 {
