@@ -659,14 +659,14 @@ namespace ElvoLio
                 {
                     string message = _lang.GetFormattedFromPage("Copies", "mdp_utilisateur", new object[] { utilisateurSelectionne.Nom });
 
-                    var chbox = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, "", this);
-                    chbox.ShowDialog();
+                    var demandeMdp = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, "", this);
+                    demandeMdp.ShowDialog();
 
-                    if (chbox.ReturnValue == null || chbox.ReturnValue == "non") return;
+                    if (demandeMdp.ReturnValue == null || demandeMdp.ReturnValue == "non") return;
 
                     var ctrl = new Control_Utils();
                     string decrypted = ctrl.Decrypt(utilisateurSelectionne.MotDePasse);
-                    if (chbox.ReturnValue != decrypted)
+                    if (demandeMdp.ReturnValue != decrypted)
                     {
                         W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Erreur_Generique", "err"), _lang.GetFromPage("Main", "erreur_mdp"), "erreur", this, false, false);
                         return;

@@ -148,12 +148,12 @@ namespace ElvoLio.UI.Pages
             {
                 string message = _lang.GetFormattedFromPage("Copies", "mdp_utilisateur", new object[] { utilisateurSelectionne.Nom });
 
-                var chbox = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, "", this);
-                chbox.ShowDialog();
+                var demandeMdp = new W_MessageBox(_lang.GetFromPage("Copies", "titre_Motdepasse"), message, "password", true, true, "", this);
+                demandeMdp.ShowDialog();
 
-                if (string.IsNullOrEmpty(chbox.ReturnValue) || chbox.ReturnValue == "non" || chbox.ReturnValue == "fermer") return;
+                if (string.IsNullOrEmpty(demandeMdp.ReturnValue) || demandeMdp.ReturnValue == "non" || demandeMdp.ReturnValue == "fermer") return;
 
-                if (chbox.ReturnValue != utils.Decrypt(utilisateurSelectionne.MotDePasse))
+                if (demandeMdp.ReturnValue != utils.Decrypt(utilisateurSelectionne.MotDePasse))
                 {
                     W_MessageBox.AfficherMessageBox(_lang.GetFromPage("Erreur_Generique", "err"), _lang.GetFromPage("Main", "erreur_mdp"), "erreur", this, false, false);
                     return;
