@@ -54,7 +54,7 @@ namespace ElvoLio.UI.Controles.Elements
         Gestion_Des_Logs logs = new Gestion_Des_Logs();
         private static LanguageManager _lang => LanguageManager.Instance;
 
-        private string typeImage = "Images (*.bmp;*.jpg;*.png;*.webp;*.svg;*.pdf)|*.jpg;*.jpeg;*.png;*.webp;*.bmp;*.pdf;*.svg";
+        private string filtreImages = "Images (*.bmp;*.jpg;*.png;*.webp;*.svg;*.pdf)|*.jpg;*.jpeg;*.png;*.webp;*.bmp;*.pdf;*.svg";
         public int id_Image;
 
         public void ModifierSourceImage(Grid gridFocus)
@@ -71,7 +71,7 @@ namespace ElvoLio.UI.Controles.Elements
             if (double.IsNaN(currentW) || currentW == 0) currentW = 110;
             if (double.IsNaN(currentH) || currentH == 0) currentH = 110;
 
-            Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog { Filter = typeImage, Title = "Remplacer la source de l'image" };
+            Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog { Filter = filtreImages, Title = "Remplacer la source de l'image" };
             if (openFileDialog.ShowDialog() == true)
             {
                 try
@@ -299,7 +299,7 @@ namespace ElvoLio.UI.Controles.Elements
 
         public void getInsererImage(Canvas canvas)
         {
-            Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog { Filter = typeImage, Title = "Insérer un élément visuel" };
+            Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog { Filter = filtreImages, Title = "Insérer un élément visuel" };
 
             if (openFileDialog.ShowDialog() == true)
             {
