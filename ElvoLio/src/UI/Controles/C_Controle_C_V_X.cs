@@ -18,7 +18,7 @@ namespace ElvoLio.UI.Controles
         /// because Add throws on a duplicate key.
         /// </summary>
         private Dictionary<Grid, Point> elementsCopies = new Dictionary<Grid, Point>();
-        private bool controleX;
+        private bool modeCouper;
 
         // ==========================================
         // 1. COPIER/ COUPER
@@ -30,7 +30,7 @@ namespace ElvoLio.UI.Controles
             // Every copy or cut replaces the previous clipboard, even when gridFocus is null,
             // which leaves it empty.
             elementsCopies.Clear();
-            controleX = couperMode;
+            modeCouper = couperMode;
             if (gridFocus == null) return;
 
             //Vérifie si c'est une multi sélection ou une sélection classique
@@ -99,7 +99,7 @@ namespace ElvoLio.UI.Controles
                 }
                 // In cut mode the original is removed through the undo history, so Ctrl+Z puts it
                 // back in its former parent.
-                if (controleX && original != null)
+                if (modeCouper && original != null)
                 {
                     Grid elementASupprimer = original;
                     Panel parentOriginal = elementASupprimer.Parent as Panel;
@@ -125,10 +125,10 @@ namespace ElvoLio.UI.Controles
 
             // A cut can be pasted only once; after it the clipboard is emptied and returns to copy
             // mode.
-            if (controleX)
+            if (modeCouper)
             {
                 elementsCopies.Clear();
-                controleX = false;
+                modeCouper = false;
             }
             // Layout is forced before selecting so the pasted grids have their size and position
             // when the selection is built.
