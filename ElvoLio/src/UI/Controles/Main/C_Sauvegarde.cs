@@ -44,7 +44,7 @@ namespace ElvoLio.UI.Controles.Main
         private static LanguageManager _lang => LanguageManager.Instance;
 
         // ================================================================
-        // 🔥 LOGIQUE DE SAUVEGARDE (conforme V5.2)
+        // 🔥 LOGIQUE DE SAUVEGARDE
         // ================================================================
 
         public void sauvegardeAutomatique()
@@ -551,7 +551,7 @@ namespace ElvoLio.UI.Controles.Main
                 new XAttribute("Heigth", heighStr),
                 new XAttribute("Rotation", rotationToUse),
                 new XAttribute("MachineUID", uidToSave),
-                // ON UTILISE LA VARIABLE LOCALE ICI
+                // Famille de machine déduite plus haut (HD1, PHD, SRM20, Traceur, MPX, StampElec ou Imprimante)
                 new XAttribute("Machine", machineGenerique),
                 new XAttribute("Imprimante", nomReelToSave),
                 new XAttribute("NombreEtiquette", nbEtiquette.ToString()),
@@ -1004,7 +1004,7 @@ namespace ElvoLio.UI.Controles.Main
             }
 
             string espCar = "NaN", espLigne = "NaN";
-            System.Windows.Shapes.Path cheminTexte = null; // Cherchera le parent natif (imprInProg)
+            System.Windows.Shapes.Path cheminTexte = null; // Path frère du texte, cherché dans la grille parente
             double courbureVal = 0;
 
             Grid gridParent = utils.FindParentGrid(textBoxElement);
@@ -1014,7 +1014,7 @@ namespace ElvoLio.UI.Controles.Main
                 espCar = typo.EspacementCaractere.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 espLigne = typo.EspacementLigne.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 
-                // Recherche native directe du Path sœur devenu transparent (imprInProg)
+                // Recherche directe du Path sœur devenu transparent
                 cheminTexte = Element_Texte.FindSiblingPath(gridParent);
                 courbureVal = AssociationTypographie.GetOuCreer(gridParent).Courbure;
             }
@@ -1411,7 +1411,7 @@ namespace ElvoLio.UI.Controles.Main
             return elementsXML;
         }
         // ------------------------------------------------------------
-        // SCREENSHOT / MINIATURE (Adapté de la V5.2)
+        // SCREENSHOT / MINIATURE
         // ------------------------------------------------------------
         private void CaptureMiniature(Canvas canvas, string destPath)
         {
