@@ -235,7 +235,7 @@ namespace ElvoLio.UI.Controles.Main
                 }
             }
 
-            // 🎯 CORRECTION : On recrée le dossier mémoire en partant de zéro !
+            // On recrée le dossier mémoire en partant de zéro.
             // Cela empêche les vieux panels (comme le traceur coupé via RemiseAZero) de ressusciter silencieusement en XML.
             mainWindow.LayoutsEnMemoire.Clear();
 
@@ -299,7 +299,7 @@ namespace ElvoLio.UI.Controles.Main
                 string[] parts = name.Split('_');
                 if (parts.Length > 1 && int.TryParse(parts.Last(), out int id))
                 {
-                    // Fonction Nom : L'ajout de || name.Contains("titre_9") empêche l'écrasement des inputs calendrier à l'ouverture
+                    // Les textes dont le nom contient date, Date, Calendrier ou titre_9 ont leur propre compteur (id_Texte_Date), ce qui évite d'écraser les champs calendrier à l'ouverture
                     if ((name.Contains("texte") || name.Contains("Text")))
                     {
                         if (name.Contains("date") || name.Contains("Date") || name.Contains("Calendrier") || name.Contains("titre_9")) maxTexteDate = Math.Max(maxTexteDate, id);
@@ -312,7 +312,7 @@ namespace ElvoLio.UI.Controles.Main
                         maxCode = Math.Max(maxCode, id);
                     }
                     else if (name.Contains("image") || name.Contains("Image")) maxImage = Math.Max(maxImage, id);
-                    else if (name.Contains("trait") || name.Contains("Trait") || name.StartsWith("T_")) maxTrait = Math.Max(maxTrait, id); // 🎯 AJOUT TRAIT
+                    else if (name.Contains("trait") || name.Contains("Trait") || name.StartsWith("T_")) maxTrait = Math.Max(maxTrait, id);
                 }
             }
 
@@ -332,7 +332,7 @@ namespace ElvoLio.UI.Controles.Main
             Elements.Element_Ellipse.Instance.id_Ellipse = maxEllipse + 1;
             Elements.Element_Code.Instance.id_Code = maxCode + 1;
             Elements.Element_Image.Instance.id_Image = maxImage + 1;
-            if (Elements.Element_Trait.Instance != null) Elements.Element_Trait.Instance.id_Trait = maxTrait + 1; // 🎯 AJOUT TRAIT
+            if (Elements.Element_Trait.Instance != null) Elements.Element_Trait.Instance.id_Trait = maxTrait + 1;
         }
 
         public static void RestaurerContexteFichier(W_Principal mainWindow, string xmlContent)
@@ -648,7 +648,7 @@ namespace ElvoLio.UI.Controles.Main
                 foreach (var kvp in cache.AncragesDeGroupesBackup) Variables.AssociationGroupage.AncragesDeGroupes[kvp.Key] = kvp.Value;
                 foreach (var t in cache.AncragesIndividuels) Elements.AssociationAncrage.GetOuCreer(t.Item1).Ancrage = t.Item2;
 
-                // 🎯 AJOUT RESTAURATION DÉCOUPES
+                // Restauration des découpes individuelles
                 Variables.AssociationCoupe.AssociationsCoupe.AddRange(cache.CoupesIndividuelles);
 
                 mainWindow.LayoutsEnMemoire.Clear();
@@ -795,7 +795,7 @@ namespace ElvoLio.UI.Controles.Main
 
             mainWindow.IsChangingMachineOrFile = true; // 🔒 Verrou pas plus haut que nécessaire
 
-            mainWindow.NettoyerSelectionPourCollage(); // 🎯 TUE LE BUG ORPHELIN 
+            mainWindow.NettoyerSelectionPourCollage(); // Remet les éléments sélectionnés dans leur canvas avant de ranger l'onglet
             var docPrecedent = Gestion.DocumentManager.DocumentActif;
             RangerOngletActuel(mainWindow);
 
@@ -1113,7 +1113,7 @@ namespace ElvoLio.UI.Controles.Main
             Variables.AssociationGroupage.AssociationsGroupes.Clear();
             Variables.AssociationManager.ouvertureTampons.Clear();
             Elements.AssociationAncrage.AssociationsAncrage.Clear();
-            Variables.AssociationCoupe.AssociationsCoupe.Clear(); // 🎯 AJOUT PERTE DÉCOUPE FIXÉE
+            Variables.AssociationCoupe.AssociationsCoupe.Clear(); // Vide aussi les découpes individuelles
 
             if (mainWindow.cv_Prog1 != null) mainWindow.cv_Prog1.Children.Clear();
             if (mainWindow.cv_Prog2 != null) mainWindow.cv_Prog2.Children.Clear();
@@ -1197,7 +1197,7 @@ namespace ElvoLio.UI.Controles.Main
             string parentCategorie = element.Parent?.Attribute("Categorie")?.Value ?? "";
             string imprimanteAttribut = element.Attribute("Imprimante")?.Value ?? "";
 
-            // 🎯 CORRECTION KYOCERA
+            // Un panel StampElec rangé en catégorie Imprimante, ou dont l'imprimante relève du groupe Imprimante, s'ouvre comme Imprimante
             if (machineUsed == "StampElec" && (parentCategorie == "Imprimante" || (!string.IsNullOrEmpty(imprimanteAttribut) && ElvoLio.Controleur.Machines.MachineFactory.ObtenirGroupeSauvegarde(imprimanteAttribut) == "Imprimante")))
                 machineUsed = "Imprimante";
 
@@ -1378,7 +1378,7 @@ namespace ElvoLio.UI.Controles.Main
             }
             Elements.Element_Texte.AppliquerRotation(grid, rotation); // Pivot pris sur l'ancrage restauré
 
-            // 🎯 CORRECTION : Lecture de la découpe ISOLÉE sur <Panel> (avec TryParse pour éviter le crash sur les vieux fichiers)
+            // Lecture de la découpe ISOLÉE sur <Panel> (avec TryParse pour éviter le crash sur les vieux fichiers)
             if (item != null)
             {
                 var assocCoupe = Variables.AssociationCoupe.GetOuCreer(grid!);
@@ -1841,7 +1841,7 @@ namespace ElvoLio.UI.Controles.Main
             else
             {
                 // ========================================================================
-                // 🎯 CORRECTION CRITIQUE : ANCIEN SYSTÈME (Sauvegardes Version < 2.0)
+                // ANCIEN SYSTÈME : sans bloc <MultipleVariable>, une seule variable décrite par <Colonne>
                 // ========================================================================
                 string colonne = item.Element("Colonne")?.Value ?? "NaN";
                 if (colonne != "NaN")
@@ -1936,7 +1936,7 @@ namespace ElvoLio.UI.Controles.Main
                     // 🎯 On récupère le nom original attendu par le logiciel
                     string originalXmlName = System.IO.Path.GetFileNameWithoutExtension(zipFilePath) + ".tprint";
 
-                    using (ZipArchive archive = ZipFile.OpenRead(zipFilePath)) // 🎯 CORRECTION : ReadWrite -> Read
+                    using (ZipArchive archive = ZipFile.OpenRead(zipFilePath)) // Ouverture de l'archive en lecture seule
                     {
                         var tprintEntries = archive.Entries.Where(e => e.FullName.EndsWith(".tprint", StringComparison.OrdinalIgnoreCase) && !e.FullName.Contains("/")).ToList();
                         if (tprintEntries.Count == 0) return "";
