@@ -118,11 +118,11 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                 // The checked tab decides which content shows. When the properties tab is checked,
                 // the source content is hidden and the cut or engrave settings show depending on
                 // the machine kind.
-                bool estOngletSource = rb_Onglet_Proprietes.IsChecked ?? false;
-                sp_Contenu_Source.Visibility = estOngletSource ? Visibility.Collapsed : Visibility.Visible;
-                sp_Contenu_Coupe.Visibility = estOngletSource && isTraceur ? Visibility.Visible : Visibility.Collapsed;
+                bool estOngletProprietes = rb_Onglet_Proprietes.IsChecked ?? false;
+                sp_Contenu_Source.Visibility = estOngletProprietes ? Visibility.Collapsed : Visibility.Visible;
+                sp_Contenu_Coupe.Visibility = estOngletProprietes && isTraceur ? Visibility.Visible : Visibility.Collapsed;
                 if (sp_Contenu_Gravure != null)
-                    sp_Contenu_Gravure.Visibility = estOngletSource && isGravure ? Visibility.Visible : Visibility.Collapsed;
+                    sp_Contenu_Gravure.Visibility = estOngletProprietes && isGravure ? Visibility.Visible : Visibility.Collapsed;
             }
             else
             {
@@ -256,23 +256,23 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                 br_Sep_Miroir.Visibility = Visibility.Visible;
                 // Every remaining child is handled, so the title ends up as the last named child's
                 // name, with underscores turned into spaces.
-                foreach (var children in grid.Children)
+                foreach (var enfant in grid.Children)
                 {
                     // In a text element, the rectangle is the text outline and not a shape to
                     // edit.
-                    if (children is Rectangle && grid.Children.OfType<TextBox>().Any()) // ignorer le rectangle du contours
+                    if (enfant is Rectangle && grid.Children.OfType<TextBox>().Any()) // ignorer le rectangle du contours
                         continue;
-                    if (children is Thumb)
+                    if (enfant is Thumb)
                         continue;
-                    if (children is Border borderContour && borderContour.Name == "br_Contour")
+                    if (enfant is Border borderContour && borderContour.Name == "br_Contour")
                         continue;
-                    if (children is FrameworkElement fe && !string.IsNullOrEmpty(fe.Name))
+                    if (enfant is FrameworkElement fe && !string.IsNullOrEmpty(fe.Name))
                     {
                         tb_Titre_Modif.Text = fe.Name.Replace("_", " ");
                     }
                     // The cast assumes that every child left after the filters is a
                     // FrameworkElement.
-                    etatBoutonMiroir((FrameworkElement)children);
+                    etatBoutonMiroir((FrameworkElement)enfant);
 
 
                     void ModifTexte(TextBox tb)
@@ -373,7 +373,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                     }
 
                     //Code Barre + QR Code
-                    void ModifCode(Image img)
+                    void ModifImage(Image img)
                     {
                         // Barcodes and QR codes are recognised by an image name containing "Code",
                         // and RFID tags by a name starting with "Rfid". Every other image is a
@@ -491,7 +491,6 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                         }
                         else // Donc c'est une image
                         {
-                            Image image = img;
                             br_Sep_Source.Visibility = Visibility.Visible;
                             gr_Source.Visibility = Visibility.Visible;
 
@@ -499,7 +498,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                             br_Sep_MiseEnPage.Visibility = Visibility.Visible;
                             gr_Verrouiller_Grouper.Visibility = Visibility.Visible;
                             // The picture's Tag holds the source shown on the button.
-                            bt_Source.Content = image.Tag;
+                            bt_Source.Content = img.Tag;
                             double w = double.IsNaN(img.Width) ? img.ActualWidth : img.Width;
                             double h = double.IsNaN(img.Height) ? img.ActualHeight : img.Height;
                             tb_Taille_W.Text = Utils.convertirPxAuFormatUtilisateur(w).ToString("0.##", CultureInfo.InvariantCulture);
@@ -553,16 +552,16 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                         }
                     }
 
-                    switch (children)
+                    switch (enfant)
                     {
                         case TextBox tb:
                             ModifTexte(tb);
                             break;
                         case Ellipse or Rectangle:
-                            ModifShape((Shape)children);
+                            ModifShape((Shape)enfant);
                             break;
                         case Image img:
-                            ModifCode(img);
+                            ModifImage(img);
                             break;
                         case Line line:
                             ModifLigne(line);
