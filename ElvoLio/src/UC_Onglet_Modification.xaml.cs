@@ -89,7 +89,7 @@ namespace ElvoLio
             // The clear must happen before the resync, otherwise the reloaded associations would
             // be added on top of the old ones.
             getClearLesListeDeroulante();
-            synchroFichierConfig2();
+            SynchroniserListesDeroulantes();
 
         }
 

@@ -17,7 +17,7 @@ namespace ElvoLio;
 /// </summary>
 public partial class W_Principal : Window
 {
-    public void synchroFichierConfig2()
+    public void SynchroniserListesDeroulantes()
     {
         try
         {
@@ -115,7 +115,7 @@ public partial class W_Principal : Window
                         // those positions.
                         AssociationManagerColonne.AssociationsListeEtColonne.Add(new Tuple<ComboBox, int, string, string, string, string>(cb_Dynamique, colonne - 1, config.Doublon, config.Trier, config.Remplit, config.Like));
 
-                        cb_Dynamique.SelectionChanged += ComboBox_SelectionChanged2;
+                        cb_Dynamique.SelectionChanged += ComboBoxListe_SelectionChanged;
                         cb_Dynamique.PreviewMouseDown += ComboBox_PreviewMouseDown;
                         // The editable text box only exists once the template is applied, so this
                         // hook waits for Loaded.
@@ -185,33 +185,33 @@ public partial class W_Principal : Window
                 // Combo names must be "Liste" followed by an integer. int.Parse throws on any
                 // other name, and the outer catch then aborts the whole sync. The lowest-numbered
                 // sheet-fed list is the chain root.
-                var uneComboCuisine = AssociationManagerColonne.AssociationsListeEtColonne
+                var comboRacine = AssociationManagerColonne.AssociationsListeEtColonne
                     .Where(a => a.Item5.Contains("NaN"))
                     .OrderBy(a => int.Parse(a.Item1.Name.Replace("Liste", "")))
                     .FirstOrDefault();
 
                 // Only the first list in the chain is filled at load. The following lists stay
                 // empty until a selection is made upstream.
-                if (excelService.CheminFichierTrouve != null && uneComboCuisine != null)
+                if (excelService.CheminFichierTrouve != null && comboRacine != null)
                 {
-                    var comboBox = uneComboCuisine.Item1;
-                    // Item6 is the Like setting. Despite the variable name, it chooses prefix
-                    // matching ("Oui") or the other search mode.
-                    var trier = uneComboCuisine.Item6;
+                    var comboBox = comboRacine.Item1;
+                    // Item6 is the Like setting. It chooses prefix matching ("Oui") or the other
+                    // search mode.
+                    var rechercheParDebut = comboRacine.Item6;
 
 
 
                     List<string> values;
 
-                    if (trier != null && !string.IsNullOrEmpty(trier) && trier.Contains("Oui"))
+                    if (rechercheParDebut != null && !string.IsNullOrEmpty(rechercheParDebut) && rechercheParDebut.Contains("Oui"))
                     {
                         // An empty search text is passed, so the root list gets every indexed
                         // value for its column.
-                        values = RechercheDansLigneAssocStart(uneComboCuisine.Item2, "", AssociationManagerListe.AssociationsColonnePosition);
+                        values = RechercheDansLigneAssocStart(comboRacine.Item2, "", AssociationManagerListe.AssociationsColonnePosition);
                     }
                     else
                     {
-                        values = RechercheDansLigneAssoc(uneComboCuisine.Item2, "", AssociationManagerListe.AssociationsColonnePosition);
+                        values = RechercheDansLigneAssoc(comboRacine.Item2, "", AssociationManagerListe.AssociationsColonnePosition);
                     }
                     comboBox.ItemsSource = values;
                 }
@@ -260,7 +260,7 @@ public partial class W_Principal : Window
 
 
 
-    private async void ComboBox_SelectionChanged2(object sender, SelectionChangedEventArgs e)
+    private async void ComboBoxListe_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         try
         {
@@ -432,10 +432,10 @@ public partial class W_Principal : Window
                                 }
                                 else if (!string.IsNullOrEmpty(comboName) && !comboName.Contains("NaN"))
                                 {
-                                    int.TryParse(comboName.Replace("Liste", ""), out int count);
+                                    int.TryParse(comboName.Replace("Liste", ""), out int numeroListe);
                                     // The name is rebuilt from the parsed number, so "Liste 3" and
                                     // "Liste3" both resolve to "Liste3".
-                                    string comboBoxName = "Liste" + count.ToString();
+                                    string comboBoxName = "Liste" + numeroListe.ToString();
                                     ComboBox comboBoxValue = GetComboBoxByName(comboBoxName);
 
                                     if (comboBoxValue != null)
@@ -475,8 +475,7 @@ public partial class W_Principal : Window
                                 {
                                     if (comboBoxValue.SelectedItem != null && comboBoxValue.SelectedIndex > -1)
                                     {
-                                        string valeur = comboBoxValue.SelectedItem.ToString();
-                                        mapping.ValeurAfficher = valeur;
+                                        mapping.ValeurAfficher = comboBoxValue.SelectedItem.ToString();
                                         await AssociationManager.getMettreAJourVariable(mapping.Element);
                                     }
                                 }
@@ -545,7 +544,7 @@ public partial class W_Principal : Window
         // enumerations changes the result.
         return resultats.Select(x => x.index); // on retourne juste l’index pour usage élargi
     }
-    public IEnumerable<int> FiltrerParListesRechcerche(Dictionary<string, string> filtresActifs)
+    public IEnumerable<int> FiltrerParListesRecherche(Dictionary<string, string> filtresActifs)
     {
         var resultats = dataOrigine.Select((row, index) => new { row, index });
 
@@ -568,7 +567,7 @@ public partial class W_Principal : Window
         return resultats.Select(x => x.index); // on retourne juste l’index pour usage élargi
     }
 
-    public IEnumerable<int> FiltrerParListesRechcercheStart(Dictionary<string, string> filtresActifs)
+    public IEnumerable<int> FiltrerParListesRechercheStart(Dictionary<string, string> filtresActifs)
     {
         var resultats = dataOrigine.Select((row, index) => new { row, index });
 

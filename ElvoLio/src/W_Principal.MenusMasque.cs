@@ -143,7 +143,7 @@ namespace ElvoLio
             // The drop-down lists are cleared before the sync, so entries from before are not kept
             // alongside the reloaded ones.
             getClearLesListeDeroulante();
-            synchroFichierConfig2();
+            SynchroniserListesDeroulantes();
         }
 
         //ouvre la fenetre parametre

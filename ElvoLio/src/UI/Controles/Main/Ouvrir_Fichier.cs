@@ -1085,7 +1085,7 @@ namespace ElvoLio.UI.Controles.Main
                         Controle_Z_Y.Instance.ViderHistorique();
                         Controle_Z_Y.Instance.Suspendre = false;
                         ElvoLio.UI.Controles.Main.Ouvrir_Fichier.RecalculerCompteursID(mainWindow);
-                        mainWindow.synchroFichierConfig2();
+                        mainWindow.SynchroniserListesDeroulantes();
                         Variables.GestionRS232.Instance.InitializeSerialPorts();
                         Variables.GestionEthernet.Instance.InitializeEthernetClients();
                         mainWindow.CentrerVueSurCanvas();
