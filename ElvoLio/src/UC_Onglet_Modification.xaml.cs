@@ -93,7 +93,7 @@ namespace ElvoLio
 
         }
 
-        private async void TextBoxCuisine_TextChanged(object sender, TextChangedEventArgs e)
+        private async void TextBoxListeDirecte_TextChanged(object sender, TextChangedEventArgs e)
         {
             TextBox textBox = (TextBox)sender;
             if (textBox.Text != null)

@@ -139,7 +139,7 @@ public partial class W_Principal : Window
                         tx_Name.SetResourceReference(StyleProperty, "TextBox_Modif");
                         tx_Name.SetResourceReference(BackgroundProperty, "Couleur_Back_TextBox");
                         tx_Name.SetResourceReference(BorderBrushProperty, "Couleur_Border_Textbox");
-                        tx_Name.TextChanged += TextBoxCuisine_TextChanged;
+                        tx_Name.TextChanged += TextBoxListeDirecte_TextChanged;
                         sp_ParentName.Children.Add(tx_Name);
                     }
 
