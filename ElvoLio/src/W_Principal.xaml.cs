@@ -115,22 +115,22 @@ namespace ElvoLio
                     
                     // 🌊 On met l'aperçu global Path en attente purement virtuelle
                     var apercuGlobalPath = canvas.Children.OfType<System.Windows.Shapes.Path>()
-                                                .FirstOrDefault(p => (p as FrameworkElement)?.Name == "ol_ApercuUsinage");
+                                                .FirstOrDefault(p => p?.Name == "ol_ApercuUsinage");
                     if (apercuGlobalPath != null)
                     {
                         apercuGlobalPath.Visibility = Visibility.Collapsed;
                     }
 
                     // 🌊 On cache les éléments hors Passe 1 de façon fiable sans toucher à l'index des éléments du Canvas
-                    var gridsPasse2 = tousLesGridsElements.Except(gridsDeLaPasse1).ToList();
+                    var gridsHorsPasse1 = tousLesGridsElements.Except(gridsDeLaPasse1).ToList();
 
                     // Each visibility is saved before it is changed, so grids that were already
                     // hidden are restored as hidden rather than forced visible.
-                    var visibilitesSauvegardees = gridsPasse2.ToDictionary(
+                    var visibilitesSauvegardees = gridsHorsPasse1.ToDictionary(
                         g => g,
                         g => g.Visibility);
 
-                    foreach (var g in gridsPasse2)
+                    foreach (var g in gridsHorsPasse1)
                     {
                         g.Visibility = Visibility.Hidden;
                     }
@@ -168,7 +168,7 @@ namespace ElvoLio
                     canvas.ClipToBounds = false;
                     canvas.UpdateLayout(); // On recalcule la mise en page sans bloquer l'expéditeur bitmap
 
-                    // 1.D - Lancement du flux natif Spouleur Internet Explorer
+                    // 1.D - Lancement du flux natif spouleur Windows
                     if (!_arretDemande)
                     {
                         // The spool job covers only this canvas, so each page's raster pass
@@ -273,7 +273,7 @@ namespace ElvoLio
                 canvas.ClipToBounds = true;
 
                 var apercuGlobalPath = canvas.Children.OfType<System.Windows.Shapes.Path>()
-                                            .FirstOrDefault(p => (p as FrameworkElement)?.Name == "ol_ApercuUsinage");
+                                            .FirstOrDefault(p => p?.Name == "ol_ApercuUsinage");
                 if (apercuGlobalPath != null) apercuGlobalPath.Visibility = Visibility.Collapsed;
                 // On s'assure que la mise en page est propre avant la mesure WPF
                 canvas.UpdateLayout();
@@ -388,7 +388,7 @@ namespace ElvoLio
                 {
                     // The parent grid is hidden when there is one, so its frame disappears along
                     // with the variable content.
-                    FrameworkElement conteneurParent = (element.Parent as Grid) ?? (FrameworkElement)element;
+                    FrameworkElement conteneurParent = (element.Parent as Grid) ?? element;
                     // The transform to the canvas is cloned and frozen so it stays fixed and can
                     // be replayed inside the DrawingVisual after the layout is restored.
                     Transform transform = (Transform)element.TransformToAncestor(canvas).Clone();
@@ -527,14 +527,14 @@ namespace ElvoLio
                                     if (contenu is (BitMatrix matrix, string brut) && meta.AssoCode != null)
                                     {
                                         BrushConverter converter = new BrushConverter();
-                                        Brush brushNoir = (Brush?)converter.ConvertFrom(meta.AssoCode.CouleurCode) ?? Brushes.Black;
-                                        Brush brushBlanc = (Brush?)converter.ConvertFrom(meta.AssoCode.CouleurBackground) ?? Brushes.Transparent;
+                                        Brush pinceauCode = (Brush?)converter.ConvertFrom(meta.AssoCode.CouleurCode) ?? Brushes.Black;
+                                        Brush pinceauFond = (Brush?)converter.ConvertFrom(meta.AssoCode.CouleurBackground) ?? Brushes.Transparent;
 
                                         // Inverting only swaps the foreground and background
                                         // brushes; the matrix itself is unchanged.
-                                        if (meta.AssoCode.Inverser) { var temp = brushBlanc; brushBlanc = brushNoir; brushNoir = (Brush)temp; }
+                                        if (meta.AssoCode.Inverser) { var temp = pinceauFond; pinceauFond = pinceauCode; pinceauCode = temp; }
 
-                                        DrawingImage vectorCode = ElvoLio.UI.Controles.Elements.Element_Code.GenererCodeVectoriel(matrix, brushNoir, brushBlanc, meta.AssoCode.CodeFormat, brut);
+                                        DrawingImage vectorCode = ElvoLio.UI.Controles.Elements.Element_Code.GenererCodeVectoriel(matrix, pinceauCode, pinceauFond, meta.AssoCode.CodeFormat, brut);
 
                                         dc.PushTransform(meta.TransformGlobal);
                                         dc.DrawImage(vectorCode, meta.Bounds);
