@@ -477,7 +477,7 @@ namespace ElvoLio
         {
             // Every element hidden here is made visible again after rendering, so the list must
             // hold exactly what this method changed.
-            List<System.Windows.UIElement> imagesErreurTemporairementVisibles = new List<System.Windows.UIElement>();
+            List<System.Windows.UIElement> elementsTemporairementCaches = new List<System.Windows.UIElement>();
             // pour cacher temporairement les éléments en erreur ou vides
             if (element is System.Windows.Controls.Canvas canvas)
             {
@@ -490,7 +490,7 @@ namespace ElvoLio
                     if (img.Name.StartsWith("Code") && img.Source != null && ElvoLio.UI.Controles.Elements.Element_Code.EstUneImageErreur(img.Source))
                     {
                         img.Visibility = System.Windows.Visibility.Hidden;
-                        imagesErreurTemporairementVisibles.Add(img); // traiter pour le masque cacher
+                        elementsTemporairementCaches.Add(img); // traiter pour le masque cacher
                     }
                     //cas de tag vide rendre invisible
                     else if (img.Name.StartsWith("Rfid"))
@@ -503,7 +503,7 @@ namespace ElvoLio
                         if (conteneur.Visibility == System.Windows.Visibility.Visible) // on se limite au lieux qui ne sont pas déjà caché l'utilisateur
                         {
                             conteneur.Visibility = System.Windows.Visibility.Hidden;
-                            imagesErreurTemporairementVisibles.Add(conteneur);
+                            elementsTemporairementCaches.Add(conteneur);
                         }
                     }
                 }
@@ -540,7 +540,7 @@ namespace ElvoLio
 
             // Visibility is restored after Render, since the bitmap has already captured the
             // hidden state.
-            foreach (var img in imagesErreurTemporairementVisibles)
+            foreach (var img in elementsTemporairementCaches)
             {
                 img.Visibility = System.Windows.Visibility.Visible;// Retour à l'état normal des éléments cachés temporairement
             }
