@@ -46,7 +46,7 @@ namespace ElvoLio
         Point _startMouseCanvas;
         double initialThumbValue;
         bool dragAutorise;
-        private W_Principal m => Application.Current.MainWindow as W_Principal;
+        private W_Principal principal => Application.Current.MainWindow as W_Principal;
         public FrameworkElement GetElementFromThumb(Thumb thumb)
         {
             if (thumb.Parent is Grid tempGrid)
@@ -86,7 +86,7 @@ namespace ElvoLio
             // rotates by the difference from it. Grabbing the handle therefore causes no jump,
             // whatever point on the handle the mouse hits.
             startAtan2 = Math.Atan2(currentMousePos.Y - pivotGlobal.Y, currentMousePos.X - pivotGlobal.X);
-            if (m != null) m.isDraggingMove = true;
+            if (principal != null) principal.isDraggingMove = true;
             ApercuUsinageManager.SuspendreApercu(parentCanvas);
         }
         public void RotateThumb_DragDelta(object sender, DragDeltaEventArgs e)
@@ -110,15 +110,15 @@ namespace ElvoLio
                 if (newAngle == 360) newAngle = 0;
             }
             Element_Texte.AppliquerRotation(parentGrid, newAngle);
-            if (m != null && m.gridFocus == parentGrid)
+            if (principal != null && principal.gridFocus == parentGrid)
             {
-                m.tb_Rotation.Text = Math.Round(newAngle, 1).ToString();
+                principal.tb_Rotation.Text = Math.Round(newAngle, 1).ToString();
             }
         }
         public void RotateThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
-            if (m != null) m.isDraggingMove = false;
+            if (principal != null) principal.isDraggingMove = false;
             double finalAngle = 0;
             if (parentGrid.RenderTransform is RotateTransform rt)
             {
@@ -131,15 +131,15 @@ namespace ElvoLio
                 // DO : applique l'angle final et synchronise l'UI
             () => {
                 Element_Texte.AppliquerRotation(parentGrid, finalAngle);
-                if (m != null && m.gridFocus == parentGrid) m.tb_Rotation.Text = Math.Round(finalAngle, 1).ToString();
+                if (principal != null && principal.gridFocus == parentGrid) principal.tb_Rotation.Text = Math.Round(finalAngle, 1).ToString();
             },
                 // UNDO : revient à l'angle initial et synchronise l'UI
             () => {
                 Element_Texte.AppliquerRotation(parentGrid, savedInitialAngle);
-                if (m != null && m.gridFocus == parentGrid) m.tb_Rotation.Text = Math.Round(savedInitialAngle, 1).ToString();
+                if (principal != null && principal.gridFocus == parentGrid) principal.tb_Rotation.Text = Math.Round(savedInitialAngle, 1).ToString();
             },
                 "RotateThumb_DragCompleted");
-            m?.ActualiserApercuUsinage(false);
+            principal?.ActualiserApercuUsinage(false);
         }
         public void Thumb_DragStarted(object sender, DragStartedEventArgs e)
         {
@@ -217,7 +217,7 @@ namespace ElvoLio
                     CaptureChildStates(grid);
                 }
 
-                if (m != null) m.isDraggingMove = true;
+                if (principal != null) principal.isDraggingMove = true;
             }
         }
         private Vector ObtenirDeltaSourisCanvas(Grid parentGrid)
@@ -370,17 +370,17 @@ namespace ElvoLio
                                         kvp.Key.Margin = new Thickness(0);
                                     }
                                 }
-                                if (m != null && m.gridFocus == parentGrid)
+                                if (principal != null && principal.gridFocus == parentGrid)
                                 {
                                     // isDraggingMove is raised while the text boxes are filled,
                                     // presumably so their change handlers do not treat the update
                                     // as user input and apply it a second time.
-                                    m.isDraggingMove = true;
-                                    m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(newW).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(newH).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(newL).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(newT).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.isDraggingMove = false;
+                                    principal.isDraggingMove = true;
+                                    principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(newW).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(newH).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(newL).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(newT).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.isDraggingMove = false;
                                 }
                             },
                             // UNDO : restaurer marges / taille parent directement
@@ -405,14 +405,14 @@ namespace ElvoLio
                                         kvp.Key.Margin = new Thickness(0);
                                     }
                                 }
-                                if (m != null && m.gridFocus == parentGrid)
+                                if (principal != null && principal.gridFocus == parentGrid)
                                 {
-                                    m.isDraggingMove = true;
-                                    m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(oldW).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(oldH).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(oldL).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(oldT).ToString("0.##", CultureInfo.InvariantCulture);
-                                    m.isDraggingMove = false;
+                                    principal.isDraggingMove = true;
+                                    principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(oldW).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(oldH).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Position_X.Text = utils.convertirPxAuFormatUtilisateur(oldL).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.tb_Position_Y.Text = utils.convertirPxAuFormatUtilisateur(oldT).ToString("0.##", CultureInfo.InvariantCulture);
+                                    principal.isDraggingMove = false;
                                 }
                             },
                             "Thumb_DragCompleted");
@@ -427,11 +427,11 @@ namespace ElvoLio
                     else
                     {
                         UpdateElementSize(parentGrid);
-                        if (m != null && m.gridFocus == parentGrid)
+                        if (principal != null && principal.gridFocus == parentGrid)
                         {
                             parentGrid.UpdateLayout();
-                            m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
-                            m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -445,10 +445,10 @@ namespace ElvoLio
                     // exception skips the commit inside the try block. On success this is the
                     // second commit of the same transaction.
                     Controle_Z_Y.Instance.CommitTransaction("Thumb_DragCompleted");
-                    if (m != null)
+                    if (principal != null)
                     {
-                        m.isDraggingMove = false;
-                        m.ActualiserApercuUsinage(false);
+                        principal.isDraggingMove = false;
+                        principal.ActualiserApercuUsinage(false);
                     }
                 }
                 // Task.WhenAll with no tasks is already complete, so only the 50 ms delay actually
@@ -774,9 +774,9 @@ namespace ElvoLio
             AjusterPositionAvecRotation(parentGrid, 0, deltaH, false, true);
             // This value is the absolute scale from the start, used for text paths on the axis
             // being dragged. The other axis stays at 1.
-            double scaleX_for_lines = targetH / initialHeight;
+            double absScaleY = targetH / initialHeight;
             parentGrid.Height = Math.Round(targetH, 2);
-            ScaleChildren(parentGrid, scaleY, 1.0, scaleX_for_lines, false, true);
+            ScaleChildren(parentGrid, scaleY, 1.0, absScaleY, false, true);
         }
         public void BottomMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
@@ -790,9 +790,9 @@ namespace ElvoLio
             double scaleY = currentH > 0 ? targetH / currentH : 1;
             if (double.IsNaN(scaleY) || double.IsInfinity(scaleY) || scaleY <= 0) return;
             AjusterPositionAvecRotation(parentGrid, 0, deltaH, false, false);
-            double scaleX_for_lines = targetH / initialHeight;
+            double absScaleY = targetH / initialHeight;
             parentGrid.Height = Math.Round(targetH, 2);
-            ScaleChildren(parentGrid, scaleY, 1.0, scaleX_for_lines, false, true);
+            ScaleChildren(parentGrid, scaleY, 1.0, absScaleY, false, true);
         }
         public void LeftMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
@@ -806,9 +806,9 @@ namespace ElvoLio
             double scaleX = currentW > 0 ? targetW / currentW : 1;
             if (double.IsNaN(scaleX) || double.IsInfinity(scaleX) || scaleX <= 0) return;
             AjusterPositionAvecRotation(parentGrid, deltaW, 0, true, false);
-            double scaleY_for_lines = targetW / initialWidth;
+            double absScaleX = targetW / initialWidth;
             parentGrid.Width = Math.Round(targetW, 2);
-            ScaleChildren(parentGrid, scaleX, scaleY_for_lines, 1.0, true, false);
+            ScaleChildren(parentGrid, scaleX, absScaleX, 1.0, true, false);
         }
         public void RightMiddleThumb_DragDelta(object sender, DragDeltaEventArgs e)
         {
@@ -822,9 +822,9 @@ namespace ElvoLio
             double scaleX = currentW > 0 ? targetW / currentW : 1;
             if (double.IsNaN(scaleX) || double.IsInfinity(scaleX) || scaleX <= 0) return;
             AjusterPositionAvecRotation(parentGrid, deltaW, 0, false, false);
-            double scaleY_for_lines = targetW / initialWidth;
+            double absScaleX = targetW / initialWidth;
             parentGrid.Width = Math.Round(targetW, 2);
-            ScaleChildren(parentGrid, scaleX, scaleY_for_lines, 1.0, true, false);
+            ScaleChildren(parentGrid, scaleX, absScaleX, 1.0, true, false);
         }
         private void ScaleChildren(Grid parentGrid, double scale, double absScaleX, double absScaleY,
             bool scaleX, bool scaleY)
@@ -832,10 +832,10 @@ namespace ElvoLio
             frameCompteur++;
             // The size boxes are refreshed only on every fourth frame, to keep the cost of
             // updating text down while dragging.
-            if (frameCompteur % 4 == 0 && m != null)
+            if (frameCompteur % 4 == 0 && principal != null)
             {
-                m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.Width).ToString("0.##", CultureInfo.InvariantCulture);
-                m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.Height).ToString("0.##", CultureInfo.InvariantCulture);
+                principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.Width).ToString("0.##", CultureInfo.InvariantCulture);
+                principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.Height).ToString("0.##", CultureInfo.InvariantCulture);
             }
             foreach (FrameworkElement child in parentGrid.Children)
             {
@@ -895,8 +895,8 @@ namespace ElvoLio
                 {
                     child.LayoutTransform = new ScaleTransform(absScaleX, absScaleY);
                     double flipX = 1, flipY = 1;
-                    ScaleTransform? rt = child.RenderTransform as ScaleTransform;
-                    if (rt != null) { flipX = Math.Sign(rt.ScaleX); flipY = Math.Sign(rt.ScaleY); }
+                    ScaleTransform? scaleRendu = child.RenderTransform as ScaleTransform;
+                    if (scaleRendu != null) { flipX = Math.Sign(scaleRendu.ScaleX); flipY = Math.Sign(scaleRendu.ScaleY); }
                     else
                     {
                         TransformGroup? tg = child.RenderTransform as TransformGroup;
@@ -981,8 +981,8 @@ namespace ElvoLio
                 {
                     child.LayoutTransform = new ScaleTransform(absScaleX, 1.0);
                     double flipX = 1, flipY = 1;
-                    ScaleTransform? rt = child.RenderTransform as ScaleTransform;
-                    if (rt != null) { flipX = Math.Sign(rt.ScaleX); flipY = Math.Sign(rt.ScaleY); }
+                    ScaleTransform? scaleRendu = child.RenderTransform as ScaleTransform;
+                    if (scaleRendu != null) { flipX = Math.Sign(scaleRendu.ScaleX); flipY = Math.Sign(scaleRendu.ScaleY); }
                     else
                     {
                         TransformGroup? tg = child.RenderTransform as TransformGroup;
@@ -1050,8 +1050,8 @@ namespace ElvoLio
                 {
                     child.LayoutTransform = new ScaleTransform(1.0, absScaleY);
                     double flipX = 1, flipY = 1;
-                    ScaleTransform? rt = child.RenderTransform as ScaleTransform;
-                    if (rt != null) { flipX = Math.Sign(rt.ScaleX); flipY = Math.Sign(rt.ScaleY); }
+                    ScaleTransform? scaleRendu = child.RenderTransform as ScaleTransform;
+                    if (scaleRendu != null) { flipX = Math.Sign(scaleRendu.ScaleX); flipY = Math.Sign(scaleRendu.ScaleY); }
                     else
                     {
                         TransformGroup? tg = child.RenderTransform as TransformGroup;
@@ -1123,7 +1123,7 @@ namespace ElvoLio
             {
                 initialThumbValue = rect.RadiusX;
             }
-            if (m != null) m.isDraggingMove = true;
+            if (principal != null) principal.isDraggingMove = true;
             ApercuUsinageManager.SuspendreApercu(parentCanvas);
         }
         public void RadiusThumb_DragDelta(object sender, DragDeltaEventArgs e)
@@ -1150,15 +1150,15 @@ namespace ElvoLio
                     Element_Texte.MettreAJourGeometrie(tb, associatedPath);
                     parentGrid.UpdateLayout();
                     frameCompteur++;
-                    if (frameCompteur % 4 == 0 && m != null)
+                    if (frameCompteur % 4 == 0 && principal != null)
                     {
-                        if (m.tb_DiametreCourbure != null) m.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(newCourbureReelle)).ToString("0.##", CultureInfo.InvariantCulture);
+                        if (principal.tb_DiametreCourbure != null) principal.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(newCourbureReelle)).ToString("0.##", CultureInfo.InvariantCulture);
                         if (associatedPath.Data != null)
                         {
                             double sx = Math.Abs((tb.LayoutTransform as ScaleTransform)?.ScaleX ?? 1);
                             double sy = Math.Abs((tb.LayoutTransform as ScaleTransform)?.ScaleY ?? 1);
-                            m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(associatedPath.Data.Bounds.Width * sx).ToString("0.##", CultureInfo.InvariantCulture);
-                            m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(associatedPath.Data.Bounds.Height * sy).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(associatedPath.Data.Bounds.Width * sx).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(associatedPath.Data.Bounds.Height * sy).ToString("0.##", CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -1173,14 +1173,14 @@ namespace ElvoLio
                 newRadius = Math.Min(newRadius, maxRadius);
                 rect.RadiusX = newRadius; rect.RadiusY = newRadius;
                 frameCompteur++;
-                if (frameCompteur % 4 == 0 && m != null && m.gridFocus == parentGrid && m.tb_Arrondi != null)
-                    m.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(newRadius).ToString("0.##", CultureInfo.InvariantCulture);
+                if (frameCompteur % 4 == 0 && principal != null && principal.gridFocus == parentGrid && principal.tb_Arrondi != null)
+                    principal.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(newRadius).ToString("0.##", CultureInfo.InvariantCulture);
             }
         }
         public void RadiusThumb_DragCompleted(object sender, DragCompletedEventArgs e)
         {
             if (!dragAutorise || !(sender is Thumb thumb) || !(thumb.Parent is Grid parentGrid)) return;
-            if (m != null) m.isDraggingMove = false;
+            if (principal != null) principal.isDraggingMove = false;
             TextBox? txt = parentGrid.Children.OfType<TextBox>().FirstOrDefault();
             Shapes.Rectangle? rect = (txt == null) ? parentGrid.Children.OfType<Shapes.Rectangle>().FirstOrDefault(r => r.Name != null && !r.Name.Contains("curseur")) : null;
 
@@ -1196,24 +1196,24 @@ namespace ElvoLio
                     {
                         typo.Courbure = finalCourbure;
                         if (path != null) Element_Texte.MettreAJourGeometrie(txt, path);
-                        if (m != null)
+                        if (principal != null)
                         {
-                            if (m.tb_DiametreCourbure != null) m.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(finalCourbure)).ToString("0.##", CultureInfo.InvariantCulture);
+                            if (principal.tb_DiametreCourbure != null) principal.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(finalCourbure)).ToString("0.##", CultureInfo.InvariantCulture);
                             parentGrid.UpdateLayout();
-                            m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
-                            m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
                         }
                     },
                     () =>
                     {
                         typo.Courbure = savedInitialValue;
                         if (path != null) Element_Texte.MettreAJourGeometrie(txt, path);
-                        if (m != null)
+                        if (principal != null)
                         {
-                            if (m.tb_DiametreCourbure != null) m.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(savedInitialValue)).ToString("0.##", CultureInfo.InvariantCulture);
+                            if (principal.tb_DiametreCourbure != null) principal.tb_DiametreCourbure.Text = utils.convertirPxAuFormatUtilisateur(Math.Abs(savedInitialValue)).ToString("0.##", CultureInfo.InvariantCulture);
                             parentGrid.UpdateLayout();
-                            m.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
-                            m.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_W.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualWidth).ToString("0.##", CultureInfo.InvariantCulture);
+                            principal.tb_Taille_H.Text = utils.convertirPxAuFormatUtilisateur(parentGrid.ActualHeight).ToString("0.##", CultureInfo.InvariantCulture);
                         }
                     },
                     "RadiusThumb_DragCompleted");
@@ -1225,18 +1225,18 @@ namespace ElvoLio
                     () =>
                     {
                         rect.RadiusX = finalRadius; rect.RadiusY = finalRadius;
-                        if (m != null && m.gridFocus == parentGrid && m.tb_Arrondi != null)
-                            m.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(finalRadius).ToString("0.##", CultureInfo.InvariantCulture);
+                        if (principal != null && principal.gridFocus == parentGrid && principal.tb_Arrondi != null)
+                            principal.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(finalRadius).ToString("0.##", CultureInfo.InvariantCulture);
                     },
                     () =>
                     {
                         rect.RadiusX = savedInitialValue; rect.RadiusY = savedInitialValue;
-                        if (m != null && m.gridFocus == parentGrid && m.tb_Arrondi != null)
-                            m.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(savedInitialValue).ToString("0.##", CultureInfo.InvariantCulture);
+                        if (principal != null && principal.gridFocus == parentGrid && principal.tb_Arrondi != null)
+                            principal.tb_Arrondi.Text = utils.convertirPxAuFormatUtilisateur(savedInitialValue).ToString("0.##", CultureInfo.InvariantCulture);
                     },
                     "RadiusThumb_DragCompleted");
             }
-            m?.ActualiserApercuUsinage(false);
+            principal?.ActualiserApercuUsinage(false);
         }
     }
 }
