@@ -84,7 +84,7 @@ namespace ElvoLio
                     // --- VÉRIFICATION RFID POUR L'IMPRIMANTE ---
                     var imageRfid = listeCanvas
                         .SelectMany(c => Utils.FindChildren<Image>(c))
-                        .FirstOrDefault(i => ((FrameworkElement)i).Name.StartsWith("Rfid"));
+                        .FirstOrDefault(i => i.Name.StartsWith("Rfid"));
 
                     var impManager = machineActive as ImprimanteManager;
 
@@ -93,15 +93,15 @@ namespace ElvoLio
                     // machine's normal batch send.
                     if (imageRfid != null && impManager != null)
                     {
-                        var assoc = AssociationManagerRfid.FindAssociationByRfid((FrameworkElement)imageRfid);
+                        var assoc = AssociationManagerRfid.FindAssociationByRfid(imageRfid);
                         CsvVariableProvider currentProvider = new CsvVariableProvider(true);
 
                         // 1. Récupération des settings
                         var zplSettings = ElvoLio.Settings.AppConfig.Current.Machine_Imprimante;
                         double labelWidth_mm = Control_Utils.convertirPxEnMm(zplSettings.width);
                         double labelHeight_mm = Control_Utils.convertirPxEnMm(zplSettings.height);
-                        double gap_mm = Control_Utils.convertirPxEnMm(zplSettings.espacementG);
-                        double backfeed_mm = Control_Utils.convertirPxEnMm(zplSettings.espacementH);
+                        double margeGaucheMm = Control_Utils.convertirPxEnMm(zplSettings.espacementG);
+                        double margeHautMm = Control_Utils.convertirPxEnMm(zplSettings.espacementH);
 
                         successEnvoi = true;
                         string dernierTidRecu = "";
@@ -117,7 +117,7 @@ namespace ElvoLio
                             if (estVariable)
                             {
                                 // <-- Force l'index actuel avant de calculer la valeur CSV
-                                var valCalculee = AssociationManager.ObtenirValeurCalculeePourIndex((FrameworkElement)imageRfid, i, currentProvider);
+                                var valCalculee = AssociationManager.ObtenirValeurCalculeePourIndex(imageRfid, i, currentProvider);
                                 if (!string.IsNullOrEmpty(valCalculee)) valeurPourEncodage = valCalculee;
                             }
 
@@ -132,8 +132,8 @@ namespace ElvoLio
                                 imagesAEnvoyer[i],
                                 labelWidth_mm,
                                 labelHeight_mm,
-                                gap_mm,
-                                backfeed_mm,
+                                margeGaucheMm,
+                                margeHautMm,
                                 300,
                                 108d
                             );
