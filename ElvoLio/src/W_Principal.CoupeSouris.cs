@@ -273,10 +273,10 @@ namespace ElvoLio
             if (br_Prog2 != null) br_Prog2.SetResourceReference(Border.BackgroundProperty, "Couleur_Disabled");
             if (br_Prog3 != null) br_Prog3.SetResourceReference(Border.BackgroundProperty, "Couleur_Disabled");
             if (br_Prog4 != null) br_Prog4.SetResourceReference(Border.BackgroundProperty, "Couleur_Disabled");
-            var minimap = nouveauCanvas.Parent as Border;
-            if (minimap != null)
+            var bordurePage = nouveauCanvas.Parent as Border;
+            if (bordurePage != null)
             {
-                minimap.SetResourceReference(Border.BackgroundProperty, "Couleur_Fond_PapierApercu");
+                bordurePage.SetResourceReference(Border.BackgroundProperty, "Couleur_Fond_PapierApercu");
             }
         }
       
@@ -429,7 +429,7 @@ namespace ElvoLio
                     // page border, or anything that is not a Canvas, StackPanel, window or
                     // ScrollViewer.
                     if ((!(clickedElement is Canvas) && !(clickedElement is StackPanel) && !(clickedElement is W_Principal) && !(clickedElement is ScrollViewer)) ||
-                        (clickedElement is Grid grid_Save && grid_Save.Name != null && grid_Save.Name.Contains("grid_Save")) ||
+                        (clickedElement is Grid gridClique && gridClique.Name != null && gridClique.Name.Contains("grid_Save")) ||
                         (clickedElement is Grid gr_PrincipalCheck && gr_PrincipalCheck.Name == "gr_Principal") ||
                         (clickedElement is Border borderCheck && borderCheck.Name.Contains("br_Prog")))
                     {
@@ -517,8 +517,7 @@ namespace ElvoLio
 
             // Only the active page is searched; pannelVisible holds the name set by
             // ChangerPannelActif.
-            var panelObj = this.FindName(pannelVisible);
-            if (panelObj is Canvas panel)
+            if (this.FindName(pannelVisible) is Canvas panel)
             {
                 var enfants = panel.Children.OfType<FrameworkElement>()
                  .Where(e => e != rc_Selection && e.IsVisible)
