@@ -42,7 +42,7 @@ namespace ElvoLio
 {
     public partial class W_Principal : Window, INotifyPropertyChanged
     {
-        #region Machine Service & Properties (Migré du W_Hub)
+        #region Machine Service & Properties
 
         #region Sauvegarde et Fermeture
         private async void W_Fenetre_Principal_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -397,8 +397,7 @@ namespace ElvoLio
                             }
                             else
                             {
-                                XElement vierge = savHelper.GenererXmlPanel(cv_Prog1);
-                                LayoutsEnMemoire[cleMemoire] = vierge.ToString();
+                                LayoutsEnMemoire[cleMemoire] = savHelper.GenererXmlPanel(cv_Prog1).ToString();
                             }
 
                             ChargerConfigurationMachineActive(_activeMachine);
@@ -529,10 +528,9 @@ namespace ElvoLio
             // On parcourt fichier parmi les elements récents
             foreach (var cheminComplet in fichiers)
             {
-                string fileName = cheminComplet;
                 MenuItem mi = new MenuItem();
 
-                mi.Header = fileName;
+                mi.Header = cheminComplet;
                 mi.ToolTip = cheminComplet;
 
                 mi.FontFamily = (FontFamily)FindResource("Fredoka");
