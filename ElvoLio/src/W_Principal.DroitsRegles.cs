@@ -151,8 +151,9 @@ namespace ElvoLio
             // cannot blow the ruler sizes and tick count up without bound.
             if (zoom <= 0.05) zoom = 0.05;
 
-            // L'épaisseur constante à l'écran est de 1.0 px
-            double thickness = 1.0 / zoom;
+            // Inverse du zoom : une taille multipliée par inverseZoom reste constante à l'écran
+            // (1.0 donne 1.0 px)
+            double inverseZoom = 1.0 / zoom;
             
             // Distance minimale entre deux graduations pour vous rassurer q'elles ne se chevauchent pas (environ 100 pixels physiques à l'écran)
             double minScreenDistance = 100.0 / (zoom * formatFactor);
@@ -188,14 +189,14 @@ namespace ElvoLio
             }
 
             // Taille fixe de la barre de la règle
-            double rulerThicknessPx = 25.0 * thickness;
+            double rulerThicknessPx = 25.0 * inverseZoom;
 
             // The scroll offsets are in screen pixels. Multiplying by 1/zoom turns them into the
             // canvas units that the rulers and grid are laid out in.
-            double offsetXPixels = (scrollViewer_grid.HorizontalOffset) * thickness;
-            double offsetYPixels = (scrollViewer_grid.VerticalOffset) * thickness;
-            double viewportPaddingX = (scrollViewer_grid.ViewportWidth > 0 ? scrollViewer_grid.ViewportWidth : 2000) * thickness;
-            double viewportPaddingY = (scrollViewer_grid.ViewportHeight > 0 ? scrollViewer_grid.ViewportHeight : 2000) * thickness;
+            double offsetXPixels = (scrollViewer_grid.HorizontalOffset) * inverseZoom;
+            double offsetYPixels = (scrollViewer_grid.VerticalOffset) * inverseZoom;
+            double viewportPaddingX = (scrollViewer_grid.ViewportWidth > 0 ? scrollViewer_grid.ViewportWidth : 2000) * inverseZoom;
+            double viewportPaddingY = (scrollViewer_grid.ViewportHeight > 0 ? scrollViewer_grid.ViewportHeight : 2000) * inverseZoom;
 
             // Calcul de la taille nécessaire du canevas pour inclure toutes les étiquettes déplacées
             double prog1Width = (cv_Prog1 != null && !double.IsNaN(cv_Prog1.Width) && cv_Prog1.Width > 0) ? cv_Prog1.Width : (cv_Prog1 != null ? cv_Prog1.ActualWidth : 500);
@@ -247,8 +248,8 @@ namespace ElvoLio
             Brush linePen = (Brush)FindResource("Couleur_Brush_Border") ?? Brushes.LightGray;
             Brush rulerBgBrush = (Brush)FindResource("DeepSurfaceBrush") ?? Brushes.White;
 
-            double gridThickness = 1.0 * thickness;
-            double tickLength = 6.0 * thickness;
+            double gridThickness = 1.0 * inverseZoom;
+            double tickLength = 6.0 * inverseZoom;
 
             // Origine des règles : coin supérieur gauche du premier programme dans la grille
             double originX = 0;
@@ -294,11 +295,10 @@ namespace ElvoLio
                 tickVert.Children.Add(new LineGeometry(new Point(physCoord, rulerThicknessPx - tickLength), new Point(physCoord, rulerThicknessPx)));
                 
                 // Texte de la graduation (valeur simple sans unité pour s'adapter parfaitement à l'espace limité)
-                string gText = coordU.ToString("0.###"); 
                 TextBlock txt = new TextBlock
                 {
-                    Text = gText,
-                    FontSize = 11.0 * thickness,
+                    Text = coordU.ToString("0.###"),
+                    FontSize = 11.0 * inverseZoom,
                     Foreground = textBrush
                 };
                 // DesiredSize is only filled in after Measure. Without this call the centring
@@ -328,11 +328,10 @@ namespace ElvoLio
                 tickHorz.Children.Add(new LineGeometry(new Point(rulerThicknessPx - tickLength, physCoordY), new Point(rulerThicknessPx, physCoordY)));
                 
                 // Texte pivoté de la graduation
-                string gText = coordV.ToString("0.###");
                 TextBlock txt = new TextBlock
                 {
-                    Text = gText,
-                    FontSize = 11.0 * thickness,
+                    Text = coordV.ToString("0.###"),
+                    FontSize = 11.0 * inverseZoom,
                     Foreground = textBrush,
                     RenderTransformOrigin = new Point(0.5, 0.5),
                     RenderTransform = new RotateTransform(-90)
@@ -347,7 +346,7 @@ namespace ElvoLio
                 cv_RegleGauche.Children.Add(txt);
             }
 
-            // Application des tracés des lignes en fonction du thickness constant
+            // Application des tracés des lignes avec l'épaisseur constante à l'écran
             cv_BackgroundGrid.Children.Add(new System.Windows.Shapes.Path { Data = gridLines, Stroke = linePen, StrokeThickness = gridThickness });
             cv_RegleHaut.Children.Add(new System.Windows.Shapes.Path { Data = tickVert, Stroke = linePen, StrokeThickness = gridThickness });
             cv_RegleGauche.Children.Add(new System.Windows.Shapes.Path { Data = tickHorz, Stroke = linePen, StrokeThickness = gridThickness });
