@@ -594,14 +594,13 @@ namespace ElvoLio
                     if (parentCanvas != null)
                     {
                         // Position visuelle actuelle relative au canvas (ignorer l'origine causée par le RenderTransformOrigin existant)
-                        System.Windows.Point oldPointList = gridFocus.TransformToAncestor(parentCanvas).Transform(new System.Windows.Point(0, 0));
+                        System.Windows.Point anciennePosGlobale = gridFocus.TransformToAncestor(parentCanvas).Transform(new System.Windows.Point(0, 0));
 
                         // On applique le nouvel ancrage
                         AssociationAncrage.GetOuCreer(gridFocus).Ancrage = newAncrage;
 
                         // On change le RenderTransformOrigin visuel
-                        System.Windows.Point originPointList = ObtenirRenderTransformOrigin(newAncrage);
-                        gridFocus.RenderTransformOrigin = originPointList;
+                        gridFocus.RenderTransformOrigin = ObtenirRenderTransformOrigin(newAncrage);
                         // UpdateLayout is forced so that the second TransformToAncestor already
                         // reflects the new origin.
                         gridFocus.UpdateLayout();
@@ -615,8 +614,8 @@ namespace ElvoLio
 
                         // The element is shifted back by the visual drift that the origin change
                         // caused, so it stays in place on screen.
-                        Canvas.SetLeft(gridFocus, oldLeft - (newPosGlobale.X - oldPointList.X));
-                        Canvas.SetTop(gridFocus, oldTop - (newPosGlobale.Y - oldPointList.Y));
+                        Canvas.SetLeft(gridFocus, oldLeft - (newPosGlobale.X - anciennePosGlobale.X));
+                        Canvas.SetTop(gridFocus, oldTop - (newPosGlobale.Y - anciennePosGlobale.Y));
                     }
                     else
                     {
