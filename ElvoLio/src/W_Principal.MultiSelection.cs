@@ -224,7 +224,7 @@ public partial class W_Principal
             {
                 if (
                     child is Border border
-                    && ((FrameworkElement)border).Name == "br_Contour"
+                    && border.Name == "br_Contour"
                 )
                 {
                     bordersToRemove.Add(border);
@@ -337,7 +337,7 @@ public partial class W_Principal
                 double angleTemp = Element_Texte.LireAngle(gridSelectionTemp);
 
                 // Sauvegarder temporairement toutes les positions visuelles
-                Grid currentGrillue = gridSelectionTemp;
+                Grid grilleCourante = gridSelectionTemp;
                 Dictionary<FrameworkElement, Point> positionsVisuelles =
                     new Dictionary<FrameworkElement, Point>();
                 foreach (FrameworkElement enfant in copiesenfants)
@@ -348,7 +348,6 @@ public partial class W_Principal
 
                 foreach (FrameworkElement enfant in copiesenfants)
                 {
-                    FrameworkElement element = (FrameworkElement)enfant;
                     Point posVisuelle = positionsVisuelles[enfant];
                     double visualX = Math.Round(posVisuelle.X, 2);
                     double visualY = Math.Round(posVisuelle.Y, 2);
@@ -359,21 +358,21 @@ public partial class W_Principal
                         angleFinal = Element_Texte.LireAngle(gridEnfant);
 
                     // Retirer l'élément sécurisé
-                    if (element.Parent is Panel parentPanel)
-                        parentPanel.Children.Remove(element);
+                    if (enfant.Parent is Panel parentPanel)
+                        parentPanel.Children.Remove(enfant);
 
                     // Ajouter directement au Canvas !
-                    activeCanvas.Children.Add(element);
+                    activeCanvas.Children.Add(enfant);
 
                     // Placer aux coordonnées absolues du Canvas
-                    element.Margin = new Thickness(0);
-                    Canvas.SetLeft(element, visualX);
-                    Canvas.SetTop(element, visualY);
-                    element.ClearValue(FrameworkElement.HorizontalAlignmentProperty);
-                    element.ClearValue(FrameworkElement.VerticalAlignmentProperty);
+                    enfant.Margin = new Thickness(0);
+                    Canvas.SetLeft(enfant, visualX);
+                    Canvas.SetTop(enfant, visualY);
+                    enfant.ClearValue(FrameworkElement.HorizontalAlignmentProperty);
+                    enfant.ClearValue(FrameworkElement.VerticalAlignmentProperty);
 
                     // Réinitialiser les propriétés
-                    if (element is Grid grid)
+                    if (enfant is Grid grid)
                     {
                         Element_Grid.Instance.DetachGridEvents(grid);
                         Element_Grid.Instance.AttachGridEvents(grid);
@@ -384,9 +383,9 @@ public partial class W_Principal
                 }
 
                 // Supprimer la grille temporaire du Canvas principal
-                if ((currentGrillue as FrameworkElement)?.Parent == activeCanvas)
+                if (grilleCourante?.Parent == activeCanvas)
                 {
-                    activeCanvas.Children.Remove(currentGrillue);
+                    activeCanvas.Children.Remove(grilleCourante);
                 }
 
                 // These three are reset together. A non-null gridSelectionTemp with an empty list,
@@ -561,7 +560,7 @@ public partial class W_Principal
         {
             string firstGroupId = AssociationGroupage.GetGroupeId(
                 gridSelectionTemp.Children.OfType<Grid>()
-                    .First(g => ((FrameworkElement)g).Name != "br_Contour" && ((FrameworkElement)g).Name != "SelectionBox")
+                    .First(g => g.Name != "br_Contour" && g.Name != "SelectionBox")
             );
             if (firstGroupId != null && AssociationGroupage.AncragesDeGroupes.ContainsKey(firstGroupId))
             {
@@ -665,7 +664,7 @@ public partial class W_Principal
             double deltaX = currentPoint.X - clickPosition.X;
             double deltaY = currentPoint.Y - clickPosition.Y;
 
-            FrameworkElement border = (FrameworkElement)(sender as Border);
+            FrameworkElement border = sender as Border;
             var currentMargin = border.Margin;
 
             // Appliquer la nouvelle marge en s'assurant que la fenetre ne dépasse pas de 0
