@@ -59,7 +59,7 @@ namespace ElvoLio
 
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            gf.Bouger_TitleBar(sender, e, Window.GetWindow(this));
+            gestionFenetre.Bouger_TitleBar(sender, e, Window.GetWindow(this));
         }
 
         public async void bt_SendPC_Click(object sender, RoutedEventArgs e)

@@ -231,9 +231,9 @@ namespace ElvoLio
         private void gestionDeLaSouri()
         {
             C_Gestion_Bouton _gestionZoom = new C_Gestion_Bouton(scaleTransform, tb_Zoom);
-            gc.zoomAvant = (isMax) => _gestionZoom.ZoomIn();
-            gc.zoomArriere = (isMax) => _gestionZoom.ZoomOut();
-            gc.clicSouris = (isMax) => { };
+            gestionClavier.zoomAvant = (isMax) => _gestionZoom.ZoomIn();
+            gestionClavier.zoomArriere = (isMax) => _gestionZoom.ZoomOut();
+            gestionClavier.clicSouris = (isMax) => { };
         }
 
         private void gr_Principal_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -40,7 +40,6 @@ using Panel = System.Windows.Controls.Panel;
 using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
-// --- IMPORTS RENOMMÉS ---
 
 namespace ElvoLio
 {
@@ -247,8 +246,8 @@ namespace ElvoLio
         }
         public List<CsvRow> dataOrigine = new List<CsvRow>();
 
-        private Gestion_Fenetre gf = new Gestion_Fenetre();
-        private Gestion_Clavier gc = new Gestion_Clavier();
+        private Gestion_Fenetre gestionFenetre = new Gestion_Fenetre();
+        private Gestion_Clavier gestionClavier = new Gestion_Clavier();
         private Gestion_Font gFont = new Gestion_Font();
         private Control_Utils Utils = new Control_Utils();
         private Gestion_Des_Logs logs = new Gestion_Des_Logs();
@@ -303,7 +302,7 @@ namespace ElvoLio
             fichierAouvrir = cheminFichier;
             // Hooks keyboard messages before WPF routes them, for every window on this thread, not
             // just this one. It is paired with the removal in OnClosed.
-            ComponentDispatcher.ThreadPreprocessMessage += gc.OnGlobalKeyMessage;
+            ComponentDispatcher.ThreadPreprocessMessage += gestionClavier.OnGlobalKeyMessage;
             InitialiserMachinesDuHub();
             gestionDeLaSouri();
             // Makes cv_Prog1 the active panel from the start. The pause and resume logic checks
@@ -376,7 +375,7 @@ namespace ElvoLio
             // Unhooks the global keyboard preprocessor attached in the constructor.
             // ThreadPreprocessMessage is a static thread-wide event, so a missing unhook keeps
             // this window alive and still handling keys after it closes.
-            ComponentDispatcher.ThreadPreprocessMessage -= gc.OnGlobalKeyMessage;
+            ComponentDispatcher.ThreadPreprocessMessage -= gestionClavier.OnGlobalKeyMessage;
             // Must mirror the subscription made in the Loaded handler. If it is removed, a closed
             // window still receives language changes.
             _lang.LanguageChanged -= Traduction_du_Main;
@@ -386,7 +385,7 @@ namespace ElvoLio
         {
             // Maximisation and fonts are set up before translation, so labels are laid out on the
             // final window size.
-            gf.getMaximized(this);
+            gestionFenetre.getMaximized(this);
             getChargerFont();
             getChargerLUI();
             // Subscribing before the first translation call means later language switches re-run
