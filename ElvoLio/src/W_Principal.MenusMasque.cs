@@ -93,7 +93,6 @@ namespace ElvoLio
 
                     Controleur_DessinTrait.Instance.ActiverModeDessin(currentPanel);
 
-                    // --- AJOUT ACTION ---
                     ActiverBoutonOutil(bt_addTraitPC);
                 }
             }
@@ -178,7 +177,7 @@ namespace ElvoLio
                 modeleActif = MachineFactory.IdentifierModele(ActiveMachine.Manager.NomMachine);
             }
 
-            // ✅ Sécurité : Masque strictement verrouillé pour l'étiqueteuse TTO (Refonte EF)
+            // ✅ Sécurité : Masque strictement verrouillé pour l'étiqueteuse TTO
             if (modeleActif == ModeleInterne.StampElec_970 || modeleActif == ModeleInterne.StampElec_1025 || modeleActif == ModeleInterne.TTO)
             {
                 return;
@@ -206,8 +205,7 @@ namespace ElvoLio
             // The machine type and name are saved before the size is worked out, so they are
             // written even when the model is not recognised. With no machine, the values saved are
             // "Imprimantes" and an empty name.
-            string ouverImprimante = machine?.TypeMachine ?? "Imprimantes";
-            AppConfig.Current.Ouvert.ReturnImprimante = ouverImprimante;
+            AppConfig.Current.Ouvert.ReturnImprimante = machine?.TypeMachine ?? "Imprimantes";
             AppConfig.Current.Ouvert.ReturnImprimanteNom = nomAppareil;
             AppConfig.Save();
 
@@ -367,7 +365,7 @@ namespace ElvoLio
                     break;
                 }
 
-                // ✅ Sécurité : Masque strictement verrouillé pour l'étiqueteuse TTO (Refonte EF)
+                // ✅ Sécurité : Masque strictement verrouillé pour l'étiqueteuse TTO
                 case ModeleInterne.TTO:
                 {
                     var defaults = new MachineTTOSettings();

@@ -53,7 +53,7 @@ namespace ElvoLio
             this.tb_Taille_W.TextChanged -= this.tb_Taille_W_TextChanged;
             this.tb_Taille_H.TextChanged -= this.tb_Taille_H_TextChanged;
 
-            // Correction pour les grilles en Auto : si Height/Width est NaN, on prend l'ActualSize
+            // Grilles en Auto : si Height/Width est NaN, on prend l'ActualSize
             double actualW = double.IsNaN(gridFocus.Width) ? gridFocus.ActualWidth : gridFocus.Width;
             double actualH = double.IsNaN(gridFocus.Height) ? gridFocus.ActualHeight : gridFocus.Height;
 
