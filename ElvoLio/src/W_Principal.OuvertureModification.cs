@@ -52,7 +52,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
             AnimerOuverturePanneau();
             // The lock button state follows whether the grid is registered as locked.
             AssociationBloquage.Bloquage? trouve = AssociationBloquage.FindAssociationByBloquage(grid);
-            etatBoutonBoquage(trouve is not null);
+            etatBoutonBloquage(trouve is not null);
 
             // Canvas.GetLeft and GetTop give NaN when the attached property was never set, so such
             // a grid is treated as sitting at 0.

@@ -87,29 +87,29 @@ public partial class W_Principal : Window, INotifyPropertyChanged
 
                 if (gridFocus == null) return;
 
-                foreach (UIElement uiEllemt in gridFocus.Children)
+                foreach (UIElement enfant in gridFocus.Children)
                 {
-                    if (uiEllemt is TextBox EleText)
+                    if (enfant is TextBox EleText)
                     {
                         var oldBrush = EleText.Foreground;
                         texte.getCouleurLeTexte(gridFocus, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Ellipse ellipse)
+                    else if (enfant is Ellipse ellipse)
                     {
                         var oldBrush = ellipse.Stroke;
                         ellipse_Class.getCouleurLaBordure(ellipse, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Line line)
+                    else if (enfant is Line line)
                     {
                         var oldBrush = line.Stroke;
                         Element_Trait.Instance.getChangerCouleur(gridFocus, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Rectangle rectangle)
+                    else if (enfant is Rectangle rectangle)
                     {
                         var oldBrush = rectangle.Stroke;
                         rectangle_Class.getCouleurLaBordure(rectangle, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Image imgCode)
+                    else if (enfant is Image imgCode)
                     {
                         // Only images named with the "Code" prefix are barcodes; other images have
                         // no text colour to change.
@@ -146,9 +146,9 @@ public partial class W_Principal : Window, INotifyPropertyChanged
 
                 if (gridFocus == null) return;
 
-                foreach (UIElement uiEllemt in gridFocus.Children)
+                foreach (UIElement enfant in gridFocus.Children)
                 {
-                    if (uiEllemt is TextBox EleText)
+                    if (enfant is TextBox EleText)
                     {
                         // For text the background lives on the containing grid, not on the
                         // TextBox, so the grid brush is the old value; a missing brush is treated
@@ -156,18 +156,18 @@ public partial class W_Principal : Window, INotifyPropertyChanged
                         var oldBrush = gridFocus.Background ?? Brushes.Transparent;
                         new Element_Texte().getBackGroundLeTexte(gridFocus, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Ellipse ellipse)
+                    else if (enfant is Ellipse ellipse)
                     {
                         var oldBrush = ellipse.Fill;
                         ellipse_Class.getCouleurFond(ellipse, oldBrush, nouveauPinceau);
                     }
 
-                    else if (uiEllemt is Rectangle rectangle)
+                    else if (enfant is Rectangle rectangle)
                     {
                         var oldBrush = rectangle.Fill;
                         rectangle_Class.getCouleurFond(rectangle, oldBrush, nouveauPinceau);
                     }
-                    else if (uiEllemt is Image imgCode)
+                    else if (enfant is Image imgCode)
                     {
                         if (imgCode.Name.StartsWith("Code"))
                         {
@@ -336,9 +336,9 @@ public partial class W_Principal : Window, INotifyPropertyChanged
 
         // The buttons are refreshed from the TextBox's actual alignment after the change, not from
         // the button pressed.
-        foreach (UIElement uiEllemt in gridFocus.Children)
+        foreach (UIElement enfant in gridFocus.Children)
         {
-            if (uiEllemt is TextBox EleText)
+            if (enfant is TextBox EleText)
             {
                 etatBoutonAlignement(EleText);
             }
@@ -401,18 +401,18 @@ public partial class W_Principal : Window, INotifyPropertyChanged
     {
         if (gridFocus == null) return;
         AssociationBloquage.getAddUnBloquage(gridFocus);
-        etatBoutonBoquage(true);
+        etatBoutonBloquage(true);
     }
 
     private void bt_DeBloquer_Click(object sender, RoutedEventArgs e)
     {
         if (gridFocus == null) return;
         AssociationBloquage.getSuppUnBloquage(gridFocus);
-        etatBoutonBoquage(false);
+        etatBoutonBloquage(false);
     }
 
-    #region etatBoutonBoquage
-    private void etatBoutonBoquage(bool actif)
+    #region etatBoutonBloquage
+    private void etatBoutonBloquage(bool actif)
     {
         if (!actif)
         {
@@ -425,7 +425,7 @@ public partial class W_Principal : Window, INotifyPropertyChanged
             bt_DeBloquer.SetResourceReference(Control.BackgroundProperty, "Couleur_Back_TextBox");
         }
     }
-    #endregion etatBoutonBoquage
+    #endregion etatBoutonBloquage
 
     /// <summary>
     /// Maps an anchor to relative RenderTransformOrigin coordinates, where (0, 0) is top-left and
@@ -672,8 +672,6 @@ public partial class W_Principal : Window, INotifyPropertyChanged
     }
     private void AjouterDimension(ComboBox cb, string affichage, string valeurTag)
     {
-        var items = cb.Items;
-        ComboBoxItem item = new ComboBoxItem { Content = affichage, Tag = valeurTag, Foreground = Brushes.White };
-        items.Add(item);
+        cb.Items.Add(new ComboBoxItem { Content = affichage, Tag = valeurTag, Foreground = Brushes.White });
     }
 }
