@@ -37,11 +37,11 @@ namespace ElvoLio
         /// Canvas version of the same removal; unlike the Grid version, a null panel is not
         /// checked.
         /// </summary>
-        public void RemoveAllThumbsCanvas(Canvas parentGrid)
+        public void RemoveAllThumbsCanvas(Canvas parentCanvas)
         {
             System.Collections.Generic.List<UIElement> thumbsToRemove = new System.Collections.Generic.List<UIElement>();
 
-            foreach (UIElement child in parentGrid.Children)
+            foreach (UIElement child in parentCanvas.Children)
             {
                 if (child is Thumb)
                 {
@@ -51,7 +51,7 @@ namespace ElvoLio
 
             foreach (UIElement thumb in thumbsToRemove)
             {
-                parentGrid.Children.Remove(thumb);
+                parentCanvas.Children.Remove(thumb);
             }
         }
     }
