@@ -244,9 +244,7 @@ namespace CommHD2
             }
 
             // Trim removes the CRLF terminator before the text is handed to the JSON parser.
-            string resultat = reponse.ToString().Trim();
-            
-            return resultat;
+            return reponse.ToString().Trim();
         }
 
         #endregion
@@ -1097,9 +1095,7 @@ namespace CommHD2
                 throw new Exception("Le fichier n'est pas un BMP valide. L'en-tête BMP est manquant.");
 
             // Convertir en base64
-            string imageBase64 = Convert.ToBase64String(donneesBitmap);
-
-            return imageBase64;
+            return Convert.ToBase64String(donneesBitmap);
         }
 
         /// <summary>
@@ -1131,8 +1127,8 @@ namespace CommHD2
                 }
 
                 // Calculer le padding (les lignes doivent être multiples de 4 octets)
-                int lignesPadding = (largeur + 31) / 32 * 4;
-                int tailleDonnees = lignesPadding * hauteur;
+                int largeurLigneBMPDestination = (largeur + 31) / 32 * 4;
+                int tailleDonnees = largeurLigneBMPDestination * hauteur;
                 // 54 bytes of file and DIB headers plus 8 bytes for the two-entry palette; this is
                 // why the pixel offset written below is 62.
                 int tailleTotale = 54 + 8 + tailleDonnees;
@@ -1144,7 +1140,7 @@ namespace CommHD2
                     // En-tête BMP
                     ecrivain.Write((ushort)0x4D42); // 'BM'
                     ecrivain.Write(tailleTotale);
-                    ecrivain.Write((int)0);
+                    ecrivain.Write(0);
                     // The pixel data offset is 62 bytes: 14 for the file header, 40 for the DIB
                     // header and 8 for the palette.
                     ecrivain.Write(62);
@@ -1252,9 +1248,9 @@ namespace CommHD2
                             octetsEcrits++;
                         }
 
-                        // Pads each row out to lignesPadding so the row length matches the stride
-                        // declared in the header.
-                        while (octetsEcrits < lignesPadding)
+                        // Pads each row out to largeurLigneBMPDestination so the row length matches the
+                        // stride declared in the header.
+                        while (octetsEcrits < largeurLigneBMPDestination)
                         {
                             ecrivain.Write((byte)0);
                             octetsEcrits++;
@@ -1287,7 +1283,7 @@ namespace CommHD2
                 {
                     // Extracts the high byte first, then the low byte, one char each: 0x1234 gives
                     // chars 0x12 then 0x34.
-                    val = (ushort)((ushort)((ushort)(Nombre16 >> (8 - 8 * i & 15))) & 255);
+                    val = (ushort)((ushort)(Nombre16 >> (8 - 8 * i & 15)) & 255);
                     ChaineNombre += Conversions.ToString(Strings.ChrW(val));
                     i++;
                 } while (i <= 1);
@@ -1309,7 +1305,7 @@ namespace CommHD2
                 do
                 {
                     // Big-endian order: byte 3 first, down to byte 0.
-                    val = (uint)((Nombre32 >> 24 - 8 * i) & 255);
+                    val = (Nombre32 >> 24 - 8 * i) & 255;
                     ChaineNombre += Conversions.ToString(Strings.ChrW((int)val));
                     i++;
                 } while (i <= 3);
