@@ -14,21 +14,21 @@ namespace CommHD1
         {
             uint CRC16_1 = 0;
             string Sortie;
-            string ChaineRx = Chaine;
+            string ChainePaire = Chaine;
 
             try
             {
                 // Padding applies only to the copy being summed. Chaine itself is prepended
                 // unpadded.
-                while ((Strings.Len(ChaineRx) % 2) > 0)
+                while ((Strings.Len(ChainePaire) % 2) > 0)
                 {
-                    ChaineRx += "\0";
+                    ChainePaire += "\0";
                 }
 
-                for (int i = 1; i <= Strings.Len(ChaineRx); i += 2)
+                for (int i = 1; i <= Strings.Len(ChainePaire); i += 2)
                 {
-                    CRC16_1 += (uint)(Strings.AscW(Strings.Mid(ChaineRx, i + 1, 1)) << 8);
-                    CRC16_1 += (uint)(Strings.AscW(Strings.Mid(ChaineRx, i, 1)));
+                    CRC16_1 += (uint)(Strings.AscW(Strings.Mid(ChainePaire, i + 1, 1)) << 8);
+                    CRC16_1 += (uint)(Strings.AscW(Strings.Mid(ChainePaire, i, 1)));
                 }
 
                 CRC16_1 &= 0xFFFF;

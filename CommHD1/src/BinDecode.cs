@@ -112,7 +112,7 @@ namespace CommHD1
         {
             string MaChaine;
             uint DebutChaine;
-            uint Valeur2 = 1;
+            uint Diviseur = 1;
             uint Valeur1 = 0;
             double Sortie = 0;
             uint Valeur;
@@ -129,11 +129,11 @@ namespace CommHD1
                     break;
                 case 0x03:
                     DebutChaine = 23;
-                    Valeur2 = 100;
+                    Diviseur = 100;
                     break;
                 case 0x04:
                     DebutChaine = 27;
-                    Valeur2 = 100;
+                    Diviseur = 100;
                     break;
                 default:
                     // Any other command code gives 0.
@@ -158,7 +158,7 @@ namespace CommHD1
                 Valeur1 >>= 8;
             }
 
-            Sortie /= Valeur2;
+            Sortie /= Diviseur;
             return Sortie;
         }
 
