@@ -42,7 +42,7 @@ namespace CommHD1
                 {
                     // This is big-endian: 0x01020304 gives characters 01 02 03 04, the order frame
                     // IDs use.
-                    Valeur = (uint)(((Nombre32 >> (24 - 8 * i)) & 0xFF));
+                    Valeur = (Nombre32 >> (24 - 8 * i)) & 0xFF;
                     ChaineNombre = ChaineNombre + Convert.ToString((char)Valeur);
                 }
                 return 1;
@@ -83,7 +83,7 @@ namespace CommHD1
                 for (int i = 1; i <= 4; i++)
                 {
                     Nombre32 <<= 8;
-                    Nombre32 = (uint)((Nombre32) + ((uint)Strings.AscW(Strings.Mid(ChaineNombre, i, 1)) & 0xFF));
+                    Nombre32 = (Nombre32) + ((uint)Strings.AscW(Strings.Mid(ChaineNombre, i, 1)) & 0xFF);
                 }
                 return 1;
             }

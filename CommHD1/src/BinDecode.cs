@@ -80,7 +80,7 @@ namespace CommHD1
 
                 for (int i = 0; i <= 3; i++)
                 {
-                    Valeur = (uint)(Valeur1 & 0xFF);
+                    Valeur = Valeur1 & 0xFF;
                     Valeur = (uint)(Math.Round(Valeur * Math.Pow(16, (2 * (3 - i)))));
                     Sortie += Valeur;
                     Valeur1 >>= 8;
@@ -152,7 +152,7 @@ namespace CommHD1
 
             for (int i = 0; i <= 3; i++)
             {
-                Valeur = (uint)(Valeur1 & 0xFF);
+                Valeur = Valeur1 & 0xFF;
                 Valeur = (uint)(Math.Round(Valeur * Math.Pow(16, (2 * (3 - i)))));
                 Sortie += Valeur;
                 Valeur1 >>= 8;

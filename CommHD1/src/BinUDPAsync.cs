@@ -46,7 +46,7 @@ internal static class BinUDPAsync
                 // Any send failure is caught here so that it maps to -2 rather than the outer -1.
                 await udpClient.SendAsync(sendBytes, sendBytes.Length, remoteEndPoint);
             }
-            catch (Exception e9)
+            catch (Exception)
             {
                 return (-2, string.Empty);
             }
@@ -65,8 +65,7 @@ internal static class BinUDPAsync
                     // Only the first datagram is read, whatever its source address, so a stray
                     // packet arriving on this port is returned as the reply.
                     var receiveResult = await receiveTask;
-                    var response = Encoding.ASCII.GetString(receiveResult.Buffer);
-                    return (1, response);
+                    return (1, Encoding.ASCII.GetString(receiveResult.Buffer));
                 }
                 else
                 {
