@@ -27,12 +27,12 @@ namespace CommHD1
 
             switch (NumCommande)
             {
-                case 0x01:
+                case HD1.CmdIdentification:
                     // Command 0x01 is the only one here sent with ID 0. The others reject 0.
                     ID_HD1 = 0;
                     break;
 
-                case 0x02:
+                case HD1.CmdInfosImpression:
                     if (ID_HD1 == 0 | ID_HD1 > UInt32.MaxValue)
                         return null;
                     break;
@@ -51,7 +51,7 @@ namespace CommHD1
                     LongueurData = Convert.ToString((char)Data.Length) + "\0";
                     break;
 
-                case 0x04:
+                case HD1.CmdInfosEncre:
                     if (ID_HD1 == 0 | ID_HD1 > UInt32.MaxValue)
                         return null;
                     Data = null;
@@ -65,7 +65,7 @@ namespace CommHD1
             BinConvert.Uint32VersChaine(ID_HD1, ref MsgID);
             // The checksum covers ID through data only and is prepended. SC and EC are added
             // afterwards, so they are not covered.
-            Message = MsgID + Convert.ToString((char)NumCommande) + "\u0002" + LongueurData + Data;
+            Message = MsgID + Convert.ToString((char)NumCommande) + Convert.ToString((char)HD1.GroupeCommande) + LongueurData + Data;
 
             // CRC16 (LE)
             BinCRC.BinCRC16(ref Message);

@@ -26,7 +26,7 @@ namespace CommHD1
 
             switch (NumCommande)
             {
-                case 0x02:
+                case HD1.CtlMessage:
                     {
                         // The delay goes out low byte first, so 0x0102 gives 02 01.
                         ushort Valeur = (ushort)(Retard & 0xFF);
@@ -44,14 +44,14 @@ namespace CommHD1
                     }
                     break;
 
-                case 0x05:
+                case HD1.CtlStart:
                     if (ID_HD1 == 0 | ID_HD1 > UInt32.MaxValue)
                         return null;
                     Data = "\u000B" + "\0" + "ZALRETOR" + "\0";
                     LongueurData = Convert.ToString((char)Data.Length) + "\0";
                     break;
 
-                case 0x06:
+                case HD1.CtlStop:
                     if (ID_HD1 == 0 | ID_HD1 > UInt32.MaxValue)
                         return null;
                     Data = null;
@@ -70,7 +70,7 @@ namespace CommHD1
             string MsgID = null;
             BinConvert.Uint32VersChaine(ID_HD1, ref MsgID);
             // The ID is big-endian, while the length and delay are little-endian.
-            Message = MsgID + Convert.ToString((char)NumCommande) + "\u0003" + LongueurData + Data;
+            Message = MsgID + Convert.ToString((char)NumCommande) + Convert.ToString((char)HD1.GroupeControle) + LongueurData + Data;
             BinCRC.BinCRC16(ref Message);
             Message = SOC + Message + EOC;
             return Message;

@@ -18,14 +18,14 @@ namespace CommHD1
             string LongueurData = "\0\0";
             string Data = null;
 
-            if (NumCommande != 0x01)
+            if (NumCommande != HD1.SysReboot)
                 return null;
             if (ID_HD1 == 0 | ID_HD1 > UInt32.MaxValue)
                 return null;
 
             string MsgID = null;
             BinConvert.Uint32VersChaine(ID_HD1, ref MsgID);
-            Message = MsgID + Convert.ToString((char)NumCommande) + "\u0005" + LongueurData + Data;
+            Message = MsgID + Convert.ToString((char)NumCommande) + Convert.ToString((char)HD1.GroupeSysteme) + LongueurData + Data;
 
             BinCRC.BinCRC16(ref Message);
 

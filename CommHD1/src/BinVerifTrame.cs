@@ -59,7 +59,7 @@ internal static class BinVerifTrame
         }
 
         // Vérification du Type de réponse ACK
-        if ((Strings.Mid(ChaineRx, 9, 1) ?? "") == ((char)1).ToString())
+        if ((Strings.Mid(ChaineRx, 9, 1) ?? "") == ((char)HD1.Ack).ToString())
         {
             unchecked
             {
@@ -75,7 +75,7 @@ internal static class BinVerifTrame
         // Pause 100ms
         Thread.Sleep(100);
         // Vérification du Type de réponse ACK
-        if ((Strings.Mid(ChaineRx, 9, 1) ?? "") == ((char)1).ToString())
+        if ((Strings.Mid(ChaineRx, 9, 1) ?? "") == ((char)HD1.Ack).ToString())
         {
             // Cas d'un Ack
             VerifTrameRx = 1;
