@@ -14,10 +14,10 @@ namespace HD2Exemple
         public static int Main(string[] args)
         {
             string adresse = args.Length > 0 ? args[0] : "127.0.0.1";
-            int portTcp = args.Length > 1 ? int.Parse(args[1]) : 9944;
-            int portHttp = args.Length > 2 ? int.Parse(args[2]) : 9966;
-
             using HD2 hd2 = new HD2();
+            int portTcp = args.Length > 1 ? int.Parse(args[1]) : hd2.Port;
+            int portHttp = args.Length > 2 ? int.Parse(args[2]) : hd2.PortHttp;
+
             hd2.PortHttp = portHttp;
             if (!hd2.Connecter(adresse, portTcp) || !hd2.TesterConnexion())
             {
