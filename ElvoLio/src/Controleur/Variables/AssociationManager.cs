@@ -49,7 +49,7 @@ namespace ElvoLio.Controleur.Variables
         }
         /// <summary>
         /// Grid-level bindings such as blocking, text limit and cut are keyed by the parent grid,
-        /// while dates, codes and RFID are keyed by the control. The last step removes at most one
+        /// while dates, codes and RFID are keyed by the control. The last step removes every
         /// variable of each type, and the MultiVariable entries are not touched here.
         /// </summary>
         public static void getClearLesVariableUnElement(FrameworkElement el, Grid grid)
@@ -170,8 +170,8 @@ namespace ElvoLio.Controleur.Variables
             }
         }
         /// <summary>
-        /// Removes at most one association of each type for this element: the first match in each
-        /// list.
+        /// Removes every association of each type for this element, so an element holding two
+        /// variables of one type (two CSV columns, for example) keeps none of them.
         /// </summary>
         public static void getRemoveLesVariable(FrameworkElement Element)
         {
@@ -188,52 +188,52 @@ namespace ElvoLio.Controleur.Variables
 
             if (associationScan != null)
             {
-                AssociationsByScan.Remove(associationScan);
+                AssociationsByScan.RemoveAll(a => a.Element == Element);
             }
 
             if (associationSerie != null)
             {
-                AssociationsBySerie.Remove(associationSerie);
+                AssociationsBySerie.RemoveAll(a => a.Element == Element);
             }
 
             if (associationDate != null)
             {
-                AssociationsByDateVariable.Remove(associationDate);
+                AssociationsByDateVariable.RemoveAll(a => a.Element == Element);
             }
 
             if (associationDirecte != null)
             {
-                AssociationByListeDirecte.Remove(associationDirecte);
+                AssociationByListeDirecte.RemoveAll(a => a.Element == Element);
             }
 
             if (associationNumero != null)
             {
-                AssociationsByNumero.Remove(associationNumero);
+                AssociationsByNumero.RemoveAll(a => a.Element == Element);
             }
 
             if (associationCSV != null)
             {
-                AssociationByCSVColonne.Remove(associationCSV);
+                AssociationByCSVColonne.RemoveAll(a => a.Element == Element);
             }
 
             if (associationRS232 != null)
             {
-                AssociationsByRS232.Remove(associationRS232);
+                AssociationsByRS232.RemoveAll(a => a.Element == Element);
             }
 
             if (associationFixe != null)
             {
-                AssociationByFixe.Remove(associationFixe);
+                AssociationByFixe.RemoveAll(a => a.Element == Element);
             }
 
             if (associationElement != null)
             {
-                AssociationElements.Remove(associationElement);
+                AssociationElements.RemoveAll(a => a.ElementEsclave == Element);
             }
 
             if (associationEthernet != null)
             {
-                AssociationsByEthernet.Remove(associationEthernet);
+                AssociationsByEthernet.RemoveAll(a => a.Element == Element);
             }
         }
 
@@ -1326,7 +1326,7 @@ namespace ElvoLio.Controleur.Variables
         /// <summary>
         /// Builds the text of one element for a given print index without changing any stored
         /// state, so it can be called for every index of a job. The parts are joined in Emplacement
-        /// order, and Ethernet variables add nothing here.
+        /// order.
         /// </summary>
         public static string ObtenirValeurCalculeePourIndex(
             FrameworkElement element,
