@@ -298,7 +298,8 @@ namespace ElvoLio.Controleur.Machines
                             }
 
                             // Printing does not start until a valid cartridge is present. If the
-                            // printer disconnects while it waits, the whole job returns false.
+                            // printer disconnects or the job is stopped while it waits, the whole
+                            // job returns false.
                             if (!await VerifierCartoucheAsync(98, titrePopup)) return false;
 
                             int startRes = _hd1Api.StartPrint(ref _client, _deviceID);
@@ -356,6 +357,8 @@ namespace ElvoLio.Controleur.Machines
             bool erreurAffichee = false;
             while (true)
             {
+                // A stop asked while waiting for a cartridge ends the job.
+                if (_annulationDemandee) return false;
                 uint partsV = 0; double maxSteps = 0; double currSteps = 0;
                 int inkRes = _hd1Api.InfosEncre(ref _client, _deviceID, ref partsV, ref maxSteps, ref currSteps);
 
