@@ -1087,8 +1087,8 @@ namespace ElvoLio.UI.Controles.Elements
         }
 
         /// <summary>
-        /// Deletes the grid as one undo step. For a multi-selection, the selection and start
-        /// positions are copied first so undo can restore them.
+        /// Deletes the grid and its associations as one undo step. For a multi-selection, the
+        /// selection and start positions are copied first so undo can restore them.
         /// </summary>
         public void getSupProprementElement(Grid grid)
         {
@@ -1109,6 +1109,19 @@ namespace ElvoLio.UI.Controles.Elements
                 startPositionsSauvegardes = mainWindow.startPositions.ToDictionary(entry => entry.Key, entry => entry.Value);
             }
 
+            // The association lists a deletion takes from. Redo notes what it removed from each,
+            // and undo puts those same objects back.
+            System.Collections.IList[] ListesAssociations() => new System.Collections.IList[]
+            {
+                AssociationBloquage.AssociationsBloquageElem, AssociationLimiteTexte.AssociationsLimite, AssociationCoupe.AssociationsCoupe,
+                AssociationDate.AssociationsByDate, AssociationManagerCode.AssociationsCode, AssociationManagerRfid.AssociationsRfid,
+                AssociationManager.AssociationByCSVColonne, AssociationManager.AssociationsByDateVariable, AssociationManager.AssociationByListeDirecte,
+                AssociationManager.AssociationsBySerie, AssociationManager.AssociationsByScan, AssociationManager.AssociationsByNumero,
+                AssociationManager.AssociationsByRS232, AssociationManager.AssociationByFixe, AssociationManager.AssociationElements,
+                AssociationManager.AssociationsByEthernet
+            };
+            var associationsRetirees = new List<(int Liste, object Association)>();
+
             var parent = utils.FindParentCanvas(grid);
             if (parent != null)
             {
@@ -1117,6 +1130,14 @@ namespace ElvoLio.UI.Controles.Elements
                     {
                         parent.Children.Remove(grid);
                         if (elementTexte != null) ElementTexteEnregistre.TousLesElements.Remove(elementTexte);
+
+                        var listes = ListesAssociations();
+                        var avant = listes.Select(liste => liste.Cast<object>().ToList()).ToList();
+                        foreach (var child in grid.Children)
+                        {
+                            AssociationManager.getClearLesVariableUnElement(child as FrameworkElement, grid);
+                        }
+                        associationsRetirees = avant.SelectMany((liste, i) => liste.Except(listes[i].Cast<object>()).Select(association => (i, association))).ToList();
 
                         if (mainWindow != null)
                         {
@@ -1141,6 +1162,8 @@ namespace ElvoLio.UI.Controles.Elements
                         }
 
                         parent.Children.Add(grid);
+                        var listes = ListesAssociations();
+                        foreach (var (liste, association) in associationsRetirees) listes[liste].Add(association);
                         // The check keeps undo from adding the text element twice when it is still
                         // in the list.
                         if (elementTexte != null && !ElementTexteEnregistre.TousLesElements.Contains(elementTexte))
@@ -1163,12 +1186,6 @@ namespace ElvoLio.UI.Controles.Elements
                     },
                     "getSupProprementElement"
                 );
-            }
-            // Associations are cleared outside the undo step, so undo brings back the grid but not
-            // its associations.
-            foreach (var child in grid.Children)
-            {
-                AssociationManager.getClearLesVariableUnElement(child as FrameworkElement, grid);
             }
         }
 
