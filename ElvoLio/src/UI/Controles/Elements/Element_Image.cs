@@ -62,10 +62,11 @@ namespace ElvoLio.UI.Controles.Elements
             Image imageControl = FindSiblingImage(gridFocus);
             if (imageControl == null) return;
 
-            // These are the rendered sizes, so they already include any scale transform. The new
-            // picture is fitted into the box the user currently sees.
-            double currentW = imageControl.ActualWidth;
-            double currentH = imageControl.ActualHeight;
+            // ActualWidth and ActualHeight leave out the LayoutTransform, so its scale is applied to
+            // them. The new picture is fitted into the box the user currently sees.
+            var echelleAffichee = imageControl.LayoutTransform as ScaleTransform;
+            double currentW = imageControl.ActualWidth * (echelleAffichee?.ScaleX ?? 1);
+            double currentH = imageControl.ActualHeight * (echelleAffichee?.ScaleY ?? 1);
             // Before the first layout pass, ActualWidth and ActualHeight are 0, so a 110 x 110 box
             // is used instead.
             if (double.IsNaN(currentW) || currentW == 0) currentW = 110;
@@ -80,9 +81,12 @@ namespace ElvoLio.UI.Controles.Elements
                     string destDir = Control_Utils.imageDir;
                     if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
                     string destPath = Path.Combine(destDir, Path.GetFileName(path));
-                    // The copy overwrites any file of the same name already in the image folder,
-                    // so Tag always points inside that folder.
-                    File.Copy(path, destPath, true);
+                    // A file already in the image folder is used where it is. Another file whose
+                    // name is taken there gets a numbered name, so no stored image is overwritten
+                    // and Tag always points inside that folder.
+                    for (int n = 1; !string.Equals(Path.GetFullPath(path), destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(destPath); n++)
+                        destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(path)}_{n}{Path.GetExtension(path)}");
+                    if (!File.Exists(destPath)) File.Copy(path, destPath);
 
                     ImageSource? newSource = GenererSource(destPath);
                     if (newSource == null) return;
@@ -310,7 +314,10 @@ namespace ElvoLio.UI.Controles.Elements
                     if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
 
                     string destPath = Path.Combine(destDir, Path.GetFileName(path));
-                    File.Copy(path, destPath, true);
+                    // As in ModifierSourceImage: no stored image is overwritten.
+                    for (int n = 1; !string.Equals(Path.GetFullPath(path), destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(destPath); n++)
+                        destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(path)}_{n}{Path.GetExtension(path)}");
+                    if (!File.Exists(destPath)) File.Copy(path, destPath);
                     AjouterElementVisuel(destPath, canvas);
                 }
                 catch (Exception ex) { logs.getReadLog("Erreur Insérer", ex.Message); }
@@ -321,9 +328,9 @@ namespace ElvoLio.UI.Controles.Elements
         {
             using (var document = PdfDocument.Load(path))
             {
-                // Only the first page is rendered, at 2000 DPI on both axes, with the printing
-                // flag set.
-                using (var image = document.Render(0, 2000, 2000, true))
+                // Only the first page is rendered, at 300 DPI on both axes (the program's print
+                // resolution), with the printing flag set.
+                using (var image = document.Render(0, 300, 300, true))
                 {
                     BitmapImage bitmapImage = new BitmapImage();
                     using (MemoryStream stream = new MemoryStream())
@@ -413,7 +420,16 @@ namespace ElvoLio.UI.Controles.Elements
 
         public static void InverserImage(Image image)
         {
-            BitmapSource src = (BitmapSource)image.Source;
+            // A vector picture (a DrawingImage from an SVG) is drawn into a bitmap first, at its own
+            // size.
+            if (image.Source is not BitmapSource src)
+            {
+                var visuel = new DrawingVisual();
+                using (DrawingContext dc = visuel.RenderOpen()) dc.DrawImage(image.Source, new Rect(0, 0, image.Source.Width, image.Source.Height));
+                var rendu = new RenderTargetBitmap((int)Math.Ceiling(image.Source.Width), (int)Math.Ceiling(image.Source.Height), 96, 96, PixelFormats.Pbgra32);
+                rendu.Render(visuel);
+                src = new FormatConvertedBitmap(rendu, PixelFormats.Bgra32, null, 0);
+            }
             if (src.Format != PixelFormats.Bgra32 && src.Format != PixelFormats.Pbgra32)
                 src = new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
 
