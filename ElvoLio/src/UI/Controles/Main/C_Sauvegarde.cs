@@ -1480,13 +1480,10 @@ namespace ElvoLio.UI.Controles.Main
         // ------------------------------------------------------------
         private void CreateZipArchive(string finalZipPath, string xmlPath, string miniaturePath, List<string> imagePaths)
         {
-            // Supprime l'ancienne archive si elle existe
-            if (File.Exists(finalZipPath))
-            {
-                File.Delete(finalZipPath);
-            }
-
-            using (FileStream fs = new FileStream(finalZipPath, FileMode.Create))
+            // The archive is written beside the old one, which it replaces only once complete, so
+            // a failure midway leaves the previous save intact.
+            string archiveTemporaire = finalZipPath + ".tmp";
+            using (FileStream fs = new FileStream(archiveTemporaire, FileMode.Create))
             {
                 using (ZipArchive archive = new ZipArchive(fs, ZipArchiveMode.Create))
                 {
@@ -1526,6 +1523,13 @@ namespace ElvoLio.UI.Controles.Main
                     }
                 }
             }
+
+            // Supprime l'ancienne archive si elle existe
+            if (File.Exists(finalZipPath))
+            {
+                File.Delete(finalZipPath);
+            }
+            File.Move(archiveTemporaire, finalZipPath);
         }
         
         // ------------------------------------------------------------
