@@ -22,10 +22,10 @@ public partial class W_Principal : Window, INotifyPropertyChanged
 
         // An item matches when the names are equal ignoring case, or when the family source
         // contains the item, which covers sources holding a fallback list or a path before the
-        // family name.
-        var itemTrouve = cb_ChoixFont.Items.Cast<string>().FirstOrDefault(f =>
+        // family name. The longest match wins, so "Arial Black" is not taken for "Arial".
+        var itemTrouve = cb_ChoixFont.Items.Cast<string>().Where(f =>
     f.Equals(nomPolice, StringComparison.OrdinalIgnoreCase) ||
-    nomPolice.Contains(f));
+    nomPolice.Contains(f)).OrderByDescending(f => f.Length).FirstOrDefault();
 
         if (itemTrouve != null)
         {
