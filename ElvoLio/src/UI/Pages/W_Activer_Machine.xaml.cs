@@ -1327,9 +1327,8 @@ namespace ElvoLio.UI.Pages
 
                 // Plotters with USB as the default protocol, or with no catalogue entry, go
                 // through PnP hardware detection and the creation of a generic Windows queue
-                // before the connection test. A Windows queue linked through the spooler option
-                // keeps its own queue and port.
-                if (typeMachineSelectionne == "Traceur" && paramConnexion.ProtocolePrincipal != "SPOOLER")
+                // before the connection test.
+                if (typeMachineSelectionne == "Traceur")
                 {
                     var defMachine = Controleur.Machines.MachineFactory.ObtenirDefinition(nomMachineSelectionnee);
                     // AssurerModeleDansCatalogue runs first, so ObtenirDefinition returns an entry
