@@ -81,12 +81,8 @@ namespace ElvoLio.UI.Controles.Elements
                     string destDir = Control_Utils.imageDir;
                     if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
                     string destPath = Path.Combine(destDir, Path.GetFileName(path));
-                    // A file already in the image folder is used where it is. Another file whose
-                    // name is taken there gets a numbered name, so no stored image is overwritten
-                    // and Tag always points inside that folder.
-                    for (int n = 1; !string.Equals(Path.GetFullPath(path), destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(destPath); n++)
-                        destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(path)}_{n}{Path.GetExtension(path)}");
-                    if (!File.Exists(destPath)) File.Copy(path, destPath);
+                    // Tag always points inside the image folder.
+                    destPath = CopierSansEcraser(path, destPath);
 
                     ImageSource? newSource = GenererSource(destPath);
                     if (newSource == null) return;
@@ -314,14 +310,25 @@ namespace ElvoLio.UI.Controles.Elements
                     if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
 
                     string destPath = Path.Combine(destDir, Path.GetFileName(path));
-                    // As in ModifierSourceImage: no stored image is overwritten.
-                    for (int n = 1; !string.Equals(Path.GetFullPath(path), destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(destPath); n++)
-                        destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(path)}_{n}{Path.GetExtension(path)}");
-                    if (!File.Exists(destPath)) File.Copy(path, destPath);
+                    destPath = CopierSansEcraser(path, destPath);
                     AjouterElementVisuel(destPath, canvas);
                 }
                 catch (Exception ex) { logs.getReadLog("Erreur Insérer", ex.Message); }
             }
+        }
+
+        /// <summary>
+        /// Copies the chosen file to destPath in the image folder and returns where it now is. A
+        /// file already in that folder is used where it is; when the name is taken by another
+        /// file, a numbered name is used, so no stored image is overwritten.
+        /// </summary>
+        private static string CopierSansEcraser(string path, string destPath)
+        {
+            string destDir = Path.GetDirectoryName(destPath) ?? "";
+            for (int n = 1; !string.Equals(Path.GetFullPath(path), destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(destPath); n++)
+                destPath = Path.Combine(destDir, $"{Path.GetFileNameWithoutExtension(path)}_{n}{Path.GetExtension(path)}");
+            if (!File.Exists(destPath)) File.Copy(path, destPath);
+            return destPath;
         }
 
         private ImageSource ConvertPdfToImageSource(string path)
